@@ -1,0 +1,12 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.JSInterop;
+using MudBlazor;
+using belvaTo.Admin.Shared.Services;
+using Microsoft.Extensions.DependencyInjection;
+using System.Net.Http.Json;
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Infrastructure.State;
+using belvaTo.Shared.Services.Interfaces;
