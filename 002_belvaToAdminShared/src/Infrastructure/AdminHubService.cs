@@ -161,7 +161,7 @@ public sealed class AdminHubService(
                         o.Headers["X-iNdex-App"] = ClientApp.Name;
                 })
             .WithAutomaticReconnect(
-                retryDelays: [TimeSpan.Zero, TimeSpan.FromSeconds(3),
+                reconnectDelays: [TimeSpan.Zero, TimeSpan.FromSeconds(3),
                               TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)])
             .Build();
 

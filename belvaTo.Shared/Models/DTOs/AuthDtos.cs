@@ -1,0 +1,68 @@
+namespace belvaTo.Shared.Models.DTOs;
+
+public record LoginRequest(string Username, string Password, string? DeviceId = null);
+
+public record PinLoginRequest(string Pin, string ShopId, string? DeviceId = null);
+
+public record RefreshTokenRequest(string RefreshToken);
+
+public class LoginResponse
+{
+    public string AccessToken { get; set; } = "";
+    public string? RefreshToken { get; set; }
+    public DateTime? ExpiresAt { get; set; }
+    public UserDto User { get; set; } = new();
+}
+
+public class UserDto
+{
+    public string Id { get; set; } = "";
+    public string Username { get; set; } = "";
+    public string? FullName { get; set; }
+    public string? Role { get; set; }
+    public string? ShopId { get; set; }
+    public string? ShopName { get; set; }
+    public string? BusinessType { get; set; }
+    public bool IsPlatformAdmin { get; set; }
+    public bool IsHospitality { get; set; }
+    public bool EnableSmartDine { get; set; }
+    public bool EnableTabs { get; set; }
+    public bool AllowNegativeStock { get; set; }
+    public int PaperSalesMaxDays { get; set; }
+    public bool MustChangePassword { get; set; }
+    public bool MustChangePin { get; set; }
+}
+
+/// <summary>The shop's country, money and tax, as the till and admin show them.</summary>
+public class ShopLocaleDto
+{
+    public string CountryIsoCode { get; set; } = "ZA";
+    public string CurrencyCode { get; set; } = "ZAR";
+    public string CurrencySymbol { get; set; } = "R";
+    public bool TaxRegistered { get; set; }
+    public string TaxLabel { get; set; } = "VAT";
+    public decimal TaxRate { get; set; }
+}
+
+/// <summary>Someone who can't sign in asked for help ("user name or email", an optional note, from which app).</summary>
+public record PasswordHelpAskRequest(string Who, string? Note, string App);
+
+public class PasswordHelpRequestDto
+{
+    public string Id { get; set; } = "";
+    public string Who { get; set; } = "";
+    public string? Note { get; set; }
+    public string? App { get; set; }
+    public string? ShopId { get; set; }
+    public DateTime CreatedAt { get; set; }
+}
+
+/// <summary>The live "help me sign in" event the owner's phone hears.</summary>
+public class PasswordHelpEventDto
+{
+    public string Id { get; set; } = "";
+    public string Who { get; set; } = "";
+    public string? Note { get; set; }
+    public string? ShopId { get; set; }
+    public bool Platform { get; set; }
+}

@@ -1,0 +1,108 @@
+using System.Text.Json;
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Infrastructure.Http;
+using belvaTo.Shared.Infrastructure.State;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+
+namespace belvaTo.Shared.Services.Implementations;
+
+/// <summary>
+/// Signs staff in against the API, keeps the sign-in in the device store so the next start is
+/// still signed in, and remembers which shop the device belongs to for PIN sign-in.
+/// </summary>
+public sealed class AuthService(IAuthApi api, UserSession session, IStorageService storage, IDeviceIdentityService? device = null) : IAuthService
+{
+    private const string DeviceShopKey = "device_shop";
+
+    public async Task InitializeAsync()
+    {
+        if (session.IsAuthenticated) return;
+        session.Restore(await storage.GetAsync(SessionKeys.Session));
+    }
+
+    public async Task<(bool Success, string? Error)> LoginAsync(string username, string password, bool reconnect = false)
+    {
+        if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
+            return (false, "Username and password are required.");
+        var deviceId = device is null ? null : await device.GetOrCreateDeviceIdAsync();
+        var result = await CallAsync(() => api.LoginAsync(new LoginRequest(username.Trim(), password, deviceId)));
+        if (result.Success && session.ShopId is { Length: > 0 } shopId)
+            await storage.SetAsync(DeviceShopKey, JsonSerializer.Serialize(new[] { shopId, session.ShopName }));
+        return result;
+    }
+
+    public async Task<(bool Success, string? Error)> LoginWithPinAsync(string pin, string? shopId)
+    {
+        if (string.IsNullOrEmpty(shopId))
+            return (false, "This till is not linked to a shop yet. Sign in once with a username and password.");
+        if (string.IsNullOrWhiteSpace(pin)) return (false, "Enter your PIN.");
+        var deviceId = device is null ? null : await device.GetOrCreateDeviceIdAsync();
+        return await CallAsync(() => api.PinLoginAsync(new PinLoginRequest(pin, shopId, deviceId)));
+    }
+
+    public async Task<(string? ShopId, string? ShopName)> GetDeviceShopAsync()
+    {
+        try
+        {
+            var saved = JsonSerializer.Deserialize<string?[]>(await storage.GetAsync(DeviceShopKey) ?? "null");
+            return saved is { Length: 2 } ? (saved[0], saved[1]) : (null, null);
+        }
+        catch (JsonException) { return (null, null); }
+    }
+
+    public async Task<bool> RefreshTokenAsync()
+    {
+        if (string.IsNullOrEmpty(session.RefreshToken)) return false;
+        try
+        {
+            var res = await api.RefreshAsync(new RefreshTokenRequest(session.RefreshToken));
+            if (!res.Success || res.Data is null) return false;
+            session.SetTokens(res.Data.AccessToken, res.Data.RefreshToken, res.Data.ExpiresAt);
+            await storage.SetAsync(SessionKeys.Session, session.ToJson());
+            return true;
+        }
+        catch (Exception ex) when (ex is Refit.ApiException or HttpRequestException or TaskCanceledException)
+        {
+            return false;
+        }
+    }
+
+    public async Task LogoutAsync()
+    {
+        if (!string.IsNullOrEmpty(session.RefreshToken))
+        {
+            try { await api.LogoutAsync(new RefreshTokenRequest(session.RefreshToken)); }
+            catch (Exception ex) when (ex is Refit.ApiException or HttpRequestException or TaskCanceledException) { /* signed out here either way */ }
+        }
+        await storage.RemoveAsync(SessionKeys.Session);
+        session.Clear();
+    }
+
+    private async Task<(bool Success, string? Error)> CallAsync(Func<Task<ApiResponse<LoginResponse>>> call)
+    {
+        ApiResponse<LoginResponse>? res;
+        try { res = await call(); }
+        catch (Refit.ApiException ex)
+        {
+            // The server's refusal comes as an error status with the envelope as its body.
+            res = TryRead(ex.Content);
+            if (res is null) return (false, $"Sign-in failed ({(int)ex.StatusCode}).");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return (false, "Can't reach the server. Check the connection and try again.");
+        }
+        if (!res.Success || res.Data is null) return (false, res.Message ?? "Sign-in failed.");
+        session.SignIn(res.Data);
+        await storage.SetAsync(SessionKeys.Session, session.ToJson());
+        return (true, null);
+    }
+
+    private static ApiResponse<LoginResponse>? TryRead(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return null;
+        try { return JsonSerializer.Deserialize<ApiResponse<LoginResponse>>(json, RefitDefaults.Json); }
+        catch (JsonException) { return null; }
+    }
+}

@@ -1,0 +1,34 @@
+using belvaTo.Shared.Models.Offline;
+using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Shared.Sync;
+using SQLite;
+
+namespace belvaTo.Shared.Services.Implementations;
+
+/// <summary>Makes this device's id once and keeps it in the local database.</summary>
+public sealed class DeviceIdentityService(SQLiteAsyncConnection db, IDeviceNameProvider? names = null) : IDeviceIdentityService
+{
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
+    public async Task<string> GetOrCreateDeviceIdAsync() => (await GetIdentityAsync()).DeviceId;
+
+    public async Task<LocalDeviceIdentity> GetIdentityAsync()
+    {
+        await _gate.WaitAsync();
+        try
+        {
+            await db.CreateTableAsync<LocalDeviceIdentity>();
+            var identity = await db.Table<LocalDeviceIdentity>().FirstOrDefaultAsync();
+            if (identity is not null) return identity;
+            identity = new LocalDeviceIdentity
+            {
+                DeviceId = Guid.NewGuid().ToString("N"),
+                DeviceName = names?.Name,
+                CreatedAt = DateTime.UtcNow,
+            };
+            await db.InsertAsync(identity);
+            return identity;
+        }
+        finally { _gate.Release(); }
+    }
+}

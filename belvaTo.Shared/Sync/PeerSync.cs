@@ -1,0 +1,40 @@
+using belvaTo.Shared.Models.DTOs;
+
+namespace belvaTo.Shared.Sync;
+
+/// <summary>The device's friendly name, shown to other devices when pairing.</summary>
+public interface IDeviceNameProvider
+{
+    string Name { get; }
+}
+
+/// <summary>What one device-to-device sync session did.</summary>
+public sealed class PeerSyncResult
+{
+    public bool Success { get; init; }
+    public string? PeerName { get; init; }
+    public int Sent { get; init; }
+    public int Received { get; init; }
+    public Dictionary<string, int> Counts { get; init; } = [];
+    public string? Error { get; init; }
+}
+
+/// <summary>Device-to-device sync sessions over the shop's local network.</summary>
+public interface IPeerSyncService
+{
+    /// <summary>Raised after each session, with what it moved.</summary>
+    event Action<PeerSyncResult>? OnSessionCompleted;
+}
+
+/// <summary>Seeds a device's local data and shop settings.</summary>
+public interface ISyncBootstrapper
+{
+    /// <summary>Keeps the shop's locale on the device and applies it, so offline screens and peers use it.</summary>
+    Task PublishLocaleAsync(ShopLocaleDto locale);
+}
+
+/// <summary>Keeps sync running while the app is in the background, showing a status line.</summary>
+public interface ISyncKeepAlive
+{
+    void Update(string status);
+}
