@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
 using MudBlazor;
-using belvaTo.Admin.Shared.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Json;
 using belvaTo.Shared.Infrastructure.Api;

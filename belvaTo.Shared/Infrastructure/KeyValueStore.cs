@@ -4,12 +4,12 @@ namespace belvaTo.Shared.Infrastructure;
 public sealed class KeyValueStore(
     Func<string, Task<string?>> get,
     Func<string, string, Task> set,
-    Func<string, bool> remove,
+    Action<string> remove,
     Action removeAll)
 {
     public Task<string?> GetAsync(string key) => get(key);
     public Task SetAsync(string key, string value) => set(key, value);
-    public bool Remove(string key) => remove(key);
+    public void Remove(string key) => remove(key);
     public void RemoveAll() => removeAll();
 }
 

@@ -120,7 +120,6 @@ public static class MauiHost
     {
         window.Created();
         window.Activated();
-        typeof(Window).GetMethod("SendWindowAppearing", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(window, null);
         if (window is Window { Page: { } page })
             Task.Run(() => Serve(page)).ContinueWith(t => Console.Error.WriteLine("[MauiHost] serve: " + t.Exception), TaskContinuationOptions.OnlyOnFaulted);
     }
@@ -129,7 +128,11 @@ public static class MauiHost
     {
         window.Destroying();
         if (window is Window { Page: { } page })
-            foreach (var view in FindWebViews(page)) _ = view.StopAsync();
+            foreach (var view in FindWebViews(page).Where(v => v.Address != null))
+            {
+                Console.WriteLine($"Stopped serving {page.Title}: {view.Address}");
+                _ = view.StopAsync();
+            }
     }
 
     /// <summary>The application's handler: opens and closes the windows the app asks for.</summary>

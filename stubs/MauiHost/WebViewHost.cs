@@ -104,7 +104,9 @@ sealed partial class WebViewHost : WebViewManager
     async Task RespondAsync(HttpContext http)
     {
         var url = new Uri(BaseUri, http.Request.Path.ToUriComponent() + http.Request.QueryString.ToUriComponent()).ToString();
-        if (!TryGetResponseContent(url, true, out var status, out _, out var content, out var headers))
+        // As a web view does, only a page load (not a script, style or image) falls back to the host page.
+        var isDocument = http.Request.Headers["Sec-Fetch-Dest"] is var dest && (dest.Count == 0 || dest == "document");
+        if (!TryGetResponseContent(url, isDocument, out var status, out _, out var content, out var headers))
         {
             http.Response.StatusCode = 404;
             return;

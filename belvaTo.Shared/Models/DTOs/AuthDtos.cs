@@ -55,6 +55,9 @@ public class PasswordHelpRequestDto
     public string? App { get; set; }
     public string? ShopId { get; set; }
     public DateTime CreatedAt { get; set; }
+    /// <summary>For the platform team (a shop owner asked), not the shop's managers.</summary>
+    public bool Platform { get; set; }
+    public bool Handled { get; set; }
 }
 
 /// <summary>The live "help me sign in" event the owner's phone hears.</summary>

@@ -11,6 +11,8 @@ public class ProductDto
     public decimal Price { get; set; }
     public decimal CostPrice { get; set; }
     public decimal StockQuantity { get; set; }
+    /// <summary>At or below this the product counts as low on stock.</summary>
+    public decimal ReorderLevel { get; set; }
     public bool IsActive { get; set; } = true;
     public string? ImageUrl { get; set; }
     public DateTime UpdatedAt { get; set; }

@@ -5,7 +5,6 @@ using CommunityToolkit.Maui;
 using belvaTo.Admin.Mobile.Infrastructure;
 using belvaTo.Admin.Mobile.Infrastructure.Connectivity;
 using belvaTo.Admin.Mobile.Infrastructure.Storage;
-using belvaTo.Admin.Mobile.Localization;
 using belvaTo.Admin.Shared.Extensions;
 using belvaTo.Admin.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure;

@@ -1,0 +1,72 @@
+// Stand-in for the cloud API's sales figures: every number is worked out from the shop's stored sales and stock.
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
+
+namespace belvaTo.Stubs.CloudApi;
+
+public static class SalesRoutes
+{
+    public static void Map(RouteGroupBuilder api)
+    {
+        api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
+            int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+        {
+            var rows = s.Transactions.Where(t => (from is null || t.TransactionDate >= from) && (to is null || t.TransactionDate <= to)
+                    && (status is null || t.Status == status) && (paymentMethod is null || t.PaymentMethod == paymentMethod))
+                .OrderByDescending(t => t.TransactionDate).ToList();
+            int p = Math.Max(1, page ?? 1), size = Math.Clamp(pageSize ?? 50, 1, 1000);
+            return Api.Ok(new PagedResult<TransactionDto> { Items = rows.Skip((p - 1) * size).Take(size).ToList(), TotalCount = rows.Count, Page = p, PageSize = size });
+        }));
+        api.MapGet("/shops/{shopId}/dashboard/summary", (string shopId, DateTime from, DateTime to, HttpContext ctx) =>
+            Api.WithShop(ctx, shopId, s => Api.Ok(Summary(s, from, to))));
+        api.MapGet("/shops/{shopId}/dashboard/top-products", (string shopId, DateTime from, DateTime to, int take, HttpContext ctx) =>
+            Api.WithShop(ctx, shopId, s => Api.Ok(Sales(s, from, to).SelectMany(t => t.Items).GroupBy(i => i.ProductId)
+                .Select(g =>
+                {
+                    var product = s.Products.FirstOrDefault(p => p.Id == g.Key);
+                    return new TopProductDto
+                    {
+                        ProductId = g.Key, Name = product?.Name ?? g.First().ProductName, ImageUrl = product?.ImageUrl,
+                        Category = s.Categories.FirstOrDefault(c => c.Id == product?.CategoryId)?.Name,
+                        QuantitySold = g.Sum(i => i.Quantity), Revenue = g.Sum(i => i.LineTotal),
+                    };
+                }).OrderByDescending(p => p.Revenue).Take(take).ToList())));
+        api.MapGet("/analytics/{shopId}/dashboard", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(new AnalyticsDashboardDto
+        {
+            Anomalies = new AnomalyFeedDto(),
+            Inventory = new InventoryHealthDto
+            {
+                LowStockCount = s.Products.Count(p => p.IsActive && p.StockQuantity > 0 && p.StockQuantity <= p.ReorderLevel),
+                OutOfStockCount = s.Products.Count(p => p.IsActive && p.StockQuantity <= 0),
+            },
+        })));
+        api.MapGet("/analytics/{shopId}/anomalies", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, _ => Api.Ok(new AnomalyFeedDto())));
+        api.MapGet("/analytics/{shopId}/insights", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, _ => Api.Ok(new InsightFeedDto())));
+    }
+
+    private static IEnumerable<TransactionDto> Sales(ShopData s, DateTime from, DateTime to) =>
+        s.Transactions.Where(t => t.Status != "Voided" && t.TransactionDate >= from && t.TransactionDate <= to);
+
+    /// <summary>Revenue net of refunds, with growth against the same length of time just before.</summary>
+    public static DashboardSummaryDto Summary(ShopData s, DateTime from, DateTime to)
+    {
+        var now = Sales(s, from, to).ToList();
+        var before = Sales(s, from - (to - from), from).ToList();
+        decimal Revenue(List<TransactionDto> l) => l.Sum(t => t.TotalAmount - t.RefundedAmount);
+        decimal Basket(List<TransactionDto> l) => l.Count == 0 ? 0 : l.Sum(t => t.TotalAmount) / l.Count;
+        static decimal Growth(decimal a, decimal b) => b == 0 ? 0 : Math.Round((a - b) / b * 100, 1);
+        return new DashboardSummaryDto
+        {
+            TotalRevenue = Revenue(now),
+            GrossSales = now.Sum(t => t.TotalAmount),
+            Refunds = now.Sum(t => t.RefundedAmount),
+            TotalTransactions = now.Count,
+            AverageBasketValue = Math.Round(Basket(now), 2),
+            RevenueGrowth = Growth(Revenue(now), Revenue(before)),
+            TransactionGrowth = Growth(now.Count, before.Count),
+            AvgBasketGrowth = Growth(Basket(now), Basket(before)),
+            DailyRevenue = now.GroupBy(t => t.TransactionDate.ToLocalTime().Date)
+                .Select(g => new DailyRevenueDto { Date = g.Key, Revenue = g.Sum(t => t.TotalAmount - t.RefundedAmount) }).OrderBy(d => d.Date).ToList(),
+        };
+    }
+}

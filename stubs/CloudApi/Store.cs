@@ -1,0 +1,123 @@
+// Stand-in for the cloud API's database: everything lives in memory, per shop, for the life of the process.
+using System.Security.Cryptography;
+using System.Text;
+using belvaTo.Shared.Models.DTOs;
+
+namespace belvaTo.Stubs.CloudApi;
+
+/// <summary>A person who can sign in: a shop's staff, or the platform operator.</summary>
+public sealed class StoredUser
+{
+    public string Id { get; init; } = Guid.NewGuid().ToString("N");
+    public string Username { get; set; } = "";
+    public string? Email { get; set; }
+    public string FullName { get; set; } = "";
+    /// <summary>"Owner", "Manager", "Cashier"… or "Operator" for the platform.</summary>
+    public string Role { get; set; } = "";
+    public string? ShopId { get; set; }
+    public string PasswordHash { get; set; } = "";
+    public string? PinHash { get; set; }
+    public bool IsActive { get; set; } = true;
+    public bool IsPlatformAdmin => Role == "Operator";
+}
+
+/// <summary>One shop and everything it holds.</summary>
+public sealed class ShopData
+{
+    public string Id { get; init; } = "";
+    public string Name { get; set; } = "";
+    public string BusinessType { get; set; } = "Shop";
+    public ShopLocaleDto Locale { get; set; } = new();
+    public HashSet<string> Modules { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Module → the day its trial began; a module switched on and never paid runs as a trial.</summary>
+    public Dictionary<string, DateTime> TrialStarted { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Modules marked paid (only a test's own call does that).</summary>
+    public HashSet<string> Paid { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public List<ProductDto> Products { get; } = [];
+    public List<CategoryDto> Categories { get; } = [];
+    public List<TransactionDto> Transactions { get; } = [];
+    public List<TabDto> Tabs { get; } = [];
+    public List<KitchenOrderDto> KitchenOrders { get; } = [];
+    public List<PurchaseOrderListItemDto> PurchaseOrders { get; } = [];
+    public List<GoodsReceivedNoteDto> Grns { get; } = [];
+    public List<FinancialEventDto> FinancialEvents { get; } = [];
+    public List<CreditSummaryDto> Credit { get; } = [];
+    public List<LeaveRequestDto> Leave { get; } = [];
+    public List<LoanDto> Loans { get; } = [];
+    public List<PayRunDto> PayRuns { get; } = [];
+    /// <summary>Offline changes pushed from devices that no typed list above takes.</summary>
+    public List<SyncChangeDto> ChangeLog { get; } = [];
+}
+
+/// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
+public sealed record Session(string UserId, string AccessToken, string RefreshToken, DateTime ExpiresAt);
+
+public sealed class Store
+{
+    public static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(15);
+
+    public object Gate { get; } = new();
+    public List<StoredUser> Users { get; } = [];
+    public Dictionary<string, ShopData> Shops { get; } = [];
+    public List<Session> Sessions { get; } = [];
+    public List<PasswordHelpRequestDto> PasswordHelp { get; } = [];
+
+    public static string Hash(string secret) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
+
+    public static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    /// <summary>Loads the operator, the shops and their people that appsettings.json names.</summary>
+    public void Seed(IConfiguration seed)
+    {
+        var op = seed.GetSection("Operator");
+        if (op.Exists())
+            Users.Add(new StoredUser { Username = op["Username"]!, FullName = op["FullName"] ?? "", Role = "Operator", PasswordHash = Hash(op["Password"]!) });
+        foreach (var s in seed.GetSection("Shops").GetChildren())
+        {
+            var shop = new ShopData
+            {
+                Id = s["Id"]!,
+                Name = s["Name"] ?? "",
+                BusinessType = s["BusinessType"] ?? "Shop",
+                Locale = new ShopLocaleDto
+                {
+                    CountryIsoCode = s["CountryCode"] ?? "ZA",
+                    CurrencyCode = s["CurrencyCode"] ?? "ZAR",
+                    CurrencySymbol = s["CurrencySymbol"] ?? "R",
+                    TaxRegistered = bool.TryParse(s["TaxRegistered"], out var tr) && tr,
+                    TaxRate = decimal.TryParse(s["TaxRate"], out var rate) ? rate : 0,
+                },
+            };
+            foreach (var m in s.GetSection("Modules").GetChildren()) shop.Modules.Add(m.Value!);
+            Shops[shop.Id] = shop;
+            AddUser(s.GetSection("Owner"), shop.Id, "Owner");
+            foreach (var staff in s.GetSection("Staff").GetChildren()) AddUser(staff, shop.Id, staff["Role"] ?? "Cashier");
+        }
+    }
+
+    private void AddUser(IConfigurationSection u, string shopId, string role)
+    {
+        if (!u.Exists()) return;
+        Users.Add(new StoredUser
+        {
+            Username = u["Username"]!,
+            Email = u["Email"],
+            FullName = u["FullName"] ?? u["Username"]!,
+            Role = role,
+            ShopId = shopId,
+            PasswordHash = Hash(u["Password"]!),
+            PinHash = u["Pin"] is { Length: > 0 } pin ? Hash(shopId + "|" + pin) : null,
+        });
+    }
+
+    /// <summary>A user by user name or email, any case.</summary>
+    public StoredUser? FindUser(string who) => Users.FirstOrDefault(u =>
+        string.Equals(u.Username, who, StringComparison.OrdinalIgnoreCase) || string.Equals(u.Email, who, StringComparison.OrdinalIgnoreCase));
+
+    public Session Issue(StoredUser user)
+    {
+        var session = new Session(user.Id, NewToken(), NewToken(), DateTime.UtcNow.Add(AccessLifetime));
+        Sessions.Add(session);
+        return session;
+    }
+}

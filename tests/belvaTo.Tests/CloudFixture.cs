@@ -1,0 +1,58 @@
+using belvaTo.Shared.Infrastructure.Http;
+using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Stubs.CloudApi;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor.Services;
+
+namespace belvaTo.Tests;
+
+/// <summary>
+/// The cloud stand-in, started in-process on a free port, and the platform stand-in, set up
+/// with a data folder of the test run's own. Apps built here talk to that server.
+/// </summary>
+public sealed class CloudFixture : IAsyncLifetime
+{
+    private WebApplication? _cloud;
+
+    public string Address { get; private set; } = "";
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("BELVATO_DATA", Path.Combine(Path.GetTempPath(), "belvato-tests-" + Guid.NewGuid().ToString("N")));
+        MauiHost.InstallPlatform();
+        _cloud = CloudApiHost.Build(["--urls", "http://127.0.0.1:0"]);
+        await _cloud.StartAsync();
+        Address = _cloud.Urls.First();
+        Environment.SetEnvironmentVariable("BELVATO_API", Address);
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_cloud is not null) await _cloud.DisposeAsync();
+    }
+
+    /// <summary>The admin app as its start builds it.</summary>
+    public MauiApp Admin() => belvaTo.Admin.Mobile.MauiProgram.CreateMauiApp();
+
+    /// <summary>The admin app on a device where nobody is signed in (the tests share one device store).</summary>
+    public async Task<MauiApp> AdminSignedOutAsync()
+    {
+        var app = Admin();
+        await app.Services.GetRequiredService<IStorageService>().RemoveAsync(SessionKeys.Session);
+        return app;
+    }
+
+    /// <summary>A bUnit context that renders on the app's own services, with loose JS interop.</summary>
+    public static BunitContext Blazor(MauiApp app)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddFallbackServiceProvider(app.Services);
+        return ctx;
+    }
+}
+
+[CollectionDefinition("cloud")]
+public sealed class CloudCollection : ICollectionFixture<CloudFixture>;
