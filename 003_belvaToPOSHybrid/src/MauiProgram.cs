@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui;
-using belvaTo.POS.Hybrid.Infrastructure.Connectivity;
 using belvaTo.POS.Hybrid.Infrastructure.SignalR;
 using belvaTo.POS.Hybrid.Infrastructure.Storage;
 using belvaTo.POS.Hybrid.Shared.Pos;

@@ -26,6 +26,15 @@ public interface IPeerSyncService
     event Action<PeerSyncResult>? OnSessionCompleted;
 }
 
+/// <summary>Finds the shop's other devices and keeps syncing with them while signed in.</summary>
+public interface IPeerSyncCoordinator
+{
+    bool IsRunning { get; }
+    /// <summary>Raised after each sync with a peer.</summary>
+    event Action<PeerSyncResult>? OnSynced;
+    Task StartAsync();
+}
+
 /// <summary>Seeds a device's local data and shop settings.</summary>
 public interface ISyncBootstrapper
 {

@@ -16,6 +16,21 @@ public sealed class PeerSyncService : IPeerSyncService
     public void Completed(PeerSyncResult result) => OnSessionCompleted?.Invoke(result);
 }
 
+/// <summary>Tells listeners about each peer-sync session once started.</summary>
+public sealed class PeerSyncCoordinator(PeerSyncService sessions) : IPeerSyncCoordinator
+{
+    public bool IsRunning { get; private set; }
+    public event Action<PeerSyncResult>? OnSynced;
+
+    public Task StartAsync()
+    {
+        if (IsRunning) return Task.CompletedTask;
+        IsRunning = true;
+        sessions.OnSessionCompleted += r => OnSynced?.Invoke(r);
+        return Task.CompletedTask;
+    }
+}
+
 /// <summary>Keeps the shop's locale in the device store and applies its money symbol.</summary>
 public sealed class SyncBootstrapper(IStorageService storage, UserSession session) : ISyncBootstrapper
 {
@@ -25,6 +40,7 @@ public sealed class SyncBootstrapper(IStorageService storage, UserSession sessio
     {
         await storage.SetAsync(LocaleKey, JsonSerializer.Serialize(locale));
         session.Locale = locale;
+        PosLocale.Current = locale;
         AppCulture.Apply(locale.CurrencySymbol);
     }
 }
@@ -41,7 +57,9 @@ public static class PeerSyncServiceCollectionExtensions
     /// <summary>Registers peer sync, the cloud-sync policy and the locale bootstrapper.</summary>
     public static IServiceCollection AddPeerSync(this IServiceCollection services, ServiceLifetime lifetime = ServiceLifetime.Singleton)
     {
-        services.Add(new ServiceDescriptor(typeof(IPeerSyncService), typeof(PeerSyncService), ServiceLifetime.Singleton));
+        services.AddSingleton<PeerSyncService>();
+        services.AddSingleton<IPeerSyncService>(sp => sp.GetRequiredService<PeerSyncService>());
+        services.AddSingleton<IPeerSyncCoordinator, PeerSyncCoordinator>();
         services.Add(new ServiceDescriptor(typeof(ISyncBootstrapper), typeof(SyncBootstrapper), lifetime));
         services.AddSingleton<ICloudSyncPolicy, CloudSyncPolicy>();
         services.AddSingleton<ISyncKeepAlive, NoSyncKeepAlive>();

@@ -1,4 +1,5 @@
 // Stand-in for the cloud API's realtime hub: shops' devices join their shop's group and hear its events.
+using belvaTo.Shared.Models.DTOs;
 using Microsoft.AspNetCore.SignalR;
 
 namespace belvaTo.Stubs.CloudApi;
@@ -27,6 +28,24 @@ public sealed class PosHub(Store store) : Hub
     }
 
     public Task LeaveShop(string shopId) => Groups.RemoveFromGroupAsync(Context.ConnectionId, Group(shopId));
+
+    /// <summary>A till's screen changed: kept as its latest, and sent on to the shop's group.</summary>
+    public async Task PublishTillCart(TillCartSnapshotDto snapshot)
+    {
+        var user = (StoredUser)Context.Items["user"]!;
+        if (user.ShopId is null) return;
+        snapshot.ShopId = user.ShopId;
+        lock (store.Gate) store.Shops[user.ShopId].TillCarts[snapshot.RegisterName] = snapshot;
+        await Clients.Group(Group(user.ShopId)).SendAsync("ReceiveEvent", new { eventType = "till.cart", shopId = user.ShopId, payload = snapshot, at = DateTime.UtcNow });
+    }
+
+    /// <summary>The shop's tills as they last showed.</summary>
+    public List<TillCartSnapshotDto> GetTillCarts()
+    {
+        var user = (StoredUser)Context.Items["user"]!;
+        lock (store.Gate)
+            return user.ShopId is { } id && store.Shops.TryGetValue(id, out var shop) ? [.. shop.TillCarts.Values] : [];
+    }
 }
 
 /// <summary>Sends an event to everyone in a shop's group, in the envelope the apps read.</summary>

@@ -31,6 +31,7 @@ namespace belvaTo.Stubs.CloudApi
             CatalogRoutes.Map(api);
             SalesRoutes.Map(api);
             BackOfficeRoutes.Map(api);
+            TillRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

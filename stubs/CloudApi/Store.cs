@@ -45,6 +45,15 @@ public sealed class ShopData
     public List<LeaveRequestDto> Leave { get; } = [];
     public List<LoanDto> Loans { get; } = [];
     public List<PayRunDto> PayRuns { get; } = [];
+    public List<ApprovalDto> Approvals { get; } = [];
+    public List<NoticeDto> Notices { get; } = [];
+    public List<WhatsAppOrderDto> WhatsAppOrders { get; } = [];
+    public List<SmartDineOrderDto> DineOrders { get; } = [];
+    public List<CashDrawerDto> Drawers { get; } = [];
+    public List<CashMovementDto> CashMovements { get; } = [];
+    public List<(string SessionId, StockCountRequest Count)> StockCounts { get; } = [];
+    /// <summary>Each till's latest screen, by register.</summary>
+    public Dictionary<string, TillCartSnapshotDto> TillCarts { get; } = [];
     /// <summary>Offline changes pushed from devices that no typed list above takes.</summary>
     public List<SyncChangeDto> ChangeLog { get; } = [];
 }

@@ -103,7 +103,8 @@ sealed class LinuxDevice : IDeviceInfo, IBattery
     public string Name => Environment.MachineName;
     public string VersionString => Environment.OSVersion.Version.ToString();
     public Version Version => Environment.OSVersion.Version;
-    public DevicePlatform Platform { get; } = DevicePlatform.Create("Linux");
+    // A desktop windowing platform: each MAUI Window is served at its own address, so any screen can show it (see WinUI.cs).
+    public DevicePlatform Platform => DevicePlatform.WinUI;
     public DeviceIdiom Idiom => DeviceIdiom.Desktop;
     public DeviceType DeviceType => DeviceType.Physical;
 

@@ -15,6 +15,8 @@ public static class MauiHost
     static HostConnectivity _connectivity = null!;
     static string _data = null!;
     static IServiceProvider? _services;
+    static readonly object ServeOrder = new();
+    static Task _serving = Task.CompletedTask; // windows are served one at a time in the order they open, so ports follow it
 
     /// <summary>Where Preferences, SecureStorage and FileSystem.AppDataDirectory live: <c>BELVATO_DATA</c>, else a folder named
     /// after the entry assembly in the user's local data directory. Fixed by the first <see cref="InstallPlatform"/>.</summary>
@@ -78,13 +80,14 @@ public static class MauiHost
                 Application.Current ??= controls;
                 controls.Handler = new ApplicationHandler(context);
             }
-            Open(application.CreateWindow(new ActivationState(context)));
+            Open(application.CreateWindow(new ActivationState(context)), context);
             return app;
         });
         stop.Token.WaitHandle.WaitOne();
         Console.WriteLine("[MauiHost] stopping");
         Task.WhenAll(BlazorWebView.Served.Select(v => v.StopAsync())).Wait(TimeSpan.FromSeconds(5));
-        app.Dispose();
+        // Singletons such as a SignalR client dispose only asynchronously.
+        ((IAsyncDisposable)app.Services).DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(5));
     }
 
     /// <summary>Serves each BlazorWebView on the page that is not served yet, on the next free port from <c>BELVATO_PORT</c>
@@ -115,13 +118,33 @@ public static class MauiHost
             foreach (var found in FindWebViews(child)) yield return found;
     }
 
-    // What a platform does when a window comes up: lifecycle calls on the UI thread, then its web views are served.
-    static void Open(IWindow window)
+    // What a platform does when a window comes up: a native window for its handler (see WinUI.cs), lifecycle calls on the
+    // UI thread, then its web views are served. Its place in the serving order is taken first, so a window that the app
+    // opens from OnStart is served after this one.
+    static void Open(IWindow window, IMauiContext context)
     {
-        window.Created();
-        window.Activated();
-        if (window is Window { Page: { } page })
-            Task.Run(() => Serve(page)).ContinueWith(t => Console.Error.WriteLine("[MauiHost] serve: " + t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+        var native = new Microsoft.UI.Xaml.Window();
+        window.Handler = new WindowHandler(context, native);
+        var turn = new TaskCompletionSource();
+        Task before;
+        lock (ServeOrder) (before, _serving) = (_serving, turn.Task);
+        Page? page = null;
+        try
+        {
+            window.Created();
+            native.Activate();
+            window.Activated();
+            page = (window as Window)?.Page;
+        }
+        finally
+        {
+            before.ContinueWith(_ =>
+            {
+                try { if (page != null) Serve(page); }
+                catch (Exception e) { Console.Error.WriteLine("[MauiHost] serve: " + e); }
+                finally { turn.SetResult(); }
+            }, TaskScheduler.Default);
+        }
     }
 
     static void Close(IWindow window)
@@ -149,9 +172,22 @@ public static class MauiHost
         public void Invoke(string command, object? args)
         {
             if (command == nameof(IApplication.OpenWindow) && VirtualView is IApplication app)
-                Open(app.CreateWindow(new ActivationState(context, (args as Handlers.OpenWindowRequest)?.State ?? new PersistedState())));
+                Open(app.CreateWindow(new ActivationState(context, (args as Handlers.OpenWindowRequest)?.State ?? new PersistedState())), context);
             else if (command == nameof(IApplication.CloseWindow) && args is IWindow window)
                 Close(window);
         }
+    }
+
+    /// <summary>A window's handler: its platform view is the native window that the app can place (see WinUI.cs).</summary>
+    sealed class WindowHandler(IMauiContext context, Microsoft.UI.Xaml.Window native) : IElementHandler
+    {
+        public object? PlatformView => native;
+        public IElement? VirtualView { get; private set; }
+        public IMauiContext? MauiContext => context;
+        public void SetMauiContext(IMauiContext mauiContext) { }
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void Invoke(string command, object? args) { }
+        public void DisconnectHandler() { VirtualView = null; native.Closed(); }
     }
 }

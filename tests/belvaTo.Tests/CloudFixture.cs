@@ -36,9 +36,13 @@ public sealed class CloudFixture : IAsyncLifetime
     public MauiApp Admin() => belvaTo.Admin.Mobile.MauiProgram.CreateMauiApp();
 
     /// <summary>The admin app on a device where nobody is signed in (the tests share one device store).</summary>
-    public async Task<MauiApp> AdminSignedOutAsync()
+    public Task<MauiApp> AdminSignedOutAsync() => SignedOutAsync(Admin());
+
+    /// <summary>The till as its start builds it, with nobody signed in.</summary>
+    public Task<MauiApp> TillSignedOutAsync() => SignedOutAsync(belvaTo.POS.Hybrid.MauiProgram.CreateMauiApp());
+
+    private static async Task<MauiApp> SignedOutAsync(MauiApp app)
     {
-        var app = Admin();
         await app.Services.GetRequiredService<IStorageService>().RemoveAsync(SessionKeys.Session);
         return app;
     }

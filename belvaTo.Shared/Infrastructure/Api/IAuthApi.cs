@@ -26,6 +26,9 @@ public interface IAuthApi
     [Get("/api/auth/password-help")]
     Task<ApiResponse<List<PasswordHelpRequestDto>>> GetPasswordHelpAsync([Query] string shopId);
 
+    [Post("/api/auth/verify-manager-pin")]
+    Task<ApiResponse<ManagerAuthResult>> VerifyManagerPinAsync([Body] VerifyManagerPinRequest request);
+
     [Post("/api/auth/password-help")]
     Task<ApiResponse<bool>> AskPasswordHelpAsync([Body] PasswordHelpAskRequest request);
 }

@@ -7,9 +7,18 @@ public class ApprovalDto
     public string ShopId { get; set; } = "";
     public string Title { get; set; } = "";
     public string? Detail { get; set; }
-    /// <summary>"Pending", "Approved" or "Rejected".</summary>
+    /// <summary>"Pending", "Approved", "Declined", "Expired" or "Cancelled".</summary>
     public string Status { get; set; } = "Pending";
     public string? RequestedByName { get; set; }
+    public string? DeviceName { get; set; }
+    /// <summary>The managers whose phones were rung.</summary>
+    public List<string> NotifiedNames { get; set; } = [];
+    public string? DecidedById { get; set; }
     public string? DecidedByName { get; set; }
+    public string? DeclineReason { get; set; }
     public DateTime CreatedAt { get; set; }
+    public DateTime ExpiresAt { get; set; }
 }
+
+/// <summary>A till asking the managers' phones to approve something.</summary>
+public record CreateApprovalRequest(string Title, string? Detail, string? DeviceName);

@@ -42,6 +42,14 @@ public class ShopLocaleDto
     public bool TaxRegistered { get; set; }
     public string TaxLabel { get; set; } = "VAT";
     public decimal TaxRate { get; set; }
+    /// <summary>Whether the shop gives customers credit (sales on account).</summary>
+    public bool CreditEnabled { get; set; }
+
+    /// <summary>The currency's notes and coins, largest first, for counting a drawer.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyList<(string Label, decimal Value)> Denominations =>
+        [.. new[] { 200m, 100m, 50m, 20m, 10m, 5m, 2m, 1m, 0.5m, 0.2m, 0.1m }
+            .Select(v => (v >= 1 ? $"{CurrencySymbol}{v:0}" : $"{v * 100:0}c", v))];
 }
 
 /// <summary>Someone who can't sign in asked for help ("user name or email", an optional note, from which app).</summary>

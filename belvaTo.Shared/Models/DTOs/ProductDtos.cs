@@ -5,7 +5,7 @@ public class ProductDto
     public string Id { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string Name { get; set; } = "";
-    public string? Sku { get; set; }
+    public string? SKU { get; set; }
     public string? Barcode { get; set; }
     public string? CategoryId { get; set; }
     public decimal Price { get; set; }

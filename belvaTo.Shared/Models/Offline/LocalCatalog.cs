@@ -8,12 +8,13 @@ public class LocalProduct
     [PrimaryKey] public string Id { get; set; } = "";
     [Indexed] public string ShopId { get; set; } = "";
     public string Name { get; set; } = "";
-    public string? Sku { get; set; }
+    public string? SKU { get; set; }
     [Indexed] public string? Barcode { get; set; }
     public string? CategoryId { get; set; }
     public decimal Price { get; set; }
     public decimal CostPrice { get; set; }
     public decimal StockQuantity { get; set; }
+    public decimal ReorderLevel { get; set; }
     public bool IsActive { get; set; } = true;
     public string? ImageUrl { get; set; }
     public DateTime UpdatedAt { get; set; }

@@ -2,12 +2,14 @@ using SQLite;
 
 namespace belvaTo.Shared.Models.Offline;
 
-/// <summary>A sale made or cached on the device. The record is kept as its JSON.</summary>
+/// <summary>A sale made or cached on the device; the sale itself is kept as its JSON.</summary>
 public class LocalTransaction
 {
     [PrimaryKey] public string Id { get; set; } = "";
     [Indexed] public string ShopId { get; set; } = "";
+    [Indexed] public DateTime TransactionDate { get; set; }
     public string Json { get; set; } = "";
+    public bool IsSynced { get; set; }
     public DateTime UpdatedAt { get; set; }
 }
 
@@ -45,4 +47,20 @@ public class LocalTab
     [Indexed] public string ShopId { get; set; } = "";
     public string Json { get; set; } = "";
     public DateTime UpdatedAt { get; set; }
+}
+
+/// <summary>A cart parked at the till to serve someone else, to be recalled later.</summary>
+public class LocalHeldCart
+{
+    [PrimaryKey] public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    [Indexed] public string ShopId { get; set; } = "";
+    public string CashierId { get; set; } = "";
+    public string Label { get; set; } = "";
+    public string? CustomerId { get; set; }
+    public string? CustomerName { get; set; }
+    /// <summary>The lines, as JSON.</summary>
+    public string ItemsJson { get; set; } = "[]";
+    public decimal Total { get; set; }
+    public int ItemCount { get; set; }
+    public DateTime HeldAt { get; set; } = DateTime.UtcNow;
 }

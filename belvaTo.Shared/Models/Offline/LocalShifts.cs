@@ -29,11 +29,18 @@ public class LocalCashDrawer
     public DateTime UpdatedAt { get; set; }
 }
 
-/// <summary>Cash paid into or out of a drawer on the device. The record is kept as its JSON.</summary>
+/// <summary>Cash paid into or out of a drawer on the device.</summary>
 public class LocalCashMovement
 {
-    [PrimaryKey] public string Id { get; set; } = "";
+    [PrimaryKey] public string Id { get; set; } = Guid.NewGuid().ToString("N");
     [Indexed] public string ShopId { get; set; } = "";
-    public string Json { get; set; } = "";
-    public DateTime UpdatedAt { get; set; }
+    [Indexed] public string DrawerId { get; set; } = "";
+    /// <summary>"PaidIn", "PaidOut" or "CashDrop" (to the safe).</summary>
+    public string MovementType { get; set; } = "";
+    public decimal Amount { get; set; }
+    public bool IsOutflow { get; set; }
+    public string? Reason { get; set; }
+    public string? ByName { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    public bool IsSynced { get; set; }
 }

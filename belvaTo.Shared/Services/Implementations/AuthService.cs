@@ -11,7 +11,8 @@ namespace belvaTo.Shared.Services.Implementations;
 /// Signs staff in against the API, keeps the sign-in in the device store so the next start is
 /// still signed in, and remembers which shop the device belongs to for PIN sign-in.
 /// </summary>
-public sealed class AuthService(IAuthApi api, UserSession session, IStorageService storage, IDeviceIdentityService? device = null) : IAuthService
+public sealed class AuthService(IAuthApi api, UserSession session, IStorageService storage, IDeviceIdentityService? device = null,
+    IOfflineCredentialStore? offline = null) : IAuthService
 {
     private const string DeviceShopKey = "device_shop";
 
@@ -26,9 +27,12 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
             return (false, "Username and password are required.");
         var deviceId = device is null ? null : await device.GetOrCreateDeviceIdAsync();
-        var result = await CallAsync(() => api.LoginAsync(new LoginRequest(username.Trim(), password, deviceId)));
-        if (result.Success && session.ShopId is { Length: > 0 } shopId)
+        var (result, login) = await CallAsync(() => api.LoginAsync(new LoginRequest(username.Trim(), password, deviceId)));
+        if (login is not null && session.ShopId is { Length: > 0 } shopId)
+        {
             await storage.SetAsync(DeviceShopKey, JsonSerializer.Serialize(new[] { shopId, session.ShopName }));
+            if (offline is not null) await offline.SavePasswordAsync(shopId, username, password, login);
+        }
         return result;
     }
 
@@ -38,7 +42,9 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
             return (false, "This till is not linked to a shop yet. Sign in once with a username and password.");
         if (string.IsNullOrWhiteSpace(pin)) return (false, "Enter your PIN.");
         var deviceId = device is null ? null : await device.GetOrCreateDeviceIdAsync();
-        return await CallAsync(() => api.PinLoginAsync(new PinLoginRequest(pin, shopId, deviceId)));
+        var (result, login) = await CallAsync(() => api.PinLoginAsync(new PinLoginRequest(pin, shopId, deviceId)));
+        if (login is not null && offline is not null) await offline.SavePinAsync(shopId, pin, login);
+        return result;
     }
 
     public async Task<(string? ShopId, string? ShopName)> GetDeviceShopAsync()
@@ -68,6 +74,24 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
         }
     }
 
+    public async Task<(ManagerAuthResult? Manager, string? Message)> VerifyManagerPinAsync(string pin)
+    {
+        if (string.IsNullOrEmpty(session.ShopId)) return (null, "Sign in first.");
+        try
+        {
+            var res = await api.VerifyManagerPinAsync(new VerifyManagerPinRequest(session.ShopId, pin));
+            return res.Success && res.Data is not null ? (res.Data, null) : (null, res.Message);
+        }
+        catch (Refit.ApiException ex)
+        {
+            return (null, TryRead<ManagerAuthResult>(ex.Content)?.Message ?? "PIN not recognised as a manager or admin.");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return (null, "OFFLINE");
+        }
+    }
+
     public async Task LogoutAsync()
     {
         if (!string.IsNullOrEmpty(session.RefreshToken))
@@ -79,30 +103,31 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
         session.Clear();
     }
 
-    private async Task<(bool Success, string? Error)> CallAsync(Func<Task<ApiResponse<LoginResponse>>> call)
+    /// <summary>Runs a sign-in call; on success the session holds the user and the device keeps it.</summary>
+    private async Task<((bool Success, string? Error) Result, LoginResponse? Login)> CallAsync(Func<Task<ApiResponse<LoginResponse>>> call)
     {
         ApiResponse<LoginResponse>? res;
         try { res = await call(); }
         catch (Refit.ApiException ex)
         {
             // The server's refusal comes as an error status with the envelope as its body.
-            res = TryRead(ex.Content);
-            if (res is null) return (false, $"Sign-in failed ({(int)ex.StatusCode}).");
+            res = TryRead<LoginResponse>(ex.Content);
+            if (res is null) return ((false, $"Sign-in failed ({(int)ex.StatusCode})."), null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            return (false, "Can't reach the server. Check the connection and try again.");
+            return ((false, "Can't reach the server. Check the connection and try again."), null);
         }
-        if (!res.Success || res.Data is null) return (false, res.Message ?? "Sign-in failed.");
+        if (!res.Success || res.Data is null) return ((false, res.Message ?? "Sign-in failed."), null);
         session.SignIn(res.Data);
         await storage.SetAsync(SessionKeys.Session, session.ToJson());
-        return (true, null);
+        return ((true, null), res.Data);
     }
 
-    private static ApiResponse<LoginResponse>? TryRead(string? json)
+    private static ApiResponse<T>? TryRead<T>(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return null;
-        try { return JsonSerializer.Deserialize<ApiResponse<LoginResponse>>(json, RefitDefaults.Json); }
+        try { return JsonSerializer.Deserialize<ApiResponse<T>>(json, RefitDefaults.Json); }
         catch (JsonException) { return null; }
     }
 }

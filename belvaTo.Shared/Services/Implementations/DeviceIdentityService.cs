@@ -12,6 +12,8 @@ public sealed class DeviceIdentityService(SQLiteAsyncConnection db, IDeviceNameP
 
     public async Task<string> GetOrCreateDeviceIdAsync() => (await GetIdentityAsync()).DeviceId;
 
+    public async Task<bool> IsPairedAsync() => (await GetIdentityAsync()).IsPaired;
+
     public async Task<LocalDeviceIdentity> GetIdentityAsync()
     {
         await _gate.WaitAsync();

@@ -21,8 +21,8 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
             c.Execute("DELETE FROM LocalProduct WHERE ShopId = ? AND Id NOT IN (SELECT EntityId FROM SyncQueueEntity WHERE EntityType = ?)", shopId, "Product");
             foreach (var row in res.Data.Where(x => !pending.Contains(x.Id)).Select(p => new LocalProduct
             {
-                Id = p.Id, ShopId = shopId, Name = p.Name, Sku = p.Sku, Barcode = p.Barcode, CategoryId = p.CategoryId,
-                Price = p.Price, CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, IsActive = p.IsActive,
+                Id = p.Id, ShopId = shopId, Name = p.Name, SKU = p.SKU, Barcode = p.Barcode, CategoryId = p.CategoryId,
+                Price = p.Price, CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = p.ReorderLevel, IsActive = p.IsActive,
                 ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
             }))
                 c.Insert(row);

@@ -1,3 +1,5 @@
+using belvaTo.Shared.Models.DTOs;
+
 namespace belvaTo.Shared.Services.Interfaces;
 
 /// <summary>Signs staff in and out and keeps the sign-in across restarts.</summary>
@@ -16,6 +18,12 @@ public interface IAuthService
     Task<(string? ShopId, string? ShopName)> GetDeviceShopAsync();
 
     Task<bool> RefreshTokenAsync();
+
+    /// <summary>
+    /// Checks a manager's PIN with the server. The message is "OFFLINE" when the server can't be
+    /// reached, otherwise the server's reason for refusing.
+    /// </summary>
+    Task<(ManagerAuthResult? Manager, string? Message)> VerifyManagerPinAsync(string pin);
 
     Task LogoutAsync();
 }

@@ -7,4 +7,7 @@ public interface IDeviceIdentityService
 {
     Task<string> GetOrCreateDeviceIdAsync();
     Task<LocalDeviceIdentity> GetIdentityAsync();
+
+    /// <summary>True once this device has been paired to a shop.</summary>
+    Task<bool> IsPairedAsync();
 }

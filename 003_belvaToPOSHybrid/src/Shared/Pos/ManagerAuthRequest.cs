@@ -48,19 +48,3 @@ public sealed class ManagerAuthRequest
     /// </summary>
     public void Complete(ManagerAuthOutcome outcome) => _tcs.TrySetResult(outcome);
 }
-
-/// <summary>
-/// What the host hands back to a `ManagerAuthRequest`: the manager whose identity the
-/// authority must be attributed to, and the credential that was verified (so the
-/// caller can server-verify rather than trust it — see `ManagerAuthDialog`).
-/// </summary>
-/// <param name="VerifiedOnline">
-/// True when the host already proved the credential against head office itself
-/// (`VerifyHostedOnlineAsync`) — the caller then skips its own round trip via
-/// `ApprovalHost.RequestOutcomeAsync`'s `managerCredential` parameter. False when the
-/// local PIN walk matched (or nothing verified) — the caller decides.
-/// </param>
-public record ManagerAuthOutcome(
-    belvaTo.Shared.Models.DTOs.ManagerAuthResult Manager,
-    string Pin,
-    bool VerifiedOnline);

@@ -125,7 +125,7 @@ public class PosCashDrawerPanel : ComponentBase, IDisposable
         var drawerId = Live.Drawer.Id;
         var (ok, err) = await Drawers.RecordMovementOfflineFirstAsync(
             new belvaTo.Shared.Models.DTOs.CashMovementRequest(
-                drawerId, _mode!, _amount, _reason, auth.Pin, null, Guid.NewGuid().ToString(),
+                drawerId, _mode!, _amount, _reason, auth.EnteredPin, null, Guid.NewGuid().ToString(),
                 _mode == "PettyCash" ? _pettyKind : null,
                 _mode == "PettyCash" && !string.IsNullOrWhiteSpace(_paidTo) ? _paidTo.Trim() : null),
             auth.Manager.ManagerId, auth.Manager.ManagerName);

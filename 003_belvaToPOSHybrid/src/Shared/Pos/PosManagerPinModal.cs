@@ -223,7 +223,7 @@ public class PosManagerPinModal : ComponentBase, IDisposable
             Ui.ResolveManagerAuth(outcome);
             // An offline PIN still resolves the prompt; the warning says it is checked later on
             // sync.
-            if (!outcome.VerifiedOnline)
+            if (!outcome.ServerVerified)
             {
                 Ui.Warn($"Authorised offline by {outcome.Manager.ManagerName} — will be verified on sync.");
             }
@@ -232,7 +232,7 @@ public class PosManagerPinModal : ComponentBase, IDisposable
         {
             _error = error;
             // Failure keeps the prompt open and clears the pad for another try.
-            _pad?.Reset(wrongPin: true);
+            _pad?.Reset(true);
             StateHasChanged();
         }
     }
@@ -289,7 +289,7 @@ public class PosManagerPinModal : ComponentBase, IDisposable
                         StopWaiting(cancelOnServer: false);
                         Ui.ResolveManagerAuth(new ManagerAuthOutcome(
                             new ManagerAuthResult(dto.DecidedById ?? "", dto.DecidedByName ?? "Manager", "Manager", ""),
-                            Token: $"approval:{dto.Id}", VerifiedOnline: true));
+                            EnteredPin: $"approval:{dto.Id}", ServerVerified: true));
                         Ui.Success($"Approved by {dto.DecidedByName} on their phone");
                         break;
                     case "Declined":

@@ -1,4 +1,3 @@
-using belvaTo.POS.Hybrid.Services.Pos;
 using belvaTo.POS.Hybrid.Shared.Pos;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Services.Realtime;

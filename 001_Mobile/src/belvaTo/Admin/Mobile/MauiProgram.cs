@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using CommunityToolkit.Maui;
 using belvaTo.Admin.Mobile.Infrastructure;
-using belvaTo.Admin.Mobile.Infrastructure.Connectivity;
 using belvaTo.Admin.Mobile.Infrastructure.Storage;
 using belvaTo.Admin.Shared.Extensions;
 using belvaTo.Admin.Shared.Infrastructure;

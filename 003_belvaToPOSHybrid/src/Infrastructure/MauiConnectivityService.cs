@@ -1,7 +1,7 @@
 using belvaTo.Shared.Services.Interfaces;
 using Microsoft.Maui.Networking;
 
-namespace belvaTo.Admin.Mobile.Infrastructure.Connectivity;
+namespace belvaTo.POS.Hybrid.Infrastructure;
 
 /// <summary>Internet access as the platform reports it, and its changes.</summary>
 public sealed class MauiConnectivityService : IConnectivityService

@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Infrastructure.Api;
+
+/// <summary>Card machines paired to tills.</summary>
+public interface ICardMachineApi
+{
+}

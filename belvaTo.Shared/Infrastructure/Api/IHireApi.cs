@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Infrastructure.Api;
+
+/// <summary>Hire bookings, equipment and venues.</summary>
+public interface IHireApi
+{
+}

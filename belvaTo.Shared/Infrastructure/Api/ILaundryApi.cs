@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Infrastructure.Api;
+
+/// <summary>Laundry orders and services.</summary>
+public interface ILaundryApi
+{
+}

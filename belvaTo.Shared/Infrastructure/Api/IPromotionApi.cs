@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Infrastructure.Api;
+
+/// <summary>Promotions the till applies.</summary>
+public interface IPromotionApi
+{
+}

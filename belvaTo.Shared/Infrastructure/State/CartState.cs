@@ -1,0 +1,108 @@
+using belvaTo.Shared.Models.DTOs;
+
+namespace belvaTo.Shared.Infrastructure.State;
+
+/// <summary>One line of the till's cart.</summary>
+public class CartItem
+{
+    public string ProductId { get; set; } = "";
+    public string ProductName { get; set; } = "";
+    public string? SKU { get; set; }
+    public string? ImageUrl { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal Quantity { get; set; }
+    public decimal DiscountAmount { get; set; }
+    /// <summary>The tax rate, in percent, inside the price.</summary>
+    public decimal TaxRate { get; set; }
+    public string? TaxCategory { get; set; }
+    /// <summary>The price before a manager changed it, when one did.</summary>
+    public decimal? OriginalPrice { get; set; }
+    /// <summary>Who approved a changed price.</summary>
+    public string? PriceApproval { get; set; }
+    public decimal LineTotal => UnitPrice * Quantity - DiscountAmount;
+}
+
+/// <summary>
+/// The sale being rung up at the till: its lines, customer and totals. Prices include tax, so
+/// the tax is the part of each line's total that the line's rate makes up.
+/// </summary>
+public sealed class CartState
+{
+    private readonly List<CartItem> _items = [];
+
+    public IReadOnlyList<CartItem> Items => _items;
+    public string? CustomerId { get; private set; }
+    public string? CustomerName { get; private set; }
+    /// <summary>Whether a line may take more than the stock on hand (the shop's setting).</summary>
+    public bool AllowOverselling { get; set; }
+
+    /// <summary>The earlier day a paper-book sale is being entered for; null for today.</summary>
+    public DateTime? PaperSaleDate { get; private set; }
+    /// <summary>True when the paper day stays for every sale until unlocked, not just the next one.</summary>
+    public bool PaperSaleDateKept { get; private set; }
+    /// <summary>The manager approval for entering sales on an earlier day.</summary>
+    public string? PaperSaleApproval { get; private set; }
+
+    public bool IsEmpty => _items.Count == 0;
+    public int ItemCount => (int)Math.Ceiling(_items.Sum(i => i.Quantity));
+    public decimal Subtotal => _items.Sum(i => i.UnitPrice * i.Quantity);
+    public decimal DiscountAmount => _items.Sum(i => i.DiscountAmount);
+    public decimal Total => Subtotal - DiscountAmount;
+    public decimal TaxAmount => Math.Round(_items.Sum(i => i.TaxRate <= 0 ? 0 : i.LineTotal * i.TaxRate / (100 + i.TaxRate)), 2);
+
+    /// <summary>Raised on every change to the lines or the customer.</summary>
+    public event Action? OnChange;
+    /// <summary>A line ran into the stock on hand; the text says so.</summary>
+    public event Action<string>? StockNotice;
+    /// <summary>A price changed under the cashier (a special started or ended); the text says so.</summary>
+    public event Action<string>? PriceNotice;
+
+    /// <summary>Adds the product, or more of it to its line at the same price.</summary>
+    public void AddProduct(ProductDto product, decimal quantity = 1)
+    {
+        var line = _items.FirstOrDefault(i => i.ProductId == product.Id && i.UnitPrice == product.Price);
+        if (line is null)
+            _items.Add(new CartItem
+            {
+                ProductId = product.Id, ProductName = product.Name, SKU = product.SKU, ImageUrl = product.ImageUrl,
+                UnitPrice = product.Price, Quantity = quantity,
+                TaxRate = PosLocale.Current.TaxRegistered ? PosLocale.Current.TaxRate : 0,
+            });
+        else line.Quantity += quantity;
+        OnChange?.Invoke();
+    }
+
+    /// <summary>Sets a line's discount, never more than the line is worth.</summary>
+    public void ApplyDiscount(string productId, decimal amount)
+    {
+        var line = _items.FirstOrDefault(i => i.ProductId == productId);
+        if (line is null) return;
+        line.DiscountAmount = Math.Clamp(amount, 0, line.UnitPrice * line.Quantity);
+        OnChange?.Invoke();
+    }
+
+    public void SetCustomer(string? id, string? name)
+    {
+        CustomerId = id;
+        CustomerName = name;
+        OnChange?.Invoke();
+    }
+
+    /// <summary>Sets (or, with null, clears) the day the sales being entered belong to.</summary>
+    public void SetPaperSaleDate(DateTime? date, bool keep = false, string? approval = null)
+    {
+        PaperSaleDate = date?.Date;
+        PaperSaleDateKept = date is not null && keep;
+        PaperSaleApproval = date is null ? null : approval;
+        OnChange?.Invoke();
+    }
+
+    /// <summary>Empties the cart and drops the customer; a paper day stays only when kept.</summary>
+    public void Clear()
+    {
+        _items.Clear();
+        CustomerId = CustomerName = null;
+        if (!PaperSaleDateKept) PaperSaleDate = null;
+        OnChange?.Invoke();
+    }
+}

@@ -1,0 +1,7 @@
+using belvaTo.Shared.Services.Interfaces;
+
+namespace belvaTo.Shared.Services.Implementations;
+
+public sealed class SearchService : ISearchService
+{
+}

@@ -1,0 +1,11 @@
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+
+namespace belvaTo.Shared.Services.Implementations;
+
+public sealed class StocktakeService(IStocktakeApi api) : IStocktakeService
+{
+    public async Task<bool> SubmitCountAsync(string sessionId, StockCountRequest request) =>
+        (await api.SubmitCountAsync(sessionId, request)).Success;
+}

@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Services.Interfaces;
+
+/// <summary>The shop's services in one place, for pages that use many of them.</summary>
+public interface IAllServices
+{
+}

@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Services.Interfaces;
+
+/// <summary>Mobile-money payments.</summary>
+public interface IMobileMoneyService
+{
+}

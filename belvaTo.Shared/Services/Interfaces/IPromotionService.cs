@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Services.Interfaces;
+
+/// <summary>Promotions the till applies.</summary>
+public interface IPromotionService
+{
+}

@@ -1,0 +1,6 @@
+namespace belvaTo.Shared.Services.Interfaces;
+
+/// <summary>The shop's details and settings.</summary>
+public interface IShopService
+{
+}

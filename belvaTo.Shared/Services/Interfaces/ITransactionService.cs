@@ -1,0 +1,10 @@
+using belvaTo.Shared.Models.DTOs;
+
+namespace belvaTo.Shared.Services.Interfaces;
+
+/// <summary>Sales: recording, reading, refunding.</summary>
+public interface ITransactionService
+{
+    /// <summary>The shop's sales kept on this device since <paramref name="fromDate"/>, newest first.</summary>
+    Task<List<TransactionDto>> GetLocalAsync(string shopId, DateTime? fromDate = null);
+}

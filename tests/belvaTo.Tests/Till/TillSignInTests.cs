@@ -1,0 +1,51 @@
+using belvaTo.Shared.Infrastructure.State;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using TillRoot = belvaTo.POS.Hybrid.Components.App;
+
+namespace belvaTo.Tests.Till;
+
+[Collection("cloud")]
+public sealed class TillSignInTests(CloudFixture cloud)
+{
+    [Fact]
+    public async Task Cashier_signs_in_with_a_password_and_gets_the_till_shell()
+    {
+        var app = await cloud.TillSignedOutAsync();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = ctx.Render<TillRoot>();
+
+        // A till already linked to its shop opens on the PIN pad; the cashier picks the password.
+        cut.WaitForElement("[role=tab]", TimeSpan.FromSeconds(10)).Click();
+        cut.Find("#login-user").Change("sipho");
+        cut.Find("#login-pwd").Change("cashier-pass");
+        cut.Find("form").Submit();
+
+        // No drawer is open yet, so the till goes to open a shift, inside the signed-in shell.
+        cut.WaitForAssertion(() => Assert.NotNull(cut.Find(".pos-topbar")), TimeSpan.FromSeconds(15));
+        Assert.EndsWith("/shift/open", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.Contains("Corner Shop", cut.Find(".pos-topbar").TextContent);
+    }
+
+    [Fact]
+    public async Task A_wrong_pin_shows_the_error_and_leaves_the_till_signed_out()
+    {
+        var app = await cloud.TillSignedOutAsync();
+        using (var scope = app.Services.CreateScope())
+        {
+            // A password sign-in links the till to its shop; PIN sign-in needs that link.
+            var auth = scope.ServiceProvider.GetRequiredService<IAuthService>();
+            Assert.True((await auth.LoginAsync("sipho", "cashier-pass")).Success);
+            await auth.LogoutAsync();
+        }
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = ctx.Render<TillRoot>();
+
+        cut.WaitForElement(".pos-keypad", TimeSpan.FromSeconds(10));
+        foreach (var digit in "9999") cut.Find($".pos-key[aria-label=\"{digit}\"]").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("PIN not recognised.", cut.Find(".pos-alert--danger").TextContent.Trim()), TimeSpan.FromSeconds(10));
+        Assert.False(app.Services.GetRequiredService<UserSession>().IsAuthenticated);
+    }
+}
