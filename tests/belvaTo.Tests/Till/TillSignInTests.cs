@@ -29,6 +29,26 @@ public sealed class TillSignInTests(CloudFixture cloud)
     }
 
     [Fact]
+    public async Task A_help_request_from_the_till_reaches_the_owners_badge()
+    {
+        var till = await cloud.TillSignedOutAsync();
+        await using var ctx = CloudFixture.Blazor(till);
+        var cut = ctx.Render<TillRoot>();
+        cut.WaitForElement("button.pos-btn--ghost.pos-btn--sm", TimeSpan.FromSeconds(10)).Click();
+        cut.Find("#help-user").Change("sipho");
+        cut.Find("#help-note").Change("on till 2");
+        cut.FindAll(".pos-modal button").Single(b => b.TextContent.Contains("Ask for help")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("Help is on the way", cut.Markup), TimeSpan.FromSeconds(10));
+
+        var admin = cloud.Admin();
+        using (var scope = admin.Services.CreateScope())
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
+        var badges = admin.Services.GetRequiredService<belvaTo.Admin.Shared.Infrastructure.NavBadges>();
+        await badges.RefreshPasswordHelpAsync();
+        Assert.True(badges.PasswordHelp >= 1);
+    }
+
+    [Fact]
     public async Task A_wrong_pin_shows_the_error_and_leaves_the_till_signed_out()
     {
         var app = await cloud.TillSignedOutAsync();
