@@ -11,19 +11,9 @@ public sealed class CategoryService(ICategoryApi api, SQLiteAsyncConnection db) 
     {
         var res = await api.GetByShopAsync(shopId);
         if (!res.Success || res.Data is null) return;
-        await db.CreateTableAsync<LocalCategory>();
-        await db.CreateTableAsync<SyncQueueEntity>();
-        // Rows changed here and not yet pushed stay as they are.
-        var pending = (await db.Table<SyncQueueEntity>().Where(q => q.EntityType == "Category").ToListAsync())
-            .Select(q => q.EntityId).ToHashSet();
-        await db.RunInTransactionAsync(c =>
+        await LocalCache.ReplaceShopRowsAsync(db, shopId, "Category", res.Data.Select(x => new LocalCategory
         {
-            c.Execute("DELETE FROM LocalCategory WHERE ShopId = ? AND Id NOT IN (SELECT EntityId FROM SyncQueueEntity WHERE EntityType = ?)", shopId, "Category");
-            foreach (var row in res.Data.Where(x => !pending.Contains(x.Id)).Select(x => new LocalCategory
-            {
-                Id = x.Id, ShopId = shopId, Name = x.Name, ParentId = x.ParentId, SortOrder = x.SortOrder, UpdatedAt = x.UpdatedAt,
-            }))
-                c.Insert(row);
-        });
+            Id = x.Id, ShopId = shopId, Name = x.Name, ParentId = x.ParentId, SortOrder = x.SortOrder, UpdatedAt = x.UpdatedAt,
+        }));
     }
 }

@@ -11,21 +11,11 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
     {
         var res = await api.GetByShopAsync(shopId);
         if (!res.Success || res.Data is null) return;
-        await db.CreateTableAsync<LocalProduct>();
-        await db.CreateTableAsync<SyncQueueEntity>();
-        // Rows changed here and not yet pushed stay as they are.
-        var pending = (await db.Table<SyncQueueEntity>().Where(q => q.EntityType == "Product").ToListAsync())
-            .Select(q => q.EntityId).ToHashSet();
-        await db.RunInTransactionAsync(c =>
+        await LocalCache.ReplaceShopRowsAsync(db, shopId, "Product", res.Data.Select(p => new LocalProduct
         {
-            c.Execute("DELETE FROM LocalProduct WHERE ShopId = ? AND Id NOT IN (SELECT EntityId FROM SyncQueueEntity WHERE EntityType = ?)", shopId, "Product");
-            foreach (var row in res.Data.Where(x => !pending.Contains(x.Id)).Select(p => new LocalProduct
-            {
-                Id = p.Id, ShopId = shopId, Name = p.Name, SKU = p.SKU, Barcode = p.Barcode, CategoryId = p.CategoryId,
-                Price = p.Price, CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = p.ReorderLevel, IsActive = p.IsActive,
-                ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
-            }))
-                c.Insert(row);
-        });
+            Id = p.Id, ShopId = shopId, Name = p.Name, SKU = p.SKU, Barcode = p.Barcode, CategoryId = p.CategoryId,
+            Price = p.Price, CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = p.ReorderLevel, IsActive = p.IsActive,
+            ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
+        }));
     }
 }
