@@ -33,6 +33,13 @@ public static class CatalogRoutes
             {
                 case "Product": return Upsert(shop.Products, change, p => p.Id, p => p.ShopId = shop.Id);
                 case "Category": return Upsert(shop.Categories, change, c => c.Id, c => c.ShopId = shop.Id);
+                case "Shift": return Upsert(shop.Shifts, change, x => x.Id, x => x.ShopId = shop.Id);
+                case "CashDrawer": return Upsert(shop.Drawers, change, d => d.Id, d => d.ShopId = shop.Id);
+                case "CashMovement":
+                    var movement = JsonSerializer.Deserialize<CashMovementRequest>(change.PayloadJson, RefitDefaults.Json)!;
+                    if (shop.Drawers.FirstOrDefault(d => d.Id == movement.DrawerId) is not { } drawer) return "That drawer is not known here.";
+                    ShiftRoutes.AddMovement(shop, drawer, movement, null);
+                    return null;
                 default:
                     shop.ChangeLog.Add(change);
                     return null;

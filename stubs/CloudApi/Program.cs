@@ -32,6 +32,7 @@ namespace belvaTo.Stubs.CloudApi
             SalesRoutes.Map(api);
             BackOfficeRoutes.Map(api);
             TillRoutes.Map(api);
+            ShiftRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

@@ -17,6 +17,8 @@ public sealed class StoredUser
     public string? ShopId { get; set; }
     public string PasswordHash { get; set; } = "";
     public string? PinHash { get; set; }
+    /// <summary>The number typed at the clocking kiosk.</summary>
+    public string? EmployeeNumber { get; set; }
     public bool IsActive { get; set; } = true;
     public bool IsPlatformAdmin => Role == "Operator";
 }
@@ -49,6 +51,10 @@ public sealed class ShopData
     public List<NoticeDto> Notices { get; } = [];
     public List<WhatsAppOrderDto> WhatsAppOrders { get; } = [];
     public List<SmartDineOrderDto> DineOrders { get; } = [];
+    public List<ShiftDto> Shifts { get; } = [];
+    public List<TimeEntryDto> TimeEntries { get; } = [];
+    /// <summary>Wrong PINs at the clocking kiosk, by employee number, in the current minute.</summary>
+    public Dictionary<string, (int Count, DateTime Since)> KioskFailures { get; } = [];
     public List<CashDrawerDto> Drawers { get; } = [];
     public List<CashMovementDto> CashMovements { get; } = [];
     public List<(string SessionId, StockCountRequest Count)> StockCounts { get; } = [];
@@ -116,6 +122,7 @@ public sealed class Store
             ShopId = shopId,
             PasswordHash = Hash(u["Password"]!),
             PinHash = u["Pin"] is { Length: > 0 } pin ? Hash(shopId + "|" + pin) : null,
+            EmployeeNumber = u["EmployeeNumber"],
         });
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the cloud API's till routes: manager PINs, approvals, notices, drawers, online orders, stock counts.
+// Stand-in for the cloud API's till routes: manager PINs, approvals, notices, online orders, stock counts.
 using belvaTo.Shared.Models.DTOs;
 
 namespace belvaTo.Stubs.CloudApi;
@@ -51,29 +51,6 @@ public static class TillRoutes
             Api.Ok(s.WhatsAppOrders.Where(o => o.Status is not ("Collected" or "Cancelled")).ToList())));
         api.MapGet("/smartdine/{shopId}/orders/active", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.DineOrders.Where(o => o.Status is not ("Paid" or "Cancelled")).ToList())));
-        api.MapGet("/shops/{shopId}/cash-drawers/active", (string shopId, string userId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.Drawers.FirstOrDefault(d => d.UserId == userId && d.Status == "Open"))));
-        api.MapPost("/cash-drawers/{drawerId}/movements", (string drawerId, CashMovementRequest req, HttpContext ctx, Store store) =>
-        {
-            lock (store.Gate)
-            {
-                var shop = store.Shops.Values.FirstOrDefault(s => s.Drawers.Any(d => d.Id == drawerId));
-                var drawer = shop?.Drawers.First(d => d.Id == drawerId);
-                if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Drawer");
-                if (drawer!.Status != "Open") return Api.Fail("That drawer is closed.");
-                if (req.Amount <= 0) return Api.Fail("Enter an amount above zero.");
-                var existing = shop.CashMovements.FirstOrDefault(m => m.Id == req.ClientRef);
-                if (existing is not null) return Api.Ok(existing);
-                var movement = new CashMovementDto
-                {
-                    Id = req.ClientRef ?? Guid.NewGuid().ToString("N"), DrawerId = drawerId, MovementType = req.MovementType,
-                    Amount = req.Amount, Reason = req.Reason, ByName = ctx.User().FullName, CreatedAt = DateTime.UtcNow,
-                };
-                shop.CashMovements.Add(movement);
-                drawer.ExpectedBalance += req.IsOutflow ? -req.Amount : req.Amount;
-                return Api.Ok(movement);
-            }
-        });
         api.MapPost("/stocktakes/{sessionId}/counts", (string sessionId, StockCountRequest req, HttpContext ctx, Store store) =>
         {
             var shopId = ctx.User().ShopId;

@@ -12,4 +12,14 @@ public interface ICashDrawerApi
 
     [Post("/api/cash-drawers/{drawerId}/movements")]
     Task<ApiResponse<CashMovementDto>> RecordMovementAsync(string drawerId, [Body] CashMovementRequest request);
+
+    /// <summary>Every drawer open in the shop, on any till.</summary>
+    [Get("/api/shops/{shopId}/cash-drawers/open")]
+    Task<ApiResponse<List<CashDrawerDto>>> GetOpenByShopAsync(string shopId);
+
+    [Post("/api/cash-drawers/open")]
+    Task<ApiResponse<CashDrawerDto>> OpenAsync([Body] OpenDrawerRequest request);
+
+    [Post("/api/cash-drawers/{drawerId}/close")]
+    Task<ApiResponse<CashDrawerDto>> CloseAsync(string drawerId, [Body] CloseDrawerRequest request);
 }

@@ -6,7 +6,10 @@ using Refit;
 
 namespace belvaTo.Shared.Infrastructure.Http;
 
-/// <summary>The JSON and Refit settings every API client uses: web casing, enums as names.</summary>
+/// <summary>
+/// The JSON and Refit settings every API client uses: web casing, enums as names, and a server
+/// that can't be reached surfacing as the HttpRequestException (or cancellation) the callers catch.
+/// </summary>
 public static class RefitDefaults
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
@@ -15,7 +18,10 @@ public static class RefitDefaults
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
-    public static readonly RefitSettings Settings = new(new SystemTextJsonContentSerializer(Json));
+    public static readonly RefitSettings Settings = new(new SystemTextJsonContentSerializer(Json))
+    {
+        TransportExceptionFactory = (_, ex, _) => ex,
+    };
 
     /// <summary>
     /// Retries idempotent calls that failed for a passing reason and bounds how long one call may

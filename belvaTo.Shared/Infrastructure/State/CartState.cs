@@ -105,4 +105,13 @@ public sealed class CartState
         if (!PaperSaleDateKept) PaperSaleDate = null;
         OnChange?.Invoke();
     }
+
+    /// <summary>Empties the cart and forgets the paper day as well, as at the end of a shift.</summary>
+    public void ClearAll()
+    {
+        PaperSaleDate = null;
+        PaperSaleDateKept = false;
+        PaperSaleApproval = null;
+        Clear();
+    }
 }

@@ -5,9 +5,10 @@ public class CashDrawerDto
 {
     public string Id { get; set; } = "";
     public string ShopId { get; set; } = "";
-    public string UserId { get; set; } = "";
-    public string? UserName { get; set; }
+    public string CashierId { get; set; } = "";
+    public string? CashierName { get; set; }
     public string RegisterNumber { get; set; } = "";
+    public string? ShiftId { get; set; }
     /// <summary>"Open" or "Closed".</summary>
     public string Status { get; set; } = "Open";
     public decimal OpeningBalance { get; set; }
@@ -16,14 +17,25 @@ public class CashDrawerDto
     public decimal? ClosingBalance { get; set; }
     public DateTime OpenedAt { get; set; }
     public DateTime? ClosedAt { get; set; }
+    public string? Notes { get; set; }
+    /// <summary>Sales rung up on this drawer, and how many.</summary>
+    public decimal TotalSales { get; set; }
+    public int TotalTransactions { get; set; }
 }
 
-/// <summary>Cash paid into or out of a drawer ("PaidIn", "PaidOut", "CashDrop", "PettyCash"), with the manager's say where needed.</summary>
+/// <summary>Opens a drawer on a till with a counted float (notes and coins by face value).</summary>
+public record OpenDrawerRequest(string ShopId, string CashierId, string CashierName, string RegisterNumber, string? ShiftId,
+    decimal OpeningBalance, string? Notes, Dictionary<string, int> Denominations, decimal CountedTotal);
+
+/// <summary>Closes a drawer with the cash counted at the end.</summary>
+public record CloseDrawerRequest(string DrawerId, decimal ClosingBalance, string? Notes, Dictionary<string, int> Denominations);
+
+/// <summary>Cash paid into or out of a drawer ("CashIn", "CashOut", "CashDrop", "PettyCash"; "PaidIn", "PaidOut"), with the manager's say where needed.</summary>
 public record CashMovementRequest(string DrawerId, string MovementType, decimal Amount, string? Reason,
     string? ManagerPin = null, string? ManagerApprovalToken = null, string? ClientRef = null, string? PettyKind = null, string? PaidTo = null)
 {
     /// <summary>Money leaving the drawer.</summary>
-    public bool IsOutflow => MovementType is "PaidOut" or "CashDrop" or "PettyCash";
+    public bool IsOutflow => MovementType is "PaidOut" or "CashOut" or "CashDrop" or "PettyCash";
 }
 
 public class CashMovementDto

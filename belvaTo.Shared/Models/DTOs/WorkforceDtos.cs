@@ -1,6 +1,10 @@
 namespace belvaTo.Shared.Models.DTOs;
 
-public enum ClockState { Out, In, OnBreak }
+/// <summary>Where someone is on the clock. The till's kiosk names In and Out ClockedIn and ClockedOut.</summary>
+public enum ClockState { Out, In, OnBreak, ClockedOut = Out, ClockedIn = In }
+
+/// <summary>What a person does at the clocking kiosk.</summary>
+public enum ClockAction { ClockIn, StartBreak, EndBreak, ClockOut }
 
 public enum LeaveType { Annual, Sick, FamilyResponsibility }
 
@@ -54,4 +58,73 @@ public class LoanDto
     public decimal Amount { get; set; }
     public decimal Balance { get; set; }
     public LoanStatus Status { get; set; }
+}
+
+/// <summary>One stretch of work: clocked in, breaks, clocked out, and what a manager should look at.</summary>
+public class TimeEntryDto
+{
+    public string Id { get; set; } = "";
+    public string EmployeeId { get; set; } = "";
+    public string EmployeeName { get; set; } = "";
+    public DateTime WorkDate { get; set; }
+    public DateTime ClockIn { get; set; }
+    public DateTime? ClockOut { get; set; }
+    public List<TimeBreakDto> Breaks { get; set; } = [];
+    public List<AttendanceExceptionDto> Exceptions { get; set; } = [];
+}
+
+public class TimeBreakDto
+{
+    public DateTime Start { get; set; }
+    public DateTime? End { get; set; }
+}
+
+public class AttendanceExceptionDto
+{
+    public AttendanceExceptionType Type { get; set; }
+    public string? Detail { get; set; }
+    public DateTime? ResolvedAt { get; set; }
+}
+
+/// <summary>The shift someone is rostered on today.</summary>
+public class RosteredShiftDto
+{
+    public string Name { get; set; } = "";
+    public DateTime StartUtc { get; set; }
+    public DateTime EndUtc { get; set; }
+}
+
+/// <summary>Where someone is on the clock, and their day so far.</summary>
+public class AttendanceStatusDto
+{
+    public ClockState State { get; set; }
+    public TimeEntryDto? OpenEntry { get; set; }
+    public RosteredShiftDto? TodayShift { get; set; }
+    public int TodayWorkedMinutes { get; set; }
+}
+
+public class KioskEmployeeDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string EmployeeNumber { get; set; } = "";
+}
+
+/// <summary>The clocking kiosk: who typed their employee number and PIN.</summary>
+public record KioskIdentifyRequest(string ShopId, string EmployeeNumber, string Pin);
+
+public class KioskIdentifyResponse
+{
+    public KioskEmployeeDto Employee { get; set; } = new();
+    public AttendanceStatusDto Status { get; set; } = new();
+}
+
+/// <summary>A clock action at the kiosk; the client reference makes a retried tap count once.</summary>
+public record KioskClockRequest(string ShopId, string EmployeeNumber, string Pin, ClockAction Action, string DeviceId, string ClientRef, DateTime At);
+
+public class ClockResultDto
+{
+    public ClockState State { get; set; }
+    public string Message { get; set; } = "";
+    public TimeEntryDto? Entry { get; set; }
 }

@@ -6,5 +6,5 @@ namespace belvaTo.Shared.Services.Interfaces;
 public interface ITransactionService
 {
     /// <summary>The shop's sales kept on this device since <paramref name="fromDate"/>, newest first.</summary>
-    Task<List<TransactionDto>> GetLocalAsync(string shopId, DateTime? fromDate = null);
+    Task<List<TransactionDto>> GetLocalAsync(string shopId, DateTime? fromDate = null, int take = int.MaxValue);
 }

@@ -64,14 +64,14 @@ public class PosPinPad : ComponentBase
     }
 
     /// <summary>
-    /// Call with error: true after a rejected PIN to clear the entry and show the error dots.
+    /// Call with failed: true after a rejected PIN to clear the entry and show the error dots.
     /// StateHasChanged is needed because Pin and _error are not parameters, so nothing else redraws
     /// the keypad.
     /// </summary>
-    public void Reset(bool error = false)
+    public void Reset(bool failed = false)
     {
         Pin = "";
-        _error = error;
+        _error = failed;
         StateHasChanged();
     }
 

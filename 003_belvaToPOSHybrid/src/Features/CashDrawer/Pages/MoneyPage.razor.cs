@@ -1,4 +1,3 @@
-using belvaTo.POS.Hybrid.Services.Api;
 using belvaTo.POS.Hybrid.Shared.Pos;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
