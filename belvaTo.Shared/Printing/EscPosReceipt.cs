@@ -41,7 +41,7 @@ public static class EscPosReceipt
         lines.Add(PrintLine.Rule);
         if (tx.DiscountAmount > 0) lines.Add(new("Discount", "-" + M(tx.DiscountAmount)));
         lines.Add(new("TOTAL", M(tx.TotalAmount), Bold: true));
-        if (locale.TaxRegistered) lines.Add(new($"{locale.TaxLabel} included", M(tx.TaxAmount)));
+        if (locale.TaxRegistered) lines.Add(new($"{locale.TaxName} included", M(tx.TaxAmount)));
         lines.Add(new("Paid by " + tx.PaymentMethod));
         if (tx.RefundedAmount > 0) lines.Add(new("Refunded", M(tx.RefundedAmount)));
         if (!string.IsNullOrWhiteSpace(banner)) { lines.Add(PrintLine.Blank); lines.Add(new(banner, Align: PrintAlign.Center)); }

@@ -1,4 +1,4 @@
-// Stand-in for the cloud API's catalogue and offline-sync routes.
+// Stand-in for the cloud API's catalogue (products, stock levels, categories) and offline-sync routes.
 using System.Text.Json;
 using belvaTo.Shared.Infrastructure.Http;
 using belvaTo.Shared.Models.DTOs;
@@ -10,7 +10,75 @@ public static class CatalogRoutes
     public static void Map(RouteGroupBuilder api)
     {
         api.MapGet("/shops/{shopId}/products", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Products.ToList())));
-        api.MapGet("/shops/{shopId}/categories", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Categories.ToList())));
+        api.MapGet("/shops/{shopId}/products/low-stock", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            Api.Ok(s.Products.Where(p => p.IsActive && p.StockQuantity <= p.LowStockThreshold).OrderBy(p => p.StockQuantity - p.LowStockThreshold).ToList())));
+        api.MapPost("/products", (CreateProductRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
+        {
+            if (Refusal(s, req.Name, req.Price, req.CategoryId, req.Barcode, null) is { } refused) return refused;
+            var product = new ProductDto
+            {
+                Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, Name = req.Name.Trim(), Description = req.Description,
+                SKU = string.IsNullOrWhiteSpace(req.SKU) ? $"SKU-{s.Products.Count + 1:0000}" : req.SKU.Trim(), Barcode = req.Barcode,
+                CategoryId = NullIfEmpty(req.CategoryId), Price = req.Price, CostPrice = req.CostPrice, StockQuantity = req.InitialStock,
+                LowStockThreshold = req.ReorderThreshold, PrepStation = req.PrepStation, PrepTimeMinutes = req.PrepTimeMinutes,
+                TaxCategory = req.TaxCategory ?? "Standard", ImageUrl = req.ImageUrl, TargetMarginPercent = req.TargetMarginPercent,
+                Brand = req.Brand, PartNumber = req.PartNumber, AlternativePartNumbers = req.AlternativePartNumbers ?? [], OemNumbers = req.OemNumbers ?? [],
+                ExtraBarcodes = req.ExtraBarcodes ?? [], Fitments = req.Fitments ?? [], IsDiscontinued = req.IsDiscontinued, Location = req.Location,
+                ReorderLevel = req.ReorderLevel, ReorderQuantity = req.ReorderQuantity, UpdatedAt = DateTime.UtcNow,
+            };
+            s.Products.Add(product);
+            return Api.Ok(product);
+        }));
+        api.MapPut("/products/{productId}", (string productId, UpdateProductRequest req, HttpContext ctx, Store store) => WithProduct(ctx, store, productId, (s, p) =>
+        {
+            if (Refusal(s, req.Name, req.Price, req.CategoryId, req.Barcode, p.Id) is { } refused) return refused;
+            p.Name = req.Name.Trim(); p.Price = req.Price; p.CostPrice = req.CostPrice; p.CategoryId = NullIfEmpty(req.CategoryId);
+            p.Barcode = req.Barcode; p.Description = req.Description; p.IsActive = req.IsActive; p.PrepStation = req.PrepStation;
+            p.PrepTimeMinutes = req.PrepTimeMinutes; p.TaxCategory = req.Tax.TaxType; p.CostLocked = req.CostLocked;
+            p.ImageUrl = req.ImageUrl ?? p.ImageUrl; p.TargetMarginPercent = req.TargetMarginPercent is > 0 ? req.TargetMarginPercent : null;
+            p.Brand = req.Brand; p.PartNumber = req.PartNumber; p.AlternativePartNumbers = req.AlternativePartNumbers; p.OemNumbers = req.OemNumbers;
+            p.ExtraBarcodes = req.ExtraBarcodes; p.Fitments = req.Fitments; p.IsDiscontinued = req.IsDiscontinued; p.Location = req.Location;
+            p.ReorderLevel = req.ReorderLevel; p.ReorderQuantity = req.ReorderQuantity; p.UpdatedAt = DateTime.UtcNow;
+            return Api.Ok(p);
+        }));
+        api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx, Store store) => WithProduct(ctx, store, productId, (s, p) =>
+        {
+            if (req.Quantity < 0) return Api.Fail("Stock can't go below zero.");
+            p.StockQuantity = req.Quantity;
+            p.UpdatedAt = DateTime.UtcNow;
+            return Api.Ok(p);
+        }));
+        api.MapGet("/shops/{shopId}/categories", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+        {
+            foreach (var c in s.Categories) c.ProductCount = s.Products.Count(p => p.CategoryId == c.Id);
+            return Api.Ok(s.Categories.OrderBy(c => c.SortOrder).ThenBy(c => c.Name).ToList());
+        }));
+        api.MapPost("/categories", (CreateCategoryRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
+        {
+            if (string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("Name is required");
+            if (req.ParentId is not null && s.Categories.All(c => c.Id != req.ParentId)) return Api.NotFound("Parent category");
+            var category = new CategoryDto
+            {
+                Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, Name = req.Name.Trim(), ParentId = req.ParentId, SortOrder = req.SortOrder,
+                TargetMarginPercent = req.TargetMarginPercent, UpdatedAt = DateTime.UtcNow,
+            };
+            s.Categories.Add(category);
+            return Api.Ok(category);
+        }));
+        api.MapPut("/categories/{categoryId}", (string categoryId, UpdateCategoryRequest req, HttpContext ctx, Store store) =>
+        {
+            lock (store.Gate)
+            {
+                var shop = store.Shops.Values.FirstOrDefault(s => s.Categories.Any(c => c.Id == categoryId));
+                if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Category");
+                if (string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("Name is required");
+                var c = shop.Categories.First(x => x.Id == categoryId);
+                c.Name = req.Name.Trim(); c.SortOrder = req.SortOrder; c.IsActive = req.IsActive;
+                c.TargetMarginPercent = req.TargetMarginPercent > 0 ? req.TargetMarginPercent : null;
+                c.UpdatedAt = DateTime.UtcNow;
+                return Api.Ok(c);
+            }
+        });
         api.MapPost("/sync/{shopId}/push", (string shopId, SyncPushRequest req, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
             var result = new SyncPushResult();
@@ -46,6 +114,29 @@ public static class CatalogRoutes
             }
         }
         catch (JsonException ex) { return "Unreadable change: " + ex.Message; }
+    }
+
+    /// <summary>Why a product can't be saved as given, or null.</summary>
+    private static IResult? Refusal(ShopData s, string name, decimal price, string? categoryId, string? barcode, string? productId)
+    {
+        if (string.IsNullOrWhiteSpace(name)) return Api.Fail("Product name is required");
+        if (price <= 0) return Api.Fail("Selling price is required");
+        if (!string.IsNullOrEmpty(categoryId) && s.Categories.All(c => c.Id != categoryId)) return Api.NotFound("Category");
+        if (!string.IsNullOrEmpty(barcode) && s.Products.FirstOrDefault(p => p.Barcode == barcode && p.Id != productId) is { } other)
+            return Api.Fail($"Barcode {barcode} is already on {other.Name}.", StatusCodes.Status409Conflict);
+        return null;
+    }
+
+    private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
+
+    private static IResult WithProduct(HttpContext ctx, Store store, string productId, Func<ShopData, ProductDto, IResult> act)
+    {
+        lock (store.Gate)
+        {
+            var shop = store.Shops.Values.FirstOrDefault(s => s.Products.Any(p => p.Id == productId));
+            if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Product");
+            return act(shop, shop.Products.First(p => p.Id == productId));
+        }
     }
 
     private static string? Upsert<T>(List<T> list, SyncChangeDto change, Func<T, string> id, Action<T> own) where T : class

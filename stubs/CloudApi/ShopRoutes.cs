@@ -1,4 +1,4 @@
-// Stand-in for the cloud API's shop routes: modules and trials, staff.
+// Stand-in for the cloud API's shop routes: modules and trials, settings, staff.
 using belvaTo.Shared.Models.DTOs;
 
 namespace belvaTo.Stubs.CloudApi;
@@ -13,6 +13,11 @@ public static class ShopRoutes
     public static void Map(RouteGroupBuilder api)
     {
         api.MapGet("/shops/{shopId}/modules", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, shop => Api.Ok(Modules(shop))));
+        api.MapGet("/shops/{shopId}/settings", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, shop => Api.Ok(new ShopSettingsDto
+        {
+            TargetMarginPercent = shop.TargetMarginPercent,
+            Tax = new ShopTaxSettingsDto { Registered = shop.Locale.TaxRegistered, DefaultTaxRate = shop.Locale.TaxRate },
+        })));
         api.MapGet("/shops/{shopId}/staff", (string shopId, HttpContext ctx, Store store) => Api.WithShop(ctx, shopId, shop =>
             Api.Ok(store.Users.Where(u => u.ShopId == shop.Id)
                 .Select(u => new StaffDto { Id = u.Id, Username = u.Username, FullName = u.FullName, Role = u.Role, IsActive = u.IsActive }).ToList())));

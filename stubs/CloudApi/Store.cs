@@ -30,6 +30,8 @@ public sealed class ShopData
     public string Name { get; set; } = "";
     public string BusinessType { get; set; } = "Shop";
     public ShopLocaleDto Locale { get; set; } = new();
+    /// <summary>The margin prices aim for where neither product nor category sets one.</summary>
+    public decimal TargetMarginPercent { get; set; }
     public HashSet<string> Modules { get; } = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Module → the day its trial began; a module switched on and never paid runs as a trial.</summary>
     public Dictionary<string, DateTime> TrialStarted { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -94,6 +96,7 @@ public sealed class Store
                 Id = s["Id"]!,
                 Name = s["Name"] ?? "",
                 BusinessType = s["BusinessType"] ?? "Shop",
+                TargetMarginPercent = decimal.TryParse(s["TargetMarginPercent"], out var margin) ? margin : 0,
                 Locale = new ShopLocaleDto
                 {
                     CountryIsoCode = s["CountryCode"] ?? "ZA",

@@ -48,12 +48,14 @@ public static class AdminServiceCollectionExtensions
         Api<IGoodsReceivedNoteApi>();
         Api<IWorkforceApi>();
         Api<IPayrollApi>();
+        Api<IShopApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
         services.AddScoped<ITabService, TabService>();
         services.AddScoped<IPurchaseOrderService, PurchaseOrderService>();
         services.AddScoped<IGoodsReceivedNoteService, GoodsReceivedNoteService>();
+        services.AddScoped<IShopService, ShopService>();
         if (addDatabase)
         {
             services.AddScoped<ISyncService, SyncService>();

@@ -173,7 +173,7 @@ public class CustomerDisplayRoot : ComponentBase, IDisposable
                 __builder.OpenElement(93, "div");
                 __builder.AddAttribute(94, "class", "row between t-lg muted tnum mt-1");
                 __builder.OpenElement(95, "span");
-                __builder.AddContent(96, PosLocale.Current.TaxLabel);
+                __builder.AddContent(96, PosLocale.Current.TaxName);
                 __builder.CloseElement();
                 __builder.OpenElement(97, "span");
                 __builder.AddContent(98, Money.F(Cart.TaxAmount, 2));

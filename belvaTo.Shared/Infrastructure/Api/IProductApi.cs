@@ -7,4 +7,17 @@ public interface IProductApi
 {
     [Get("/api/shops/{shopId}/products")]
     Task<ApiResponse<List<ProductDto>>> GetByShopAsync(string shopId);
+
+    /// <summary>Active products at or below their low-stock line.</summary>
+    [Get("/api/shops/{shopId}/products/low-stock")]
+    Task<ApiResponse<List<ProductDto>>> GetLowStockAsync(string shopId);
+
+    [Post("/api/products")]
+    Task<ApiResponse<ProductDto>> CreateAsync([Body] CreateProductRequest request);
+
+    [Put("/api/products/{productId}")]
+    Task<ApiResponse<ProductDto>> UpdateAsync(string productId, [Body] UpdateProductRequest request);
+
+    [Put("/api/products/{productId}/stock")]
+    Task<ApiResponse<ProductDto>> UpdateStockAsync(string productId, [Body] UpdateStockRequest request);
 }

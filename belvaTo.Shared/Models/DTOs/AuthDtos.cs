@@ -40,7 +40,7 @@ public class ShopLocaleDto
     public string CurrencyCode { get; set; } = "ZAR";
     public string CurrencySymbol { get; set; } = "R";
     public bool TaxRegistered { get; set; }
-    public string TaxLabel { get; set; } = "VAT";
+    public string TaxName { get; set; } = "VAT";
     public decimal TaxRate { get; set; }
     /// <summary>Whether the shop gives customers credit (sales on account).</summary>
     public bool CreditEnabled { get; set; }

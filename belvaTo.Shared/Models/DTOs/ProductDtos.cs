@@ -5,15 +5,75 @@ public class ProductDto
     public string Id { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string Name { get; set; } = "";
-    public string? SKU { get; set; }
+    public string? Description { get; set; }
+    public string SKU { get; set; } = "";
     public string? Barcode { get; set; }
     public string? CategoryId { get; set; }
     public decimal Price { get; set; }
     public decimal CostPrice { get; set; }
+    /// <summary>Deliveries don't change the cost when it is locked.</summary>
+    public bool CostLocked { get; set; }
+    public decimal? LastGrnUnitCost { get; set; }
+    public DateTime? LastGrnReceivedAt { get; set; }
+    /// <summary>The product's own target margin; empty takes the category's or the shop's.</summary>
+    public decimal? TargetMarginPercent { get; set; }
+    /// <summary>"Standard", "ZeroRated" or "Exempt".</summary>
+    public string TaxCategory { get; set; } = "Standard";
     public decimal StockQuantity { get; set; }
     /// <summary>At or below this the product counts as low on stock.</summary>
-    public decimal ReorderLevel { get; set; }
+    public int LowStockThreshold { get; set; }
+    /// <summary>Ordered from suppliers and not yet received.</summary>
+    public int OnOrder { get; set; }
+    public int ReorderLevel { get; set; }
+    public int ReorderQuantity { get; set; }
     public bool IsActive { get; set; } = true;
+    public bool IsDiscontinued { get; set; }
+    /// <summary>A picture's address, or "emoji:" and one emoji.</summary>
     public string? ImageUrl { get; set; }
+    public List<string> Tags { get; set; } = [];
+    /// <summary>The kitchen station the item is made at, for hospitality.</summary>
+    public string? PrepStation { get; set; }
+    public int PrepTimeMinutes { get; set; }
+    public string? Brand { get; set; }
+    public string? PartNumber { get; set; }
+    public string? Location { get; set; }
+    public List<string> AlternativePartNumbers { get; set; } = [];
+    public List<string> OemNumbers { get; set; } = [];
+    public List<string> ExtraBarcodes { get; set; } = [];
+    public List<VehicleFitmentDto> Fitments { get; set; } = [];
     public DateTime UpdatedAt { get; set; }
+}
+
+public class ProductTaxDto
+{
+    public string TaxType { get; set; } = "Standard";
+}
+
+public record CreateProductRequest(string ShopId, string Name, string SKU, decimal Price, decimal CostPrice, string CategoryId,
+    string? Barcode, string? Description, int InitialStock, int ReorderThreshold = 0, string? PrepStation = null, int PrepTimeMinutes = 0,
+    string? TaxCategory = null, string? ImageUrl = null, decimal? TargetMarginPercent = null, string? Brand = null, string? PartNumber = null,
+    List<string>? AlternativePartNumbers = null, List<string>? OemNumbers = null, List<string>? ExtraBarcodes = null,
+    List<VehicleFitmentDto>? Fitments = null, bool IsDiscontinued = false, string? Location = null, int ReorderLevel = 0, int ReorderQuantity = 0);
+
+/// <summary>A product's edit; a target margin of 0 clears the product's own.</summary>
+public record UpdateProductRequest(string Name, decimal Price, decimal CostPrice, string CategoryId, string? Barcode, string? Description,
+    bool IsActive, string? PrepStation, int PrepTimeMinutes, ProductTaxDto Tax, bool CostLocked, string? ImageUrl, decimal? TargetMarginPercent,
+    string Brand, string PartNumber, List<string> AlternativePartNumbers, List<string> OemNumbers, List<string> ExtraBarcodes,
+    List<VehicleFitmentDto> Fitments, bool IsDiscontinued, string Location, int ReorderLevel, int ReorderQuantity);
+
+/// <summary>Sets a product's stock to a new level, with why.</summary>
+public record UpdateStockRequest(decimal Quantity, string Reason);
+
+/// <summary>A vehicle a spare part fits.</summary>
+public class VehicleFitmentDto
+{
+    public string Make { get; set; } = "";
+    public string Model { get; set; } = "";
+    public int? YearFrom { get; set; }
+    public int? YearTo { get; set; }
+    public string? EngineSize { get; set; }
+    public string? EngineCode { get; set; }
+    public string? FuelType { get; set; }
+    public string? Variant { get; set; }
+    public string? Notes { get; set; }
 }

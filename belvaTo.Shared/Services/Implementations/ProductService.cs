@@ -1,4 +1,5 @@
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Models.Offline;
 using belvaTo.Shared.Services.Interfaces;
 using SQLite;
@@ -18,4 +19,14 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
             ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
         }));
     }
+
+    public async Task<List<ProductDto>> GetAllAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
+
+    public async Task<List<ProductDto>> GetLowStockAsync(string shopId) => (await api.GetLowStockAsync(shopId)).Data ?? [];
+
+    public async Task<ProductDto?> CreateAsync(CreateProductRequest request) => (await api.CreateAsync(request)).Data;
+
+    public async Task<ProductDto?> UpdateAsync(string productId, UpdateProductRequest request) => (await api.UpdateAsync(productId, request)).Data;
+
+    public async Task<ProductDto?> UpdateStockAsync(string productId, UpdateStockRequest request) => (await api.UpdateStockAsync(productId, request)).Data;
 }

@@ -1,7 +1,10 @@
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 
 namespace belvaTo.Shared.Services.Implementations;
 
-public sealed class ShopService : IShopService
+public sealed class ShopService(IShopApi api) : IShopService
 {
+    public async Task<ShopSettingsDto?> GetSettingsAsync(string shopId) => (await api.GetSettingsAsync(shopId)).Data;
 }

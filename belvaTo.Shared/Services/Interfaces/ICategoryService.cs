@@ -1,7 +1,16 @@
+using belvaTo.Shared.Models.DTOs;
+
 namespace belvaTo.Shared.Services.Interfaces;
 
 public interface ICategoryService
 {
     /// <summary>Refreshes the device's category cache from the cloud.</summary>
     Task SyncCacheAsync(string shopId);
+
+    Task<List<CategoryDto>> GetAllAsync(string shopId);
+
+    /// <summary>The category made, or null when the cloud refused it.</summary>
+    Task<CategoryDto?> CreateAsync(CreateCategoryRequest request);
+
+    Task<CategoryDto?> UpdateAsync(string categoryId, UpdateCategoryRequest request);
 }

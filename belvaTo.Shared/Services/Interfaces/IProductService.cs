@@ -1,7 +1,22 @@
+using belvaTo.Shared.Models.DTOs;
+
 namespace belvaTo.Shared.Services.Interfaces;
 
 public interface IProductService
 {
     /// <summary>Refreshes the device's product cache from the cloud.</summary>
     Task SyncCacheAsync(string shopId);
+
+    Task<List<ProductDto>> GetAllAsync(string shopId);
+
+    /// <summary>Active products at or below their low-stock line.</summary>
+    Task<List<ProductDto>> GetLowStockAsync(string shopId);
+
+    /// <summary>The product made, or null when the cloud refused it.</summary>
+    Task<ProductDto?> CreateAsync(CreateProductRequest request);
+
+    /// <summary>The product as saved, or null when the cloud refused it.</summary>
+    Task<ProductDto?> UpdateAsync(string productId, UpdateProductRequest request);
+
+    Task<ProductDto?> UpdateStockAsync(string productId, UpdateStockRequest request);
 }

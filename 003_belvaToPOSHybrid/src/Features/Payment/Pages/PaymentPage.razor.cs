@@ -293,7 +293,7 @@ namespace belvaTo.POS.Hybrid.Features.Payment.Pages
                     builder.OpenElement(67, "div");
                     builder.AddAttribute(68, "class", "pos-totals__row");
                     builder.OpenElement(69, "span");
-                    builder.AddContent(70, PosLocale.Current.TaxLabel);
+                    builder.AddContent(70, PosLocale.Current.TaxName);
                     builder.CloseElement();
                     builder.OpenElement(71, "strong");
                     builder.AddContent(72, Money.F(Cart.TaxAmount, 2));

@@ -991,7 +991,7 @@ public class TransactionsPage : ComponentBase, IDisposable
             __builder.OpenElement(277, "div");
             __builder.AddAttribute(278, "class", "pos-totals__row");
             __builder.OpenElement(279, "span");
-            __builder.AddContent(280, PosLocale.Current.TaxLabel);
+            __builder.AddContent(280, PosLocale.Current.TaxName);
             __builder.CloseElement();
             __builder.OpenElement(281, "span");
             __builder.AddContent(282, Money.F(d.TaxAmount));
