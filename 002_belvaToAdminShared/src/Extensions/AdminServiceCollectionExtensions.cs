@@ -56,6 +56,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IPurchaseOrderService, PurchaseOrderService>();
         services.AddScoped<IGoodsReceivedNoteService, GoodsReceivedNoteService>();
         services.AddScoped<IShopService, ShopService>();
+        services.AddScoped<IInventoryService, InventoryService>();
         if (addDatabase)
         {
             services.AddScoped<ISyncService, SyncService>();

@@ -1,0 +1,137 @@
+using belvaTo.Admin.Shared.Features.Categories.Dialogs;
+using belvaTo.Admin.Shared.Features.Products.Dialogs;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using AdminRoot = belvaTo.Admin.Mobile.Components.App;
+
+namespace belvaTo.Tests.Admin;
+
+/// <summary>The admin's catalogue jobs against the stand-in: the product form, low stock, stock adjustment, categories.</summary>
+[Collection("cloud")]
+public sealed class ProductTests(CloudFixture cloud)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    private async Task<MauiApp> SignedInAsync()
+    {
+        var app = await cloud.AdminSignedOutAsync();
+        using var scope = app.Services.CreateScope();
+        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
+        return app;
+    }
+
+    private static IRenderedComponent<AdminRoot> Open(BunitContext ctx, string uri)
+    {
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
+        return ctx.Render<AdminRoot>();
+    }
+
+    /// <summary>The input a MudBlazor field's label names.</summary>
+    private static AngleSharp.Dom.IElement Field(IRenderedComponent<AdminRoot> cut, string label) =>
+        cut.Find("#" + cut.FindAll("label").First(l => l.TextContent.Trim() == label).GetAttribute("for"));
+
+    private static async Task<ProductDto> MakeAsync(MauiApp app, string name, decimal stock, int lowAt)
+    {
+        using var scope = app.Services.CreateScope();
+        return (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
+            new CreateProductRequest("shop-1", name, "", 10m, 6m, "", null, null, (int)stock, ReorderThreshold: lowAt)))!;
+    }
+
+    [Fact]
+    public async Task The_product_form_refuses_a_product_with_no_name_and_creates_one_with_a_name()
+    {
+        var app = await SignedInAsync();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, "/admin/products/new");
+        AngleSharp.Dom.IElement Create() => cut.FindAll("button").Single(b => b.TextContent.Contains("Create product"));
+
+        cut.WaitForAssertion(() => Field(cut, "Selling price (R)").Change("24.50"), Wait);
+        cut.WaitForAssertion(() => Create().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Product name is required", cut.Markup), Wait);
+
+        Field(cut, "Product name").Change("Maize meal 5kg");
+        Field(cut, "Cost price (R)").Change("16");
+        Field(cut, "Barcode").Change("6009001000017");
+        cut.WaitForAssertion(() => Create().Click(), Wait);
+
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        cut.WaitForAssertion(() => Assert.EndsWith("/admin/products", nav.Uri), Wait);
+        using var scope = app.Services.CreateScope();
+        var made = (await scope.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1")).Single(p => p.Name == "Maize meal 5kg");
+        Assert.Equal(24.50m, made.Price);
+        Assert.Equal("6009001000017", made.Barcode);
+    }
+
+    [Fact]
+    public async Task Editing_a_product_keeps_its_id_and_saves_the_new_price()
+    {
+        var app = await SignedInAsync();
+        var product = await MakeAsync(app, "Rooibos tea 80s", 10, 2);
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, $"/admin/products/{product.Id}/edit");
+
+        cut.WaitForAssertion(() => Assert.Equal("Rooibos tea 80s", Field(cut, "Product name").GetAttribute("value")), Wait);
+        Field(cut, "Selling price (R)").Change("32");
+        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Save")).Click(), Wait);
+
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        cut.WaitForAssertion(() => Assert.EndsWith("/admin/products", nav.Uri), Wait);
+        using var scope = app.Services.CreateScope();
+        Assert.Equal(32m, (await scope.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1")).Single(p => p.Id == product.Id).Price);
+    }
+
+    [Fact]
+    public async Task Low_stock_lists_what_is_at_its_line_and_a_stock_adjustment_takes_it_off()
+    {
+        var app = await SignedInAsync();
+        var low = await MakeAsync(app, "Candles 6s", 1, 4);
+        await MakeAsync(app, "Matches 10s", 40, 4);
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, "/admin/products/low-stock");
+        cut.WaitForAssertion(() => Assert.Contains("Candles 6s", cut.Markup), Wait);
+        Assert.DoesNotContain("Matches 10s", cut.Markup);
+
+        // The stock levels page opens the adjustment dialog this way.
+        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
+        await cut.InvokeAsync(() => dialogs.ShowAsync<StockAdjustmentDialog>("Adjust Stock",
+            new DialogParameters<StockAdjustmentDialog> { { x => x.Product, low } }));
+        // "Add stock" is the adjustment the dialog starts on.
+        cut.WaitForAssertion(() => cut.Find(".mud-dialog input[inputmode=numeric]").Change("10"), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Apply")).Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Stock updated to 11", cut.Markup), Wait);
+
+        using var scope = app.Services.CreateScope();
+        Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<IProductService>().GetLowStockAsync("shop-1"), p => p.Id == low.Id);
+    }
+
+    [Fact]
+    public async Task A_category_needs_a_name_and_a_nested_one_takes_its_parents_margin()
+    {
+        var app = await SignedInAsync();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, "/");
+        using var scope = app.Services.CreateScope();
+        var categories = scope.ServiceProvider.GetRequiredService<ICategoryService>();
+        var parent = (await categories.CreateAsync(new CreateCategoryRequest("shop-1", "Groceries", null, 0, 25m)))!;
+
+        var all = await categories.GetAllAsync("shop-1");
+        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
+        await cut.InvokeAsync(() => dialogs.ShowAsync<CategoryFormDialog>("New category", new DialogParameters<CategoryFormDialog>
+        {
+            { x => x.ParentId, parent.Id }, { x => x.AllCategories, all },
+        }));
+        cut.WaitForAssertion(() => Assert.Contains("Empty = the Groceries category's 25%.", cut.Markup), Wait);
+        AngleSharp.Dom.IElement Save() => cut.FindAll(".mud-dialog button").Last();
+        cut.WaitForAssertion(() => Save().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Name is required", cut.Markup), Wait);
+
+        cut.WaitForAssertion(() => Field(cut, "Category name").Change("Baking"), Wait);
+        cut.WaitForAssertion(() => Save().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Category created", cut.Markup), Wait);
+        var child = (await categories.GetAllAsync("shop-1")).Single(c => c.Name == "Baking");
+        Assert.Equal(parent.Id, child.ParentId);
+    }
+}
