@@ -8,7 +8,7 @@ namespace belvaTo.Shared.Infrastructure;
 /// <summary>Turns what went wrong into a sentence a cashier can act on.</summary>
 public static class UserMessages
 {
-    public static string ToUserMessage(Exception ex) => ex switch
+    public static string ToUserMessage(this Exception ex) => ex switch
     {
         Refit.ApiException api when ServerMessage(api.Content) is { } m => m,
         Refit.ApiException { StatusCode: HttpStatusCode.Unauthorized } => "Your sign-in has ended. Sign in again.",

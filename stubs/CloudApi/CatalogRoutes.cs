@@ -33,6 +33,7 @@ public static class CatalogRoutes
             {
                 case "Product": return Upsert(shop.Products, change, p => p.Id, p => p.ShopId = shop.Id);
                 case "Category": return Upsert(shop.Categories, change, c => c.Id, c => c.ShopId = shop.Id);
+                case "Recipe": return Upsert(shop.Recipes, change, r => r.Id, r => r.ShopId = shop.Id);
                 case "Shift": return Upsert(shop.Shifts, change, x => x.Id, x => x.ShopId = shop.Id);
                 case "CashDrawer": return Upsert(shop.Drawers, change, d => d.Id, d => d.ShopId = shop.Id);
                 case "CashMovement":

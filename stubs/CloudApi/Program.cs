@@ -33,6 +33,8 @@ namespace belvaTo.Stubs.CloudApi
             BackOfficeRoutes.Map(api);
             TillRoutes.Map(api);
             ShiftRoutes.Map(api);
+            SpecialsRoutes.Map(api);
+            RecipeRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

@@ -62,6 +62,8 @@ public sealed class ShopData
     public Dictionary<string, TillCartSnapshotDto> TillCarts { get; } = [];
     /// <summary>Offline changes pushed from devices that no typed list above takes.</summary>
     public List<SyncChangeDto> ChangeLog { get; } = [];
+    public List<StoredSpecial> Specials { get; } = [];
+    public List<StoredRecipe> Recipes { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>

@@ -4,6 +4,7 @@ using belvaTo.Shared.Infrastructure.Http;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Services.Implementations;
 using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Shared.Specials;
 using belvaTo.Shared.Sync;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -48,6 +49,8 @@ public static class AdminServiceCollectionExtensions
         Api<IGoodsReceivedNoteApi>();
         Api<IWorkforceApi>();
         Api<IPayrollApi>();
+        Api<ISpecialsApi>();
+        Api<IRecipeApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();

@@ -7,6 +7,8 @@ public class ApiResponse<T>
     public T? Data { get; set; }
     public string? Message { get; set; }
     public List<string>? Errors { get; set; }
+    /// <summary>A refusal the client acts on, e.g. "BELOW_COST"; null otherwise.</summary>
+    public string? ErrorCode { get; set; }
 }
 
 /// <summary>One page of a longer list.</summary>

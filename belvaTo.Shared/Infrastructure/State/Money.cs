@@ -8,7 +8,7 @@ public static class Money
     public static string Symbol => AppCulture.Symbol;
 
     /// <summary>E.g. F(-1234.5m, 2) is "-R1,234.50".</summary>
-    public static string F(decimal v, int decimals = 2) =>
+    public static string F(this decimal v, int decimals = 2) =>
         $"{(v < 0 ? "-" : "")}{Symbol}{Math.Abs(v).ToString("N" + decimals, CultureInfo.InvariantCulture)}";
 
     /// <summary>Whole money units, e.g. "R1,235".</summary>

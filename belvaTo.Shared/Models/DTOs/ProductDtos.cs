@@ -5,7 +5,7 @@ public class ProductDto
     public string Id { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string Name { get; set; } = "";
-    public string? SKU { get; set; }
+    public string SKU { get; set; } = "";
     public string? Barcode { get; set; }
     public string? CategoryId { get; set; }
     public decimal Price { get; set; }
@@ -16,4 +16,6 @@ public class ProductDto
     public bool IsActive { get; set; } = true;
     public string? ImageUrl { get; set; }
     public DateTime UpdatedAt { get; set; }
+    // specials: added for the specials screens (brand specials, the brand picker)
+    public string? Brand { get; set; }
 }

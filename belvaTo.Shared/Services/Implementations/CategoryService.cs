@@ -1,4 +1,5 @@
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Models.Offline;
 using belvaTo.Shared.Services.Interfaces;
 using SQLite;
@@ -16,4 +17,7 @@ public sealed class CategoryService(ICategoryApi api, SQLiteAsyncConnection db) 
             Id = x.Id, ShopId = shopId, Name = x.Name, ParentId = x.ParentId, SortOrder = x.SortOrder, UpdatedAt = x.UpdatedAt,
         }));
     }
+
+    // specials: added for the specials screens
+    public async Task<List<CategoryDto>> GetAllAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
 }

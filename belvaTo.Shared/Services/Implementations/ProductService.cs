@@ -1,4 +1,5 @@
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Models.Offline;
 using belvaTo.Shared.Services.Interfaces;
 using SQLite;
@@ -18,4 +19,7 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
             ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
         }));
     }
+
+    // specials: added for the specials screens
+    public async Task<List<ProductDto>> GetAllAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
 }
