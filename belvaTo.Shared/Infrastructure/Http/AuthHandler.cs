@@ -15,17 +15,18 @@ namespace belvaTo.Shared.Infrastructure.Http;
 /// </summary>
 public sealed class AuthHandler(UserSession session, IServiceProvider services) : DelegatingHandler
 {
-    private static readonly SemaphoreSlim _refreshGate = new(1, 1);
+    /// <summary>One token refresh at a time, here or in the auth service: a refresh token works once.</summary>
+    internal static readonly SemaphoreSlim RefreshGate = new(1, 1);
     private static Uri? _apiBase;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         _apiBase ??= new Uri(request.RequestUri!.GetLeftPart(UriPartial.Authority) + "/");
-        var token = await FreshTokenAsync();
+        var isAuthCall = request.RequestUri!.AbsolutePath.StartsWith("/api/auth/", StringComparison.OrdinalIgnoreCase);
+        var token = isAuthCall ? session.AccessToken : await FreshTokenAsync();
         Stamp(request, token);
         var response = await base.SendAsync(request, ct);
-        if (response.StatusCode != HttpStatusCode.Unauthorized || string.IsNullOrEmpty(session.RefreshToken)
-            || request.RequestUri!.AbsolutePath.StartsWith("/api/auth/", StringComparison.OrdinalIgnoreCase))
+        if (response.StatusCode != HttpStatusCode.Unauthorized || string.IsNullOrEmpty(session.RefreshToken) || isAuthCall)
             return response;
 
         if (!await RefreshAsync(token, ct))
@@ -50,7 +51,7 @@ public sealed class AuthHandler(UserSession session, IServiceProvider services) 
 
     private async Task<bool> RefreshAsync(string? staleToken, CancellationToken ct)
     {
-        await _refreshGate.WaitAsync(ct);
+        await RefreshGate.WaitAsync(ct);
         try
         {
             // Another call refreshed while this one waited.
@@ -65,7 +66,7 @@ public sealed class AuthHandler(UserSession session, IServiceProvider services) 
             return true;
         }
         catch (HttpRequestException) { return false; }
-        finally { _refreshGate.Release(); }
+        finally { RefreshGate.Release(); }
     }
 
     private async Task SignOutAsync()

@@ -60,8 +60,12 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
     public async Task<bool> RefreshTokenAsync()
     {
         if (string.IsNullOrEmpty(session.RefreshToken)) return false;
+        var stale = session.AccessToken;
+        await AuthHandler.RefreshGate.WaitAsync();
         try
         {
+            // A call refreshed the tokens while this one waited.
+            if (session.AccessToken != stale && !string.IsNullOrEmpty(session.AccessToken)) return true;
             var res = await api.RefreshAsync(new RefreshTokenRequest(session.RefreshToken));
             if (!res.Success || res.Data is null) return false;
             session.SetTokens(res.Data.AccessToken, res.Data.RefreshToken, res.Data.ExpiresAt);
@@ -72,6 +76,7 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
         {
             return false;
         }
+        finally { AuthHandler.RefreshGate.Release(); }
     }
 
     public async Task<(ManagerAuthResult? Manager, string? Message)> VerifyManagerPinAsync(string pin)

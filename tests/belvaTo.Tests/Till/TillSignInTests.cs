@@ -29,8 +29,8 @@ public sealed class TillSignInTests(CloudFixture cloud)
 
         // A till already linked to its shop opens on the PIN pad; the cashier picks the password.
         cut.WaitForElement(".pos-keypad", TimeSpan.FromSeconds(10));
-        cut.Find("[role=tab]").Click();
-        cut.Find("#login-user").Change("sipho");
+        cut.WaitForAssertion(() => cut.Find("[role=tab]").Click());
+        cut.WaitForAssertion(() => cut.Find("#login-user").Change("sipho"));
         cut.Find("#login-pwd").Change("cashier-pass");
         cut.Find("form").Submit();
 
