@@ -1,5 +1,6 @@
-// Stand-in for the cloud API's catalogue (products, stock levels, categories) and offline-sync routes.
+// Stand-in for the cloud API's catalogue (products, stock levels, price review, categories) and offline-sync routes.
 using System.Text.Json;
+using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Http;
 using belvaTo.Shared.Models.DTOs;
 
@@ -40,6 +41,30 @@ public static class CatalogRoutes
             p.ExtraBarcodes = req.ExtraBarcodes; p.Fitments = req.Fitments; p.IsDiscontinued = req.IsDiscontinued; p.Location = req.Location;
             p.ReorderLevel = req.ReorderLevel; p.ReorderQuantity = req.ReorderQuantity; p.UpdatedAt = DateTime.UtcNow;
             return Api.Ok(p);
+        }));
+        api.MapPost("/products/price-review", (PriceReviewRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
+        {
+            var tax = s.Locale;
+            var rows = new List<PriceSuggestionDto>();
+            foreach (var p in s.Products.Where(p => req.ProductIds.Contains(p.Id)))
+            {
+                var (target, source, _) = Pricing.TargetFor(p.TargetMarginPercent, p.CategoryId, s.Categories, s.TargetMarginPercent);
+                if (Pricing.Suggest(p.CostPrice, target, tax.TaxRate, true, tax.TaxRegistered) is not { } suggested || suggested == p.Price) continue;
+                rows.Add(new PriceSuggestionDto
+                {
+                    ProductId = p.Id, Name = p.Name, CostPrice = p.CostPrice, Price = p.Price, SuggestedPrice = suggested,
+                    MarginPercent = Pricing.MarginOf(p.Price, p.CostPrice, tax.TaxRate, true, tax.TaxRegistered),
+                    TargetMarginPercent = target, TargetSource = source,
+                });
+            }
+            return Api.Ok(rows);
+        }));
+        api.MapPost("/products/price-review/apply", (ApplyPriceReviewRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
+        {
+            var updated = 0;
+            foreach (var u in req.Updates.Where(u => u.NewPrice > 0))
+                if (s.Products.FirstOrDefault(p => p.Id == u.ProductId) is { } p) { p.Price = u.NewPrice; p.UpdatedAt = DateTime.UtcNow; updated++; }
+            return Api.Ok(new PriceReviewResultDto { Updated = updated });
         }));
         api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx, Store store) => WithProduct(ctx, store, productId, (s, p) =>
         {

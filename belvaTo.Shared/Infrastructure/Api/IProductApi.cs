@@ -20,4 +20,11 @@ public interface IProductApi
 
     [Put("/api/products/{productId}/stock")]
     Task<ApiResponse<ProductDto>> UpdateStockAsync(string productId, [Body] UpdateStockRequest request);
+
+    /// <summary>Of the given products, those whose price misses their target margin, with the price that keeps it.</summary>
+    [Post("/api/products/price-review")]
+    Task<ApiResponse<List<PriceSuggestionDto>>> GetPriceReviewAsync([Body] PriceReviewRequest request);
+
+    [Post("/api/products/price-review/apply")]
+    Task<ApiResponse<PriceReviewResultDto>> ApplyPriceReviewAsync([Body] ApplyPriceReviewRequest request);
 }

@@ -77,3 +77,29 @@ public class VehicleFitmentDto
     public string? Variant { get; set; }
     public string? Notes { get; set; }
 }
+
+/// <summary>A product whose price no longer keeps its target margin on its cost, and the price that would.</summary>
+public class PriceSuggestionDto
+{
+    public string ProductId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public decimal CostPrice { get; set; }
+    public decimal Price { get; set; }
+    /// <summary>The margin the current price gives, net of tax.</summary>
+    public decimal? MarginPercent { get; set; }
+    public decimal SuggestedPrice { get; set; }
+    public decimal TargetMarginPercent { get; set; }
+    /// <summary>Where the target comes from: "product", "category" or "shop".</summary>
+    public string TargetSource { get; set; } = "";
+}
+
+public record PriceReviewRequest(string ShopId, List<string> ProductIds);
+
+public record PriceReviewUpdate(string ProductId, decimal NewPrice);
+
+public record ApplyPriceReviewRequest(string ShopId, List<PriceReviewUpdate> Updates);
+
+public class PriceReviewResultDto
+{
+    public int Updated { get; set; }
+}

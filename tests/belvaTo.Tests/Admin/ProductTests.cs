@@ -134,4 +134,27 @@ public sealed class ProductTests(CloudFixture cloud)
         var child = (await categories.GetAllAsync("shop-1")).Single(c => c.Name == "Baking");
         Assert.Equal(parent.Id, child.ParentId);
     }
+
+    [Fact]
+    public async Task Price_review_suggests_the_price_that_keeps_the_shop_margin_and_applies_it()
+    {
+        var app = await SignedInAsync();
+        ProductDto product;
+        using (var scope = app.Services.CreateScope())
+            product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
+                new CreateProductRequest("shop-1", "Cooking oil 2L", "", 22m, 20m, "", null, null, 5)))!;
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, "/");
+
+        // A delivery that changed costs asks this way; the shop aims for 30% with 15% VAT in the price.
+        var api = ctx.Services.GetRequiredService<belvaTo.Shared.Infrastructure.Api.IProductApi>();
+        _ = cut.InvokeAsync(() => PriceReviewDialog.ShowAsync(ctx.Services.GetRequiredService<IDialogService>(), api, "shop-1", [product.Id]));
+        cut.WaitForAssertion(() => Assert.Contains("Cooking oil 2L", cut.Find(".mud-dialog").TextContent), Wait);
+        Assert.Contains("32.86", cut.Find(".mud-dialog").TextContent);
+
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Last().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("1 price updated", cut.Markup), Wait);
+        using var check = app.Services.CreateScope();
+        Assert.Equal(32.86m, (await check.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1")).Single(p => p.Id == product.Id).Price);
+    }
 }
