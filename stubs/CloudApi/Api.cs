@@ -52,4 +52,20 @@ public static class Api
         if (shop is null) return Fail("You don't have access to this shop.", StatusCodes.Status403Forbidden);
         lock (ctx.RequestServices.GetRequiredService<Store>().Gate) return read(shop);
     }
+
+    /// <summary>
+    /// Runs <paramref name="act"/> on the item a shop's list holds, under the store's lock, or
+    /// answers 404 when no shop the caller may see holds it.
+    /// </summary>
+    public static IResult WithItem<T>(HttpContext ctx, Func<ShopData, List<T>> list, Func<T, bool> match, string what, Func<ShopData, T, IResult> act) where T : class
+    {
+        var store = ctx.RequestServices.GetRequiredService<Store>();
+        lock (store.Gate)
+        {
+            foreach (var shop in store.Shops.Values)
+                if (list(shop).FirstOrDefault(match) is { } item)
+                    return ctx.Shop(shop.Id) is null ? NotFound(what) : act(shop, item);
+            return NotFound(what);
+        }
+    }
 }

@@ -30,7 +30,7 @@ public static class CatalogRoutes
             s.Products.Add(product);
             return Api.Ok(product);
         }));
-        api.MapPut("/products/{productId}", (string productId, UpdateProductRequest req, HttpContext ctx, Store store) => WithProduct(ctx, store, productId, (s, p) =>
+        api.MapPut("/products/{productId}", (string productId, UpdateProductRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>
         {
             if (Refusal(s, req.Name, req.Price, req.CategoryId, req.Barcode, p.Id) is { } refused) return refused;
             p.Name = req.Name.Trim(); p.Price = req.Price; p.CostPrice = req.CostPrice; p.CategoryId = NullIfEmpty(req.CategoryId);
@@ -66,7 +66,7 @@ public static class CatalogRoutes
                 if (s.Products.FirstOrDefault(p => p.Id == u.ProductId) is { } p) { p.Price = u.NewPrice; p.UpdatedAt = DateTime.UtcNow; updated++; }
             return Api.Ok(new PriceReviewResultDto { Updated = updated });
         }));
-        api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx, Store store) => WithProduct(ctx, store, productId, (s, p) =>
+        api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>
         {
             if (req.Quantity < 0) return Api.Fail("Stock can't go below zero.");
             p.StockQuantity = req.Quantity;
@@ -90,20 +90,15 @@ public static class CatalogRoutes
             s.Categories.Add(category);
             return Api.Ok(category);
         }));
-        api.MapPut("/categories/{categoryId}", (string categoryId, UpdateCategoryRequest req, HttpContext ctx, Store store) =>
-        {
-            lock (store.Gate)
+        api.MapPut("/categories/{categoryId}", (string categoryId, UpdateCategoryRequest req, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Categories, c => c.Id == categoryId, "Category", (_, c) =>
             {
-                var shop = store.Shops.Values.FirstOrDefault(s => s.Categories.Any(c => c.Id == categoryId));
-                if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Category");
                 if (string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("Name is required");
-                var c = shop.Categories.First(x => x.Id == categoryId);
                 c.Name = req.Name.Trim(); c.SortOrder = req.SortOrder; c.IsActive = req.IsActive;
                 c.TargetMarginPercent = req.TargetMarginPercent > 0 ? req.TargetMarginPercent : null;
                 c.UpdatedAt = DateTime.UtcNow;
                 return Api.Ok(c);
-            }
-        });
+            }));
         api.MapPost("/sync/{shopId}/push", (string shopId, SyncPushRequest req, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
             var result = new SyncPushResult();
@@ -155,15 +150,8 @@ public static class CatalogRoutes
 
     private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
 
-    private static IResult WithProduct(HttpContext ctx, Store store, string productId, Func<ShopData, ProductDto, IResult> act)
-    {
-        lock (store.Gate)
-        {
-            var shop = store.Shops.Values.FirstOrDefault(s => s.Products.Any(p => p.Id == productId));
-            if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Product");
-            return act(shop, shop.Products.First(p => p.Id == productId));
-        }
-    }
+    private static IResult WithProduct(HttpContext ctx, string productId, Func<ShopData, ProductDto, IResult> act) =>
+        Api.WithItem(ctx, s => s.Products, p => p.Id == productId, "Product", act);
 
     private static string? Upsert<T>(List<T> list, SyncChangeDto change, Func<T, string> id, Action<T> own) where T : class
     {

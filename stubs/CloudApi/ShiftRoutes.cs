@@ -28,18 +28,18 @@ public static class ShiftRoutes
             s.Shifts.Add(shift);
             return Api.Ok(shift);
         }));
-        api.MapPost("/shifts/{shiftId}/staff", (string shiftId, AddStaffToShiftRequest req, HttpContext ctx, Store store) => WithShift(ctx, store, shiftId, (s, shift) =>
+        api.MapPost("/shifts/{shiftId}/staff", (string shiftId, AddStaffToShiftRequest req, HttpContext ctx) => WithShift(ctx, shiftId, (s, shift) =>
         {
             shift.Staff.RemoveAll(p => p.UserId == req.UserId);
             shift.Staff.Add(new ShiftStaffDto { UserId = req.UserId, FullName = req.FullName, Role = req.Role, RegisterNumber = req.RegisterNumber, IsClockedIn = true, ClockedInAt = DateTime.UtcNow });
             return Api.Ok(shift);
         }));
-        api.MapPost("/shifts/{shiftId}/staff/{userId}/clock-out", (string shiftId, string userId, HttpContext ctx, Store store) => WithShift(ctx, store, shiftId, (s, shift) =>
+        api.MapPost("/shifts/{shiftId}/staff/{userId}/clock-out", (string shiftId, string userId, HttpContext ctx) => WithShift(ctx, shiftId, (s, shift) =>
         {
             foreach (var p in shift.Staff.Where(p => p.UserId == userId && p.IsClockedIn)) { p.IsClockedIn = false; p.ClockedOutAt = DateTime.UtcNow; }
             return Api.Ok(shift);
         }));
-        api.MapPost("/shifts/{shiftId}/close", (string shiftId, CloseShiftRequest req, HttpContext ctx, Store store) => WithShift(ctx, store, shiftId, (s, shift) =>
+        api.MapPost("/shifts/{shiftId}/close", (string shiftId, CloseShiftRequest req, HttpContext ctx) => WithShift(ctx, shiftId, (s, shift) =>
         {
             if (shift.Status != "Open") return Api.Fail("That shift is already closed.");
             var now = DateTime.UtcNow;
@@ -73,7 +73,7 @@ public static class ShiftRoutes
             s.Drawers.Add(drawer);
             return Api.Ok(drawer);
         }));
-        api.MapPost("/cash-drawers/{drawerId}/close", (string drawerId, CloseDrawerRequest req, HttpContext ctx, Store store) => WithDrawer(ctx, store, drawerId, (s, drawer) =>
+        api.MapPost("/cash-drawers/{drawerId}/close", (string drawerId, CloseDrawerRequest req, HttpContext ctx) => WithDrawer(ctx, drawerId, (s, drawer) =>
         {
             if (drawer.Status != "Open") return Api.Fail("That drawer is already closed.");
             if (req.ClosingBalance < 0) return Api.Fail("The count can't be below zero.");
@@ -83,7 +83,7 @@ public static class ShiftRoutes
             drawer.Notes = req.Notes;
             return Api.Ok(drawer);
         }));
-        api.MapPost("/cash-drawers/{drawerId}/movements", (string drawerId, CashMovementRequest req, HttpContext ctx, Store store) => WithDrawer(ctx, store, drawerId, (s, drawer) =>
+        api.MapPost("/cash-drawers/{drawerId}/movements", (string drawerId, CashMovementRequest req, HttpContext ctx) => WithDrawer(ctx, drawerId, (s, drawer) =>
         {
             if (drawer.Status != "Open") return Api.Fail("That drawer is closed.");
             if (req.Amount <= 0) return Api.Fail("Enter an amount above zero.");
@@ -105,23 +105,9 @@ public static class ShiftRoutes
         return movement;
     }
 
-    private static IResult WithShift(HttpContext ctx, Store store, string shiftId, Func<ShopData, ShiftDto, IResult> act)
-    {
-        lock (store.Gate)
-        {
-            var shop = store.Shops.Values.FirstOrDefault(s => s.Shifts.Any(x => x.Id == shiftId));
-            if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Shift");
-            return act(shop, shop.Shifts.First(x => x.Id == shiftId));
-        }
-    }
+    private static IResult WithShift(HttpContext ctx, string shiftId, Func<ShopData, ShiftDto, IResult> act) =>
+        Api.WithItem(ctx, s => s.Shifts, x => x.Id == shiftId, "Shift", act);
 
-    private static IResult WithDrawer(HttpContext ctx, Store store, string drawerId, Func<ShopData, CashDrawerDto, IResult> act)
-    {
-        lock (store.Gate)
-        {
-            var shop = store.Shops.Values.FirstOrDefault(s => s.Drawers.Any(d => d.Id == drawerId));
-            if (shop is null || ctx.Shop(shop.Id) is null) return Api.NotFound("Drawer");
-            return act(shop, shop.Drawers.First(d => d.Id == drawerId));
-        }
-    }
+    private static IResult WithDrawer(HttpContext ctx, string drawerId, Func<ShopData, CashDrawerDto, IResult> act) =>
+        Api.WithItem(ctx, s => s.Drawers, d => d.Id == drawerId, "Drawer", act);
 }
