@@ -21,4 +21,11 @@ public static class LocalCache
             foreach (var row in rows) c.Insert(row, "OR IGNORE");
         });
     }
+
+    /// <summary>Queues a record changed on this device for the next sync pass.</summary>
+    public static async Task QueueAsync(SQLiteAsyncConnection db, string shopId, string entityType, string entityId, string operation, string payloadJson)
+    {
+        await db.CreateTableAsync<SyncQueueEntity>();
+        await db.InsertAsync(new SyncQueueEntity { ShopId = shopId, EntityType = entityType, EntityId = entityId, Operation = operation, PayloadJson = payloadJson });
+    }
 }

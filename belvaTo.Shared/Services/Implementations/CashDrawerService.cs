@@ -97,11 +97,7 @@ public sealed class CashDrawerService(ICashDrawerApi api, SQLiteAsyncConnection 
             Id = drawer.Id, ServerId = queueAs == "Create" ? null : drawer.Id, ShopId = drawer.ShopId, Json = json,
             UpdatedAt = DateTime.UtcNow, IsCloseSynced = closeSynced,
         });
-        if (queueAs is not null)
-        {
-            await db.CreateTableAsync<SyncQueueEntity>();
-            await db.InsertAsync(new SyncQueueEntity { ShopId = drawer.ShopId, EntityType = "CashDrawer", EntityId = drawer.Id, Operation = queueAs, PayloadJson = json });
-        }
+        if (queueAs is not null) await LocalCache.QueueAsync(db, drawer.ShopId, "CashDrawer", drawer.Id, queueAs, json);
         return drawer;
     }
 

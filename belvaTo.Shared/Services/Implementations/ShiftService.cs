@@ -98,11 +98,7 @@ public sealed class ShiftService(IShiftApi api, SQLiteAsyncConnection db, UserSe
         await db.CreateTableAsync<LocalShift>();
         var json = JsonSerializer.Serialize(shift, RefitDefaults.Json);
         await db.InsertOrReplaceAsync(new LocalShift { Id = shift.Id, ShopId = shift.ShopId, Json = json, UpdatedAt = DateTime.UtcNow });
-        if (queueAs is not null)
-        {
-            await db.CreateTableAsync<SyncQueueEntity>();
-            await db.InsertAsync(new SyncQueueEntity { ShopId = shift.ShopId, EntityType = "Shift", EntityId = shift.Id, Operation = queueAs, PayloadJson = json });
-        }
+        if (queueAs is not null) await LocalCache.QueueAsync(db, shift.ShopId, "Shift", shift.Id, queueAs, json);
         return shift;
     }
 }
