@@ -16,19 +16,7 @@ public static class CatalogRoutes
         api.MapPost("/products", (CreateProductRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
         {
             if (Refusal(s, req.Name, req.Price, req.CategoryId, req.Barcode, null) is { } refused) return refused;
-            var product = new ProductDto
-            {
-                Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, Name = req.Name.Trim(), Description = req.Description,
-                SKU = string.IsNullOrWhiteSpace(req.SKU) ? $"SKU-{s.Products.Count + 1:0000}" : req.SKU.Trim(), Barcode = req.Barcode,
-                CategoryId = NullIfEmpty(req.CategoryId), Price = req.Price, CostPrice = req.CostPrice, StockQuantity = req.InitialStock,
-                LowStockThreshold = req.ReorderThreshold, PrepStation = req.PrepStation, PrepTimeMinutes = req.PrepTimeMinutes,
-                TaxCategory = req.TaxCategory ?? "Standard", ImageUrl = req.ImageUrl, TargetMarginPercent = req.TargetMarginPercent,
-                Brand = req.Brand, PartNumber = req.PartNumber, AlternativePartNumbers = req.AlternativePartNumbers ?? [], OemNumbers = req.OemNumbers ?? [],
-                ExtraBarcodes = req.ExtraBarcodes ?? [], Fitments = req.Fitments ?? [], IsDiscontinued = req.IsDiscontinued, Location = req.Location,
-                ReorderLevel = req.ReorderLevel, ReorderQuantity = req.ReorderQuantity, UpdatedAt = DateTime.UtcNow,
-            };
-            s.Products.Add(product);
-            return Api.Ok(product);
+            return Api.Ok(AddProduct(s, req));
         }));
         api.MapPut("/products/{productId}", (string productId, UpdateProductRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>
         {
@@ -137,8 +125,26 @@ public static class CatalogRoutes
         catch (JsonException ex) { return "Unreadable change: " + ex.Message; }
     }
 
+    /// <summary>Adds the product a request describes to the shop; the request was checked first.</summary>
+    internal static ProductDto AddProduct(ShopData s, CreateProductRequest req)
+    {
+        var product = new ProductDto
+        {
+            Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, Name = req.Name.Trim(), Description = req.Description,
+            SKU = string.IsNullOrWhiteSpace(req.SKU) ? $"SKU-{s.Products.Count + 1:0000}" : req.SKU.Trim(), Barcode = req.Barcode,
+            CategoryId = NullIfEmpty(req.CategoryId), Price = req.Price, CostPrice = req.CostPrice, StockQuantity = req.InitialStock,
+            LowStockThreshold = req.ReorderThreshold, PrepStation = req.PrepStation, PrepTimeMinutes = req.PrepTimeMinutes,
+            TaxCategory = req.TaxCategory ?? "Standard", ImageUrl = req.ImageUrl, TargetMarginPercent = req.TargetMarginPercent,
+            Brand = req.Brand, PartNumber = req.PartNumber, AlternativePartNumbers = req.AlternativePartNumbers ?? [], OemNumbers = req.OemNumbers ?? [],
+            ExtraBarcodes = req.ExtraBarcodes ?? [], Fitments = req.Fitments ?? [], IsDiscontinued = req.IsDiscontinued, Location = req.Location,
+            ReorderLevel = req.ReorderLevel, ReorderQuantity = req.ReorderQuantity, UpdatedAt = DateTime.UtcNow,
+        };
+        s.Products.Add(product);
+        return product;
+    }
+
     /// <summary>Why a product can't be saved as given, or null.</summary>
-    private static IResult? Refusal(ShopData s, string name, decimal price, string? categoryId, string? barcode, string? productId)
+    internal static IResult? Refusal(ShopData s, string name, decimal price, string? categoryId, string? barcode, string? productId)
     {
         if (string.IsNullOrWhiteSpace(name)) return Api.Fail("Product name is required");
         if (price <= 0) return Api.Fail("Selling price is required");

@@ -35,6 +35,7 @@ namespace belvaTo.Stubs.CloudApi
             ShiftRoutes.Map(api);
             SpecialsRoutes.Map(api);
             RecipeRoutes.Map(api);
+            CatalogImportRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

@@ -66,6 +66,7 @@ public sealed class ShopData
     public List<SyncChangeDto> ChangeLog { get; } = [];
     public List<StoredSpecial> Specials { get; } = [];
     public List<StoredRecipe> Recipes { get; } = [];
+    public List<ImportJobDto> ImportJobs { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
@@ -109,6 +110,8 @@ public sealed class Store
                 },
             };
             foreach (var m in s.GetSection("Modules").GetChildren()) shop.Modules.Add(m.Value!);
+            foreach (var p in s.GetSection("Products").GetChildren())
+                if (p.Get<ProductDto>() is { } product) { product.Id = Guid.NewGuid().ToString("N"); product.ShopId = shop.Id; shop.Products.Add(product); }
             Shops[shop.Id] = shop;
             AddUser(s.GetSection("Owner"), shop.Id, "Owner");
             foreach (var staff in s.GetSection("Staff").GetChildren()) AddUser(staff, shop.Id, staff["Role"] ?? "Cashier");

@@ -52,6 +52,7 @@ public static class AdminServiceCollectionExtensions
         Api<IShopApi>();
         Api<ISpecialsApi>();
         Api<IRecipeApi>();
+        Api<ICatalogImportApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();

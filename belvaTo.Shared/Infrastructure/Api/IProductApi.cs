@@ -27,4 +27,12 @@ public interface IProductApi
 
     [Post("/api/products/price-review/apply")]
     Task<ApiResponse<PriceReviewResultDto>> ApplyPriceReviewAsync([Body] ApplyPriceReviewRequest request);
+
+    /// <summary>A scanned barcode: the shop's own product, or what the shops that sell it call and charge for it.</summary>
+    [Get("/api/products/lookup/{code}")]
+    Task<ApiResponse<BarcodeLookupDto>> LookupBarcodeAsync(string code, string shopId, CancellationToken ct = default);
+
+    /// <summary>Creates the scanned products; those the shop already sells are skipped.</summary>
+    [Post("/api/products/bulk-from-scan")]
+    Task<ApiResponse<BulkFromScanResultDto>> BulkFromScanAsync([Body] BulkFromScanRequest request);
 }

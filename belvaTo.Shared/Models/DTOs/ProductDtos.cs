@@ -103,3 +103,69 @@ public class PriceReviewResultDto
 {
     public int Updated { get; set; }
 }
+
+/// <summary>What the cloud knows of a scanned barcode: the shop's own product, or a name and price from the shops that sell it.</summary>
+public class BarcodeLookupDto
+{
+    public string Code { get; set; } = "";
+    public bool Found { get; set; }
+    public string? Name { get; set; }
+    public string? Emoji { get; set; }
+    public string? CategoryName { get; set; }
+    public decimal? SuggestedPrice { get; set; }
+    public decimal? PriceLow { get; set; }
+    public decimal? PriceHigh { get; set; }
+    /// <summary>Where the suggested price came from, e.g. "From 3 other shops".</summary>
+    public string? PriceBasis { get; set; }
+    public bool IsAiPrice { get; set; }
+    public string? ExistingProductId { get; set; }
+    public string? ExistingName { get; set; }
+    public decimal? ExistingPrice { get; set; }
+}
+
+/// <summary>One scanned product to create; a new category is named when no id is chosen.</summary>
+public record ScanBulkItemRequest(string Code, string Name, decimal Price, decimal? CostPrice, string? CategoryId, string? NewCategoryName,
+    int? Stock, string? Emoji);
+
+public record BulkFromScanRequest(string ShopId, List<ScanBulkItemRequest> Items);
+
+/// <summary>What became of one scanned product: "Created", "Skipped" (the shop already sells it) or "Failed".</summary>
+public class ScanBulkItemResultDto
+{
+    public string Code { get; set; } = "";
+    public string Status { get; set; } = "";
+    public string? ProductId { get; set; }
+    public string Name { get; set; } = "";
+    public string? Error { get; set; }
+}
+
+public class BulkFromScanResultDto
+{
+    public int Created { get; set; }
+    public int Skipped { get; set; }
+    public int Failed { get; set; }
+    public List<ScanBulkItemResultDto> Items { get; set; } = [];
+}
+
+/// <summary>A catalogue import from a CSV or Excel file: "Queued", "Running", "Completed" or "Failed".</summary>
+public class ImportJobDto
+{
+    public string Id { get; set; } = "";
+    public string Status { get; set; } = "";
+    public int TotalRows { get; set; }
+    public int ProcessedRows { get; set; }
+    public int SuccessCount { get; set; }
+    public int UpdatedCount { get; set; }
+    public int SkippedCount { get; set; }
+    public int FailedCount { get; set; }
+    public string? ErrorMessage { get; set; }
+    public List<ImportRowResultDto>? Results { get; set; }
+}
+
+public class ImportRowResultDto
+{
+    public int RowNumber { get; set; }
+    public string? ProductName { get; set; }
+    public bool IsFailed { get; set; }
+    public string Message { get; set; } = "";
+}

@@ -1,8 +1,11 @@
 using belvaTo.Admin.Shared.Features.Categories.Dialogs;
+using belvaTo.Admin.Shared.Features.Products;
 using belvaTo.Admin.Shared.Features.Products.Dialogs;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using AdminRoot = belvaTo.Admin.Mobile.Components.App;
@@ -156,5 +159,84 @@ public sealed class ProductTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("1 price updated", cut.Markup), Wait);
         using var check = app.Services.CreateScope();
         Assert.Equal(32.86m, (await check.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1")).Single(p => p.Id == product.Id).Price);
+    }
+
+    [Fact]
+    public async Task Scanned_codes_are_looked_up_and_the_ready_ones_added_in_one_go()
+    {
+        var app = await SignedInAsync();
+        await app.Services.GetRequiredService<IStorageService>().RemoveAsync(ScanToAddList.StorageKey("shop-1"));
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, "/admin/products/scan");
+        void Scan(string code)
+        {
+            cut.WaitForAssertion(() => Field(cut, "Scan or type a barcode").Input(code), Wait);
+            cut.WaitForAssertion(() => Field(cut, "Scan or type a barcode").KeyDown(new KeyboardEventArgs { Key = "Enter" }), Wait);
+        }
+
+        Scan("ab");
+        cut.WaitForAssertion(() => Assert.Contains("That doesn't look like a barcode.", cut.Markup), Wait);
+        // Another shop on the platform sells this one; nobody does the second.
+        Scan("5449000000286");
+        Scan("6009555000011");
+        cut.WaitForAssertion(() => Assert.Contains("Not found", cut.Markup), Wait);
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".ix-scan-card input"), i => i.GetAttribute("value") == "Coca-Cola 2L"), Wait);
+        Assert.Contains("· from 1 other shop", cut.Markup);
+        Assert.Contains("1 need a name or price", cut.Markup);
+
+        var unknown = cut.FindAll(".ix-scan-card").Single(c => c.TextContent.Contains("6009555000011"));
+        unknown.QuerySelector("input")!.Change("Amasi 2L");
+        cut.WaitForAssertion(() =>
+        {
+            var card = cut.FindAll(".ix-scan-card").Single(c => c.TextContent.Contains("6009555000011"));
+            cut.Find("#" + card.QuerySelectorAll("label").First(l => l.TextContent.Trim() == "Selling price").GetAttribute("for")).Change("32");
+        }, Wait);
+        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Add 2 products")).Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Added 2 products", cut.Markup), Wait);
+
+        using var scope = app.Services.CreateScope();
+        var products = await scope.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1");
+        Assert.Equal(27.99m, products.Single(p => p.Barcode == "5449000000286").Price);
+        Assert.Equal(32m, products.Single(p => p.Barcode == "6009555000011").Price);
+    }
+
+    [Fact]
+    public void A_lookup_keeps_what_was_typed_and_only_named_priced_cards_are_ready()
+    {
+        var list = new ScanToAddList();
+        var (item, _) = list.Add(" 6001 ");
+        Assert.Null(list.Add("60 01").Item);
+        Assert.False(list.Add("6001").IsNew);
+        Assert.Equal(2, item!.Stock);
+        item.Name = "My name";
+        item.NameEdited = true;
+
+        list.ApplyLookup(item.Key, new BarcodeLookupDto { Found = true, Name = "Their name", SuggestedPrice = 9m, CategoryName = "Drinks" }, [("c1", "drinks")]);
+        Assert.Equal(("My name", 9m, "c1"), (item.Name, item.Price, item.CategoryId));
+        var (owned, _) = list.Add("7001");
+        list.ApplyLookup(owned!.Key, new BarcodeLookupDto { Found = true, Name = "Sold here", SuggestedPrice = 5m, ExistingProductId = "p1" }, []);
+        Assert.Equal(["6001"], list.ToRequest().Select(r => r.Code));
+    }
+
+    [Fact]
+    public async Task A_bulk_import_creates_updates_and_names_the_rows_that_failed()
+    {
+        var app = await SignedInAsync();
+        var sku = (await MakeAsync(app, "Sugar 2kg", 3, 0)).SKU;
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = Open(ctx, "/");
+        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
+        await cut.InvokeAsync(() => dialogs.ShowAsync<BulkImportDialog>("Import products", new DialogParameters<BulkImportDialog> { { x => x.ShopId, "shop-1" } }));
+
+        var csv = $"Name,Price,SKU,Category,Stock\n\"Samp, 1kg\",21.5,,Grains,6\n{"Sugar 2kg"},44,{sku},,\nNo price,,,,\n";
+        cut.WaitForAssertion(() => cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(csv, "products.csv")), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Import products.csv")).Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Import complete", cut.Markup), Wait);
+        Assert.Contains("Row 4 (No price): Price must be a number above zero.", cut.Find(".mud-dialog").TextContent);
+
+        using var check = app.Services.CreateScope();
+        var products = await check.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1");
+        Assert.Equal(6, products.Single(p => p.Name == "Samp, 1kg").StockQuantity);
+        Assert.Equal(44m, products.Single(p => p.SKU == sku).Price);
     }
 }

@@ -134,6 +134,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<PairingInbox>();
             builder.Services.AddSingleton<IFileSaver, MauiFileSaver>();
             builder.Services.AddSingleton<ILocationProvider, MauiLocationProvider>();
+            builder.Services.AddSingleton<belvaTo.Shared.Scanning.IBarcodeScanner, belvaTo.Shared.Scanning.NoBarcodeScanner>();
             builder.Services.AddScoped<IOfflineAnalyticsService, OfflineAnalyticsService>();
             // BLE discovery: placeholder stub until a platform backend exists.
             builder.Services.AddSingleton<belvaTo.Shared.Services.Ble.IBleDiscoveryService, Infrastructure.Ble.BleDiscoveryStub>();
