@@ -1,6 +1,23 @@
+using belvaTo.Shared.Models.DTOs;
+using Refit;
+
 namespace belvaTo.Shared.Infrastructure.Api;
 
 /// <summary>Receipts of sales: view, send, print.</summary>
 public interface IReceiptApi
 {
+    /// <summary>Sends the sale's receipt by "email" or "whatsapp" and records it against the sale.</summary>
+    [Post("/api/transactions/{transactionId}/receipt/send")]
+    Task<ApiResponse<DeliveryResultDto>> SendSaleReceiptAsync(string transactionId, [Body] SendDocumentRequest request);
+
+    /// <summary>Emails a slip (an invoice or quote) that isn't a sale.</summary>
+    [Post("/api/receipts/slip/email")]
+    Task<ApiResponse<DeliveryResultDto>> SlipEmailAsync([Body] SlipEmailRequest request);
+
+    [Post("/api/receipts/slip/whatsapp")]
+    Task<ApiResponse<DeliveryResultDto>> SlipWhatsAppAsync([Body] SlipWhatsAppRequest request);
+
+    /// <summary>Whether the shop's own WhatsApp number is connected.</summary>
+    [Get("/api/shops/{shopId}/whatsapp/status")]
+    Task<ApiResponse<WhatsAppStatusDto>> WhatsAppStatusAsync(string shopId);
 }

@@ -8,4 +8,8 @@ public interface ITransactionApi
     [Get("/api/shops/{shopId}/transactions")]
     Task<ApiResponse<PagedResult<TransactionDto>>> GetByShopAsync(string shopId, DateTime? from = null, DateTime? to = null,
         string? status = null, string? paymentMethod = null, int page = 1, int pageSize = 50);
+
+    /// <summary>Records a sale; refused when its payments do not cover the total or its prices are not the shop's.</summary>
+    [Post("/api/transactions")]
+    Task<ApiResponse<TransactionDto>> ProcessAsync([Body] ProcessTransactionRequest request);
 }

@@ -19,6 +19,9 @@ public class CartItem
     public decimal? OriginalPrice { get; set; }
     /// <summary>Who approved a changed price.</summary>
     public string? PriceApproval { get; set; }
+    /// <summary>The special that gives the line its price, and the price without it.</summary>
+    public string? SpecialName { get; set; }
+    public decimal? NormalPrice { get; set; }
     public decimal LineTotal => UnitPrice * Quantity - DiscountAmount;
 }
 
@@ -26,9 +29,19 @@ public class CartItem
 /// The sale being rung up at the till: its lines, customer and totals. Prices include tax, so
 /// the tax is the part of each line's total that the line's rate makes up.
 /// </summary>
-public sealed class CartState
+public sealed class CartState(belvaTo.Shared.Specials.SpecialPriceService? specials = null)
 {
     private readonly List<CartItem> _items = [];
+
+    /// <summary>The specials that price what is added.</summary>
+    public belvaTo.Shared.Specials.SpecialPriceService Specials { get; } = specials ?? new();
+    /// <summary>The attached customer's points and tier as they were when picked.</summary>
+    public int? CustomerPoints { get; private set; }
+    public string? CustomerTier { get; private set; }
+    /// <summary>The manager approval for the cart's discounts.</summary>
+    public SaleApproval? DiscountApproval { get; set; }
+    /// <summary>The quote being rung up, when the sale comes from one.</summary>
+    public string? QuoteId { get; set; }
 
     public IReadOnlyList<CartItem> Items => _items;
     public string? CustomerId { get; private set; }
@@ -60,13 +73,14 @@ public sealed class CartState
     /// <summary>Adds the product, or more of it to its line at the same price.</summary>
     public void AddProduct(ProductDto product, decimal quantity = 1)
     {
-        var line = _items.FirstOrDefault(i => i.ProductId == product.Id && i.UnitPrice == product.Price);
+        var quote = Specials.For(product);
+        var line = _items.FirstOrDefault(i => i.ProductId == product.Id && i.UnitPrice == quote.Price);
         if (line is null)
             _items.Add(new CartItem
             {
                 ProductId = product.Id, ProductName = product.Name, SKU = product.SKU, ImageUrl = product.ImageUrl,
-                UnitPrice = product.Price, Quantity = quantity,
-                TaxRate = PosLocale.Current.TaxRegistered ? PosLocale.Current.TaxRate : 0,
+                UnitPrice = quote.Price, Quantity = quantity, SpecialName = quote.SpecialName, NormalPrice = quote.OnSpecial ? quote.NormalPrice : null,
+                TaxRate = PosLocale.Current.TaxRegistered ? PosLocale.Current.TaxRate : 0, TaxCategory = product.TaxCategory,
             });
         else line.Quantity += quantity;
         OnChange?.Invoke();
@@ -81,11 +95,45 @@ public sealed class CartState
         OnChange?.Invoke();
     }
 
-    public void SetCustomer(string? id, string? name)
+    public void SetCustomer(string? id, string? name, int? points = null, string? tier = null)
     {
         CustomerId = id;
         CustomerName = name;
+        CustomerPoints = points;
+        CustomerTier = tier;
         OnChange?.Invoke();
+    }
+
+    /// <summary>Sets a line's quantity; zero or less takes the line off.</summary>
+    public void SetQuantity(string productId, decimal quantity)
+    {
+        var line = _items.FirstOrDefault(i => i.ProductId == productId);
+        if (line is null) return;
+        if (quantity <= 0) _items.Remove(line);
+        else line.Quantity = quantity;
+        OnChange?.Invoke();
+    }
+
+    /// <summary>Prices the lines again from fresh products (unless a manager set the price); true when a price moved.</summary>
+    public bool Reprice(IEnumerable<ProductDto> fresh)
+    {
+        var changed = false;
+        foreach (var product in fresh)
+            foreach (var line in _items.Where(i => i.ProductId == product.Id && i.OriginalPrice is null))
+            {
+                var quote = Specials.For(product);
+                if (line.UnitPrice == quote.Price) continue;
+                line.UnitPrice = quote.Price;
+                line.SpecialName = quote.SpecialName;
+                line.NormalPrice = quote.OnSpecial ? quote.NormalPrice : null;
+                changed = true;
+            }
+        if (changed)
+        {
+            PriceNotice?.Invoke("Prices were updated.");
+            OnChange?.Invoke();
+        }
+        return changed;
     }
 
     /// <summary>Sets (or, with null, clears) the day the sales being entered belong to.</summary>
@@ -101,7 +149,9 @@ public sealed class CartState
     public void Clear()
     {
         _items.Clear();
-        CustomerId = CustomerName = null;
+        CustomerId = CustomerName = CustomerTier = QuoteId = null;
+        CustomerPoints = null;
+        DiscountApproval = null;
         if (!PaperSaleDateKept) PaperSaleDate = null;
         OnChange?.Invoke();
     }

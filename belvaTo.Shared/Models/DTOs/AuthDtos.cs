@@ -44,6 +44,22 @@ public class ShopLocaleDto
     public decimal TaxRate { get; set; }
     /// <summary>Whether the shop gives customers credit (sales on account).</summary>
     public bool CreditEnabled { get; set; }
+    /// <summary>Whether customers keep stored value (a wallet) at the shop.</summary>
+    public bool WalletEnabled { get; set; }
+    /// <summary>The symbol goes after the amount (e.g. "100 kr").</summary>
+    public bool SymbolAfter { get; set; }
+    /// <summary>The shop's loyalty programme; null when it has none.</summary>
+    public belvaTo.Shared.Loyalty.LoyaltyLocaleDto? Loyalty { get; set; }
+    /// <summary>The ways the shop takes money, as it set them; empty for the defaults.</summary>
+    public List<PaymentMethodDto> PaymentMethods { get; set; } = [];
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyList<PaymentMethodDto> PaymentMethodsOrDefault => PaymentMethods.Count > 0 ? PaymentMethods :
+    [
+        new("cash", "Cash", "Cash", false, null),
+        new("card", "Card", "Card", false, null),
+        new("account", "On account", "OnAccount", false, null),
+    ];
 
     /// <summary>The currency's notes and coins, largest first, for counting a drawer.</summary>
     [System.Text.Json.Serialization.JsonIgnore]

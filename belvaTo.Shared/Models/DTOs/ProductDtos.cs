@@ -42,6 +42,10 @@ public class ProductDto
     public List<string> ExtraBarcodes { get; set; } = [];
     public List<VehicleFitmentDto> Fitments { get; set; } = [];
     public DateTime UpdatedAt { get; set; }
+    /// <summary>Whether the shop counts this product's stock (services and made-to-order items aren't).</summary>
+    public bool TrackInventory { get; set; } = true;
+    public bool IsOutOfStock => TrackInventory && StockQuantity <= 0;
+    public bool IsLowStock => TrackInventory && StockQuantity > 0 && StockQuantity <= LowStockThreshold;
 }
 
 public class ProductTaxDto

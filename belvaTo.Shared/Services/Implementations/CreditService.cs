@@ -1,7 +1,26 @@
+using belvaTo.Shared.Infrastructure;
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 
 namespace belvaTo.Shared.Services.Implementations;
 
-public sealed class CreditService : ICreditService
+public sealed class CreditService(ICreditApi api) : ICreditService
 {
+    public Task<CreditResult<CreditSummaryDto>> GetSummaryAsync(string shopId, string customerId) => Call(() => api.GetSummaryAsync(shopId, customerId));
+
+    public Task<CreditResult<WalletViewDto>> GetWalletAsync(string shopId, string customerId) => Call(() => api.GetWalletAsync(shopId, customerId));
+
+    public Task<CreditResult<CreditSummaryDto>> GiveCreditAtTillAsync(string shopId, string customerId, string? managerPin) =>
+        Call(() => api.GiveCreditAsync(shopId, customerId, new GiveCreditRequest(managerPin)));
+
+    private static async Task<CreditResult<T>> Call<T>(Func<Task<ApiResponse<T>>> call)
+    {
+        try
+        {
+            var res = await call();
+            return res.Success ? new(res.Data, null) : new(default, res.Message);
+        }
+        catch (Exception ex) { return new(default, ex.ToUserMessage()); }
+    }
 }

@@ -22,6 +22,26 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
 
     public async Task<List<ProductDto>> GetAllAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
 
+    public async Task<ProductDto?> GetByIdAsync(string productId)
+    {
+        await db.CreateTableAsync<LocalProduct>();
+        return await db.FindAsync<LocalProduct>(productId) is { } p
+            ? new ProductDto
+            {
+                Id = p.Id, ShopId = p.ShopId, Name = p.Name, SKU = p.SKU ?? "", Barcode = p.Barcode, CategoryId = p.CategoryId, Price = p.Price,
+                CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = (int)p.ReorderLevel, IsActive = p.IsActive, ImageUrl = p.ImageUrl,
+                UpdatedAt = p.UpdatedAt,
+            }
+            : null;
+    }
+
+    public async Task RefreshFromCloudAsync(IEnumerable<string> productIds)
+    {
+        await db.CreateTableAsync<LocalProduct>();
+        foreach (var id in productIds)
+            if (await db.FindAsync<LocalProduct>(id) is { } cached) { await SyncCacheAsync(cached.ShopId); return; }
+    }
+
     public async Task<List<ProductDto>> GetLowStockAsync(string shopId) => (await api.GetLowStockAsync(shopId)).Data ?? [];
 
     public async Task<ProductDto?> CreateAsync(CreateProductRequest request) => (await api.CreateAsync(request)).Data;

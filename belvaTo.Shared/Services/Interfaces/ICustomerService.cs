@@ -1,6 +1,15 @@
+using belvaTo.Shared.Models.DTOs;
+
 namespace belvaTo.Shared.Services.Interfaces;
 
 /// <summary>The shop's customers.</summary>
 public interface ICustomerService
 {
+    /// <summary>The customers this device has kept, for offline search.</summary>
+    Task<List<CustomerDto>> GetCachedAsync(string shopId);
+    Task<CustomerDto?> SearchByEmailAsync(string email, string shopId);
+    Task<CustomerDto?> SearchByPhoneAsync(string phone, string shopId);
+    Task<List<CustomerDto>> SearchByNameAsync(string name, string shopId);
+    Task<CustomerDto?> GetByIdAsync(string customerId);
+    Task<CustomerDto?> CreateAsync(CreateCustomerRequest request);
 }

@@ -9,6 +9,12 @@ public interface IProductService
 
     Task<List<ProductDto>> GetAllAsync(string shopId);
 
+    /// <summary>The product as this device keeps it, or null.</summary>
+    Task<ProductDto?> GetByIdAsync(string productId);
+
+    /// <summary>Refreshes the cached shop that holds these products from the cloud.</summary>
+    Task RefreshFromCloudAsync(IEnumerable<string> productIds);
+
     /// <summary>Active products at or below their low-stock line.</summary>
     Task<List<ProductDto>> GetLowStockAsync(string shopId);
 

@@ -235,7 +235,7 @@ public class PosDiscountModal : ComponentBase
         }
         // The approval is recorded only after every line has its discount, pairing the manager and
         // PIN with the discount now on the cart.
-        Cart.DiscountApproval = belvaTo.Shared.Models.DTOs.SaleApproval.From(auth.Manager, auth.Pin);
+        Cart.DiscountApproval = belvaTo.Shared.Models.DTOs.SaleApproval.From(auth.Manager, auth.EnteredPin);
         Ui.Success("Discount " + Money.F(Cart.DiscountAmount) + " applied • " + auth.Manager.ManagerName);
         await OnClose.InvokeAsync();
     }

@@ -511,7 +511,7 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
             var auth = await Ui.RequestManagerAuthAsync("Give credit",
                 $"{_credit.CustomerName}: buy on account up to {Money.F(_credit.CreditLimit, 2)}, {_credit.TermsText} terms");
             if (auth == null) return;
-            pin = auth.Pin;
+            pin = auth.EnteredPin;
         }
 
         _givingCredit = true;
@@ -1032,6 +1032,68 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
     }
 
     private Task NewSale() => OnClose.InvokeAsync();
+
+    /// <summary>
+    /// Records the sale: saved on the till at once and sent to the cloud (offline it waits in the
+    /// sync queue). A refusal leaves the cart as it was, with the reason shown.
+    /// </summary>
+    private async Task Complete()
+    {
+        if (_processing || _done || !CanComplete || Cart.IsEmpty || string.IsNullOrEmpty(Session.ShopId)) return;
+        _processing = true;
+        _error = null;
+        StateHasChanged();
+        try
+        {
+            var amount = IsCash ? Tendered : Due;
+            var reference = string.IsNullOrWhiteSpace(_reference) ? null : _reference.Trim();
+            var request = new ProcessTransactionRequest(Session.ShopId, Session.UserId ?? "", Session.ActiveShiftId, Session.ActiveDrawerId,
+                Cart.Items.Select(i => new TransactionItemRequest(i.ProductId, i.Quantity, i.UnitPrice, i.DiscountAmount, i.ProductName, i.SKU,
+                    i.OriginalPrice, i.PriceApproval, i.TaxCategory, i.SpecialName, i.NormalPrice)).ToList(),
+                Payments(amount, reference), Cart.CustomerId, Cart.DiscountAmount, Session.FullName, Cart.DiscountApproval,
+                Cart.PaperSaleDate, Cart.PaperSaleApproval, Cart.QuoteId);
+            var result = await Tx.ProcessLocalFirstAsync(request);
+            if (result.Error is { } refused)
+            {
+                _error = await ExplainRefusalAsync(refused) ?? refused;
+                return;
+            }
+
+            var tx = result.Transaction;
+            tx.CustomerName ??= Cart.CustomerName;
+            // Change is what cash handed back: over Due on its own, or over what was left in a split.
+            _change = _split != null ? _split.Parts.Sum(p => p.Change) : IsCash ? Math.Max(0, Tendered - Due) : 0;
+            tx.ChangeAmount = _change;
+            _txNumber = tx.TransactionNumber;
+            _txSynced = result.Synced;
+            _printTx = tx;
+            Broadcaster.SetLastTransactionId(tx.Id);
+
+            if (Lp is { } lp && !string.IsNullOrEmpty(Cart.CustomerId))
+            {
+                var earned = (int)Math.Floor((Cart.Total - PointsPay) * lp.PointsPerRand);
+                var redeemed = (int)Math.Ceiling(PointsPay * lp.PointsPerRandRedemption);
+                _loyaltyResult = new LoyaltyResult(FirstName, earned, redeemed, _ptsLive ? _ptsBalance - redeemed + earned : null);
+            }
+            if (IsAccount && !LegacyAccount && AcctNewCredit > 0 && _credit is { } credit)
+                _accountResult = new AccountResult(credit.CustomerName, tx.TransactionNumber, credit.NextDueDate ?? DateTime.Today.AddDays(30),
+                    AcctBalanceAfter, Math.Max(0, credit.CreditLimit - AcctBalanceAfter));
+
+            _done = true;
+            Cart.Clear();
+            _ = RefreshLiveAsync();
+            await OnCompleted.InvokeAsync();
+        }
+        catch (Exception ex)
+        {
+            _error = UserMessages.ToUserMessage(ex);
+        }
+        finally
+        {
+            _processing = false;
+            StateHasChanged();
+        }
+    }
 
     private Task OnEnter()
     {

@@ -12,6 +12,8 @@ public interface IStockAlerts
 {
     event Action<StockAlert>? Alert;
     void Start();
+    /// <summary>Whether the product's stock fell, on another till, within the last few minutes.</summary>
+    bool SoldElsewhereRecently(string productId);
 }
 
 /// <summary>
@@ -22,6 +24,9 @@ public sealed class StockAlerts(SQLiteAsyncConnection db, UserSession session) :
 {
     private static readonly TimeSpan Every = TimeSpan.FromMinutes(3);
     private readonly Dictionary<string, bool> _told = [];
+    /// <summary>Each product's stock at the last check, and when a check last found it lower.</summary>
+    private readonly Dictionary<string, decimal> _seen = [];
+    private readonly Dictionary<string, DateTime> _fell = [];
     private Timer? _timer;
 
     public event Action<StockAlert>? Alert;
@@ -35,6 +40,11 @@ public sealed class StockAlerts(SQLiteAsyncConnection db, UserSession session) :
         try
         {
             var shopId = session.ShopId;
+            foreach (var p in await db.Table<LocalProduct>().Where(p => p.ShopId == shopId).ToListAsync())
+            {
+                if (_seen.TryGetValue(p.Id, out var before) && p.StockQuantity < before) _fell[p.Id] = DateTime.UtcNow;
+                _seen[p.Id] = p.StockQuantity;
+            }
             var low = await db.Table<LocalProduct>()
                 .Where(p => p.ShopId == shopId && p.IsActive && p.StockQuantity <= p.ReorderLevel).ToListAsync();
             foreach (var p in low)
@@ -48,4 +58,6 @@ public sealed class StockAlerts(SQLiteAsyncConnection db, UserSession session) :
         }
         catch (SQLiteException) { /* the table comes with the start-up task */ }
     }
+
+    public bool SoldElsewhereRecently(string productId) => _fell.TryGetValue(productId, out var at) && DateTime.UtcNow - at < Every;
 }
