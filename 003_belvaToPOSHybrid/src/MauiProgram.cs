@@ -247,6 +247,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<ShopLocaleRefresher>();
             builder.Services.AddScoped<ManagerAuthService>();
             builder.Services.AddScoped<HeldCartService>();
+            builder.Services.AddScoped<ICreditBalanceSync, CreditBalanceSync>();
             builder.Services.AddScoped<CreditOfflineCache>();
             builder.Services.AddSingleton<IReceiptPrinterPort, NoReceiptPrinterPort>();
             builder.Services.AddSingleton<ReceiptPrinting>();

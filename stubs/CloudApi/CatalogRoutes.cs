@@ -112,6 +112,8 @@ public static class CatalogRoutes
                 case "Recipe": return Upsert(shop.Recipes, change, r => r.Id, r => r.ShopId = shop.Id);
                 case "Shift": return Upsert(shop.Shifts, change, x => x.Id, x => x.ShopId = shop.Id);
                 case "CashDrawer": return Upsert(shop.Drawers, change, d => d.Id, d => d.ShopId = shop.Id);
+                case "Transaction":
+                    return SalesRoutes.Record(shop, JsonSerializer.Deserialize<ProcessTransactionRequest>(change.PayloadJson, RefitDefaults.Json)!);
                 case "CashMovement":
                     var movement = JsonSerializer.Deserialize<CashMovementRequest>(change.PayloadJson, RefitDefaults.Json)!;
                     if (shop.Drawers.FirstOrDefault(d => d.Id == movement.DrawerId) is not { } drawer) return "That drawer is not known here.";

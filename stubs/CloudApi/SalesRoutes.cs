@@ -8,6 +8,8 @@ public static class SalesRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
+        api.MapPost("/transactions", (ProcessTransactionRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
+            Record(s, req) is { } refused ? Api.Fail(refused) : Api.Ok(s.Transactions.First(t => t.Id == req.Id))));
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
             int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
@@ -68,5 +70,53 @@ public static class SalesRoutes
             DailyRevenue = now.GroupBy(t => t.TransactionDate.ToLocalTime().Date)
                 .Select(g => new DailyRevenueDto { Date = g.Key, Revenue = g.Sum(t => t.TotalAmount - t.RefundedAmount) }).OrderBy(d => d.Date).ToList(),
         };
+    }
+
+    /// <summary>
+    /// Records a sale at the shop's own prices (specials and manager-approved prices aside): takes its stock, and its cash
+    /// into the drawer. The answer is why it was refused, or null; a sale already recorded (sent twice) is left as it is.
+    /// </summary>
+    public static string? Record(ShopData s, ProcessTransactionRequest req)
+    {
+        if (s.Transactions.Any(t => t.Id == req.Id)) return null;
+        if (req.Items.Count == 0) return "A sale needs at least one item.";
+        var items = new List<TransactionItemDto>();
+        foreach (var i in req.Items)
+        {
+            if (s.Products.FirstOrDefault(p => p.Id == i.ProductId) is not { } product) return $"{i.ProductName} is not one of the shop's products.";
+            if (i.Quantity <= 0) return $"Price mismatch: {product.Name} needs a quantity above zero.";
+            if (i.UnitPrice != product.Price && i.OriginalPrice is null && i.SpecialName is null)
+                return $"Price mismatch: {product.Name} is {product.Price:0.00}, not {i.UnitPrice:0.00}.";
+            items.Add(new TransactionItemDto
+            {
+                Id = Guid.NewGuid().ToString("N"), ProductId = product.Id, ProductName = product.Name, Quantity = i.Quantity,
+                UnitPrice = i.UnitPrice, LineTotal = i.UnitPrice * i.Quantity - i.DiscountAmount,
+            });
+        }
+        var total = items.Sum(i => i.LineTotal);
+        var paid = req.Payments.Sum(p => p.Amount);
+        if (req.Payments.Any(p => p.Amount < 0) || paid < total) return $"The payments ({paid:0.00}) do not cover the total ({total:0.00}).";
+        var cashChange = Math.Min(paid - total, req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount));
+        foreach (var i in req.Items)
+            s.Products.First(p => p.Id == i.ProductId).StockQuantity -= i.Quantity;
+        var rate = s.Locale.TaxRegistered ? s.Locale.TaxRate : 0;
+        var tx = new TransactionDto
+        {
+            Id = req.Id, ShopId = s.Id, TransactionNumber = req.TransactionNumber ?? $"T{s.Transactions.Count + 1:00000}",
+            TransactionDate = req.PaperSaleDate ?? req.TransactionDate, CustomerId = req.CustomerId, CashierId = req.UserId, CashierName = req.CashierName,
+            CustomerName = s.Customers.FirstOrDefault(c => c.Id == req.CustomerId) is { } c ? $"{c.FirstName} {c.LastName}".Trim() : null,
+            PaymentMethod = req.Payments.Count == 1 ? req.Payments[0].PaymentMethod : "Split", Status = "Completed", IsSynced = true,
+            Payments = req.Payments.Select(p => new PaymentDto { Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference }).ToList(),
+            ChangeAmount = Math.Max(0, cashChange), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = req.Items.Sum(i => i.DiscountAmount),
+            TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
+        };
+        s.Transactions.Add(tx);
+        if (s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
+        {
+            drawer.ExpectedBalance += req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount) - tx.ChangeAmount;
+            drawer.TotalSales += total;
+            drawer.TotalTransactions++;
+        }
+        return null;
     }
 }
