@@ -36,6 +36,12 @@ namespace belvaTo.Stubs.CloudApi
             SpecialsRoutes.Map(api);
             RecipeRoutes.Map(api);
             CatalogImportRoutes.Map(api);
+            CustomerRoutes.Map(api);
+            CreditRoutes.Map(api);
+            QrPaymentRoutes.Map(api);
+            MobileMoneyRoutes.Map(api);
+            CardMachineRoutes.Map(api);
+            ReceiptRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

@@ -46,6 +46,13 @@ public sealed class ShopData
     public List<GoodsReceivedNoteDto> Grns { get; } = [];
     public List<FinancialEventDto> FinancialEvents { get; } = [];
     public List<CreditSummaryDto> Credit { get; } = [];
+    public List<CustomerDto> Customers { get; } = [];
+    /// <summary>Each customer's stored value, by customer id.</summary>
+    public Dictionary<string, decimal> Wallets { get; } = [];
+    public List<Delivery> Deliveries { get; } = [];
+    public List<QrPaymentSessionDto> QrSessions { get; } = [];
+    public List<StoredMoMo> MoMoSessions { get; } = [];
+    public List<StoredCardPayment> CardPayments { get; } = [];
     public List<LeaveRequestDto> Leave { get; } = [];
     public List<LoanDto> Loans { get; } = [];
     public List<PayRunDto> PayRuns { get; } = [];
