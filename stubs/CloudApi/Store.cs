@@ -74,7 +74,6 @@ public sealed class ShopData
     public List<StoredSpecial> Specials { get; } = [];
     public List<StoredRecipe> Recipes { get; } = [];
     public List<ImportJobDto> ImportJobs { get; } = [];
-    public List<CustomerDto> Customers { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
