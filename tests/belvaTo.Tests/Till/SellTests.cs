@@ -1,0 +1,90 @@
+using belvaTo.Shared.Infrastructure.State;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using TillRoot = belvaTo.POS.Hybrid.Components.App;
+
+namespace belvaTo.Tests.Till;
+
+/// <summary>The till's sell page and payment against the stand-in: cash with change, a short tender, a split bill.</summary>
+[Collection("cloud")]
+public sealed class SellTests(CloudFixture cloud)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    /// <summary>The cashier signed in with a drawer open, two fresh products in the shop, and the sell page open.</summary>
+    private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<TillRoot> Cut, CashDrawerDto Drawer)> SellingAsync(string register)
+    {
+        var app = await cloud.TillSignedOutAsync();
+        var session = app.Services.GetRequiredService<UserSession>();
+        CashDrawerDto drawer;
+        using (var scope = app.Services.CreateScope())
+        {
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("sipho", "cashier-pass")).Success);
+            drawer = (await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().OpenAsync(
+                new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, register, null, 100m, null, [], 100m))).Drawer!;
+            var products = scope.ServiceProvider.GetRequiredService<IProductService>();
+            await products.CreateAsync(new CreateProductRequest("shop-1", $"Bread {register}", "", 18.5m, 12m, "", null, null, 20));
+            await products.CreateAsync(new CreateProductRequest("shop-1", $"Milk {register}", "", 21m, 15m, "", null, null, 20));
+        }
+        app.Services.GetRequiredService<CartState>().ClearAll();
+        var ctx = CloudFixture.Blazor(app);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/pos");
+        return (app, ctx, ctx.Render<TillRoot>(), drawer);
+    }
+
+    private static void Click(IRenderedComponent<TillRoot> cut, string selector, Func<AngleSharp.Dom.IElement, bool>? which = null) =>
+        cut.WaitForAssertion(() => cut.FindAll(selector).First(which ?? (_ => true)).Click(), Wait);
+
+    private static Func<AngleSharp.Dom.IElement, bool> Text(string text) => e => e.TextContent.Trim().StartsWith(text);
+
+    [Fact]
+    public async Task A_cash_sale_refuses_a_short_tender_and_gives_change_on_enough()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-11");
+        await using var _ = ctx;
+        Click(cut, "[aria-label^='Add Bread REG-11']");
+        Click(cut, "[aria-label^='Add Bread REG-11']");
+        Click(cut, "[aria-label^='Add Milk REG-11']");
+        cut.WaitForAssertion(() => Assert.Contains("Pay R58.00", cut.Markup), Wait);
+        Click(cut, "button", Text("Pay R58.00"));
+
+        foreach (var key in "50") Click(cut, "[aria-label=Payment] button", e => e.TextContent.Trim() == key.ToString());
+        cut.WaitForAssertion(() => Assert.Contains("Short by", cut.Markup), Wait);
+        Assert.True(cut.FindAll("button").Single(b => b.TextContent.Contains("Complete sale")).HasAttribute("disabled"));
+
+        Click(cut, "[aria-label=Payment] button", e => e.TextContent.Trim() == "0");
+        Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
+        cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+        Assert.Contains("R442.00", cut.Markup);
+
+        using var scope = app.Services.CreateScope();
+        var after = await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().GetActiveAsync(app.Services.GetRequiredService<UserSession>().UserId!);
+        Assert.Equal(158m, after!.ExpectedBalance);
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
+
+    [Fact]
+    public async Task A_split_bill_takes_cash_then_card_for_what_is_left()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-12");
+        await using var _ = ctx;
+        Click(cut, "[aria-label^='Add Bread REG-12']");
+        Click(cut, "[aria-label^='Add Milk REG-12']");
+        Click(cut, "button", Text("Pay R39.50"));
+        Click(cut, "button", Text("Split the bill"));
+        foreach (var key in "20") Click(cut, "[aria-label=Payment] button", e => e.TextContent.Trim() == key.ToString());
+        Click(cut, "button", Text("Add Cash"));
+        cut.WaitForAssertion(() => Assert.Contains("R19.50", cut.Find("[aria-label='Split payment']").TextContent), Wait);
+        Click(cut, "button", Text("Add Card"));
+        Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
+        cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+
+        using var scope = app.Services.CreateScope();
+        var sale = (await scope.ServiceProvider.GetRequiredService<ITransactionService>().GetLocalAsync("shop-1", take: 1)).Single();
+        Assert.Equal(["Cash", "Card"], sale.Payments.Select(p => p.Method));
+        Assert.True(sale.IsSynced);
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
+}
