@@ -87,4 +87,21 @@ public sealed class SellTests(CloudFixture cloud)
         Assert.True(sale.IsSynced);
         Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }
+
+    [Fact]
+    public async Task A_held_cart_leaves_the_till_empty_and_comes_back_whole()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-13");
+        await using var _ = ctx;
+        Click(cut, "[aria-label^='Add Bread REG-13']");
+        Click(cut, "[aria-label^='Add Milk REG-13']");
+        Click(cut, "button", Text("Hold"));
+        cut.WaitForAssertion(() => Assert.Contains("Tap a product to add it.", cut.Markup), Wait);
+
+        Click(cut, "button", Text("Held carts"));
+        Click(cut, ".pos-modal [role=button], .pos-modal button", e => e.TextContent.Contains("R39.50"));
+        cut.WaitForAssertion(() => Assert.Contains("Pay R39.50", cut.Markup), Wait);
+        using var scope = app.Services.CreateScope();
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
 }
