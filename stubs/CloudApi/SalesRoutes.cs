@@ -90,7 +90,7 @@ public static class SalesRoutes
             items.Add(new TransactionItemDto
             {
                 Id = Guid.NewGuid().ToString("N"), ProductId = product.Id, ProductName = product.Name, Quantity = i.Quantity,
-                UnitPrice = i.UnitPrice, LineTotal = i.UnitPrice * i.Quantity - i.DiscountAmount,
+                UnitPrice = i.UnitPrice, LineTotal = (i.UnitPrice - i.DiscountAmount) * i.Quantity,
             });
         }
         var total = items.Sum(i => i.LineTotal);
@@ -107,7 +107,7 @@ public static class SalesRoutes
             CustomerName = s.Customers.FirstOrDefault(c => c.Id == req.CustomerId) is { } c ? $"{c.FirstName} {c.LastName}".Trim() : null,
             PaymentMethod = req.Payments.Count == 1 ? req.Payments[0].PaymentMethod : "Split", Status = "Completed", IsSynced = true,
             Payments = req.Payments.Select(p => new PaymentDto { Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference }).ToList(),
-            ChangeAmount = Math.Max(0, cashChange), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = req.Items.Sum(i => i.DiscountAmount),
+            ChangeAmount = Math.Max(0, cashChange), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = req.Items.Sum(i => i.DiscountAmount * i.Quantity),
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
         s.Transactions.Add(tx);

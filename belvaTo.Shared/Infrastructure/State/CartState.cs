@@ -11,6 +11,7 @@ public class CartItem
     public string? ImageUrl { get; set; }
     public decimal UnitPrice { get; set; }
     public decimal Quantity { get; set; }
+    /// <summary>The discount on each unit.</summary>
     public decimal DiscountAmount { get; set; }
     /// <summary>The tax rate, in percent, inside the price.</summary>
     public decimal TaxRate { get; set; }
@@ -22,7 +23,7 @@ public class CartItem
     /// <summary>The special that gives the line its price, and the price without it.</summary>
     public string? SpecialName { get; set; }
     public decimal? NormalPrice { get; set; }
-    public decimal LineTotal => UnitPrice * Quantity - DiscountAmount;
+    public decimal LineTotal => (UnitPrice - DiscountAmount) * Quantity;
 }
 
 /// <summary>
@@ -59,7 +60,7 @@ public sealed class CartState(belvaTo.Shared.Specials.SpecialPriceService? speci
     public bool IsEmpty => _items.Count == 0;
     public int ItemCount => (int)Math.Ceiling(_items.Sum(i => i.Quantity));
     public decimal Subtotal => _items.Sum(i => i.UnitPrice * i.Quantity);
-    public decimal DiscountAmount => _items.Sum(i => i.DiscountAmount);
+    public decimal DiscountAmount => _items.Sum(i => i.DiscountAmount * i.Quantity);
     public decimal Total => Subtotal - DiscountAmount;
     public decimal TaxAmount => Math.Round(_items.Sum(i => i.TaxRate <= 0 ? 0 : i.LineTotal * i.TaxRate / (100 + i.TaxRate)), 2);
 
@@ -86,12 +87,12 @@ public sealed class CartState(belvaTo.Shared.Specials.SpecialPriceService? speci
         OnChange?.Invoke();
     }
 
-    /// <summary>Sets a line's discount, never more than the line is worth.</summary>
+    /// <summary>Sets a line's discount on each unit, never more than the unit's price.</summary>
     public void ApplyDiscount(string productId, decimal amount)
     {
         var line = _items.FirstOrDefault(i => i.ProductId == productId);
         if (line is null) return;
-        line.DiscountAmount = Math.Clamp(amount, 0, line.UnitPrice * line.Quantity);
+        line.DiscountAmount = Math.Clamp(amount, 0, line.UnitPrice);
         OnChange?.Invoke();
     }
 

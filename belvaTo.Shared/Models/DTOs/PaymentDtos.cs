@@ -7,6 +7,7 @@ public record PaymentMethodDto(string Code, string Name, string Category, bool R
 /// <summary>One tender of a sale; Notes carries a card machine's payment id.</summary>
 public record PaymentRequest(string PaymentMethod, decimal Amount, string? Reference, string? Notes);
 
+/// <summary>One line of a sale; DiscountAmount is taken off each unit.</summary>
 public record TransactionItemRequest(string ProductId, decimal Quantity, decimal UnitPrice, decimal DiscountAmount, string ProductName,
     string? SKU, decimal? OriginalPrice, string? PriceApproval, string? TaxCategory, string? SpecialName, decimal? NormalPrice);
 

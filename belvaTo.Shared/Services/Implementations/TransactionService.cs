@@ -46,7 +46,7 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
         var items = r.Items.Select(i => new TransactionItemDto
         {
             Id = Guid.NewGuid().ToString("N"), ProductId = i.ProductId, ProductName = i.ProductName, Quantity = i.Quantity,
-            UnitPrice = i.UnitPrice, LineTotal = i.UnitPrice * i.Quantity - i.DiscountAmount,
+            UnitPrice = i.UnitPrice, LineTotal = (i.UnitPrice - i.DiscountAmount) * i.Quantity,
         }).ToList();
         var total = items.Sum(i => i.LineTotal);
         var paid = r.Payments.Sum(p => p.Amount);
@@ -57,7 +57,7 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
             CustomerId = r.CustomerId, CashierId = r.UserId, CashierName = r.CashierName, Status = "Completed",
             PaymentMethod = r.Payments.Count == 1 ? r.Payments[0].PaymentMethod : "Split",
             Payments = r.Payments.Select(p => new PaymentDto { Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference }).ToList(),
-            ChangeAmount = Math.Max(0, paid - total), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = r.Items.Sum(i => i.DiscountAmount),
+            ChangeAmount = Math.Max(0, paid - total), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = r.Items.Sum(i => i.DiscountAmount * i.Quantity),
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
     }

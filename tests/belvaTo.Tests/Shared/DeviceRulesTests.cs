@@ -68,7 +68,7 @@ public sealed class DeviceRulesTests
         Assert.Equal(3, cart.ItemCount);
         Assert.Equal(69m, cart.Subtotal);
         Assert.Equal(0m, cart.Total);
-        cart.ApplyDiscount("p1", 9m);
+        cart.ApplyDiscount("p1", 3m);
         Assert.Equal(60m, cart.Total);
         Assert.Equal(7.83m, cart.TaxAmount);
 

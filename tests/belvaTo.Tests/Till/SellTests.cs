@@ -104,4 +104,28 @@ public sealed class SellTests(CloudFixture cloud)
         using var scope = app.Services.CreateScope();
         Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }
+
+    [Fact]
+    public async Task A_discount_needs_a_manager_pin_and_the_sale_is_recorded_at_the_lower_total()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-14");
+        await using var _ = ctx;
+        Click(cut, "[aria-label^='Add Bread REG-14']");
+        Click(cut, "[aria-label^='Add Bread REG-14']");
+        Click(cut, "[aria-label^='Add Milk REG-14']");
+        Click(cut, "button", Text("Discount"));
+        Click(cut, ".pos-modal button", e => e.TextContent.Trim() == "10%");
+        Click(cut, "button", e => e.TextContent.Contains("Authorise & apply"));
+        foreach (var digit in "4321") Click(cut, $".pos-key[aria-label=\"{digit}\"]");
+        // 10% of 58.00 spread over the units: 1.85 off each bread, 2.10 off the milk.
+        cut.WaitForAssertion(() => Assert.Contains("Pay R52.20", cut.Markup), Wait);
+
+        Click(cut, "button", Text("Pay R52.20"));
+        Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
+        cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+        using var scope = app.Services.CreateScope();
+        var sale = (await scope.ServiceProvider.GetRequiredService<ITransactionService>().GetLocalAsync("shop-1", take: 1)).Single();
+        Assert.Equal((52.20m, 5.80m, true), (sale.TotalAmount, sale.DiscountAmount, sale.IsSynced));
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
 }
