@@ -97,6 +97,19 @@ public static class SalesRoutes
         var paid = req.Payments.Sum(p => p.Amount);
         if (req.Payments.Any(p => p.Amount < 0) || paid < total) return $"The payments ({paid:0.00}) do not cover the total ({total:0.00}).";
         var cashChange = Math.Min(paid - total, req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount));
+        var onAccount = req.Payments.Where(p => s.Locale.PaymentMethodsOrDefault.Any(m => m.Name == p.PaymentMethod && m.Category == "OnAccount")).Sum(p => p.Amount);
+        var customer = s.Customers.FirstOrDefault(c => c.Id == req.CustomerId);
+        if ((onAccount > 0 || req.Payments.Any(p => p.PaymentMethod is "Points" or "Wallet")) && customer is null)
+            return "A sale on account, points or wallet needs the customer.";
+        var credit = s.Credit.FirstOrDefault(c => c.CustomerId == req.CustomerId);
+        if (onAccount > 0 && (credit is not { Status: "Active" } || !s.Modules.Contains("credit")))
+            return $"{customer!.FirstName} can't buy on account.";
+        if (onAccount > 0 && credit!.Balance + onAccount > credit.CreditLimit && credit.OverLimitPolicy == "Block")
+            return $"That takes {customer!.FirstName} over the credit limit.";
+        var points = req.Payments.Where(p => p.PaymentMethod == "Points").Sum(p => p.Amount) * (s.Locale.Loyalty?.PointsPerRandRedemption ?? 0);
+        if (customer is not null && points > customer.LoyaltyPoints) return "Not enough points.";
+        var wallet = req.Payments.Where(p => p.PaymentMethod == "Wallet").Sum(p => p.Amount);
+        if (wallet > 0 && s.Wallets.GetValueOrDefault(customer!.Id) < wallet) return "Not enough in the wallet.";
         foreach (var i in req.Items)
             s.Products.First(p => p.Id == i.ProductId).StockQuantity -= i.Quantity;
         var rate = s.Locale.TaxRegistered ? s.Locale.TaxRate : 0;
@@ -111,6 +124,10 @@ public static class SalesRoutes
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
         s.Transactions.Add(tx);
+        if (credit is not null && onAccount > 0) credit.Balance += onAccount;
+        if (wallet > 0) s.Wallets[customer!.Id] -= wallet;
+        if (customer is not null && s.Locale.Loyalty is { } loyalty)
+            customer.LoyaltyPoints += (int)Math.Floor((total - req.Payments.Where(p => p.PaymentMethod == "Points").Sum(p => p.Amount)) * loyalty.PointsPerRand) - (int)Math.Ceiling(points);
         if (s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
         {
             drawer.ExpectedBalance += req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount) - tx.ChangeAmount;

@@ -117,6 +117,9 @@ public sealed class Store
                 },
             };
             foreach (var m in s.GetSection("Modules").GetChildren()) shop.Modules.Add(m.Value!);
+            shop.Locale.CreditEnabled = shop.Modules.Contains("credit");
+            shop.Locale.PaymentMethods = s.GetSection("PaymentMethods").Get<List<PaymentMethodDto>>() ?? [];
+            shop.Locale.Loyalty = s.GetSection("Loyalty").Get<belvaTo.Shared.Loyalty.LoyaltyLocaleDto>();
             foreach (var p in s.GetSection("Products").GetChildren())
                 if (p.Get<ProductDto>() is { } product) { product.Id = Guid.NewGuid().ToString("N"); product.ShopId = shop.Id; shop.Products.Add(product); }
             Shops[shop.Id] = shop;

@@ -17,6 +17,9 @@ public sealed class CloudFixture : IAsyncLifetime
 
     public string Address { get; private set; } = "";
 
+    /// <summary>The stand-in's data, for a test's own call (a provider marking a payment paid).</summary>
+    public Store Store => _cloud!.Services.GetRequiredService<Store>();
+
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable("BELVATO_DATA", Path.Combine(Path.GetTempPath(), "belvato-tests-" + Guid.NewGuid().ToString("N")));

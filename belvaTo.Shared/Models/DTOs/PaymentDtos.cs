@@ -2,7 +2,7 @@ namespace belvaTo.Shared.Models.DTOs;
 
 /// <summary>A way the shop takes money: Category is "Cash", "Card", "MobileMoney", "BankTransfer", "QrWallet" or "OnAccount";
 /// Integration names the provider the till talks to ("snapscan", "zapper", "momo", "yoco"), or null.</summary>
-public record PaymentMethodDto(string Code, string Name, string Category, bool RequiresReference, string? Integration);
+public record PaymentMethodDto(string Code, string Name, string Category, bool RequiresReference, string? Integration = null);
 
 /// <summary>One tender of a sale; Notes carries a card machine's payment id.</summary>
 public record PaymentRequest(string PaymentMethod, decimal Amount, string? Reference, string? Notes);

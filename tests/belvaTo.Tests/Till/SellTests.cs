@@ -128,4 +128,49 @@ public sealed class SellTests(CloudFixture cloud)
         Assert.Equal((52.20m, 5.80m, true), (sale.TotalAmount, sale.DiscountAmount, sale.IsSynced));
         Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }
+
+    [Fact]
+    public async Task A_snapscan_payment_completes_only_once_the_provider_says_paid()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-15");
+        await using var _ = ctx;
+        Click(cut, "[aria-label^='Add Milk REG-15']");
+        Click(cut, "button", Text("Pay R21.00"));
+        Click(cut, ".pos-paytile", Text("SnapScan"));
+        var store = cloud.Store;
+        QrPaymentSessionDto session = null!;
+        cut.WaitForAssertion(() => session = store.Shops["shop-1"].QrSessions.Single(q => q.Amount == 21m && q.Status == "Pending"), Wait);
+        Assert.True(cut.FindAll("button").Single(b => b.TextContent.Contains("Complete sale")).HasAttribute("disabled"));
+
+        belvaTo.Stubs.CloudApi.QrPaymentRoutes.MarkPaid(store, session.Id);
+        cut.WaitForAssertion(() => Assert.False(cut.FindAll("button").Single(b => b.TextContent.Contains("Complete sale")).HasAttribute("disabled")), Wait);
+        Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
+        cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+        using var scope = app.Services.CreateScope();
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
+
+    [Fact]
+    public async Task An_account_sale_needs_credit_given_by_a_manager_and_goes_on_the_account()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-16");
+        await using var _ = ctx;
+        CustomerDto customer;
+        using (var scope = app.Services.CreateScope())
+            customer = (await scope.ServiceProvider.GetRequiredService<ICustomerService>().CreateAsync(
+                new CreateCustomerRequest("shop-1", "Nomsa", "Khoza", null, "0825551616", null)))!;
+        await cut.InvokeAsync(() => app.Services.GetRequiredService<CartState>().SetCustomer(customer.Id, "Nomsa Khoza"));
+        Click(cut, "[aria-label^='Add Bread REG-16']");
+        Click(cut, "button", Text("Pay R18.50"));
+        Click(cut, ".pos-paytile", Text("On account"));
+        Click(cut, "button", e => e.TextContent.Contains("Ask a manager to give credit"));
+        foreach (var digit in "4321") Click(cut, $".pos-key[aria-label=\"{digit}\"]");
+        cut.WaitForAssertion(() => Assert.False(cut.FindAll("button").Single(b => b.TextContent.Contains("Complete sale")).HasAttribute("disabled")), Wait);
+        Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
+        cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+
+        Assert.Equal(18.50m, cloud.Store.Shops["shop-1"].Credit.Single(c => c.CustomerId == customer.Id).Balance);
+        using var check = app.Services.CreateScope();
+        Assert.Null((await check.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
 }
