@@ -173,4 +173,20 @@ public sealed class SellTests(CloudFixture cloud)
         using var check = app.Services.CreateScope();
         Assert.Null((await check.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }
+
+    [Fact]
+    public async Task The_customer_display_shows_the_cart_as_the_cashier_builds_it()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-17");
+        await using var _ = ctx;
+        var display = ctx.Render<belvaTo.POS.Hybrid.Components.CustomerDisplayRoot>();
+        Assert.Contains("Your items will appear here", display.Markup);
+
+        Click(cut, "[aria-label^='Add Bread REG-17']");
+        Click(cut, "[aria-label^='Add Bread REG-17']");
+        display.WaitForAssertion(() => Assert.Contains("2 × R18.50", display.Markup), Wait);
+        Assert.Contains("R37.00", display.Markup);
+        using var scope = app.Services.CreateScope();
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
 }
