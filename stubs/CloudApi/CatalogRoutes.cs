@@ -16,7 +16,9 @@ public static class CatalogRoutes
         api.MapPost("/products", (CreateProductRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
         {
             if (Refusal(s, req.Name, req.Price, req.CategoryId, req.Barcode, null) is { } refused) return refused;
-            return Api.Ok(AddProduct(s, req));
+            var product = AddProduct(s, req);
+            AuditRoutes.Log(s, ctx.User(), "ProductCreated", "Product", product.Id);
+            return Api.Ok(product);
         }));
         api.MapPut("/products/{productId}", (string productId, UpdateProductRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>
         {
@@ -28,6 +30,7 @@ public static class CatalogRoutes
             p.Brand = req.Brand; p.PartNumber = req.PartNumber; p.AlternativePartNumbers = req.AlternativePartNumbers; p.OemNumbers = req.OemNumbers;
             p.ExtraBarcodes = req.ExtraBarcodes; p.Fitments = req.Fitments; p.IsDiscontinued = req.IsDiscontinued; p.Location = req.Location;
             p.ReorderLevel = req.ReorderLevel; p.ReorderQuantity = req.ReorderQuantity; p.UpdatedAt = DateTime.UtcNow;
+            AuditRoutes.Log(s, ctx.User(), "ProductUpdated", "Product", p.Id);
             return Api.Ok(p);
         }));
         api.MapPost("/products/price-review", (PriceReviewRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
@@ -59,6 +62,7 @@ public static class CatalogRoutes
             if (req.Quantity < 0) return Api.Fail("Stock can't go below zero.");
             p.StockQuantity = req.Quantity;
             p.UpdatedAt = DateTime.UtcNow;
+            AuditRoutes.Log(s, ctx.User(), "StockAdjusted", "Product", p.Id);
             return Api.Ok(p);
         }));
         api.MapGet("/shops/{shopId}/categories", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
@@ -76,6 +80,7 @@ public static class CatalogRoutes
                 TargetMarginPercent = req.TargetMarginPercent, UpdatedAt = DateTime.UtcNow,
             };
             s.Categories.Add(category);
+            AuditRoutes.Log(s, ctx.User(), "CategoryCreated", "Category", category.Id);
             return Api.Ok(category);
         }));
         api.MapPut("/categories/{categoryId}", (string categoryId, UpdateCategoryRequest req, HttpContext ctx) =>

@@ -36,6 +36,7 @@ namespace belvaTo.Stubs.CloudApi
             SpecialsRoutes.Map(api);
             RecipeRoutes.Map(api);
             CatalogImportRoutes.Map(api);
+            AuditRoutes.Map(api);
             CustomerRoutes.Map(api);
             CreditRoutes.Map(api);
             QrPaymentRoutes.Map(api);

@@ -9,7 +9,11 @@ public static class SalesRoutes
     public static void Map(RouteGroupBuilder api)
     {
         api.MapPost("/transactions", (ProcessTransactionRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
-            Record(s, req) is { } refused ? Api.Fail(refused) : Api.Ok(s.Transactions.First(t => t.Id == req.Id))));
+        {
+            if (Record(s, req) is { } refused) return Api.Fail(refused);
+            AuditRoutes.Log(s, ctx.User(), "TransactionCreated", "Transaction", req.Id);
+            return Api.Ok(s.Transactions.First(t => t.Id == req.Id));
+        }));
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
             int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {

@@ -47,6 +47,7 @@ public sealed class ShopData
     public List<FinancialEventDto> FinancialEvents { get; } = [];
     public List<CreditSummaryDto> Credit { get; } = [];
     public List<CustomerDto> Customers { get; } = [];
+    public List<AuditLogDto> AuditLogs { get; } = [];
     /// <summary>Each customer's stored value, by customer id.</summary>
     public Dictionary<string, decimal> Wallets { get; } = [];
     public List<Delivery> Deliveries { get; } = [];

@@ -29,7 +29,7 @@ public static class TillRoutes
                 approval = new ApprovalDto
                 {
                     Id = Guid.NewGuid().ToString("N"), ShopId = user.ShopId, Title = req.Title, Detail = req.Detail,
-                    DeviceName = req.DeviceName, RequestedByName = user.FullName, CreatedAt = DateTime.UtcNow,
+                    Device = req.DeviceName, RequestedByName = user.FullName, CreatedAt = DateTime.UtcNow,
                     ExpiresAt = DateTime.UtcNow.Add(ApprovalWait),
                     NotifiedNames = [.. store.Users.Where(u => u.ShopId == user.ShopId && u.IsActive && u.Role is "Owner" or "Manager" && u.Id != user.Id).Select(u => u.FullName)],
                 };
@@ -39,14 +39,66 @@ public static class TillRoutes
             return Api.Ok(approval);
         });
         api.MapGet("/approvals/{id}", (string id, HttpContext ctx, Store store) => WithApproval(ctx, store, id, a => Api.Ok(a)));
+        api.MapGet("/shops/{shopId}/approvals", (string shopId, bool? pendingOnly, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+        {
+            foreach (var a in s.Approvals.Where(a => a.Status == "Pending" && a.ExpiresAt <= DateTime.UtcNow)) a.Status = "Expired";
+            return Api.Ok(s.Approvals.Where(a => pendingOnly != true || a.Status == "Pending").OrderByDescending(a => a.CreatedAt).ToList());
+        }));
+        api.MapPost("/approvals/{id}/decide", async (string id, DecideApprovalRequest req, HttpContext ctx, Store store, ShopEvents events) =>
+        {
+            var user = ctx.User();
+            ApprovalDto? decided = null;
+            var answer = WithApproval(ctx, store, id, a =>
+            {
+                if (user.Role is not ("Owner" or "Manager")) return Api.Fail("Only a manager answers approvals.", StatusCodes.Status403Forbidden);
+                if (a.Status != "Pending") return Api.Fail($"This request is already {a.Status.ToLowerInvariant()}.", StatusCodes.Status409Conflict);
+                if (!req.Approve && string.IsNullOrWhiteSpace(req.Reason)) return Api.Fail("Say why it is declined.");
+                a.Status = req.Approve ? "Approved" : "Declined";
+                a.DecidedById = user.Id;
+                a.DecidedByName = user.FullName;
+                a.DeclineReason = req.Approve ? null : req.Reason!.Trim();
+                AuditRoutes.Log(store.Shops[a.ShopId], user, req.Approve ? "ApprovalApproved" : "ApprovalDeclined", "Approval", a.Id);
+                decided = a;
+                return Api.Ok(a);
+            });
+            if (decided is not null) await events.PublishAsync(decided.ShopId, "approval.decided", decided);
+            return answer;
+        });
         api.MapPost("/approvals/{id}/cancel", (string id, HttpContext ctx, Store store) => WithApproval(ctx, store, id, a =>
         {
             if (a.Status == "Pending") a.Status = "Cancelled";
             return Api.Ok(a);
         }));
 
-        api.MapGet("/shops/{shopId}/notices", (string shopId, int? take, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.Notices.OrderByDescending(n => n.CreatedAt).Take(take ?? 30).ToList())));
+        api.MapGet("/shops/{shopId}/notices", (string shopId, int? take, bool? includeExpired, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            Api.Ok(s.Notices.Where(n => includeExpired == true || n.ExpiresAt is null || n.ExpiresAt > DateTime.UtcNow)
+                .OrderByDescending(n => n.CreatedAt).Take(take ?? 30).ToList())));
+        api.MapPost("/notices", async (CreateNoticeRequest req, HttpContext ctx, Store store, ShopEvents events) =>
+        {
+            NoticeDto? notice = null;
+            var answer = Api.WithShop(ctx, req.ShopId, s =>
+            {
+                var user = ctx.User();
+                if (user.Role is not ("Owner" or "Manager" or "Operator")) return Api.Fail("Only a manager sends notices.", StatusCodes.Status403Forbidden);
+                if (string.IsNullOrWhiteSpace(req.Body)) return Api.Fail("Write a message");
+                notice = new NoticeDto
+                {
+                    Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, Title = req.Title.Trim(), Body = req.Body.Trim(),
+                    Priority = req.Priority is "urgent" or "important" ? req.Priority : "info", AuthorName = user.FullName, CreatedAt = DateTime.UtcNow, ExpiresAt = req.ExpiresAt,
+                };
+                s.Notices.Add(notice);
+                AuditRoutes.Log(s, user, "NoticeCreated", "Notice", notice.Id);
+                return Api.Ok(notice);
+            });
+            if (notice is not null) await events.PublishAsync(notice.ShopId, "notice.created", notice);
+            return answer;
+        });
+        api.MapDelete("/notices/{noticeId}", (string noticeId, HttpContext ctx) => Api.WithItem(ctx, s => s.Notices, n => n.Id == noticeId, "Notice", (s, n) =>
+        {
+            s.Notices.Remove(n);
+            AuditRoutes.Log(s, ctx.User(), "NoticeDeleted", "Notice", n.Id);
+            return Api.Ok(true);
+        }));
         api.MapGet("/shops/{shopId}/whatsapp-orders/pending", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.WhatsAppOrders.Where(o => o.Status is not ("Collected" or "Cancelled")).ToList())));
         api.MapGet("/smartdine/{shopId}/orders/active", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>

@@ -53,6 +53,9 @@ public static class AdminServiceCollectionExtensions
         Api<ISpecialsApi>();
         Api<IRecipeApi>();
         Api<ICatalogImportApi>();
+        Api<IApprovalsApi>();
+        Api<INoticeApi>();
+        Api<IAuditApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -75,6 +78,8 @@ public static class AdminServiceCollectionExtensions
         services.AddSingleton(sp => new AdminHubService(apiBaseUrl.TrimEnd('/'), sp.GetRequiredService<UserSession>(),
             sp.GetRequiredService<ILogger<AdminHubService>>(), sp));
         services.AddScoped<IApprovalAlertSound, JsApprovalAlertSound>();
+        services.AddScoped<ApprovalCenter>();
+        services.AddScoped<IAuditService, AuditService>();
         return services;
     }
 }

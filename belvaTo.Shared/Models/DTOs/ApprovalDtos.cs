@@ -10,7 +10,7 @@ public class ApprovalDto
     /// <summary>"Pending", "Approved", "Declined", "Expired" or "Cancelled".</summary>
     public string Status { get; set; } = "Pending";
     public string? RequestedByName { get; set; }
-    public string? DeviceName { get; set; }
+    public string? Device { get; set; }
     /// <summary>The managers whose phones were rung.</summary>
     public List<string> NotifiedNames { get; set; } = [];
     public string? DecidedById { get; set; }
@@ -18,7 +18,13 @@ public class ApprovalDto
     public string? DeclineReason { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime ExpiresAt { get; set; }
+    /// <summary>Still waiting for an answer, and not yet expired.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsPending => Status == "Pending" && ExpiresAt > DateTime.UtcNow;
 }
+
+/// <summary>A manager's answer; a decline carries the reason the cashier sees.</summary>
+public record DecideApprovalRequest(bool Approve, string? Reason);
 
 /// <summary>A till asking the managers' phones to approve something.</summary>
 public record CreateApprovalRequest(string Title, string? Detail, string? DeviceName);

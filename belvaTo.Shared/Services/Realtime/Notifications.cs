@@ -51,7 +51,7 @@ public sealed class PosNotificationCenter(SQLiteAsyncConnection db) : IPosNotifi
     public static LocalNotification FromNotice(NoticeDto n) => new()
     {
         Id = "notice-" + n.Id, ShopId = n.ShopId, Kind = "notice", Title = n.Title, Body = n.Body,
-        Priority = n.Priority, ActorName = n.CreatedByName, OccurredAt = n.CreatedAt,
+        Priority = n.Priority, ActorName = n.AuthorName, OccurredAt = n.CreatedAt,
     };
 
     public async Task InitializeAsync(string shopId)

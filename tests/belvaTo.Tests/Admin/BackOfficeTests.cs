@@ -1,0 +1,84 @@
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using AdminRoot = belvaTo.Admin.Mobile.Components.App;
+
+namespace belvaTo.Tests.Admin;
+
+/// <summary>The admin's back-office jobs against the stand-in: approvals from a till, notices for the tills, the audit log.</summary>
+[Collection("cloud")]
+public sealed class BackOfficeTests(CloudFixture cloud)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    private static async Task<MauiApp> SignedInAsync(Task<MauiApp> signedOut, string user, string password)
+    {
+        var app = await signedOut;
+        using var scope = app.Services.CreateScope();
+        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync(user, password)).Success);
+        return app;
+    }
+
+    private static IRenderedComponent<AdminRoot> Open(BunitContext ctx, string uri)
+    {
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
+        return ctx.Render<AdminRoot>();
+    }
+
+    private static void Click(IRenderedComponent<AdminRoot> cut, string selector, Func<AngleSharp.Dom.IElement, bool> which) =>
+        cut.WaitForAssertion(() => cut.FindAll(selector).First(which).Click(), Wait);
+
+    [Fact]
+    public async Task A_tills_request_rings_on_the_admin_and_a_decline_needs_a_reason()
+    {
+        var till = await SignedInAsync(cloud.TillSignedOutAsync(), "sipho", "cashier-pass");
+        var asked = (await till.Services.GetRequiredService<IApprovalsApi>().CreateAsync(new CreateApprovalRequest("Refund", "T00042 • R120.00", "Till 1"))).Data!;
+
+        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = Open(ctx, "/admin/approvals");
+        cut.WaitForAssertion(() => Assert.Contains("Sipho Dlamini needs your approval", cut.Markup), Wait);
+
+        Click(cut, ".apx-card button", b => b.TextContent.Trim() == "Decline");
+        AngleSharp.Dom.IElement Decline() => cut.FindAll(".apx-card button").Single(b => b.TextContent.Trim() == "Decline");
+        cut.WaitForAssertion(() => Assert.True(Decline().HasAttribute("disabled")), Wait);
+        Click(cut, ".apx-card .mud-chip", c => c.TextContent.Contains("Come and see me"));
+        cut.WaitForAssertion(() => Decline().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Declined — the till has been told", cut.Markup), Wait);
+
+        var answer = (await till.Services.GetRequiredService<IApprovalsApi>().GetAsync(asked.Id)).Data!;
+        Assert.Equal(("Declined", "Come and see me", "Thandi Mokoena"), (answer.Status, answer.DeclineReason, answer.DecidedByName));
+    }
+
+    [Fact]
+    public async Task A_notice_needs_a_message_and_reaches_the_tills()
+    {
+        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = Open(ctx, "/admin/notices");
+        AngleSharp.Dom.IElement Send() => cut.FindAll("button").Single(b => b.TextContent.Contains("Send to all tills"));
+        cut.WaitForAssertion(() => Assert.True(Send().HasAttribute("disabled")), Wait);
+
+        cut.WaitForAssertion(() => cut.Find("textarea").Change("Take yesterday's bread off the shelves before 9am."), Wait);
+        cut.WaitForAssertion(() => Send().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Sent to all tills", cut.Markup), Wait);
+
+        var till = await SignedInAsync(cloud.TillSignedOutAsync(), "sipho", "cashier-pass");
+        var seen = (await till.Services.GetRequiredService<INoticeApi>().GetRecentAsync("shop-1")).Data!;
+        Assert.Contains(seen, n => n.Body == "Take yesterday's bread off the shelves before 9am." && n.AuthorName == "Thandi Mokoena");
+    }
+
+    [Fact]
+    public async Task The_audit_log_lists_who_changed_what_newest_first()
+    {
+        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        using (var scope = admin.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(new CreateProductRequest("shop-1", "Audit soap", "", 9m, 5m, "", null, null, 3));
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = Open(ctx, "/admin/audit");
+        cut.WaitForAssertion(() => Assert.Contains("ProductCreated", cut.Find("tbody tr").TextContent), Wait);
+        Assert.Contains("Thandi Mokoena", cut.Find("tbody tr").TextContent);
+    }
+}
