@@ -8,12 +8,19 @@ public static class SalesRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
-        api.MapPost("/transactions", (ProcessTransactionRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
+        api.MapPost("/transactions", async (ProcessTransactionRequest req, HttpContext ctx, ShopEvents events) =>
         {
-            if (Record(s, req) is { } refused) return Api.Fail(refused);
-            AuditRoutes.Log(s, ctx.User(), "TransactionCreated", "Transaction", req.Id);
-            return Api.Ok(s.Transactions.First(t => t.Id == req.Id));
-        }));
+            var recorded = false;
+            var answer = Api.WithShop(ctx, req.ShopId, s =>
+            {
+                if (Record(s, req) is { } refused) return Api.Fail(refused);
+                AuditRoutes.Log(s, ctx.User(), "TransactionCreated", "Transaction", req.Id);
+                recorded = true;
+                return Api.Ok(s.Transactions.First(t => t.Id == req.Id));
+            });
+            if (recorded) await events.PublishAsync(req.ShopId, "transaction.completed", new { transactionId = req.Id });
+            return answer;
+        });
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
             int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {

@@ -81,4 +81,28 @@ public sealed class BackOfficeTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("ProductCreated", cut.Find("tbody tr").TextContent), Wait);
         Assert.Contains("Thandi Mokoena", cut.Find("tbody tr").TextContent);
     }
+
+    [Fact]
+    public async Task A_sale_on_a_till_shows_on_an_open_dashboard_without_a_refresh()
+    {
+        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = Open(ctx, "/dashboard");
+        cut.WaitForAssertion(() => Assert.Contains("Revenue today", cut.Markup), Wait);
+
+        var till = await SignedInAsync(cloud.TillSignedOutAsync(), "sipho", "cashier-pass");
+        using var scope = till.Services.CreateScope();
+        var product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
+            new CreateProductRequest("shop-1", "Dashboard candles", "", 12m, 7m, "", null, null, 10)))!;
+        var sale = await scope.ServiceProvider.GetRequiredService<ITransactionService>().ProcessLocalFirstAsync(new ProcessTransactionRequest(
+            "shop-1", till.Services.GetRequiredService<belvaTo.Shared.Infrastructure.State.UserSession>().UserId!, null, null,
+            [new TransactionItemRequest(product.Id, 3, 12m, 0, product.Name, product.SKU, null, null, null, null, null)],
+            [new PaymentRequest("Cash", 40m, null, null)], null, 0, "Sipho Dlamini", null, null, null, null));
+        Assert.True(sale.Synced);
+
+        cut.WaitForAssertion(() => Assert.Contains(sale.Transaction.TransactionNumber, cut.Markup), Wait);
+        Assert.Contains("Dashboard candles", cut.Markup);
+        Click(cut, "button, .mud-button-root", b => b.TextContent.Trim() == "7 days");
+        cut.WaitForAssertion(() => Assert.Contains(sale.Transaction.TransactionNumber, cut.Markup), Wait);
+    }
 }
