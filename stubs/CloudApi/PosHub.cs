@@ -35,6 +35,7 @@ public sealed class PosHub(Store store) : Hub
         var user = (StoredUser)Context.Items["user"]!;
         if (user.ShopId is null) return;
         snapshot.ShopId = user.ShopId;
+        snapshot.TillId = user.Id;
         lock (store.Gate) store.Shops[user.ShopId].TillCarts[snapshot.RegisterName] = snapshot;
         await Clients.Group(Group(user.ShopId)).SendAsync("ReceiveEvent", new { eventType = "till.cart", shopId = user.ShopId, payload = snapshot, at = DateTime.UtcNow });
     }

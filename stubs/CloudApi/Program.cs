@@ -42,6 +42,7 @@ namespace belvaTo.Stubs.CloudApi
             MobileMoneyRoutes.Map(api);
             CardMachineRoutes.Map(api);
             ReceiptRoutes.Map(api);
+            ReportRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

@@ -1,4 +1,4 @@
-// Stand-in for the cloud API's receipt sending: email is recorded, WhatsApp is never connected.
+// Stand-in for the cloud API's receipts: made from the stored sale; sending by email is recorded, WhatsApp is never connected.
 using belvaTo.Shared.Models.DTOs;
 
 namespace belvaTo.Stubs.CloudApi;
@@ -27,7 +27,24 @@ public static class ReceiptRoutes
         });
         api.MapPost("/receipts/slip/whatsapp", (SlipWhatsAppRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, _ => Api.Ok(NotConnected)));
         api.MapGet("/shops/{shopId}/whatsapp/status", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, _ => Api.Ok(new WhatsAppStatusDto { Connected = false })));
+        api.MapPost("/receipts/generate", (GenerateReceiptRequest req, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Transactions, t => t.Id == req.TransactionId, "Sale", (s, t) => Api.Ok(Raw(s, t))));
+        api.MapGet("/receipts/transaction/{transactionId}", (string transactionId, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Transactions, t => t.Id == transactionId, "Sale", (s, t) => Api.Ok(Raw(s, t))));
     }
+
+    /// <summary>A sale's receipt in the server's stored form: its number, and the sale as printed under "data".</summary>
+    private static object Raw(ShopData s, TransactionDto t) => new
+    {
+        id = $"rcp-{t.Id}", transactionId = t.Id, receiptNumber = $"RCP-{t.TransactionNumber}",
+        data = new
+        {
+            businessName = s.Name, cashierName = t.CashierName ?? "", transactionDate = t.TransactionDate,
+            items = t.Items.Select(i => new { productName = i.ProductName, quantity = i.Quantity, unitPrice = i.UnitPrice, lineTotal = i.LineTotal }),
+            subtotal = t.SubTotal, taxAmount = t.TaxAmount, discountAmount = t.DiscountAmount, totalAmount = t.TotalAmount,
+            payments = t.Payments.Select(p => new { method = p.Method, amount = p.Amount }), changeGiven = t.ChangeAmount,
+        },
+    };
 
     /// <summary>Records an email to the shop (when there is one) after checking the address.</summary>
     private static IResult Email(ShopData? s, string? transactionId, string? to)

@@ -10,6 +10,8 @@ public static class SalesRoutes
     {
         api.MapPost("/transactions", (ProcessTransactionRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
             Record(s, req) is { } refused ? Api.Fail(refused) : Api.Ok(s.Transactions.First(t => t.Id == req.Id))));
+        api.MapGet("/transactions/by-client/{clientId}", (string clientId, string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            s.Transactions.FirstOrDefault(t => t.Id == clientId) is { } tx ? Api.Ok(tx) : Api.NotFound("Sale")));
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
             int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {

@@ -53,6 +53,8 @@ public static class AdminServiceCollectionExtensions
         Api<ISpecialsApi>();
         Api<IRecipeApi>();
         Api<ICatalogImportApi>();
+        Api<IReceiptApi>();
+        Api<IReportsApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();

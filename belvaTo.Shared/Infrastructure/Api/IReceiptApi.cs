@@ -1,3 +1,4 @@
+using System.Text.Json;
 using belvaTo.Shared.Models.DTOs;
 using Refit;
 
@@ -16,6 +17,14 @@ public interface IReceiptApi
 
     [Post("/api/receipts/slip/whatsapp")]
     Task<ApiResponse<DeliveryResultDto>> SlipWhatsAppAsync([Body] SlipWhatsAppRequest request);
+
+    /// <summary>Makes the sale's receipt, in the form the server stores it.</summary>
+    [Post("/api/receipts/generate")]
+    Task<ApiResponse<JsonElement>> GenerateRawAsync([Body] GenerateReceiptRequest request);
+
+    /// <summary>The sale's receipt as the server stores it: id and number, the rest under "data".</summary>
+    [Get("/api/receipts/transaction/{transactionId}")]
+    Task<ApiResponse<JsonElement>> GetRawByTransactionAsync(string transactionId);
 
     /// <summary>Whether the shop's own WhatsApp number is connected.</summary>
     [Get("/api/shops/{shopId}/whatsapp/status")]

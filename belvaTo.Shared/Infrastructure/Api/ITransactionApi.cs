@@ -9,6 +9,10 @@ public interface ITransactionApi
     Task<ApiResponse<PagedResult<TransactionDto>>> GetByShopAsync(string shopId, DateTime? from = null, DateTime? to = null,
         string? status = null, string? paymentMethod = null, int page = 1, int pageSize = 50);
 
+    /// <summary>The sale a till made under its own id; 404 until it reaches the server.</summary>
+    [Get("/api/transactions/by-client/{clientId}")]
+    Task<ApiResponse<TransactionDto>> GetByClientIdAsync(string clientId, string shopId);
+
     /// <summary>Records a sale; refused when its payments do not cover the total or its prices are not the shop's.</summary>
     [Post("/api/transactions")]
     Task<ApiResponse<TransactionDto>> ProcessAsync([Body] ProcessTransactionRequest request);

@@ -6,6 +6,9 @@ public static class ShopDay
     /// <summary>The start, in UTC, of the trading day <paramref name="daysBack"/> days before today.</summary>
     public static DateTime StartUtc(int daysBack) => DateTime.Today.AddDays(-daysBack).ToUniversalTime();
 
+    /// <summary>The start, in UTC, of today's trading day.</summary>
+    public static DateTime StartUtc() => StartUtc(0);
+
     /// <summary>The shop's clock now.</summary>
     public static DateTime Now => DateTime.Now;
 

@@ -3,6 +3,8 @@ namespace belvaTo.Shared.Models.DTOs;
 /// <summary>What a till's screen shows right now, sent live to the owner and the customer display.</summary>
 public class TillCartSnapshotDto
 {
+    /// <summary>The till, by the id of the cashier working it; the server sets it.</summary>
+    public string TillId { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string CashierName { get; set; } = "";
     public string RegisterName { get; set; } = "";
