@@ -21,6 +21,8 @@ public static class SalesRoutes
             if (recorded) await events.PublishAsync(req.ShopId, "transaction.completed", new { transactionId = req.Id });
             return answer;
         });
+        api.MapGet("/transactions/by-client/{clientId}", (string clientId, string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            s.Transactions.FirstOrDefault(t => t.Id == clientId) is { } tx ? Api.Ok(tx) : Api.NotFound("Sale")));
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
             int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {

@@ -56,6 +56,8 @@ public static class AdminServiceCollectionExtensions
         Api<IApprovalsApi>();
         Api<INoticeApi>();
         Api<IAuditApi>();
+        Api<IReceiptApi>();
+        Api<IReportsApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
