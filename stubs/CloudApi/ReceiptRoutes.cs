@@ -1,4 +1,5 @@
 // Stand-in for the cloud API's receipts: made from the stored sale; sending by email is recorded, WhatsApp is never connected.
+using System.Text;
 using belvaTo.Shared.Models.DTOs;
 
 namespace belvaTo.Stubs.CloudApi;
@@ -31,6 +32,41 @@ public static class ReceiptRoutes
             Api.WithItem(ctx, s => s.Transactions, t => t.Id == req.TransactionId, "Sale", (s, t) => Api.Ok(Raw(s, t))));
         api.MapGet("/receipts/transaction/{transactionId}", (string transactionId, HttpContext ctx) =>
             Api.WithItem(ctx, s => s.Transactions, t => t.Id == transactionId, "Sale", (s, t) => Api.Ok(Raw(s, t))));
+        api.MapGet("/receipts/{receiptId}/pdf", (string receiptId, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Transactions, t => $"rcp-{t.Id}" == receiptId, "Receipt", (s, t) => Results.File(Pdf(
+            [
+                s.Name, $"Receipt RCP-{t.TransactionNumber}", $"{t.TransactionDate:dd MMM yyyy HH:mm}  {t.CashierName}", "",
+                .. t.Items.Select(i => $"{i.Quantity:0.##} x {i.ProductName}  {i.LineTotal:0.00}"), "",
+                $"Total {t.TotalAmount:0.00}", .. t.Payments.Select(p => $"{p.Method} {p.Amount:0.00}"), $"Change {t.ChangeAmount:0.00}",
+            ]), "application/pdf", $"Receipt-{t.TransactionNumber}.pdf")));
+    }
+
+    /// <summary>A one-page PDF of the lines in a built-in font: the document's objects, then the table of where each starts.</summary>
+    private static byte[] Pdf(IEnumerable<string> lines)
+    {
+        var text = new StringBuilder("BT /F1 11 Tf 14 TL 40 800 Td");
+        foreach (var line in lines) text.Append(" (").Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*");
+        text.Append(" ET");
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>",
+            $"<< /Length {Encoding.Latin1.GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
+        ];
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var o in offsets) pdf.Append($"{o:0000000000} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(pdf.ToString());
     }
 
     /// <summary>A sale's receipt in the server's stored form: its number, and the sale as printed under "data".</summary>

@@ -29,4 +29,8 @@ public interface IReceiptApi
     /// <summary>Whether the shop's own WhatsApp number is connected.</summary>
     [Get("/api/shops/{shopId}/whatsapp/status")]
     Task<ApiResponse<WhatsAppStatusDto>> WhatsAppStatusAsync(string shopId);
+
+    /// <summary>The receipt as a PDF.</summary>
+    [Get("/api/receipts/{receiptId}/pdf")]
+    Task<HttpResponseMessage> GetPdfAsync(string receiptId);
 }

@@ -273,11 +273,9 @@ public class CustomerScreenPage : ComponentBase, IDisposable
             return;
         }
 
-        // The admin receipt preview dialog is not in the build (its e-mail panel and PDF button
-        // are not), so the receipt's lines and total are shown in a message box.
-        var text = string.Join("<br/>", r.Lines.Select(l => System.Net.WebUtility.HtmlEncode($"{l.Quantity} × {l.ProductName} {Wf.R(l.LineTotal)}"))
-            .Append($"<b>Total {Wf.R(r.TotalAmount)}</b>"));
-        await Dialogs.ShowMessageBoxAsync($"Receipt {r.ReceiptNumber}", (MarkupString)text, "OK");
+        var p = new DialogParameters<Shared.Dialogs.AdminReceiptPreviewDialog> { { x => x.Receipt, r } };
+        await Dialogs.ShowAsync<Shared.Dialogs.AdminReceiptPreviewDialog>("Receipt", p,
+            new DialogOptions { MaxWidth = MaxWidth.ExtraSmall, FullWidth = true, CloseOnEscapeKey = true });
     }
 
     private async Task<ReceiptDto?> LoadReceiptAsync(string serverTransactionId)
