@@ -266,6 +266,7 @@ public static class MauiProgram
             AddApi<IWorkforceApi>(builder.Services);
             AddApi<IPayrollApi>(builder.Services);
             AddApi<IStocktakeApi>(builder.Services);
+            builder.Services.AddScoped<IStocktakeService, StocktakeService>();
 
             // Registrations after this point are ignored; every service and API must be added
             // above.

@@ -10,7 +10,11 @@ public static class CatalogRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
-        api.MapGet("/shops/{shopId}/products", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Products.ToList())));
+        api.MapGet("/shops/{shopId}/products", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+        {
+            foreach (var p in s.Products) p.CategoryName = s.Categories.FirstOrDefault(c => c.Id == p.CategoryId)?.Name;
+            return Api.Ok(s.Products.ToList());
+        }));
         api.MapGet("/shops/{shopId}/products/low-stock", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.Products.Where(p => p.IsActive && p.StockQuantity <= p.LowStockThreshold).OrderBy(p => p.StockQuantity - p.LowStockThreshold).ToList())));
         api.MapPost("/products", (CreateProductRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
@@ -60,8 +64,9 @@ public static class CatalogRoutes
         api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>
         {
             if (req.Quantity < 0) return Api.Fail("Stock can't go below zero.");
+            if (req.Quantity != p.StockQuantity)
+                InventoryRoutes.Move(s, p, "Adjustment", Math.Abs(req.Quantity - p.StockQuantity), req.Quantity > p.StockQuantity, null, req.Reason, ctx.User(), null);
             p.StockQuantity = req.Quantity;
-            p.UpdatedAt = DateTime.UtcNow;
             AuditRoutes.Log(s, ctx.User(), "StockAdjusted", "Product", p.Id);
             return Api.Ok(p);
         }));

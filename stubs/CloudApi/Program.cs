@@ -37,6 +37,7 @@ namespace belvaTo.Stubs.CloudApi
             RecipeRoutes.Map(api);
             CatalogImportRoutes.Map(api);
             AuditRoutes.Map(api);
+            InventoryRoutes.Map(api);
             CustomerRoutes.Map(api);
             CreditRoutes.Map(api);
             QrPaymentRoutes.Map(api);

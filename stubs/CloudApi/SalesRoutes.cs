@@ -124,7 +124,7 @@ public static class SalesRoutes
         var wallet = req.Payments.Where(p => p.PaymentMethod == "Wallet").Sum(p => p.Amount);
         if (wallet > 0 && s.Wallets.GetValueOrDefault(customer!.Id) < wallet) return "Not enough in the wallet.";
         foreach (var i in req.Items)
-            s.Products.First(p => p.Id == i.ProductId).StockQuantity -= i.Quantity;
+            InventoryRoutes.Move(s, s.Products.First(p => p.Id == i.ProductId), "StockOut", i.Quantity, false, req.TransactionNumber, null, null, null);
         var rate = s.Locale.TaxRegistered ? s.Locale.TaxRate : 0;
         var tx = new TransactionDto
         {

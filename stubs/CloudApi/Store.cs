@@ -48,6 +48,10 @@ public sealed class ShopData
     public List<CreditSummaryDto> Credit { get; } = [];
     public List<CustomerDto> Customers { get; } = [];
     public List<AuditLogDto> AuditLogs { get; } = [];
+    public List<InventoryDto> Movements { get; } = [];
+    public List<SupplierDto> Suppliers { get; } = [];
+    public List<SupplierReturnDto> SupplierReturns { get; } = [];
+    public List<StocktakeSessionDto> Stocktakes { get; } = [];
     /// <summary>Each customer's stored value, by customer id.</summary>
     public Dictionary<string, decimal> Wallets { get; } = [];
     public List<Delivery> Deliveries { get; } = [];
@@ -121,6 +125,8 @@ public sealed class Store
             shop.Locale.CreditEnabled = shop.Modules.Contains("credit");
             shop.Locale.PaymentMethods = s.GetSection("PaymentMethods").Get<List<PaymentMethodDto>>() ?? [];
             shop.Locale.Loyalty = s.GetSection("Loyalty").Get<belvaTo.Shared.Loyalty.LoyaltyLocaleDto>();
+            foreach (var name in s.GetSection("Suppliers").GetChildren())
+                shop.Suppliers.Add(new SupplierDto { Id = Guid.NewGuid().ToString("N"), ShopId = shop.Id, Name = name.Value! });
             foreach (var p in s.GetSection("Products").GetChildren())
                 if (p.Get<ProductDto>() is { } product) { product.Id = Guid.NewGuid().ToString("N"); product.ShopId = shop.Id; shop.Products.Add(product); }
             Shops[shop.Id] = shop;

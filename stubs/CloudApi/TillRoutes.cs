@@ -107,7 +107,14 @@ public static class TillRoutes
         {
             var shopId = ctx.User().ShopId;
             if (shopId is null) return Api.Fail("Only a shop's staff count stock.", StatusCodes.Status403Forbidden);
-            lock (store.Gate) store.Shops[shopId].StockCounts.Add((sessionId, req));
+            lock (store.Gate)
+            {
+                var shop = store.Shops[shopId];
+                shop.StockCounts.Add((sessionId, req));
+                if (shop.Stocktakes.FirstOrDefault(t => t.Id == sessionId && t.Status == "Open") is { } session)
+                    foreach (var line in req.Lines)
+                        if (session.Items.FirstOrDefault(i => i.ProductId == line.ProductId) is { } item) item.CountedQty = (int)line.CountedQuantity;
+            }
             return Api.Ok(true);
         });
     }

@@ -58,6 +58,9 @@ public static class AdminServiceCollectionExtensions
         Api<IAuditApi>();
         Api<IReceiptApi>();
         Api<IReportsApi>();
+        Api<IInventoryApi>();
+        Api<IStocktakeApi>();
+        Api<ISupplierApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -82,6 +85,8 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IApprovalAlertSound, JsApprovalAlertSound>();
         services.AddScoped<ApprovalCenter>();
         services.AddScoped<IAuditService, AuditService>();
+        services.AddScoped<IStocktakeService, StocktakeService>();
+        services.AddScoped<ISupplierService, SupplierService>();
         return services;
     }
 }

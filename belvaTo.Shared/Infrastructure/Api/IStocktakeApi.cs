@@ -8,4 +8,10 @@ public interface IStocktakeApi
 {
     [Post("/api/stocktakes/{sessionId}/counts")]
     Task<ApiResponse<bool>> SubmitCountAsync(string sessionId, [Body] StockCountRequest request);
+
+    [Post("/api/stocktakes")]
+    Task<ApiResponse<StocktakeSessionDto>> OpenAsync([Body] OpenStocktakeRequest request);
+
+    [Post("/api/stocktakes/{sessionId}/items")]
+    Task<ApiResponse<StocktakeItemDto>> RecordCountAsync(string sessionId, [Body] RecordCountRequest request);
 }

@@ -44,6 +44,11 @@ public class ProductDto
     public DateTime UpdatedAt { get; set; }
     /// <summary>Whether the shop counts this product's stock (services and made-to-order items aren't).</summary>
     public bool TrackInventory { get; set; } = true;
+    /// <summary>The category's name, as the server lists products.</summary>
+    public string? CategoryName { get; set; }
+    /// <summary>Whole units on hand.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int CurrentStock => (int)Math.Floor(StockQuantity);
     public bool IsOutOfStock => TrackInventory && StockQuantity <= 0;
     public bool IsLowStock => TrackInventory && StockQuantity > 0 && StockQuantity <= LowStockThreshold;
 }

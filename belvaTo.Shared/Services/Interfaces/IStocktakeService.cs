@@ -7,4 +7,10 @@ public interface IStocktakeService
 {
     /// <summary>Adds a count to a stocktake; false when the server refused it.</summary>
     Task<bool> SubmitCountAsync(string sessionId, StockCountRequest request);
+
+    /// <summary>The new count session, or null when it couldn't start (one is already open).</summary>
+    Task<StocktakeSessionDto?> OpenAsync(OpenStocktakeRequest request);
+
+    /// <summary>The product's line as counted, or null when the count was refused.</summary>
+    Task<StocktakeItemDto?> RecordCountAsync(string sessionId, RecordCountRequest request);
 }

@@ -1,0 +1,73 @@
+namespace belvaTo.Shared.Models.DTOs;
+
+/// <summary>One stock movement: how many of a product came in or went out, why, and the stock after it.</summary>
+public class InventoryDto
+{
+    public string Id { get; set; } = "";
+    public string ProductId { get; set; } = "";
+    public string ProductName { get; set; } = "";
+    /// <summary>"StockIn", "StockOut" (a sale), "Damage", "Shrinkage", "Return", "Adjustment" or "SupplierReturn".</summary>
+    public string MovementType { get; set; } = "";
+    /// <summary>How many, always positive; IsIn and Delta give the direction.</summary>
+    public int Quantity { get; set; }
+    public bool IsIn { get; set; }
+    public int Delta => IsIn ? Quantity : -Quantity;
+    public string? Reference { get; set; }
+    public string? Notes { get; set; }
+    public string? CreatedByName { get; set; }
+    public DateTime CreatedAt { get; set; }
+    /// <summary>The product's stock once the movement was made.</summary>
+    public int? CurrentStock { get; set; }
+}
+
+/// <summary>A stock change with its reason; Inbound sets the direction where the type alone doesn't (a return, a count correction).
+/// OperationId makes a repeated send count once.</summary>
+public record RecordMovementRequest(string ShopId, string ProductId, int Quantity, string MovementType, string? Reference, string? Notes,
+    bool? Inbound, string? OperationId);
+
+public record BulkAdjustItem(string ProductId, int NewQuantity);
+
+/// <summary>Sets each product's stock to an exact count, for one reason.</summary>
+public record BulkAdjustRequest(string ShopId, List<BulkAdjustItem> Items, string Reason);
+
+public class SupplierDto
+{
+    public string Id { get; set; } = "";
+    public string ShopId { get; set; } = "";
+    public string Name { get; set; } = "";
+}
+
+/// <summary>Stock sent back to a supplier, and what they owe back: "Sent" until their credit note comes, then "Credited".</summary>
+public class SupplierReturnDto
+{
+    public string Id { get; set; } = "";
+    public string Number { get; set; } = "";
+    public string SupplierId { get; set; } = "";
+    public string SupplierName { get; set; } = "";
+    public string? GrnNumber { get; set; }
+    public string? Notes { get; set; }
+    public string Status { get; set; } = "Sent";
+    public List<SupplierReturnLineDto> Lines { get; set; } = [];
+    public decimal Total { get; set; }
+    public string? SupplierCreditNoteNumber { get; set; }
+    public decimal? CreditedAmount { get; set; }
+    public DateTime CreatedAt { get; set; }
+}
+
+public class SupplierReturnLineDto
+{
+    public string ProductId { get; set; } = "";
+    public string ProductName { get; set; } = "";
+    public int Quantity { get; set; }
+    public decimal UnitCost { get; set; }
+    public string Reason { get; set; } = "";
+    /// <summary>Already taken off stock (as damaged), so the return doesn't take it off again.</summary>
+    public bool AlreadyWrittenOff { get; set; }
+}
+
+public record SupplierReturnLineRequest(string ProductId, int Quantity, decimal UnitCost, string Reason, bool AlreadyWrittenOff);
+
+public record CreateSupplierReturnRequest(string SupplierId, List<SupplierReturnLineRequest> Lines, string? GrnNumber, string? Notes, string? OperationId);
+
+/// <summary>The supplier's credit note for a return.</summary>
+public record SupplierCreditedRequest(string? CreditNoteNumber, decimal Amount);
