@@ -121,6 +121,7 @@ public static class InventoryRoutes
         return movement;
     }
 
+    /// <summary>A product by its id or, as people type it, its SKU.</summary>
     private static IResult WithProduct(HttpContext ctx, string productId, Func<ShopData, ProductDto, IResult> act) =>
-        Api.WithItem(ctx, s => s.Products, p => p.Id == productId, "Product", act);
+        Api.WithItem(ctx, s => s.Products, p => p.Id == productId || string.Equals(p.SKU, productId, StringComparison.OrdinalIgnoreCase), "Product", act);
 }
