@@ -9,10 +9,6 @@ public static class BackOfficeRoutes
     {
         api.MapGet("/shops/{shopId}/tabs", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Tabs.ToList())));
         api.MapGet("/shops/{shopId}/kitchen/orders", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.KitchenOrders.ToList())));
-        api.MapGet("/shops/{shopId}/purchase-orders", (string shopId, string? status, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.PurchaseOrders.Where(o => status is null || o.Status == status)
-                .Select(o => { o.IsOverdue = o.Status is not ("Received" or "Cancelled") && o.ExpectedDate < DateTime.UtcNow.Date; return o; }).ToList())));
-        api.MapGet("/shops/{shopId}/grns", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Grns.ToList())));
         api.MapGet("/financial-events/{shopId}/failed", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.FinancialEvents.Where(e => e.Status == "Failed").ToList())));
         api.MapGet("/credit/{shopId}/summaries", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Credit.ToList())));

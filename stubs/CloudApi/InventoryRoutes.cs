@@ -37,7 +37,8 @@ public static class InventoryRoutes
             return Api.Ok(moved);
         }));
 
-        api.MapGet("/shops/{shopId}/suppliers", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Suppliers.OrderBy(x => x.Name).ToList())));
+        api.MapGet("/shops/{shopId}/suppliers", (string shopId, string? status, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            Api.Ok(s.Suppliers.Where(x => status is null || x.Status == status).OrderBy(x => x.Name).ToList())));
         api.MapGet("/shops/{shopId}/supplier-returns", (string shopId, string? status, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.SupplierReturns.Where(r => status is null || r.Status == status).OrderByDescending(r => r.CreatedAt).ToList())));
         api.MapPost("/shops/{shopId}/supplier-returns", (string shopId, CreateSupplierReturnRequest req, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>

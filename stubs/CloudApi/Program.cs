@@ -38,6 +38,7 @@ namespace belvaTo.Stubs.CloudApi
             CatalogImportRoutes.Map(api);
             AuditRoutes.Map(api);
             InventoryRoutes.Map(api);
+            ProcurementRoutes.Map(api);
             CustomerRoutes.Map(api);
             CreditRoutes.Map(api);
             QrPaymentRoutes.Map(api);

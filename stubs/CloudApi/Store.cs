@@ -42,7 +42,7 @@ public sealed class ShopData
     public List<TransactionDto> Transactions { get; } = [];
     public List<TabDto> Tabs { get; } = [];
     public List<KitchenOrderDto> KitchenOrders { get; } = [];
-    public List<PurchaseOrderListItemDto> PurchaseOrders { get; } = [];
+    public List<PurchaseOrderDto> PurchaseOrders { get; } = [];
     public List<GoodsReceivedNoteDto> Grns { get; } = [];
     public List<FinancialEventDto> FinancialEvents { get; } = [];
     public List<CreditSummaryDto> Credit { get; } = [];
@@ -52,6 +52,7 @@ public sealed class ShopData
     public List<SupplierDto> Suppliers { get; } = [];
     public List<SupplierReturnDto> SupplierReturns { get; } = [];
     public List<StocktakeSessionDto> Stocktakes { get; } = [];
+    public List<StoredSupplierPayment> SupplierPayments { get; } = [];
     /// <summary>Each customer's stored value, by customer id.</summary>
     public Dictionary<string, decimal> Wallets { get; } = [];
     public List<Delivery> Deliveries { get; } = [];

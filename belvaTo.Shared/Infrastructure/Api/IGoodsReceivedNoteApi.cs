@@ -7,4 +7,11 @@ public interface IGoodsReceivedNoteApi
 {
     [Get("/api/shops/{shopId}/grns")]
     Task<ApiResponse<List<GoodsReceivedNoteDto>>> GetByShopAsync(string shopId);
+
+    [Post("/api/grns")]
+    Task<ApiResponse<GoodsReceivedNoteDto>> CreateAsync([Body] CreateGrnRequest request);
+
+    /// <summary>Books the delivery's lines into stock and moves its order on.</summary>
+    [Post("/api/grns/{id}/confirm")]
+    Task<ApiResponse<GoodsReceivedNoteDto>> ConfirmAsync(string id);
 }

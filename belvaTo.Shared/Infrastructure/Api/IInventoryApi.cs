@@ -28,6 +28,15 @@ public interface IInventoryApi
     [Post("/api/shops/{shopId}/supplier-returns")]
     Task<ApiResponse<SupplierReturnDto>> CreateSupplierReturnAsync(string shopId, [Body] CreateSupplierReturnRequest request);
 
+    [Get("/api/shops/{shopId}/suppliers/{supplierId}/owed")]
+    Task<ApiResponse<SupplierOwedDetailDto>> GetSupplierOwedAsync(string shopId, string supplierId);
+
+    [Post("/api/shops/{shopId}/supplier-payments")]
+    Task<ApiResponse<SupplierPaymentDto>> RecordSupplierPaymentAsync(string shopId, [Body] RecordSupplierPaymentRequest request);
+
+    [Post("/api/shops/{shopId}/supplier-payments/{paymentId}/void")]
+    Task<ApiResponse<SupplierPaymentDto>> VoidSupplierPaymentAsync(string shopId, string paymentId, [Body] VoidSupplierPaymentRequest request);
+
     [Post("/api/shops/{shopId}/supplier-returns/{returnId}/credited")]
     Task<ApiResponse<SupplierReturnDto>> MarkSupplierReturnCreditedAsync(string shopId, string returnId, [Body] SupplierCreditedRequest request);
 }

@@ -7,5 +7,11 @@ namespace belvaTo.Shared.Infrastructure.Api;
 public interface ISupplierApi
 {
     [Get("/api/shops/{shopId}/suppliers")]
-    Task<ApiResponse<List<SupplierDto>>> GetByShopAsync(string shopId);
+    Task<ApiResponse<List<SupplierDto>>> GetByShopAsync(string shopId, string? status = null);
+
+    [Post("/api/suppliers")]
+    Task<ApiResponse<SupplierDto>> CreateAsync([Body] CreateSupplierRequest request);
+
+    [Put("/api/suppliers/{supplierId}")]
+    Task<ApiResponse<SupplierDto>> UpdateAsync(string supplierId, [Body] UpdateSupplierRequest request);
 }

@@ -35,7 +35,30 @@ public class SupplierDto
     public string Id { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string Name { get; set; } = "";
+    public string? TradingAs { get; set; }
+    public string? RegistrationNo { get; set; }
+    public string? VatNumber { get; set; }
+    public string? ContactName { get; set; }
+    public string? Email { get; set; }
+    public string? Phone { get; set; }
+    public string? WhatsApp { get; set; }
+    public int PaymentTermsDays { get; set; } = 30;
+    public int LeadTimeDays { get; set; } = 7;
+    public decimal MinimumOrderAmount { get; set; }
+    public string? BankName { get; set; }
+    public string? BankAccountNo { get; set; }
+    public string? BankBranchCode { get; set; }
+    public string? Notes { get; set; }
+    /// <summary>"Active" or "Inactive".</summary>
+    public string Status { get; set; } = "Active";
 }
+
+public record CreateSupplierRequest(string ShopId, string Name, string? TradingAs, string? RegistrationNo, string? VatNumber, string? ContactName,
+    string? Email, string? Phone, string? WhatsApp, int PaymentTermsDays, int LeadTimeDays, decimal MinimumOrderAmount, string? BankName,
+    string? BankAccountNo, string? BankBranchCode, string? Notes);
+
+public record UpdateSupplierRequest(string Name, string? TradingAs, string? Email, string? Phone, string? WhatsApp, int PaymentTermsDays,
+    int LeadTimeDays, decimal MinimumOrderAmount, string? Notes, string Status);
 
 /// <summary>Stock sent back to a supplier, and what they owe back: "Sent" until their credit note comes, then "Credited".</summary>
 public class SupplierReturnDto

@@ -28,6 +28,15 @@ public sealed class InventoryService(IInventoryApi api) : IInventoryService
     public Task<(SupplierReturnDto? Return, string? Error)> MarkSupplierReturnCreditedAsync(string shopId, string returnId, SupplierCreditedRequest request) =>
         Try(() => api.MarkSupplierReturnCreditedAsync(shopId, returnId, request));
 
+    public Task<(SupplierOwedDetailDto? Detail, string? Error)> GetSupplierOwedAsync(string shopId, string supplierId) =>
+        Try(() => api.GetSupplierOwedAsync(shopId, supplierId));
+
+    public Task<(SupplierPaymentDto? Payment, string? Error)> RecordSupplierPaymentAsync(string shopId, RecordSupplierPaymentRequest request) =>
+        Try(() => api.RecordSupplierPaymentAsync(shopId, request));
+
+    public Task<(SupplierPaymentDto? Payment, string? Error)> VoidSupplierPaymentAsync(string shopId, string paymentId, string reason) =>
+        Try(() => api.VoidSupplierPaymentAsync(shopId, paymentId, new VoidSupplierPaymentRequest(reason)));
+
     private static async Task<(T?, string?)> Try<T>(Func<Task<ApiResponse<T>>> call) where T : class
     {
         try

@@ -20,7 +20,10 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
         }));
     }
 
-    public async Task<List<ProductDto>> GetAllAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
+    public async Task<List<ProductDto>> GetAllAsync(string shopId, string? status = null, bool? purchasable = null) =>
+        ((await api.GetByShopAsync(shopId)).Data ?? [])
+            .Where(p => status is null || p.IsActive == (status == "Active"))
+            .Where(p => purchasable != true || (p.TrackInventory && !p.IsDiscontinued)).ToList();
 
     public async Task<ProductDto?> GetByIdAsync(string productId)
     {

@@ -6,5 +6,9 @@ namespace belvaTo.Shared.Services.Implementations;
 
 public sealed class SupplierService(ISupplierApi api) : ISupplierService
 {
-    public async Task<List<SupplierDto>> GetByShopAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
+    public async Task<List<SupplierDto>> GetByShopAsync(string shopId, string? status = null) => (await api.GetByShopAsync(shopId, status)).Data ?? [];
+
+    public async Task<SupplierDto?> CreateAsync(CreateSupplierRequest request) => (await api.CreateAsync(request)).Data;
+
+    public async Task<SupplierDto?> UpdateAsync(string supplierId, UpdateSupplierRequest request) => (await api.UpdateAsync(supplierId, request)).Data;
 }

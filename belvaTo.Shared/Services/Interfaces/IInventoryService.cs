@@ -14,4 +14,7 @@ public interface IInventoryService
     Task<List<SupplierReturnDto>> GetSupplierReturnsAsync(string shopId, string? status);
     Task<(SupplierReturnDto? Return, string? Error)> CreateSupplierReturnAsync(string shopId, CreateSupplierReturnRequest request);
     Task<(SupplierReturnDto? Return, string? Error)> MarkSupplierReturnCreditedAsync(string shopId, string returnId, SupplierCreditedRequest request);
+    Task<(SupplierOwedDetailDto? Detail, string? Error)> GetSupplierOwedAsync(string shopId, string supplierId);
+    Task<(SupplierPaymentDto? Payment, string? Error)> RecordSupplierPaymentAsync(string shopId, RecordSupplierPaymentRequest request);
+    Task<(SupplierPaymentDto? Payment, string? Error)> VoidSupplierPaymentAsync(string shopId, string paymentId, string reason);
 }

@@ -7,7 +7,9 @@ public interface IProductService
     /// <summary>Refreshes the device's product cache from the cloud.</summary>
     Task SyncCacheAsync(string shopId);
 
-    Task<List<ProductDto>> GetAllAsync(string shopId);
+    /// <summary>The shop's products; "Active" or "Inactive" ones only when a status is given, and only those bought from
+    /// suppliers (stock counted, not discontinued) when asked.</summary>
+    Task<List<ProductDto>> GetAllAsync(string shopId, string? status = null, bool? purchasable = null);
 
     /// <summary>The product as this device keeps it, or null.</summary>
     Task<ProductDto?> GetByIdAsync(string productId);

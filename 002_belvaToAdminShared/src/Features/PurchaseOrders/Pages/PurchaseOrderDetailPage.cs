@@ -1,3 +1,5 @@
+using belvaTo.Admin.Shared.Features.PurchaseOrders.Dialogs;
+
 namespace belvaTo.Admin.Shared.Features.PurchaseOrders.Pages;
 
 using belvaTo.Admin.Shared.Shared.Components.Common;
