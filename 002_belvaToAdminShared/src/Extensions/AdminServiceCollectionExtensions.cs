@@ -61,6 +61,7 @@ public static class AdminServiceCollectionExtensions
         Api<IInventoryApi>();
         Api<IStocktakeApi>();
         Api<ISupplierApi>();
+        Api<ICashDrawerApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -76,6 +77,7 @@ public static class AdminServiceCollectionExtensions
             services.AddScoped<ICategoryService, CategoryService>();
             services.AddScoped<IStaffDirectory, StaffDirectory>();
             services.AddScoped<ICreditBalanceSync, CreditBalanceSync>();
+            services.AddScoped<ICashDrawerService, CashDrawerService>();
         }
 
         services.AddSingleton<ModuleState>();

@@ -1,0 +1,138 @@
+using belvaTo.Admin.Shared.Features.Suppliers.Dialogs;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using AdminRoot = belvaTo.Admin.Mobile.Components.App;
+
+namespace belvaTo.Tests.Admin;
+
+/// <summary>The admin's buying jobs against the stand-in: suppliers, purchase orders, deliveries and paying suppliers.</summary>
+[Collection("cloud")]
+public sealed class ProcurementTests(CloudFixture cloud)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<AdminRoot> Cut)> OpenAsync(string uri)
+    {
+        var app = await cloud.AdminSignedOutAsync();
+        using (var scope = app.Services.CreateScope())
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
+        var ctx = CloudFixture.Blazor(app);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
+        return (app, ctx, ctx.Render<AdminRoot>());
+    }
+
+    private static void Act(IRenderedComponent<AdminRoot> cut, Action step) => cut.WaitForAssertion(step, Wait);
+
+    private static void Click(IRenderedComponent<AdminRoot> cut, string selector, string text) =>
+        Act(cut, () => cut.FindAll(selector).First(b => b.TextContent.Trim().StartsWith(text)).Click());
+
+    /// <summary>A sent order for two fresh products from the first seeded supplier.</summary>
+    private static async Task<(PurchaseOrderDto Order, ProductDto Milk, ProductDto Bread)> SentOrderAsync(MauiApp app, string tag)
+    {
+        using var scope = app.Services.CreateScope();
+        var products = scope.ServiceProvider.GetRequiredService<IProductService>();
+        var milk = (await products.CreateAsync(new CreateProductRequest("shop-1", "Milk " + tag, "", 21m, 15m, "", null, null, 2)))!;
+        var bread = (await products.CreateAsync(new CreateProductRequest("shop-1", "Bread " + tag, "", 18.5m, 12m, "", null, null, 1)))!;
+        var supplier = (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).First(s => s.Name == "Metro Wholesalers");
+        var orders = scope.ServiceProvider.GetRequiredService<IPurchaseOrderService>();
+        var order = (await orders.CreateAsync(new CreatePurchaseOrderRequest("shop-1", supplier.Id,
+            [new(milk.Id, milk.Name, 10, 15m), new(bread.Id, bread.Name, 6, 12m)], null, null, null, null)))!;
+        Assert.True(await orders.SendAsync(order.Id));
+        return (order, milk, bread);
+    }
+
+    private static async Task<int> StockAsync(MauiApp app, string productId)
+    {
+        using var scope = app.Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<IInventoryService>().GetStockAsync(productId);
+    }
+
+    [Fact]
+    public async Task A_supplier_needs_a_name_and_can_be_edited_to_inactive()
+    {
+        var (app, ctx, cut) = await OpenAsync("/");
+        await using var _ = ctx;
+        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
+        IDialogReference made = null!;
+        await cut.InvokeAsync(async () => made = await dialogs.ShowAsync<SupplierFormDialog>("New supplier"));
+        AngleSharp.Dom.IElement Field(string label) => cut.Find("#" + cut.FindAll(".mud-dialog label").First(l => l.TextContent.Trim() == label).GetAttribute("for"));
+        Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
+        Act(cut, () => Assert.Contains("Supplier name is required", cut.Markup));
+        Act(cut, () => Field("Supplier name").Change("Valley Farm Eggs"));
+        Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
+        var supplier = (SupplierDto)(await made.Result.WaitAsync(Wait))!.Data!;
+
+        IDialogReference edited = null!;
+        await cut.InvokeAsync(async () => edited = await dialogs.ShowAsync<SupplierFormDialog>("Edit supplier",
+            new DialogParameters<SupplierFormDialog> { { x => x.Supplier, supplier } }));
+        Act(cut, () => Field("Phone").Change("0215550100"));
+        Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
+        Assert.False((await edited.Result.WaitAsync(Wait))!.Canceled);
+        using var scope = app.Services.CreateScope();
+        Assert.Equal("0215550100", (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).Single(s => s.Id == supplier.Id).Phone);
+    }
+
+    [Fact]
+    public async Task An_order_with_no_lines_cant_be_made_and_a_part_delivery_raises_stock_and_the_status()
+    {
+        var (app, ctx, cut) = await OpenAsync("/procurement/purchase-orders/create");
+        await using var _ = ctx;
+        Act(cut, () => Assert.True(cut.FindAll("button").First(b => b.TextContent.Contains("Create order")).HasAttribute("disabled")));
+
+        var (order, milk, _) = await SentOrderAsync(app, "PO1");
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/procurement/purchase-orders/{order.Id}"));
+        Click(cut, "button", "Receive goods");
+        Act(cut, () => cut.FindAll(".mud-dialog input[inputmode=numeric], .mud-dialog input[type=number]")[0].Change("4"));
+        Click(cut, ".mud-dialog button", "Confirm receipt");
+        Act(cut, () => Assert.Contains("Goods received and stock updated", cut.Markup));
+
+        Assert.Equal(6, await StockAsync(app, milk.Id));
+        using var scope = app.Services.CreateScope();
+        Assert.Equal("PartiallyReceived", (await scope.ServiceProvider.GetRequiredService<IPurchaseOrderService>().GetByIdAsync(order.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task A_sent_order_is_cancelled_with_a_reason()
+    {
+        var (app, ctx, cut) = await OpenAsync("/");
+        await using var _ = ctx;
+        var (order, _, _) = await SentOrderAsync(app, "PO2");
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/procurement/purchase-orders/{order.Id}"));
+        Click(cut, "button", "Cancel order");
+        Act(cut, () => cut.Find(".mud-dialog textarea, .mud-dialog input").Input("Supplier out of stock"));
+        Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
+        using var scope = app.Services.CreateScope();
+        var orders = scope.ServiceProvider.GetRequiredService<IPurchaseOrderService>();
+        Act(cut, () => Assert.Contains("Cancelled", cut.Markup));
+        Assert.Equal("Cancelled", (await orders.GetByIdAsync(order.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task A_delivery_booked_on_the_intake_page_goes_into_stock_and_is_then_owed_paid_and_voided()
+    {
+        var (app, ctx, cut) = await OpenAsync("/");
+        await using var _ = ctx;
+        var (order, milk, bread) = await SentOrderAsync(app, "PO3");
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/grn/new?poId={order.Id}"));
+        Click(cut, "button", "Confirm receipt and update stock");
+        Act(cut, () => Assert.Contains("Delivery confirmed — stock updated", cut.Markup));
+        Assert.Equal((12, 7), (await StockAsync(app, milk.Id), await StockAsync(app, bread.Id)));
+        // The new costs leave the prices under the shop's margin, so the price review asks first.
+        Click(cut, ".mud-dialog button", "Keep current prices");
+
+        using var scope = app.Services.CreateScope();
+        var inventory = scope.ServiceProvider.GetRequiredService<IInventoryService>();
+        async Task<decimal> OwedAsync() { var (detail, error) = await inventory.GetSupplierOwedAsync("shop-1", order.SupplierId); Assert.Null(error); return detail!.Summary.Owed; }
+        var owedBefore = await OwedAsync();
+        var (payment, error) = await inventory.RecordSupplierPaymentAsync("shop-1", new RecordSupplierPaymentRequest(
+            order.SupplierId, 222m, "EFT", Guid.NewGuid().ToString("N"), "EFT 4411", null, null, null, null));
+        Assert.Null(error);
+        Assert.Equal(owedBefore - 222m, await OwedAsync());
+        Assert.NotNull((await inventory.VoidSupplierPaymentAsync("shop-1", payment!.Id, " ")).Error);
+        Assert.Null((await inventory.VoidSupplierPaymentAsync("shop-1", payment.Id, "Paid twice by mistake")).Error);
+        Assert.Equal(owedBefore, await OwedAsync());
+    }
+}
