@@ -1,3 +1,4 @@
+using belvaTo.Admin.Shared.Features.SupplierPayments.Dialogs;
 using belvaTo.Admin.Shared.Features.Suppliers.Dialogs;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
@@ -127,12 +128,25 @@ public sealed class ProcurementTests(CloudFixture cloud)
         var inventory = scope.ServiceProvider.GetRequiredService<IInventoryService>();
         async Task<decimal> OwedAsync() { var (detail, error) = await inventory.GetSupplierOwedAsync("shop-1", order.SupplierId); Assert.Null(error); return detail!.Summary.Owed; }
         var owedBefore = await OwedAsync();
-        var (payment, error) = await inventory.RecordSupplierPaymentAsync("shop-1", new RecordSupplierPaymentRequest(
-            order.SupplierId, 222m, "EFT", Guid.NewGuid().ToString("N"), "EFT 4411", null, null, null, null));
-        Assert.Null(error);
-        Assert.Equal(owedBefore - 222m, await OwedAsync());
-        Assert.NotNull((await inventory.VoidSupplierPaymentAsync("shop-1", payment!.Id, " ")).Error);
-        Assert.Null((await inventory.VoidSupplierPaymentAsync("shop-1", payment.Id, "Paid twice by mistake")).Error);
+        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
+        IDialogReference paid = null!;
+        await cut.InvokeAsync(async () => paid = await dialogs.ShowAsync<PaySupplierDialog>("Pay supplier",
+            new DialogParameters<PaySupplierDialog> { { x => x.SupplierId, order.SupplierId } }));
+        Act(cut, () => Assert.Contains("You owe", cut.Find(".mud-dialog").TextContent));
+        // Pay waits for how it was paid.
+        Act(cut, () => Assert.True(cut.FindAll(".mud-dialog button").First(b => b.TextContent.StartsWith("Pay R")).HasAttribute("disabled")));
+        Act(cut, () => cut.FindAll(".mud-dialog .mud-radio").First(r => r.TextContent.Contains("Bank transfer (EFT)")).QuerySelector("input")!.Click());
+        Click(cut, ".mud-dialog button", "Pay R");
+        var payment = (SupplierPaymentDto)(await paid.Result.WaitAsync(Wait))!.Data!;
+        Assert.Equal(owedBefore - payment.Amount, await OwedAsync());
+
+        IDialogReference voided = null!;
+        await cut.InvokeAsync(async () => voided = await dialogs.ShowAsync<VoidSupplierPaymentDialog>("Void",
+            new DialogParameters<VoidSupplierPaymentDialog> { { x => x.Payment, payment } }));
+        Act(cut, () => Assert.True(cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Void payment")).HasAttribute("disabled")));
+        Act(cut, () => cut.Find(".mud-dialog textarea, .mud-dialog input").Input("Paid twice by mistake"));
+        Click(cut, ".mud-dialog button", "Void payment");
+        Assert.False((await voided.Result.WaitAsync(Wait))!.Canceled);
         Assert.Equal(owedBefore, await OwedAsync());
     }
 }
