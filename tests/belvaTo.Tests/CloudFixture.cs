@@ -44,6 +44,28 @@ public sealed class CloudFixture : IAsyncLifetime
     /// <summary>The till as its start builds it, with nobody signed in.</summary>
     public Task<MauiApp> TillSignedOutAsync() => SignedOutAsync(belvaTo.POS.Hybrid.MauiProgram.CreateMauiApp());
 
+    /// <summary>The admin app as its start builds it, with <paramref name="user"/> signed in.</summary>
+    public async Task<MauiApp> AdminSignedInAsync(string user = "owner", string password = "owner-pass") =>
+        await SignedInAsync(await AdminSignedOutAsync(), user, password);
+
+    /// <summary>The till as its start builds it, with <paramref name="user"/> signed in.</summary>
+    public async Task<MauiApp> TillSignedInAsync(string user = "sipho", string password = "cashier-pass") =>
+        await SignedInAsync(await TillSignedOutAsync(), user, password);
+
+    private static async Task<MauiApp> SignedInAsync(MauiApp app, string user, string password)
+    {
+        using var scope = app.Services.CreateScope();
+        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync(user, password)).Success);
+        return app;
+    }
+
+    /// <summary>Renders the app's root on <paramref name="uri"/>, as its router opens a page.</summary>
+    public static IRenderedComponent<TRoot> Open<TRoot>(BunitContext ctx, string uri) where TRoot : Microsoft.AspNetCore.Components.IComponent
+    {
+        ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo(uri);
+        return ctx.Render<TRoot>();
+    }
+
     private static async Task<MauiApp> SignedOutAsync(MauiApp app)
     {
         await app.Services.GetRequiredService<IStorageService>().RemoveAsync(SessionKeys.Session);

@@ -13,32 +13,18 @@ public sealed class BackOfficeTests(CloudFixture cloud)
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    private static async Task<MauiApp> SignedInAsync(Task<MauiApp> signedOut, string user, string password)
-    {
-        var app = await signedOut;
-        using var scope = app.Services.CreateScope();
-        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync(user, password)).Success);
-        return app;
-    }
-
-    private static IRenderedComponent<AdminRoot> Open(BunitContext ctx, string uri)
-    {
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        return ctx.Render<AdminRoot>();
-    }
-
     private static void Click(IRenderedComponent<AdminRoot> cut, string selector, Func<AngleSharp.Dom.IElement, bool> which) =>
         cut.WaitForAssertion(() => cut.FindAll(selector).First(which).Click(), Wait);
 
     [Fact]
     public async Task A_tills_request_rings_on_the_admin_and_a_decline_needs_a_reason()
     {
-        var till = await SignedInAsync(cloud.TillSignedOutAsync(), "sipho", "cashier-pass");
+        var till = await cloud.TillSignedInAsync();
         var asked = (await till.Services.GetRequiredService<IApprovalsApi>().CreateAsync(new CreateApprovalRequest("Refund", "T00042 • R120.00", "Till 1"))).Data!;
 
-        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        var admin = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(admin);
-        var cut = Open(ctx, "/admin/approvals");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/approvals");
         cut.WaitForAssertion(() => Assert.Contains("Sipho Dlamini needs your approval", cut.Markup), Wait);
 
         Click(cut, ".apx-card button", b => b.TextContent.Trim() == "Decline");
@@ -55,9 +41,9 @@ public sealed class BackOfficeTests(CloudFixture cloud)
     [Fact]
     public async Task A_notice_needs_a_message_and_reaches_the_tills()
     {
-        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        var admin = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(admin);
-        var cut = Open(ctx, "/admin/notices");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/notices");
         AngleSharp.Dom.IElement Send() => cut.FindAll("button").Single(b => b.TextContent.Contains("Send to all tills"));
         cut.WaitForAssertion(() => Assert.True(Send().HasAttribute("disabled")), Wait);
 
@@ -65,7 +51,7 @@ public sealed class BackOfficeTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Send().Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("Sent to all tills", cut.Markup), Wait);
 
-        var till = await SignedInAsync(cloud.TillSignedOutAsync(), "sipho", "cashier-pass");
+        var till = await cloud.TillSignedInAsync();
         var seen = (await till.Services.GetRequiredService<INoticeApi>().GetRecentAsync("shop-1")).Data!;
         Assert.Contains(seen, n => n.Body == "Take yesterday's bread off the shelves before 9am." && n.AuthorName == "Thandi Mokoena");
     }
@@ -73,11 +59,11 @@ public sealed class BackOfficeTests(CloudFixture cloud)
     [Fact]
     public async Task The_audit_log_lists_who_changed_what_newest_first()
     {
-        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        var admin = await cloud.AdminSignedInAsync();
         using (var scope = admin.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(new CreateProductRequest("shop-1", "Audit soap", "", 9m, 5m, "", null, null, 3));
         await using var ctx = CloudFixture.Blazor(admin);
-        var cut = Open(ctx, "/admin/audit");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/audit");
         cut.WaitForAssertion(() => Assert.Contains("ProductCreated", cut.Find("tbody tr").TextContent), Wait);
         Assert.Contains("Thandi Mokoena", cut.Find("tbody tr").TextContent);
     }
@@ -85,12 +71,12 @@ public sealed class BackOfficeTests(CloudFixture cloud)
     [Fact]
     public async Task A_sale_on_a_till_shows_on_an_open_dashboard_without_a_refresh()
     {
-        var admin = await SignedInAsync(cloud.AdminSignedOutAsync(), "owner", "owner-pass");
+        var admin = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(admin);
-        var cut = Open(ctx, "/dashboard");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/dashboard");
         cut.WaitForAssertion(() => Assert.Contains("Revenue today", cut.Markup), Wait);
 
-        var till = await SignedInAsync(cloud.TillSignedOutAsync(), "sipho", "cashier-pass");
+        var till = await cloud.TillSignedInAsync();
         using var scope = till.Services.CreateScope();
         var product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
             new CreateProductRequest("shop-1", "Dashboard candles", "", 12m, 7m, "", null, null, 10)))!;

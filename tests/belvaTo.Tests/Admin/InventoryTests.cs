@@ -17,17 +17,15 @@ public sealed class InventoryTests(CloudFixture cloud)
 
     private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<AdminRoot> Cut, ProductDto Product)> OpenAsync(string uri, string name, int stock)
     {
-        var app = await cloud.AdminSignedOutAsync();
+        var app = await cloud.AdminSignedInAsync();
         ProductDto product;
         using (var scope = app.Services.CreateScope())
         {
-            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
             product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
                 new CreateProductRequest("shop-1", name, "", 30m, 18m, "", null, null, stock, ReorderThreshold: 2)))!;
         }
         var ctx = CloudFixture.Blazor(app);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri.Replace("{id}", product.Id));
-        return (app, ctx, ctx.Render<AdminRoot>(), product);
+        return (app, ctx, CloudFixture.Open<AdminRoot>(ctx, uri.Replace("{id}", product.Id)), product);
     }
 
     private static void Act(IRenderedComponent<AdminRoot> cut, Action step) => cut.WaitForAssertion(step, Wait);

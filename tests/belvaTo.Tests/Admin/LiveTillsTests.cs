@@ -17,12 +17,11 @@ public sealed class LiveTillsTests(CloudFixture cloud)
     [Fact]
     public async Task A_sale_on_the_till_shows_in_the_cashiers_takings_for_today()
     {
-        var till = await cloud.TillSignedOutAsync();
+        var till = await cloud.TillSignedInAsync();
         var session = till.Services.GetRequiredService<UserSession>();
         using (var scope = till.Services.CreateScope())
         {
             var sp = scope.ServiceProvider;
-            Assert.True((await sp.GetRequiredService<IAuthService>().LoginAsync("sipho", "cashier-pass")).Success);
             var drawer = (await sp.GetRequiredService<ICashDrawerService>().OpenAsync(
                 new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, "REG-21", null, 100m, null, [], 100m))).Drawer!;
             var product = (await sp.GetRequiredService<IProductService>().CreateAsync(
@@ -39,12 +38,9 @@ public sealed class LiveTillsTests(CloudFixture cloud)
             takings = cloud.Store.Shops["shop-1"].Transactions.Where(t => t.CashierId == session.UserId && t.TransactionDate >= ShopDay.StartUtc() && t.Status != "Voided")
                 .Sum(t => t.TotalAmount - t.RefundedAmount);
 
-        var admin = await cloud.AdminSignedOutAsync();
-        using (var scope = admin.Services.CreateScope())
-            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
+        var admin = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(admin);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/live-tills");
-        var cut = ctx.Render<AdminRoot>();
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/live-tills");
 
         cut.WaitForAssertion(() =>
         {

@@ -17,12 +17,9 @@ public sealed class ProcurementTests(CloudFixture cloud)
 
     private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<AdminRoot> Cut)> OpenAsync(string uri)
     {
-        var app = await cloud.AdminSignedOutAsync();
-        using (var scope = app.Services.CreateScope())
-            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
+        var app = await cloud.AdminSignedInAsync();
         var ctx = CloudFixture.Blazor(app);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        return (app, ctx, ctx.Render<AdminRoot>());
+        return (app, ctx, CloudFixture.Open<AdminRoot>(ctx, uri));
     }
 
     private static void Act(IRenderedComponent<AdminRoot> cut, Action step) => cut.WaitForAssertion(step, Wait);

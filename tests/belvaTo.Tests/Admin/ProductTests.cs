@@ -18,20 +18,6 @@ public sealed class ProductTests(CloudFixture cloud)
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    private async Task<MauiApp> SignedInAsync()
-    {
-        var app = await cloud.AdminSignedOutAsync();
-        using var scope = app.Services.CreateScope();
-        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
-        return app;
-    }
-
-    private static IRenderedComponent<AdminRoot> Open(BunitContext ctx, string uri)
-    {
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        return ctx.Render<AdminRoot>();
-    }
-
     /// <summary>The input a MudBlazor field's label names.</summary>
     private static AngleSharp.Dom.IElement Field(IRenderedComponent<AdminRoot> cut, string label) =>
         cut.Find("#" + cut.FindAll("label").First(l => l.TextContent.Trim() == label).GetAttribute("for"));
@@ -46,9 +32,9 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task The_product_form_refuses_a_product_with_no_name_and_creates_one_with_a_name()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/admin/products/new");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/products/new");
         AngleSharp.Dom.IElement Create() => cut.FindAll("button").Single(b => b.TextContent.Contains("Create product"));
 
         cut.WaitForAssertion(() => Field(cut, "Selling price (R)").Change("24.50"), Wait);
@@ -71,10 +57,10 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task Editing_a_product_keeps_its_id_and_saves_the_new_price()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         var product = await MakeAsync(app, "Rooibos tea 80s", 10, 2);
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, $"/admin/products/{product.Id}/edit");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, $"/admin/products/{product.Id}/edit");
 
         cut.WaitForAssertion(() => Assert.Equal("Rooibos tea 80s", Field(cut, "Product name").GetAttribute("value")), Wait);
         Field(cut, "Selling price (R)").Change("32");
@@ -89,11 +75,11 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task Low_stock_lists_what_is_at_its_line_and_a_stock_adjustment_takes_it_off()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         var low = await MakeAsync(app, "Candles 6s", 1, 4);
         await MakeAsync(app, "Matches 10s", 40, 4);
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/admin/products/low-stock");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/products/low-stock");
         cut.WaitForAssertion(() => Assert.Contains("Candles 6s", cut.Markup), Wait);
         Assert.DoesNotContain("Matches 10s", cut.Markup);
 
@@ -113,9 +99,9 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task A_category_needs_a_name_and_a_nested_one_takes_its_parents_margin()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
         using var scope = app.Services.CreateScope();
         var categories = scope.ServiceProvider.GetRequiredService<ICategoryService>();
         var parent = (await categories.CreateAsync(new CreateCategoryRequest("shop-1", "Groceries", null, 0, 25m)))!;
@@ -141,13 +127,13 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task Price_review_suggests_the_price_that_keeps_the_shop_margin_and_applies_it()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         ProductDto product;
         using (var scope = app.Services.CreateScope())
             product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
                 new CreateProductRequest("shop-1", "Cooking oil 2L", "", 22m, 20m, "", null, null, 5)))!;
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
 
         // A delivery that changed costs asks this way; the shop aims for 30% with 15% VAT in the price.
         var api = ctx.Services.GetRequiredService<belvaTo.Shared.Infrastructure.Api.IProductApi>();
@@ -164,10 +150,10 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task Scanned_codes_are_looked_up_and_the_ready_ones_added_in_one_go()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         await app.Services.GetRequiredService<IStorageService>().RemoveAsync(ScanToAddList.StorageKey("shop-1"));
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/admin/products/scan");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/products/scan");
         void Scan(string code)
         {
             cut.WaitForAssertion(() => Field(cut, "Scan or type a barcode").Input(code), Wait);
@@ -221,10 +207,10 @@ public sealed class ProductTests(CloudFixture cloud)
     [Fact]
     public async Task A_bulk_import_creates_updates_and_names_the_rows_that_failed()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         var sku = (await MakeAsync(app, "Sugar 2kg", 3, 0)).SKU;
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
         var dialogs = ctx.Services.GetRequiredService<IDialogService>();
         await cut.InvokeAsync(() => dialogs.ShowAsync<BulkImportDialog>("Import products", new DialogParameters<BulkImportDialog> { { x => x.ShopId, "shop-1" } }));
 

@@ -19,14 +19,6 @@ public sealed class SpecialsTests(CloudFixture cloud)
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    private async Task<MauiApp> SignedInAsync()
-    {
-        var app = await cloud.AdminSignedOutAsync();
-        using var scope = app.Services.CreateScope();
-        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("owner", "owner-pass")).Success);
-        return app;
-    }
-
     /// <summary>Sends records up the way a device's offline queue does.</summary>
     private static async Task PushAsync(MauiApp app, params (string Type, string Id, object Payload)[] records)
     {
@@ -40,7 +32,7 @@ public sealed class SpecialsTests(CloudFixture cloud)
     [Fact]
     public async Task A_special_needs_a_product_then_runs_and_pauses()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
         var product = new ProductDto { Id = "sp-" + tag, Name = "Antifreeze " + tag, SKU = "AF-" + tag, Price = 80m, CostPrice = 50m };
         await PushAsync(app, ("Product", product.Id, product));
@@ -81,7 +73,7 @@ public sealed class SpecialsTests(CloudFixture cloud)
     [Fact]
     public async Task A_recipe_costs_its_lines_from_the_ingredients_cost_prices()
     {
-        var app = await SignedInAsync();
+        var app = await cloud.AdminSignedInAsync();
         var tag = Guid.NewGuid().ToString("N")[..6];
         var flour = new ProductDto { Id = "flour-" + tag, Name = "Flour " + tag, Price = 30m, CostPrice = 20m };
         var butter = new ProductDto { Id = "butter-" + tag, Name = "Butter " + tag, Price = 110m, CostPrice = 80m };

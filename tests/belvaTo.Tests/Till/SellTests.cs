@@ -16,12 +16,11 @@ public sealed class SellTests(CloudFixture cloud)
     /// <summary>The cashier signed in with a drawer open, two fresh products in the shop, and the sell page open.</summary>
     private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<TillRoot> Cut, CashDrawerDto Drawer)> SellingAsync(string register)
     {
-        var app = await cloud.TillSignedOutAsync();
+        var app = await cloud.TillSignedInAsync();
         var session = app.Services.GetRequiredService<UserSession>();
         CashDrawerDto drawer;
         using (var scope = app.Services.CreateScope())
         {
-            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync("sipho", "cashier-pass")).Success);
             drawer = (await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().OpenAsync(
                 new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, register, null, 100m, null, [], 100m))).Drawer!;
             var products = scope.ServiceProvider.GetRequiredService<IProductService>();
@@ -30,8 +29,7 @@ public sealed class SellTests(CloudFixture cloud)
         }
         app.Services.GetRequiredService<CartState>().ClearAll();
         var ctx = CloudFixture.Blazor(app);
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/pos");
-        return (app, ctx, ctx.Render<TillRoot>(), drawer);
+        return (app, ctx, CloudFixture.Open<TillRoot>(ctx, "/pos"), drawer);
     }
 
     private static void Click(IRenderedComponent<TillRoot> cut, string selector, Func<AngleSharp.Dom.IElement, bool>? which = null) =>

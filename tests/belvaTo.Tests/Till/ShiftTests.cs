@@ -14,18 +14,10 @@ public sealed class ShiftTests(CloudFixture cloud)
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    private async Task<MauiApp> SignedInAsync(string user, string password)
-    {
-        var app = await cloud.TillSignedOutAsync();
-        using var scope = app.Services.CreateScope();
-        Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync(user, password)).Success);
-        return app;
-    }
-
     /// <summary>The till with a drawer of its own already open on the given register.</summary>
     private async Task<(MauiApp App, CashDrawerDto Drawer)> WithDrawerAsync(string user, string password, string register)
     {
-        var app = await SignedInAsync(user, password);
+        var app = await cloud.TillSignedInAsync(user, password);
         var session = app.Services.GetRequiredService<UserSession>();
         using var scope = app.Services.CreateScope();
         var (drawer, error) = await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().OpenAsync(
@@ -41,18 +33,12 @@ public sealed class ShiftTests(CloudFixture cloud)
         Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }
 
-    private static IRenderedComponent<TillRoot> Open(BunitContext ctx, string uri)
-    {
-        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(uri);
-        return ctx.Render<TillRoot>();
-    }
-
     [Fact]
     public async Task A_counted_float_opens_the_drawer_and_a_zero_float_must_be_confirmed()
     {
-        var app = await SignedInAsync("sipho", "cashier-pass");
+        var app = await cloud.TillSignedInAsync("sipho", "cashier-pass");
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/shift/open");
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/shift/open");
         AngleSharp.Dom.IElement OpenButton() => cut.FindAll("button").Single(b => b.TextContent.Contains("Open Shift"));
 
         cut.WaitForAssertion(() => OpenButton(), Wait);
@@ -78,7 +64,7 @@ public sealed class ShiftTests(CloudFixture cloud)
     {
         var (app, drawer) = await WithDrawerAsync("lerato", "manager-pass", "REG-02");
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/money");
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/money");
         cut.WaitForAssertion(() => Assert.Contains("R100.00", cut.Find(".pos-stat").TextContent), Wait);
 
         // The panel re-renders as the drawer loads; each step is retried until it lands on the current render.
@@ -110,7 +96,7 @@ public sealed class ShiftTests(CloudFixture cloud)
     {
         var (app, drawer) = await WithDrawerAsync("owner", "owner-pass", "REG-03");
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/shift/close");
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/shift/close");
         cut.WaitForAssertion(() => Assert.Contains("Count the cash to close", cut.Markup.Replace(" (or type the total)", "")), Wait);
 
         cut.Find("[aria-label=\"More R50\"]").Click();
@@ -129,9 +115,9 @@ public sealed class ShiftTests(CloudFixture cloud)
     [Fact]
     public async Task Staff_clock_in_and_out_with_their_pin_and_a_wrong_pin_is_refused()
     {
-        var app = await SignedInAsync("sipho", "cashier-pass");
+        var app = await cloud.TillSignedInAsync("sipho", "cashier-pass");
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = Open(ctx, "/clock");
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/clock");
 
         void Identify(string number, string pin)
         {
@@ -162,7 +148,7 @@ public sealed class ShiftTests(CloudFixture cloud)
     [Fact]
     public async Task A_drawer_opened_offline_is_kept_on_the_till_and_reaches_the_cloud_with_the_next_sync()
     {
-        var app = await SignedInAsync("owner", "owner-pass");
+        var app = await cloud.TillSignedInAsync("owner", "owner-pass");
         var session = app.Services.GetRequiredService<UserSession>();
         using var scope = app.Services.CreateScope();
         var sync = scope.ServiceProvider.GetRequiredService<ISyncService>();
