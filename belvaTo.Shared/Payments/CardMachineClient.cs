@@ -1,4 +1,3 @@
-using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Models.DTOs;
 
@@ -17,11 +16,7 @@ public sealed class CardMachineClient(ICardMachineApi api)
 
     private static async Task<CreditResult<CardPaymentDto>> Call(Func<Task<ApiResponse<CardPaymentDto>>> call)
     {
-        try
-        {
-            var res = await call();
-            return res.Success ? new(res.Data, null) : new(null, res.Message);
-        }
-        catch (Exception ex) { return new(null, ex.ToUserMessage()); }
+        var (data, error) = await ApiCalls.TryAsync(call);
+        return new(data, error);
     }
 }

@@ -1,4 +1,3 @@
-using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
@@ -16,11 +15,7 @@ public sealed class CreditService(ICreditApi api) : ICreditService
 
     private static async Task<CreditResult<T>> Call<T>(Func<Task<ApiResponse<T>>> call)
     {
-        try
-        {
-            var res = await call();
-            return res.Success ? new(res.Data, null) : new(default, res.Message);
-        }
-        catch (Exception ex) { return new(default, ex.ToUserMessage()); }
+        var (data, error) = await ApiCalls.TryAsync(call);
+        return new(data, error);
     }
 }

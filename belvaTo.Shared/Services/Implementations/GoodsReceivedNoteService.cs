@@ -8,11 +8,7 @@ public sealed class GoodsReceivedNoteService(IGoodsReceivedNoteApi api) : IGoods
 {
     public async Task<List<GoodsReceivedNoteDto>> GetByShopAsync(string shopId) => (await api.GetByShopAsync(shopId)).Data ?? [];
 
-    public async Task<GoodsReceivedNoteDto?> CreateAsync(CreateGrnRequest request)
-    {
-        try { return (await api.CreateAsync(request)).Data; }
-        catch (Refit.ApiException) { return null; }
-    }
+    public Task<GoodsReceivedNoteDto?> CreateAsync(CreateGrnRequest request) => ApiCalls.DataOrNullAsync(() => api.CreateAsync(request));
 
     public async Task<bool> ConfirmAsync(string grnId)
     {

@@ -9,20 +9,14 @@ public sealed class PurchaseOrderService(IPurchaseOrderApi api) : IPurchaseOrder
     public async Task<List<PurchaseOrderListItemDto>> GetByShopAsync(string shopId, string? status = null) =>
         (await api.GetByShopAsync(shopId, status)).Data?.Orders ?? [];
 
-    public Task<PurchaseOrderDto?> GetByIdAsync(string id) => DataOrNull(() => api.GetByIdAsync(id));
+    public Task<PurchaseOrderDto?> GetByIdAsync(string id) => ApiCalls.DataOrNullAsync(() => api.GetByIdAsync(id));
 
-    public Task<PurchaseOrderDto?> CreateAsync(CreatePurchaseOrderRequest request) => DataOrNull(() => api.CreateAsync(request));
+    public Task<PurchaseOrderDto?> CreateAsync(CreatePurchaseOrderRequest request) => ApiCalls.DataOrNullAsync(() => api.CreateAsync(request));
 
-    public async Task<bool> SendAsync(string id) => await DataOrNull(() => api.SendAsync(id)) is not null;
+    public async Task<bool> SendAsync(string id) => await ApiCalls.DataOrNullAsync(() => api.SendAsync(id)) is not null;
 
-    public async Task<bool> RecordInvoiceAsync(string id, RecordSupplierInvoiceRequest request) => await DataOrNull(() => api.RecordInvoiceAsync(id, request)) is not null;
+    public async Task<bool> RecordInvoiceAsync(string id, RecordSupplierInvoiceRequest request) => await ApiCalls.DataOrNullAsync(() => api.RecordInvoiceAsync(id, request)) is not null;
 
     public Task<PurchaseOrderDto?> TransitionStatusAsync(string id, TransitionPurchaseOrderStatusRequest request) =>
-        DataOrNull(() => api.TransitionStatusAsync(id, request));
-
-    private static async Task<PurchaseOrderDto?> DataOrNull(Func<Task<ApiResponse<PurchaseOrderDto>>> call)
-    {
-        try { return (await call()).Data; }
-        catch (Refit.ApiException) { return null; }
-    }
+        ApiCalls.DataOrNullAsync(() => api.TransitionStatusAsync(id, request));
 }

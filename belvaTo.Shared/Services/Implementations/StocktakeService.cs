@@ -9,13 +9,7 @@ public sealed class StocktakeService(IStocktakeApi api) : IStocktakeService
     public async Task<bool> SubmitCountAsync(string sessionId, StockCountRequest request) =>
         (await api.SubmitCountAsync(sessionId, request)).Success;
 
-    public Task<StocktakeSessionDto?> OpenAsync(OpenStocktakeRequest request) => DataOrNull(() => api.OpenAsync(request));
+    public Task<StocktakeSessionDto?> OpenAsync(OpenStocktakeRequest request) => ApiCalls.DataOrNullAsync(() => api.OpenAsync(request));
 
-    public Task<StocktakeItemDto?> RecordCountAsync(string sessionId, RecordCountRequest request) => DataOrNull(() => api.RecordCountAsync(sessionId, request));
-
-    private static async Task<T?> DataOrNull<T>(Func<Task<ApiResponse<T>>> call) where T : class
-    {
-        try { return (await call()).Data; }
-        catch (Refit.ApiException) { return null; }
-    }
+    public Task<StocktakeItemDto?> RecordCountAsync(string sessionId, RecordCountRequest request) => ApiCalls.DataOrNullAsync(() => api.RecordCountAsync(sessionId, request));
 }
