@@ -102,16 +102,16 @@ public static class ProcurementRoutes
             // A line without a cost takes the order's cost for the product.
             lines = lines.Select(l => l.UnitCost > 0 ? l : l with { UnitCost = order?.Items.FirstOrDefault(i => i.ProductId == l.ProductId)?.UnitCost ?? 0 }).ToList();
             var total = lines.Sum(l => l.ReceivedQty * l.UnitCost);
+            var invoiceDiffers = req.InvoicedAmount is { } invoiced && invoiced != total;
             var shortOrOver = order is not null && order.Items.Any(i => i.ReceivedQty + lines.Where(l => l.ProductId == i.ProductId).Sum(l => l.ReceivedQty) != i.Quantity);
             var grn = new GoodsReceivedNoteDto
             {
                 Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, GrnNumber = $"GRN-{s.Grns.Count + 1:0000}", PurchaseOrderId = order?.Id,
                 SupplierId = order?.SupplierId, SupplierName = order?.SupplierName, Lines = lines, DeliveryNoteNumber = req.DeliveryNoteNumber,
                 SupplierInvoiceNumber = req.SupplierInvoiceNumber, InvoicedAmount = req.InvoicedAmount, Total = total, Notes = req.Notes,
-                ReceivedAt = req.ReceivedAt ?? DateTime.UtcNow, Status = "Draft",
-                HasInvoiceDiscrepancy = req.InvoicedAmount is { } invoiced && invoiced != total,
+                ReceivedAt = req.ReceivedAt ?? DateTime.UtcNow, HasInvoiceDiscrepancy = invoiceDiffers,
+                Status = shortOrOver || lines.Any(l => l.Condition != "Good") || invoiceDiffers ? "Discrepancy" : "Draft",
             };
-            grn.Status = shortOrOver || lines.Any(l => l.Condition != "Good") || grn.HasInvoiceDiscrepancy ? "Discrepancy" : "Draft";
             s.Grns.Add(grn);
             return Api.Ok(grn);
         }));

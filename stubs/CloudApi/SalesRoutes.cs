@@ -119,7 +119,8 @@ public static class SalesRoutes
             return $"{customer!.FirstName} can't buy on account.";
         if (onAccount > 0 && credit!.Balance + onAccount > credit.CreditLimit && credit.OverLimitPolicy == "Block")
             return $"That takes {customer!.FirstName} over the credit limit.";
-        var points = req.Payments.Where(p => p.PaymentMethod == "Points").Sum(p => p.Amount) * (s.Locale.Loyalty?.PointsPerRandRedemption ?? 0);
+        var paidByPoints = req.Payments.Where(p => p.PaymentMethod == "Points").Sum(p => p.Amount);
+        var points = paidByPoints * (s.Locale.Loyalty?.PointsPerRandRedemption ?? 0);
         if (customer is not null && points > customer.LoyaltyPoints) return "Not enough points.";
         var wallet = req.Payments.Where(p => p.PaymentMethod == "Wallet").Sum(p => p.Amount);
         if (wallet > 0 && s.Wallets.GetValueOrDefault(customer!.Id) < wallet) return "Not enough in the wallet.";
@@ -130,7 +131,7 @@ public static class SalesRoutes
         {
             Id = req.Id, ShopId = s.Id, TransactionNumber = req.TransactionNumber ?? $"T{s.Transactions.Count + 1:00000}",
             TransactionDate = req.PaperSaleDate ?? req.TransactionDate, CustomerId = req.CustomerId, CashierId = req.UserId, CashierName = req.CashierName,
-            CustomerName = s.Customers.FirstOrDefault(c => c.Id == req.CustomerId) is { } c ? $"{c.FirstName} {c.LastName}".Trim() : null,
+            CustomerName = customer is null ? null : $"{customer.FirstName} {customer.LastName}".Trim(),
             PaymentMethod = req.Payments.Count == 1 ? req.Payments[0].PaymentMethod : "Split", Status = "Completed", IsSynced = true,
             Payments = req.Payments.Select(p => new PaymentDto { Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference }).ToList(),
             ChangeAmount = Math.Max(0, cashChange), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = req.Items.Sum(i => i.DiscountAmount * i.Quantity),
@@ -140,7 +141,7 @@ public static class SalesRoutes
         if (credit is not null && onAccount > 0) credit.Balance += onAccount;
         if (wallet > 0) s.Wallets[customer!.Id] -= wallet;
         if (customer is not null && s.Locale.Loyalty is { } loyalty)
-            customer.LoyaltyPoints += (int)Math.Floor((total - req.Payments.Where(p => p.PaymentMethod == "Points").Sum(p => p.Amount)) * loyalty.PointsPerRand) - (int)Math.Ceiling(points);
+            customer.LoyaltyPoints += (int)Math.Floor((total - paidByPoints) * loyalty.PointsPerRand) - (int)Math.Ceiling(points);
         if (s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
         {
             drawer.ExpectedBalance += req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount) - tx.ChangeAmount;
