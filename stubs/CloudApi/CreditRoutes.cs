@@ -47,7 +47,7 @@ public static class CreditRoutes
     }
 
     /// <summary>Whether the caller is an owner or manager, or sent the PIN of one of the shop's.</summary>
-    private static bool IsManager(HttpContext ctx, string shopId, string? pin)
+    public static bool IsManager(HttpContext ctx, string shopId, string? pin)
     {
         if (ctx.User().Role is "Owner" or "Manager") return true;
         if (string.IsNullOrWhiteSpace(pin)) return false;

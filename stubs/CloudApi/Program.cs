@@ -45,6 +45,7 @@ namespace belvaTo.Stubs.CloudApi
             MobileMoneyRoutes.Map(api);
             CardMachineRoutes.Map(api);
             ReceiptRoutes.Map(api);
+            RefundRoutes.Map(api);
             ReportRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");

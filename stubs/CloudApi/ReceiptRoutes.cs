@@ -20,12 +20,16 @@ public static class ReceiptRoutes
                 "email" => Email(s, t.Id, req.To),
                 _ => Api.Fail("Send by email or whatsapp."),
             }));
+        api.MapPost("/receipts/{receiptId}/email", (string receiptId, SendDocumentRequest req, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Transactions, t => $"rcp-{t.Id}" == receiptId, "Receipt", (s, t) => Email(s, t.Id, req.To)));
         api.MapPost("/receipts/slip/email", (SlipEmailRequest req, HttpContext ctx) =>
         {
             var user = ctx.User();
             if (user.ShopId is not null) return Api.WithShop(ctx, user.ShopId, s => Email(s, null, req.To));
             return Email(null, null, req.To);
         });
+        api.MapPost("/receipts/slip/pdf", (SlipDocumentRequest req) =>
+            Results.File(Pdf([req.Title, "", .. req.Text.Split('\n')]), "application/pdf", req.Title.Replace(' ', '-') + ".pdf"));
         api.MapPost("/receipts/slip/whatsapp", (SlipWhatsAppRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, _ => Api.Ok(NotConnected)));
         api.MapGet("/shops/{shopId}/whatsapp/status", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, _ => Api.Ok(new WhatsAppStatusDto { Connected = false })));
         api.MapPost("/receipts/generate", (GenerateReceiptRequest req, HttpContext ctx) =>
@@ -77,7 +81,7 @@ public static class ReceiptRoutes
         {
             businessName = s.Name, cashierName = t.CashierName ?? "", transactionDate = t.TransactionDate,
             items = t.Items.Select(i => new { productName = i.ProductName, quantity = i.Quantity, unitPrice = i.UnitPrice, lineTotal = i.LineTotal }),
-            subtotal = t.SubTotal, taxAmount = t.TaxAmount, discountAmount = t.DiscountAmount, totalAmount = t.TotalAmount,
+            subtotal = t.Subtotal, taxAmount = t.TaxAmount, discountAmount = t.DiscountAmount, totalAmount = t.TotalAmount,
             payments = t.Payments.Select(p => new { method = p.Method, amount = p.Amount }), changeGiven = t.ChangeAmount,
         },
     };

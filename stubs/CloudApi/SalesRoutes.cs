@@ -23,6 +23,8 @@ public static class SalesRoutes
         });
         api.MapGet("/transactions/by-client/{clientId}", (string clientId, string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             s.Transactions.FirstOrDefault(t => t.Id == clientId) is { } tx ? Api.Ok(tx) : Api.NotFound("Sale")));
+        api.MapGet("/transactions/{id}", (string id, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Transactions, t => t.Id == id, "Sale", (_, t) => Api.Ok(t)));
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
             int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
@@ -102,8 +104,9 @@ public static class SalesRoutes
                 return $"Price mismatch: {product.Name} is {product.Price:0.00}, not {i.UnitPrice:0.00}.";
             items.Add(new TransactionItemDto
             {
-                Id = Guid.NewGuid().ToString("N"), ProductId = product.Id, ProductName = product.Name, Quantity = i.Quantity,
-                UnitPrice = i.UnitPrice, LineTotal = (i.UnitPrice - i.DiscountAmount) * i.Quantity,
+                Id = Guid.NewGuid().ToString("N"), ProductId = product.Id, ProductName = product.Name, Quantity = (int)Math.Ceiling(i.Quantity),
+                UnitPrice = i.UnitPrice, LineTotal = (i.UnitPrice - i.DiscountAmount) * i.Quantity, DiscountAmount = i.DiscountAmount * i.Quantity,
+                SKU = i.SKU ?? product.SKU, OriginalPrice = i.OriginalPrice, PriceOverriddenByName = i.PriceApproval, NormalPrice = i.NormalPrice, PromotionName = i.SpecialName,
             });
         }
         var total = items.Sum(i => i.LineTotal);
@@ -133,8 +136,15 @@ public static class SalesRoutes
             TransactionDate = req.PaperSaleDate ?? req.TransactionDate, CustomerId = req.CustomerId, CashierId = req.UserId, CashierName = req.CashierName,
             CustomerName = customer is null ? null : $"{customer.FirstName} {customer.LastName}".Trim(),
             PaymentMethod = req.Payments.Count == 1 ? req.Payments[0].PaymentMethod : "Split", Status = "Completed", IsSynced = true,
-            Payments = req.Payments.Select(p => new PaymentDto { Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference }).ToList(),
-            ChangeAmount = Math.Max(0, cashChange), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = req.Items.Sum(i => i.DiscountAmount * i.Quantity),
+            Payments = req.Payments.Select(p => new PaymentDto
+            {
+                Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference,
+                OnAccount = s.Locale.PaymentMethodsOrDefault.Any(m => m.Name == p.PaymentMethod && m.Category == "OnAccount"),
+            }).ToList(),
+            DiscountAuthorisedByName = req.DiscountApproval?.ManagerName, DiscountAuthorisedVia = req.DiscountApproval is null ? null : req.DiscountApproval.Pin is null ? "remote approval" : "PIN",
+            IsPaperSale = req.PaperSaleDate is not null, PaperCapturedAt = req.PaperSaleDate is null ? null : req.TransactionDate,
+            PaperCapturedBy = req.PaperSaleDate is null ? null : req.CashierName, PaperAllowedBy = req.PaperSaleApproval,
+            ChangeAmount = Math.Max(0, cashChange), Subtotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = req.Items.Sum(i => i.DiscountAmount * i.Quantity),
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
         s.Transactions.Add(tx);

@@ -62,6 +62,7 @@ public static class AdminServiceCollectionExtensions
         Api<IStocktakeApi>();
         Api<ISupplierApi>();
         Api<ICashDrawerApi>();
+        Api<ICustomerApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -78,6 +79,8 @@ public static class AdminServiceCollectionExtensions
             services.AddScoped<IStaffDirectory, StaffDirectory>();
             services.AddScoped<ICreditBalanceSync, CreditBalanceSync>();
             services.AddScoped<ICashDrawerService, CashDrawerService>();
+            services.AddScoped<ITransactionService, TransactionService>();
+            services.AddScoped<ICustomerService, CustomerService>();
         }
 
         services.AddSingleton<ModuleState>();
@@ -89,6 +92,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<IStocktakeService, StocktakeService>();
         services.AddScoped<ISupplierService, SupplierService>();
+        services.AddScoped<IReceiptService, ReceiptService>();
         return services;
     }
 }

@@ -11,9 +11,17 @@ public interface IReceiptApi
     [Post("/api/transactions/{transactionId}/receipt/send")]
     Task<ApiResponse<DeliveryResultDto>> SendSaleReceiptAsync(string transactionId, [Body] SendDocumentRequest request);
 
+    /// <summary>Emails a stored receipt and records it against its sale.</summary>
+    [Post("/api/receipts/{receiptId}/email")]
+    Task<ApiResponse<DeliveryResultDto>> EmailReceiptAsync(string receiptId, [Body] SendDocumentRequest request);
+
     /// <summary>Emails a slip (an invoice or quote) that isn't a sale.</summary>
     [Post("/api/receipts/slip/email")]
     Task<ApiResponse<DeliveryResultDto>> SlipEmailAsync([Body] SlipEmailRequest request);
+
+    /// <summary>A slip that isn't a sale (a refund slip), as a PDF.</summary>
+    [Post("/api/receipts/slip/pdf")]
+    Task<HttpResponseMessage> SlipPdfAsync([Body] SlipDocumentRequest request);
 
     [Post("/api/receipts/slip/whatsapp")]
     Task<ApiResponse<DeliveryResultDto>> SlipWhatsAppAsync([Body] SlipWhatsAppRequest request);

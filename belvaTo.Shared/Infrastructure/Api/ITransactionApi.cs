@@ -16,4 +16,11 @@ public interface ITransactionApi
     /// <summary>Records a sale; refused when its payments do not cover the total or its prices are not the shop's.</summary>
     [Post("/api/transactions")]
     Task<ApiResponse<TransactionDto>> ProcessAsync([Body] ProcessTransactionRequest request);
+
+    [Get("/api/transactions/{id}")]
+    Task<ApiResponse<TransactionDto>> GetByIdAsync(string id);
+
+    /// <summary>Refunds lines of a sale; a retry with the same OperationId answers the refund already made.</summary>
+    [Post("/api/transactions/{id}/refund")]
+    Task<ApiResponse<RefundResultDto>> RefundAsync(string id, [Body] RefundRequest request);
 }

@@ -40,7 +40,10 @@ public record DeliveryResultDto(bool Sent, string Channel, bool NotConnected, bo
 
 public record SendDocumentRequest(string Channel, string To);
 
-public record SlipEmailRequest(string Title, string Text, string To);
+/// <summary>A slip by email; Message goes above the slip.</summary>
+public record SlipEmailRequest(string Title, string Text, string To, string? Message = null);
+
+public record SlipDocumentRequest(string Title, string Text);
 
 public record SlipWhatsAppRequest(string ShopId, string Title, string Text, string To, string? Number);
 

@@ -45,7 +45,7 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
     {
         var items = r.Items.Select(i => new TransactionItemDto
         {
-            Id = Guid.NewGuid().ToString("N"), ProductId = i.ProductId, ProductName = i.ProductName, Quantity = i.Quantity,
+            Id = Guid.NewGuid().ToString("N"), ProductId = i.ProductId, ProductName = i.ProductName, Quantity = (int)Math.Ceiling(i.Quantity),
             UnitPrice = i.UnitPrice, LineTotal = (i.UnitPrice - i.DiscountAmount) * i.Quantity,
         }).ToList();
         var total = items.Sum(i => i.LineTotal);
@@ -57,7 +57,7 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
             CustomerId = r.CustomerId, CashierId = r.UserId, CashierName = r.CashierName, Status = "Completed",
             PaymentMethod = r.Payments.Count == 1 ? r.Payments[0].PaymentMethod : "Split",
             Payments = r.Payments.Select(p => new PaymentDto { Method = p.PaymentMethod, Amount = p.Amount, Reference = p.Reference }).ToList(),
-            ChangeAmount = Math.Max(0, paid - total), SubTotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = r.Items.Sum(i => i.DiscountAmount * i.Quantity),
+            ChangeAmount = Math.Max(0, paid - total), Subtotal = items.Sum(i => i.UnitPrice * i.Quantity), DiscountAmount = r.Items.Sum(i => i.DiscountAmount * i.Quantity),
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
     }
@@ -71,6 +71,14 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
             IsSynced = synced, UpdatedAt = DateTime.UtcNow,
         });
     }
+
+    public async Task<PagedResult<TransactionDto>> GetByShopAsync(string shopId, DateTime? from = null, DateTime? to = null, int page = 1, int pageSize = 50)
+        => await ApiCalls.DataOrNullAsync(() => api.GetByShopAsync(shopId, from, to, page: page, pageSize: pageSize)) ?? new();
+
+    public Task<TransactionDto?> GetByIdAsync(string id) => ApiCalls.DataOrNullAsync(() => api.GetByIdAsync(id));
+
+    public Task<(RefundResultDto? Result, string? Error)> RefundAsync(string transactionId, RefundRequest request)
+        => ApiCalls.TryAsync(() => api.RefundAsync(transactionId, request));
 
     public async Task<List<TransactionDto>> GetLocalAsync(string shopId, DateTime? fromDate = null, int take = int.MaxValue)
     {

@@ -1,0 +1,104 @@
+using belvaTo.Shared.Infrastructure.State;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using AdminRoot = belvaTo.Admin.Mobile.Components.App;
+
+namespace belvaTo.Tests.Admin;
+
+/// <summary>The admin's sales jobs against the stand-in: transactions, refunds, receipts and the sales report.</summary>
+[Collection("cloud")]
+public sealed class SalesTests(CloudFixture cloud)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    /// <summary>A cash sale rung up on the till: two of one fresh product and one of another.</summary>
+    private async Task<TransactionDto> TillSaleAsync(string tag)
+    {
+        var till = await cloud.TillSignedInAsync();
+        using var scope = till.Services.CreateScope();
+        var products = scope.ServiceProvider.GetRequiredService<IProductService>();
+        var milk = (await products.CreateAsync(new CreateProductRequest("shop-1", "Milk " + tag, "", 21m, 15m, "", null, null, 10)))!;
+        var bread = (await products.CreateAsync(new CreateProductRequest("shop-1", "Bread " + tag, "", 18.5m, 12m, "", null, null, 10)))!;
+        var sale = await scope.ServiceProvider.GetRequiredService<ITransactionService>().ProcessLocalFirstAsync(new ProcessTransactionRequest(
+            "shop-1", till.Services.GetRequiredService<UserSession>().UserId!, null, null,
+            [new TransactionItemRequest(milk.Id, 2, 21m, 0, milk.Name, milk.SKU, null, null, null, null, null),
+             new TransactionItemRequest(bread.Id, 1, 18.5m, 0, bread.Name, bread.SKU, null, null, null, null, null)],
+            [new PaymentRequest("Cash", 100m, null, null)], null, 0, "Sipho Dlamini", null, null, null, null));
+        Assert.True(sale.Synced);
+        return sale.Transaction;
+    }
+
+    private static void Click(IRenderedComponent<AdminRoot> cut, string selector, Func<AngleSharp.Dom.IElement, bool> which) =>
+        cut.WaitForAssertion(() => cut.FindAll(selector).First(which).Click(), Wait);
+
+    [Fact]
+    public async Task A_line_refunded_from_the_sale_page_stops_at_what_was_sold_and_shows_in_the_list()
+    {
+        var sale = await TillSaleAsync("RF1");
+        await using var ctx = CloudFixture.Blazor(await cloud.AdminSignedInAsync());
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/transactions/" + sale.Id);
+        Click(cut, "button", b => b.TextContent.Trim() == "Refund");
+        Click(cut, "[aria-label='One more Milk RF1']", _ => true);
+        Click(cut, "[aria-label='One more Milk RF1']", _ => true);
+        cut.WaitForAssertion(() => Assert.True(cut.Find("[aria-label='One more Milk RF1']").HasAttribute("disabled")), Wait);
+        Click(cut, "[aria-label='One less Milk RF1']", _ => true);
+        Click(cut, "button", b => b.TextContent.Trim() == "Refund R21.00");
+        cut.WaitForAssertion(() => Assert.Contains("Refunded R21.00.", cut.Markup), Wait);
+        Assert.Contains("1 x Milk RF1", cut.Find("pre.refund-slip").TextContent);
+        Click(cut, "button", b => b.TextContent.Trim() == "Done");
+        cut.WaitForAssertion(() => Assert.Contains("Refunds (R21.00)", cut.Markup), Wait);
+        Assert.Contains("Part refunded", cut.Markup);
+
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/transactions"));
+        cut.WaitForAssertion(() => Assert.Contains("R21.00 refunded of R60.50", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task The_server_refuses_more_than_is_left_counts_a_retry_once_and_closes_a_fully_refunded_sale()
+    {
+        var sale = await TillSaleAsync("RF2");
+        using var scope = (await cloud.AdminSignedInAsync()).Services.CreateScope();
+        var sales = scope.ServiceProvider.GetRequiredService<ITransactionService>();
+        RefundRequest Refund(string op, RefundLineRequest line) => new("Changed mind", null, [line], "Cash", null, op, null, null);
+
+        var (none, tooMany) = await sales.RefundAsync(sale.Id, Refund("op-a", new RefundLineRequest(sale.Items[0].ProductId, 3, 0, null)));
+        Assert.Null(none);
+        Assert.Contains("Only 2", tooMany);
+
+        var (first, _) = await sales.RefundAsync(sale.Id, Refund("op-b", new RefundLineRequest(sale.Items[0].ProductId, 2, 0, null)));
+        var (again, _) = await sales.RefundAsync(sale.Id, Refund("op-b", new RefundLineRequest(sale.Items[0].ProductId, 2, 0, null)));
+        Assert.Equal(42m, first!.Refund!.Amount);
+        Assert.Equal(first.Refund.Number, again!.Refund!.Number);
+        Assert.False(first.FullyRefunded);
+
+        var (last, _) = await sales.RefundAsync(sale.Id, Refund("op-c", new RefundLineRequest(sale.Items[1].ProductId, 1, 1, false)));
+        Assert.True(last!.FullyRefunded);
+        var after = (await sales.GetByIdAsync(sale.Id))!;
+        Assert.Equal(("Refunded", 60.5m), (after.Status, after.RefundedAmount));
+        Assert.False(RefundMath.CanRefund(after));
+    }
+
+    [Fact]
+    public async Task A_receipt_opened_from_the_list_is_emailed_and_the_report_counts_sales_net_of_refunds()
+    {
+        var sale = await TillSaleAsync("RC1");
+        var admin = await cloud.AdminSignedInAsync();
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/transactions");
+        Click(cut, $"[aria-label='View receipt for {sale.TransactionNumber}']", _ => true);
+        cut.WaitForAssertion(() => Assert.Contains("RCP-" + sale.TransactionNumber, cut.Markup), Wait);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Email");
+        cut.WaitForAssertion(() => cut.Find(".mud-dialog input[type=email]").Input("nomsa@example.com"), Wait);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Send");
+        cut.WaitForAssertion(() => Assert.Contains(cloud.Store.Shops["shop-1"].Deliveries, d => d.TransactionId == sale.Id && d.To == "nomsa@example.com"), Wait);
+
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/transactions/report"));
+        using var scope = admin.Services.CreateScope();
+        var today = (await scope.ServiceProvider.GetRequiredService<ITransactionService>()
+            .GetByShopAsync("shop-1", DateTime.Today.AddDays(-30).ToUniversalTime(), DateTime.UtcNow.AddMinutes(1), 1, 1000)).Items;
+        var kept = today.Where(t => t.Status is "Completed" or "PartialRefund" or "Refunded").Sum(t => Math.Max(0, t.TotalAmount - t.RefundedAmount));
+        cut.WaitForAssertion(() => Assert.Contains(Money.F(kept), cut.Markup), Wait);
+    }
+}
