@@ -26,6 +26,7 @@ namespace belvaTo.Stubs.CloudApi
             app.UseWebSockets();
             app.MapGet("/health", () => Results.Ok("ok"));
             AuthRoutes.Map(app);
+            WhatsAppRoutes.Map(app);
             var api = app.MapGroup("/api").AddEndpointFilter(Api.Authenticate);
             ShopRoutes.Map(api);
             CatalogRoutes.Map(api);
@@ -46,6 +47,7 @@ namespace belvaTo.Stubs.CloudApi
             CardMachineRoutes.Map(api);
             ReceiptRoutes.Map(api);
             RefundRoutes.Map(api);
+            LaybyeRoutes.Map(api);
             ReportRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");

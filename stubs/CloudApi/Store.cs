@@ -66,6 +66,9 @@ public sealed class ShopData
     public List<NoticeDto> Notices { get; } = [];
     public List<WhatsAppOrderDto> WhatsAppOrders { get; } = [];
     public List<SmartDineOrderDto> DineOrders { get; } = [];
+    public List<LaybyeContractDto> Laybyes { get; } = [];
+    /// <summary>Each lay-bye's payments, the deposit first; a lay-bye's TotalPaid is their sum.</summary>
+    public List<(string ContractId, decimal Amount, string Method, DateTime At)> LaybyePayments { get; } = [];
     public List<ShiftDto> Shifts { get; } = [];
     public List<TimeEntryDto> TimeEntries { get; } = [];
     /// <summary>Wrong PINs at the clocking kiosk, by employee number, in the current minute.</summary>

@@ -63,6 +63,9 @@ public static class AdminServiceCollectionExtensions
         Api<ISupplierApi>();
         Api<ICashDrawerApi>();
         Api<ICustomerApi>();
+        Api<ISmartDineApi>();
+        Api<ILaybyeApi>();
+        Api<IQrPaymentApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -93,6 +96,10 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IStocktakeService, StocktakeService>();
         services.AddScoped<ISupplierService, SupplierService>();
         services.AddScoped<IReceiptService, ReceiptService>();
+        services.AddScoped<ISmartDineService, SmartDineService>();
+        services.AddScoped<ILaybyeService, LaybyeService>();
+        services.AddScoped<IQrPaymentService, QrPaymentService>();
+        services.AddScoped<IAllServices, AllServices>();
         return services;
     }
 }

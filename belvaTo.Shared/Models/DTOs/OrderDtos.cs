@@ -21,12 +21,18 @@ public class SmartDineOrderDto
     public string OrderNumber { get; set; } = "";
     public string? TableNumber { get; set; }
     public string? CustomerName { get; set; }
-    /// <summary>"Placed", "Preparing", "Ready", "Served", "Paid" or "Cancelled".</summary>
-    public string Status { get; set; } = "Placed";
+    public string? CustomerPhone { get; set; }
+    /// <summary>Where it was placed: "QR" (table or kiosk), "Cashier" or "WhatsApp".</summary>
+    public string OrderSource { get; set; } = "QR";
+    /// <summary>"Pending", "Accepted", "Preparing", "Ready", "Completed" or "Cancelled".</summary>
+    public string Status { get; set; } = "Pending";
     public List<OrderLineDto> Items { get; set; } = [];
-    public decimal Total { get; set; }
-    public DateTime CreatedAt { get; set; }
+    public decimal TotalAmount { get; set; }
+    public DateTime PlacedAt { get; set; }
 }
+
+/// <summary>An order's next status, with why when it is cancelled.</summary>
+public record UpdateSmartDineStatusRequest(string Status, string? Reason);
 
 public class OrderLineDto
 {

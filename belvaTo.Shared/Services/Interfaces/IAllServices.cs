@@ -4,4 +4,5 @@ namespace belvaTo.Shared.Services.Interfaces;
 public interface IAllServices
 {
     IQrPaymentService QrPayment { get; }
+    ILaybyeService Laybye { get; }
 }

@@ -1,8 +1,12 @@
+using System.Net.Http.Json;
+using belvaTo.Admin.Shared.Features.Township.Components;
+using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
 using AdminRoot = belvaTo.Admin.Mobile.Components.App;
 
 namespace belvaTo.Tests.Admin;
@@ -100,5 +104,55 @@ public sealed class SalesTests(CloudFixture cloud)
             .GetByShopAsync("shop-1", DateTime.Today.AddDays(-30).ToUniversalTime(), DateTime.UtcNow.AddMinutes(1), 1, 1000)).Items;
         var kept = today.Where(t => t.Status is "Completed" or "PartialRefund" or "Refunded").Sum(t => Math.Max(0, t.TotalAmount - t.RefundedAmount));
         cut.WaitForAssertion(() => Assert.Contains(Money.F(kept), cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task WhatsApp_orders_come_in_priced_by_the_shop_and_show_their_status_and_an_empty_one_is_refused()
+    {
+        var admin = await cloud.AdminSignedInAsync();
+        using var scope = admin.Services.CreateScope();
+        var eggs = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
+            new CreateProductRequest("shop-1", "Eggs WA", "", 30m, 20m, "", null, null, 10)))!;
+        using var http = new HttpClient { BaseAddress = new Uri(cloud.Address) };
+        Task<HttpResponseMessage> Send(string from, decimal quantity) => http.PostAsJsonAsync("/webhooks/whatsapp/shop-1/orders",
+            new { from, name = "Customer " + from[^2..], lines = new[] { new { productId = eggs.Id, quantity } } });
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await Send("+27820000001", 0)).StatusCode);
+        var first = (await (await Send("+27820000011", 2)).Content.ReadFromJsonAsync<belvaTo.Shared.Infrastructure.Api.ApiResponse<SmartDineOrderDto>>())!.Data!;
+        await Send("+27820000012", 1);
+        var dine = scope.ServiceProvider.GetRequiredService<ISmartDineService>();
+        Assert.True(await dine.UpdateStatusAsync(first.Id, "Completed"));
+        Assert.False(await dine.UpdateStatusAsync(first.Id, "Preparing"));
+
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/orders/whatsapp");
+        cut.WaitForAssertion(() => Assert.Contains("+27820000012", cut.Markup), Wait);
+        var row = cut.FindAll("tr").First(r => r.TextContent.Contains("+27820000011"));
+        Assert.Contains("R60.00", row.TextContent);
+        Assert.Contains("Completed", row.TextContent);
+    }
+
+    [Fact]
+    public async Task A_lay_bye_instalment_lowers_the_balance_and_more_than_is_owed_is_refused()
+    {
+        var admin = await cloud.AdminSignedInAsync();
+        var shop = cloud.Store.Shops["shop-1"];
+        var laybye = new LaybyeContractDto { Id = Guid.NewGuid().ToString("N"), ContractNumber = "LB-T1", CustomerName = "Nomsa Zulu", TotalValue = 500m, TotalPaid = 100m };
+        lock (cloud.Store.Gate) { shop.Laybyes.Add(laybye); shop.LaybyePayments.Add((laybye.Id, 100m, "Cash", DateTime.UtcNow)); }
+
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
+        IDialogReference dialog = null!;
+        await cut.InvokeAsync(async () => dialog = await ctx.Services.GetRequiredService<IDialogService>().ShowAsync<LaybyeInstalmentDialog>("Instalment",
+            new DialogParameters<LaybyeInstalmentDialog> { { x => x.Contract, laybye } }));
+        cut.WaitForAssertion(() => Assert.Contains("20% paid", cut.Markup), Wait);
+        cut.WaitForAssertion(() => cut.Find(".mud-dialog input[inputmode]").Input("150"), Wait);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Contains("Record R150.00"));
+        Assert.False((await dialog.Result.WaitAsync(Wait))!.Canceled);
+        Assert.Equal((250m, 250m), (laybye.TotalPaid, laybye.Balance));
+
+        using var scope = admin.Services.CreateScope();
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => scope.ServiceProvider.GetRequiredService<ILaybyeService>()
+            .RecordInstalmentAsync(laybye.Id, new LaybyeInstalmentRequest(300m, "Cash", null, null)));
+        Assert.Contains("more than the 250.00", error.ToUserMessage());
     }
 }
