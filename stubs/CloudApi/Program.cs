@@ -48,6 +48,7 @@ namespace belvaTo.Stubs.CloudApi
             ReceiptRoutes.Map(api);
             RefundRoutes.Map(api);
             LaybyeRoutes.Map(api);
+            QuoteRoutes.Map(api);
             ReportRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");

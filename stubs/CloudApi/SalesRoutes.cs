@@ -148,6 +148,7 @@ public static class SalesRoutes
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
         s.Transactions.Add(tx);
+        QuoteRoutes.Sold(s, req.QuoteId, tx.TransactionNumber);
         if (credit is not null && onAccount > 0) credit.Balance += onAccount;
         if (wallet > 0) s.Wallets[customer!.Id] -= wallet;
         if (customer is not null && s.Locale.Loyalty is { } loyalty)

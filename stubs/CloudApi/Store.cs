@@ -67,6 +67,7 @@ public sealed class ShopData
     public List<WhatsAppOrderDto> WhatsAppOrders { get; } = [];
     public List<SmartDineOrderDto> DineOrders { get; } = [];
     public List<LaybyeContractDto> Laybyes { get; } = [];
+    public List<belvaTo.Shared.Quotes.QuoteDto> Quotes { get; } = [];
     /// <summary>Each lay-bye's payments, the deposit first; a lay-bye's TotalPaid is their sum.</summary>
     public List<(string ContractId, decimal Amount, string Method, DateTime At)> LaybyePayments { get; } = [];
     public List<ShiftDto> Shifts { get; } = [];

@@ -66,6 +66,7 @@ public static class AdminServiceCollectionExtensions
         Api<ISmartDineApi>();
         Api<ILaybyeApi>();
         Api<IQrPaymentApi>();
+        Api<IQuoteApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -100,6 +101,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<ILaybyeService, LaybyeService>();
         services.AddScoped<IQrPaymentService, QrPaymentService>();
         services.AddScoped<IAllServices, AllServices>();
+        services.AddScoped<belvaTo.Shared.Quotes.QuoteService>();
         return services;
     }
 }

@@ -3,6 +3,7 @@ using belvaTo.Admin.Shared.Features.Township.Components;
 using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Quotes;
 using belvaTo.Shared.Services.Interfaces;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -154,5 +155,56 @@ public sealed class SalesTests(CloudFixture cloud)
         var error = await Assert.ThrowsAnyAsync<Exception>(() => scope.ServiceProvider.GetRequiredService<ILaybyeService>()
             .RecordInstalmentAsync(laybye.Id, new LaybyeInstalmentRequest(300m, "Cash", null, null)));
         Assert.Contains("more than the 250.00", error.ToUserMessage());
+    }
+
+    [Fact]
+    public async Task A_quote_opened_from_the_list_is_changed_and_cancelled_and_a_new_one_waits_for_lines()
+    {
+        var admin = await cloud.AdminSignedInAsync();
+        var sale = await TillSaleAsync("QT1");
+        var quotes = admin.Services.CreateScope().ServiceProvider.GetRequiredService<QuoteService>();
+        var (quote, _) = await quotes.SaveAsync(null, new SaveQuoteRequest("shop-1", "Lindiwe QT1", null, DateTime.Today.AddDays(3),
+            [new QuoteLineDto { ProductId = sale.Items[0].ProductId, Name = "Milk QT1", Quantity = 2, UnitPrice = 21m }], null));
+
+        await using var ctx = CloudFixture.Blazor(admin);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/quotes?new=1");
+        cut.WaitForAssertion(() => Assert.Contains("Add at least one product", cut.Markup), Wait);
+        Assert.True(cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Trim() == "Make quote").HasAttribute("disabled"));
+        Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Close");
+
+        Click(cut, "tr", r => r.TextContent.Contains("Lindiwe QT1"));
+        cut.WaitForAssertion(() => cut.Find("input[aria-label='How many Milk QT1']").Change("5"), Wait);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Save changes");
+        cut.WaitForAssertion(() => Assert.Contains("Total R105.00", cut.Markup), Wait);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Cancel quote");
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Lindiwe QT1", cut.Markup), Wait);
+        Assert.Equal("Cancelled", (await quotes.ListAsync("shop-1", null, quote!.Number)).Items.Single().Status);
+    }
+
+    [Fact]
+    public async Task A_quote_needs_lines_is_sold_by_a_sale_that_names_it_and_then_stays_as_sold()
+    {
+        var till = await cloud.TillSignedInAsync();
+        using var scope = till.Services.CreateScope();
+        var quotes = scope.ServiceProvider.GetRequiredService<QuoteService>();
+        var (none, error) = await quotes.SaveAsync(null, new SaveQuoteRequest("shop-1", "Sizwe QT2", null, DateTime.Today, [], null));
+        Assert.Null(none);
+        Assert.Equal("A quote needs at least one line.", error);
+
+        var product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
+            new CreateProductRequest("shop-1", "Paint QT2", "", 250m, 180m, "", null, null, 10)))!;
+        var line = new QuoteLineDto { ProductId = product.Id, Name = product.Name, Quantity = 2, UnitPrice = 240m };
+        var (quote, _) = await quotes.SaveAsync(null, new SaveQuoteRequest("shop-1", "Sizwe QT2", null, DateTime.Today, [line], null));
+        Assert.Equal(480m, quote!.Total);
+        var sale = await scope.ServiceProvider.GetRequiredService<ITransactionService>().ProcessLocalFirstAsync(new ProcessTransactionRequest(
+            "shop-1", till.Services.GetRequiredService<UserSession>().UserId!, null, null,
+            [new TransactionItemRequest(product.Id, 2, 240m, 0, product.Name, null, 250m, "Quote " + quote.Number, null, null, null)],
+            [new PaymentRequest("Cash", 480m, null, null)], null, 0, "Sipho Dlamini", null, null, null, quote.Id));
+        Assert.True(sale.Synced);
+
+        var sold = (await quotes.ListAsync("shop-1", "Accepted", "Sizwe QT2")).Items.Single();
+        Assert.Equal(sale.Transaction.TransactionNumber, sold.AcceptedTransactionNumber);
+        var (_, changed) = await quotes.SaveAsync(sold.Id, new SaveQuoteRequest("shop-1", "Sizwe QT2", null, DateTime.Today, [line], null));
+        Assert.Contains("sold and can't be changed", changed);
     }
 }
