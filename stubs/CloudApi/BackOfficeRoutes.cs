@@ -60,7 +60,7 @@ public static class BackOfficeRoutes
     {
         var now = DateTime.UtcNow;
         var open = s.TimeEntries.FirstOrDefault(e => e.EmployeeId == u.Id && e.ClockOut is null);
-        var worked = s.TimeEntries.Where(e => e.EmployeeId == u.Id && e.WorkDate == now.Date)
+        var worked = s.TimeEntries.Where(e => e.EmployeeId == u.Id && e.WorkDate == WorkforceRoutes.Day(now))
             .Sum(e => ((e.ClockOut ?? now) - e.ClockIn - TimeSpan.FromTicks(e.Breaks.Sum(b => ((b.End ?? now) - b.Start).Ticks))).TotalMinutes);
         return new AttendanceStatusDto
         {
@@ -87,14 +87,15 @@ public static class BackOfficeRoutes
         switch (action)
         {
             case ClockAction.ClockIn:
-                entry = new TimeEntryDto { Id = Guid.NewGuid().ToString("N"), EmployeeId = who.Id, EmployeeName = who.FullName, WorkDate = now.Date, ClockIn = now };
+                entry = new TimeEntryDto { Id = Guid.NewGuid().ToString("N"), EmployeeId = who.Id, EmployeeName = who.FullName, WorkDate = WorkforceRoutes.Day(now), ClockIn = now };
                 s.TimeEntries.Add(entry);
                 break;
-            case ClockAction.StartBreak: entry!.Breaks.Add(new TimeBreakDto { Start = now }); break;
+            case ClockAction.StartBreak: entry!.Breaks.Add(new BreakPeriodDto { Start = now }); break;
             case ClockAction.EndBreak: entry!.Breaks[^1].End = now; break;
             case ClockAction.ClockOut:
                 foreach (var b in entry!.Breaks.Where(b => b.End is null)) b.End = now;
                 entry.ClockOut = now;
+                WorkforceRoutes.Flag(s, entry);
                 break;
         }
         var state = Status(s, who).State;

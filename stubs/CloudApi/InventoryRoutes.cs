@@ -39,6 +39,8 @@ public static class InventoryRoutes
 
         api.MapGet("/shops/{shopId}/suppliers", (string shopId, string? status, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.Suppliers.Where(x => status is null || x.Status == status).OrderBy(x => x.Name).ToList())));
+        api.MapGet("/shops/{shopId}/suppliers/list", (string shopId, string? search, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            Api.Ok(new SupplierListDto { Suppliers = [.. s.Suppliers.Where(x => search is null || x.Name.Contains(search, StringComparison.OrdinalIgnoreCase)).OrderBy(x => x.Name)] })));
         api.MapGet("/shops/{shopId}/supplier-returns", (string shopId, string? status, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.SupplierReturns.Where(r => status is null || r.Status == status).OrderByDescending(r => r.CreatedAt).ToList())));
         api.MapPost("/shops/{shopId}/supplier-returns", (string shopId, CreateSupplierReturnRequest req, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>

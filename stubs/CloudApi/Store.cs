@@ -20,7 +20,20 @@ public sealed class StoredUser
     /// <summary>The number typed at the clocking kiosk.</summary>
     public string? EmployeeNumber { get; set; }
     public bool IsActive { get; set; } = true;
+    /// <summary>How the person is paid; null for someone the shop's payroll does not pay.</summary>
+    public StoredPay? Pay { get; set; }
     public bool IsPlatformAdmin => Role == "Operator";
+}
+
+/// <summary>An employee's pay: an hourly rate for the hours they clock, and their recurring items.</summary>
+public sealed class StoredPay
+{
+    public PayFrequency Frequency { get; set; } = PayFrequency.Monthly;
+    public decimal HourlyRate { get; set; }
+    /// <summary>The hours a day of paid leave pays.</summary>
+    public decimal HoursPerDay { get; set; } = 8;
+    public List<RecurringPayItemDto> Earnings { get; set; } = [];
+    public List<RecurringPayItemDto> Deductions { get; set; } = [];
 }
 
 /// <summary>One shop and everything it holds.</summary>
@@ -80,6 +93,13 @@ public sealed class ShopData
     public List<StoredSpecial> Specials { get; } = [];
     public List<StoredRecipe> Recipes { get; } = [];
     public List<ImportJobDto> ImportJobs { get; } = [];
+    // Workforce and payroll: the shop's settings (made on first read), leave balance changes, the
+    // selfies sent with WhatsApp clockings, each run's payslips, and supplier payout batches.
+    public WorkforceSettingsDto? Workforce { get; set; }
+    public List<(string EmployeeId, LeaveAdjustRequest Change, DateTime At)> LeaveAdjustments { get; } = [];
+    public Dictionary<string, ClockPhotoDto> ClockPhotos { get; } = [];
+    public List<PayslipDto> Payslips { get; } = [];
+    public List<SupplierPayoutBatchDto> SupplierPayouts { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
@@ -149,6 +169,7 @@ public sealed class Store
             PasswordHash = Hash(u["Password"]!),
             PinHash = u["Pin"] is { Length: > 0 } pin ? Hash(shopId + "|" + pin) : null,
             EmployeeNumber = u["EmployeeNumber"],
+            Pay = u.GetSection("Pay").Get<StoredPay>(),
         });
     }
 

@@ -1,5 +1,5 @@
 // Stands in for the platform implementations of MAUI Essentials (Preferences, SecureStorage, FileSystem, DeviceInfo,
-// AppInfo, Connectivity, Battery, Share, Launcher, Browser) that Android, iOS or Windows would supply.
+// AppInfo, Connectivity, Battery, Share, Launcher, Browser, Geolocation) that Android, iOS or Windows would supply.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -160,4 +160,25 @@ sealed class ConsoleDesktop : IShare, ILauncher, IBrowser
     public Task<bool> OpenAsync(OpenFileRequest r) => Say("open file " + r.File?.FullPath);
     public Task<bool> TryOpenAsync(Uri uri) => Say("open " + uri);
     public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => Say("browse " + uri);
+}
+
+/// <summary>
+/// A desktop has no GPS: its position is the one set in BELVATO_LOCATION ("latitude,longitude"), as a
+/// computer's location settings give it; without one there is no fix.
+/// </summary>
+sealed class SetLocation : IGeolocation
+{
+    static Location? Here() =>
+        Environment.GetEnvironmentVariable("BELVATO_LOCATION")?.Split(',') is [var lat, var lon]
+        && double.TryParse(lat, CultureInfo.InvariantCulture, out var la) && double.TryParse(lon, CultureInfo.InvariantCulture, out var lo)
+            ? new Location(la, lo) { Accuracy = 50, Timestamp = DateTimeOffset.UtcNow } : null;
+
+    public Task<Location?> GetLastKnownLocationAsync() => Task.FromResult(Here());
+    public Task<Location?> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) => Task.FromResult(Here());
+    public bool IsListeningForeground => false;
+    public bool IsEnabled => Here() is not null;
+    public event EventHandler<GeolocationLocationChangedEventArgs>? LocationChanged { add { } remove { } }
+    public event EventHandler<GeolocationListeningFailedEventArgs>? ListeningFailed { add { } remove { } }
+    public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request) => Task.FromResult(false);
+    public void StopListeningForeground() { }
 }

@@ -50,6 +50,7 @@ public static class MauiHost
             Install(typeof(Share), "SetDefault", desktop);
             Install(typeof(Launcher), "SetDefault", desktop);
             Install(typeof(Browser), "SetDefault", desktop);
+            Install(typeof(Geolocation), "SetDefault", new SetLocation());
             var ui = new UiDispatcher();
             DispatcherProvider.SetCurrent(ui);
             Install(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => !ui.IsDispatchRequired), (Action<Action>)(a => ui.Dispatch(a)));

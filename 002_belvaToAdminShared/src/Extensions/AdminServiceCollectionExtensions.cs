@@ -1,3 +1,4 @@
+using belvaTo.Admin.Shared.Features.Workforce;
 using belvaTo.Admin.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Infrastructure.Http;
@@ -89,6 +90,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<IStocktakeService, StocktakeService>();
         services.AddScoped<ISupplierService, SupplierService>();
+        services.AddScoped<PayrollTerms>();
         return services;
     }
 }

@@ -9,6 +9,10 @@ public interface ISupplierApi
     [Get("/api/shops/{shopId}/suppliers")]
     Task<ApiResponse<List<SupplierDto>>> GetByShopAsync(string shopId, string? status = null);
 
+    /// <summary>The shop's suppliers as one list (search by name, or null for all).</summary>
+    [Get("/api/shops/{shopId}/suppliers/list")]
+    Task<ApiResponse<SupplierListDto>> GetListByShopAsync(string shopId, string? search);
+
     [Post("/api/suppliers")]
     Task<ApiResponse<SupplierDto>> CreateAsync([Body] CreateSupplierRequest request);
 

@@ -21,4 +21,46 @@ public interface IWorkforceApi
     /// <summary>The kiosk: clock in or out, or a break (409 with a message when the state does not allow it).</summary>
     [Post("/api/workforce/kiosk/clock")]
     Task<ApiResponse<ClockResultDto>> KioskClockAsync([Body] KioskClockRequest request);
+
+    [Get("/api/workforce/{shopId}/settings")]
+    Task<ApiResponse<WorkforceSettingsDto>> GetSettingsAsync(string shopId);
+
+    [Put("/api/workforce/settings")]
+    Task<ApiResponse<WorkforceSettingsDto>> SaveSettingsAsync([Body] WorkforceSettingsDto settings);
+
+    [Get("/api/workforce/{shopId}/employees")]
+    Task<ApiResponse<List<EmployeeDto>>> GetEmployeesAsync(string shopId);
+
+    /// <summary>A manager's own entry for someone (the reason is kept on it).</summary>
+    [Post("/api/workforce/entries")]
+    Task<ApiResponse<TimeEntryDto>> AddManualEntryAsync([Body] ManualEntryRequest request);
+
+    /// <summary>A manager's correction; saving approves the entry.</summary>
+    [Put("/api/workforce/entries/{entryId}")]
+    Task<ApiResponse<TimeEntryDto>> EditEntryAsync(string entryId, [Body] EditEntryRequest request);
+
+    [Get("/api/workforce/photos/{photoId}")]
+    Task<ApiResponse<ClockPhotoDto>> GetClockPhotoAsync(string photoId, string shopId);
+
+    /// <summary>Working days between two dates (yyyy-MM-dd), both included, for one person.</summary>
+    [Get("/api/workforce/employees/{employeeId}/working-days")]
+    Task<ApiResponse<WorkingDaysDto>> WorkingDaysAsync(string employeeId, string from, string to);
+
+    /// <summary>A manager records leave for someone (400 when it is more than their balance).</summary>
+    [Post("/api/workforce/leave")]
+    Task<ApiResponse<LeaveRequestDto>> CreateLeaveAsync([Body] LeaveRequestBody body);
+
+    /// <summary>The signed-in employee asks for leave; it waits for a manager.</summary>
+    [Post("/api/workforce/me/leave")]
+    Task<ApiResponse<LeaveRequestDto>> RequestMyLeaveAsync([Body] LeaveRequestBody body);
+
+    [Post("/api/workforce/leave/adjust")]
+    Task<ApiResponse<LeaveBalanceDto>> AdjustLeaveAsync([Body] LeaveAdjustRequest request);
+
+    [Post("/api/workforce/loans")]
+    Task<ApiResponse<LoanDto>> CreateLoanAsync([Body] LoanRequestBody body);
+
+    /// <summary>The signed-in employee asks for a loan; a manager decides.</summary>
+    [Post("/api/workforce/me/loans")]
+    Task<ApiResponse<LoanDto>> RequestMyLoanAsync([Body] LoanRequestBody body);
 }

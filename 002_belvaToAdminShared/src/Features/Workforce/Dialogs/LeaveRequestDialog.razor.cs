@@ -6,11 +6,7 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
-using belvaTo.Shared.Infrastructure.Branch;
-using belvaTo.Shared.Infrastructure.Plans;
 using belvaTo.Shared.Models.DTOs;
-using belvaTo.Shared.Models.POS;
-using belvaTo.Admin.Shared.Uploads;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -37,7 +33,7 @@ public class LeaveRequestDialog : ComponentBase
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private IWorkforceApi Api { get; set; } = default!;
 
-    private LeaveType _type = LeaveType.AnnualLeave;
+    private LeaveType _type = LeaveType.Annual;
     /// <summary>
     /// Both dates default to tomorrow, so a one-day request is ready without picking dates.
     /// </summary>
@@ -147,7 +143,7 @@ public class LeaveRequestDialog : ComponentBase
         content.CloseComponent();
 
         // Maternity and paternity leave are shown with the same unpaid note as unpaid leave.
-        if (_type is LeaveType.UnpaidLeave or LeaveType.MaternityLeave or LeaveType.PaternityLeave)
+        if (_type is LeaveType.Unpaid or LeaveType.Maternity or LeaveType.Paternity)
         {
             content.OpenComponent<MudText>(60);
             content.AddComponentParameter(61, "Typo", Typo.caption);
