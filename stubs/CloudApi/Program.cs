@@ -50,6 +50,8 @@ namespace belvaTo.Stubs.CloudApi
             LaybyeRoutes.Map(api);
             QuoteRoutes.Map(api);
             ReportRoutes.Map(api);
+            WorkforceRoutes.Map(api);
+            PayrollRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

@@ -1,3 +1,4 @@
+using belvaTo.Admin.Shared.Features.Workforce;
 using belvaTo.Admin.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Infrastructure.Http;
@@ -102,6 +103,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IQrPaymentService, QrPaymentService>();
         services.AddScoped<IAllServices, AllServices>();
         services.AddScoped<belvaTo.Shared.Quotes.QuoteService>();
+        services.AddScoped<PayrollTerms>();
         return services;
     }
 }

@@ -79,11 +79,11 @@ public sealed class BackOfficeTests(CloudFixture cloud)
         var till = await cloud.TillSignedInAsync();
         using var scope = till.Services.CreateScope();
         var product = (await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(
-            new CreateProductRequest("shop-1", "Dashboard candles", "", 12m, 7m, "", null, null, 10)))!;
+            new CreateProductRequest("shop-1", "Dashboard candles", "", 1200m, 700m, "", null, null, 10)))!;
         var sale = await scope.ServiceProvider.GetRequiredService<ITransactionService>().ProcessLocalFirstAsync(new ProcessTransactionRequest(
             "shop-1", till.Services.GetRequiredService<belvaTo.Shared.Infrastructure.State.UserSession>().UserId!, null, null,
-            [new TransactionItemRequest(product.Id, 3, 12m, 0, product.Name, product.SKU, null, null, null, null, null)],
-            [new PaymentRequest("Cash", 40m, null, null)], null, 0, "Sipho Dlamini", null, null, null, null));
+            [new TransactionItemRequest(product.Id, 3, 1200m, 0, product.Name, product.SKU, null, null, null, null, null)],
+            [new PaymentRequest("Cash", 3600m, null, null)], null, 0, "Sipho Dlamini", null, null, null, null));
         Assert.True(sale.Synced);
 
         cut.WaitForAssertion(() => Assert.Contains(sale.Transaction.TransactionNumber, cut.Markup), Wait);
