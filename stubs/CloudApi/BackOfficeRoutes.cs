@@ -11,7 +11,6 @@ public static class BackOfficeRoutes
         api.MapGet("/shops/{shopId}/kitchen/orders", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.KitchenOrders.ToList())));
         api.MapGet("/financial-events/{shopId}/failed", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.FinancialEvents.Where(e => e.Status == "Failed").ToList())));
-        api.MapGet("/credit/{shopId}/summaries", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Credit.ToList())));
         api.MapGet("/workforce/{shopId}/board", (string shopId, HttpContext ctx, Store store) => Api.WithShop(ctx, shopId, s => Api.Ok(new BoardDto
         {
             Rows = store.Users.Where(u => u.ShopId == s.Id && u.IsActive)

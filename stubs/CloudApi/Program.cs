@@ -41,6 +41,7 @@ namespace belvaTo.Stubs.CloudApi
             ProcurementRoutes.Map(api);
             CustomerRoutes.Map(api);
             CreditRoutes.Map(api);
+            LaundryRoutes.Map(api);
             QrPaymentRoutes.Map(api);
             MobileMoneyRoutes.Map(api);
             CardMachineRoutes.Map(api);

@@ -42,7 +42,7 @@ public static class ReceiptRoutes
     }
 
     /// <summary>A one-page PDF of the lines in a built-in font: the document's objects, then the table of where each starts.</summary>
-    private static byte[] Pdf(IEnumerable<string> lines)
+    public static byte[] Pdf(IEnumerable<string> lines)
     {
         var text = new StringBuilder("BT /F1 11 Tf 14 TL 40 800 Td");
         foreach (var line in lines) text.Append(" (").Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*");

@@ -114,8 +114,8 @@ public static class SalesRoutes
         var customer = s.Customers.FirstOrDefault(c => c.Id == req.CustomerId);
         if ((onAccount > 0 || req.Payments.Any(p => p.PaymentMethod is "Points" or "Wallet")) && customer is null)
             return "A sale on account, points or wallet needs the customer.";
-        var credit = s.Credit.FirstOrDefault(c => c.CustomerId == req.CustomerId);
-        if (onAccount > 0 && (credit is not { Status: "Active" } || !s.Modules.Contains("credit")))
+        var credit = customer is null ? null : CreditRoutes.Summary(s, customer.Id);
+        if (onAccount > 0 && credit is not { CanBuyOnCredit: true })
             return $"{customer!.FirstName} can't buy on account.";
         if (onAccount > 0 && credit!.Balance + onAccount > credit.CreditLimit && credit.OverLimitPolicy == "Block")
             return $"That takes {customer!.FirstName} over the credit limit.";
@@ -123,7 +123,7 @@ public static class SalesRoutes
         var points = paidByPoints * (s.Locale.Loyalty?.PointsPerRandRedemption ?? 0);
         if (customer is not null && points > customer.LoyaltyPoints) return "Not enough points.";
         var wallet = req.Payments.Where(p => p.PaymentMethod == "Wallet").Sum(p => p.Amount);
-        if (wallet > 0 && s.Wallets.GetValueOrDefault(customer!.Id) < wallet) return "Not enough in the wallet.";
+        if (wallet > 0 && CreditRoutes.WalletBalance(s, customer!.Id) < wallet) return "Not enough in the wallet.";
         foreach (var i in req.Items)
             InventoryRoutes.Move(s, s.Products.First(p => p.Id == i.ProductId), "StockOut", i.Quantity, false, req.TransactionNumber, null, null, null);
         var rate = s.Locale.TaxRegistered ? s.Locale.TaxRate : 0;
@@ -138,10 +138,9 @@ public static class SalesRoutes
             TotalAmount = total, TaxAmount = rate <= 0 ? 0 : Math.Round(total * rate / (100 + rate), 2), Items = items,
         };
         s.Transactions.Add(tx);
-        if (credit is not null && onAccount > 0) credit.Balance += onAccount;
-        if (wallet > 0) s.Wallets[customer!.Id] -= wallet;
-        if (customer is not null && s.Locale.Loyalty is { } loyalty)
-            customer.LoyaltyPoints += (int)Math.Floor((total - paidByPoints) * loyalty.PointsPerRand) - (int)Math.Ceiling(points);
+        if (onAccount > 0) CreditRoutes.Charge(s, customer!.Id, tx.TransactionNumber, onAccount);
+        if (wallet > 0) CreditRoutes.AddWallet(s, customer!.Id, "Spend", -wallet, null, tx.TransactionNumber, null, null);
+        if (customer is not null && s.Locale.Loyalty is not null) CustomerRoutes.PointsForSale(s, customer, tx.TransactionNumber, total - paidByPoints, (int)Math.Ceiling(points));
         if (s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
         {
             drawer.ExpectedBalance += req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount) - tx.ChangeAmount;

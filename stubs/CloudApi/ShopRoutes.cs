@@ -17,6 +17,7 @@ public static class ShopRoutes
         {
             TargetMarginPercent = shop.TargetMarginPercent,
             Tax = new ShopTaxSettingsDto { Registered = shop.Locale.TaxRegistered, DefaultTaxRate = shop.Locale.TaxRate },
+            Credit = CreditRoutes.Settings(shop),
         })));
         api.MapGet("/shops/{shopId}/staff", (string shopId, HttpContext ctx, Store store) => Api.WithShop(ctx, shopId, shop =>
             Api.Ok(store.Users.Where(u => u.ShopId == shop.Id)

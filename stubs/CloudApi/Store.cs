@@ -45,7 +45,6 @@ public sealed class ShopData
     public List<PurchaseOrderDto> PurchaseOrders { get; } = [];
     public List<GoodsReceivedNoteDto> Grns { get; } = [];
     public List<FinancialEventDto> FinancialEvents { get; } = [];
-    public List<CreditSummaryDto> Credit { get; } = [];
     public List<CustomerDto> Customers { get; } = [];
     public List<AuditLogDto> AuditLogs { get; } = [];
     public List<InventoryDto> Movements { get; } = [];
@@ -53,8 +52,6 @@ public sealed class ShopData
     public List<SupplierReturnDto> SupplierReturns { get; } = [];
     public List<StocktakeSessionDto> Stocktakes { get; } = [];
     public List<StoredSupplierPayment> SupplierPayments { get; } = [];
-    /// <summary>Each customer's stored value, by customer id.</summary>
-    public Dictionary<string, decimal> Wallets { get; } = [];
     public List<Delivery> Deliveries { get; } = [];
     public List<QrPaymentSessionDto> QrSessions { get; } = [];
     public List<StoredMoMo> MoMoSessions { get; } = [];
@@ -80,6 +77,19 @@ public sealed class ShopData
     public List<StoredSpecial> Specials { get; } = [];
     public List<StoredRecipe> Recipes { get; } = [];
     public List<ImportJobDto> ImportJobs { get; } = [];
+
+    // Customers' credit, wallets and points: every balance is the sum of its entries.
+    public CreditSettingsDto CreditSettings { get; } = new() { DefaultCreditLimit = 500, DefaultTermsDays = 30, WalletEnabled = true };
+    public List<StoredCreditAccount> CreditAccounts { get; } = [];
+    public List<StoredCreditEntry> CreditEntries { get; } = [];
+    public List<StoredCreditInvoice> CreditInvoices { get; } = [];
+    public List<(string CustomerId, CreditNotificationDto Note)> CreditMessages { get; } = [];
+    /// <summary>Changes to credit accounts, for the limit-changes and audit reports.</summary>
+    public List<StoredCreditChange> CreditChanges { get; } = [];
+    public List<(string CustomerId, string? OperationId, WalletEntryDto Entry)> WalletEntries { get; } = [];
+    public LoyaltyProgramDto LoyaltyProgram { get; } = new();
+    public List<(string CustomerId, string Kind, LoyaltyHistoryItemDto Item)> PointsEntries { get; } = [];
+    public List<LaundryOrderDto> LaundryOrders { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
@@ -126,6 +136,8 @@ public sealed class Store
             shop.Locale.CreditEnabled = shop.Modules.Contains("credit");
             shop.Locale.PaymentMethods = s.GetSection("PaymentMethods").Get<List<PaymentMethodDto>>() ?? [];
             shop.Locale.Loyalty = s.GetSection("Loyalty").Get<belvaTo.Shared.Loyalty.LoyaltyLocaleDto>();
+            shop.Locale.WalletEnabled = shop.CreditSettings.WalletEnabled;
+            CustomerRoutes.SeedProgram(shop);
             foreach (var name in s.GetSection("Suppliers").GetChildren())
                 shop.Suppliers.Add(new SupplierDto { Id = Guid.NewGuid().ToString("N"), ShopId = shop.Id, Name = name.Value! });
             foreach (var p in s.GetSection("Products").GetChildren())

@@ -59,6 +59,14 @@ public sealed class CloudFixture : IAsyncLifetime
         return app;
     }
 
+    /// <summary>The admin app with the owner signed in, its root rendered on <paramref name="uri"/>.</summary>
+    public async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<belvaTo.Admin.Mobile.Components.App> Cut)> OpenAdminAsync(string uri)
+    {
+        var app = await AdminSignedInAsync();
+        var ctx = Blazor(app);
+        return (app, ctx, Open<belvaTo.Admin.Mobile.Components.App>(ctx, uri));
+    }
+
     /// <summary>Renders the app's root on <paramref name="uri"/>, as its router opens a page.</summary>
     public static IRenderedComponent<TRoot> Open<TRoot>(BunitContext ctx, string uri) where TRoot : Microsoft.AspNetCore.Components.IComponent
     {

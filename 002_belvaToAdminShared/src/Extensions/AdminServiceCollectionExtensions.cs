@@ -62,6 +62,9 @@ public static class AdminServiceCollectionExtensions
         Api<IStocktakeApi>();
         Api<ISupplierApi>();
         Api<ICashDrawerApi>();
+        Api<ICustomerApi>();
+        Api<ILoyaltyApi>();
+        Api<ILaundryApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -78,6 +81,8 @@ public static class AdminServiceCollectionExtensions
             services.AddScoped<IStaffDirectory, StaffDirectory>();
             services.AddScoped<ICreditBalanceSync, CreditBalanceSync>();
             services.AddScoped<ICashDrawerService, CashDrawerService>();
+            services.AddScoped<ICustomerService, CustomerService>();
+            services.AddScoped<ITransactionService, TransactionService>();
         }
 
         services.AddSingleton<ModuleState>();
@@ -89,6 +94,9 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<IStocktakeService, StocktakeService>();
         services.AddScoped<ISupplierService, SupplierService>();
+        services.AddScoped<ICreditService, CreditService>();
+        services.AddScoped<ILoyaltyService, LoyaltyService>();
+        services.AddScoped<ILaundryService, LaundryService>();
         return services;
     }
 }

@@ -15,4 +15,7 @@ public interface ICustomerApi
 
     [Post("/api/customers")]
     Task<ApiResponse<CustomerDto>> CreateAsync([Body] CreateCustomerRequest request);
+
+    [Put("/api/customers/{customerId}")]
+    Task<ApiResponse<CustomerDto>> UpdateAsync(string customerId, [Body] UpdateCustomerRequest request);
 }

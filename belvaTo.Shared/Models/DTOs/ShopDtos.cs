@@ -5,6 +5,7 @@ public class ShopSettingsDto
 {
     public decimal TargetMarginPercent { get; set; }
     public ShopTaxSettingsDto Tax { get; set; } = new();
+    public CreditSettingsDto? Credit { get; set; }
 }
 
 public class ShopTaxSettingsDto

@@ -57,6 +57,13 @@ public sealed class CustomerService(ICustomerApi api, SQLiteAsyncConnection db) 
         catch (Exception ex) when (ex is HttpRequestException or Refit.ApiException) { return null; }
     }
 
+    public async Task<CustomerDto?> UpdateAsync(string customerId, UpdateCustomerRequest request)
+    {
+        var res = await api.UpdateAsync(customerId, request);
+        if (res.Data is { } c) await KeepAsync(c);
+        return res.Data;
+    }
+
     private async Task KeepAsync(CustomerDto c)
     {
         await db.CreateTableAsync<LocalCustomer>();

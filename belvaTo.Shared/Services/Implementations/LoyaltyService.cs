@@ -1,4 +1,3 @@
-using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
@@ -7,9 +6,13 @@ namespace belvaTo.Shared.Services.Implementations;
 
 public sealed class LoyaltyService(ILoyaltyApi api) : ILoyaltyService
 {
-    public async Task<ApiResponse<CustomerLoyaltyProfileDto>> GetCustomerProfileAsync(string shopId, string customerId, int page)
-    {
-        try { return await api.GetCustomerProfileAsync(shopId, customerId, page); }
-        catch (Exception ex) { return new() { Message = ex.ToUserMessage() }; }
-    }
+    public Task<CreditResult<CustomerLoyaltyProfileDto>> GetCustomerProfileAsync(string shopId, string customerId, int recentHistoryCount) =>
+        ApiCalls.ResultAsync(() => api.GetCustomerProfileAsync(shopId, customerId, recentHistoryCount));
+
+    public Task<CreditResult<PointsAdjustmentDto>> AdjustPointsAsync(string shopId, AdjustPointsRequest request) => ApiCalls.ResultAsync(() => api.AdjustPointsAsync(shopId, request));
+
+    public Task<CreditResult<LoyaltyProgramDto>> GetProgramAsync(string shopId) => ApiCalls.ResultAsync(() => api.GetProgramAsync(shopId));
+
+    public Task<CreditResult<LoyaltyProgramDto>> ConfigureAsync(string shopId, ConfigureLoyaltyRequest request) => ApiCalls.ResultAsync(() => api.ConfigureAsync(shopId, request));
+
 }

@@ -72,6 +72,9 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
         });
     }
 
+    public async Task<PagedResult<TransactionDto>> GetByShopAsync(string shopId, DateTime? from = null, DateTime? to = null, int page = 1, int pageSize = 50)
+        => await ApiCalls.DataOrNullAsync(() => api.GetByShopAsync(shopId, from, to, page: page, pageSize: pageSize)) ?? new();
+
     public async Task<List<TransactionDto>> GetLocalAsync(string shopId, DateTime? fromDate = null, int take = int.MaxValue)
     {
         await db.CreateTableAsync<LocalTransaction>();

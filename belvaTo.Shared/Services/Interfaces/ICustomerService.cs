@@ -12,4 +12,6 @@ public interface ICustomerService
     Task<List<CustomerDto>> SearchByNameAsync(string name, string shopId);
     Task<CustomerDto?> GetByIdAsync(string customerId);
     Task<CustomerDto?> CreateAsync(CreateCustomerRequest request);
+    /// <summary>Saves the customer's details; throws with the server's reason when it refuses them.</summary>
+    Task<CustomerDto?> UpdateAsync(string customerId, UpdateCustomerRequest request);
 }

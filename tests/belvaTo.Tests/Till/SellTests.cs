@@ -167,7 +167,7 @@ public sealed class SellTests(CloudFixture cloud)
         Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
         cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
 
-        Assert.Equal(18.50m, cloud.Store.Shops["shop-1"].Credit.Single(c => c.CustomerId == customer.Id).Balance);
+        Assert.Equal(18.50m, belvaTo.Stubs.CloudApi.CreditRoutes.Summary(cloud.Store.Shops["shop-1"], customer.Id)!.Balance);
         using var check = app.Services.CreateScope();
         Assert.Null((await check.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }

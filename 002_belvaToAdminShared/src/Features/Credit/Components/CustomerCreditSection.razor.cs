@@ -233,7 +233,7 @@ public partial class CustomerCreditSection
     /// </summary>
     private async Task<string?> ChooseChannelAsync(string title, string message)
     {
-        var result = await Dialogs.ShowAsync<CreditSendDialog>(title, new()
+        var result = await Dialogs.ShowAsync<CreditSendDialog>(title, new DialogParameters<CreditSendDialog>
         {
             { x => x.Summary, _detail!.Summary },
             { x => x.Message, message },

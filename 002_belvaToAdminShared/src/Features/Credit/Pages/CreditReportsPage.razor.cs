@@ -103,6 +103,16 @@ public partial class CreditReportsPage
         _loading = false;
     }
 
+    /// <summary>The page's icons, by their short names.</summary>
+    static class Icons
+    {
+        public const string BarChart = MudBlazor.Icons.Material.Rounded.BarChart;
+        public const string ArrowBack = MudBlazor.Icons.Material.Rounded.ArrowBack;
+        public const string FileDownload = MudBlazor.Icons.Material.Rounded.FileDownload;
+        public const string Search = MudBlazor.Icons.Material.Rounded.Search;
+        public const string CloudOff = MudBlazor.Icons.Material.Rounded.CloudOff;
+    }
+
     async Task Export()
     {
         _exporting = true;
