@@ -163,7 +163,7 @@ public static class CreditRoutes
         api.MapPost("/credit/{shopId}/customers/{customerId}/statement/send", (string shopId, string customerId, SendCreditMessageRequest req, HttpContext ctx) =>
             Api.WithShop(ctx, shopId, s => Summary(s, customerId) is not { HasAccount: true } summary ? Api.NotFound("Credit account")
                 : Api.Ok(Send(s, summary, "statement", req.Channel, ctx.User().FullName,
-                    $"Statement for {summary.CustomerName}: balance {Money(Statement(s, customerId, req.Start, req.End).ClosingBalance)}."))));
+                    $"Statement for {summary.CustomerName}: balance {s.Locale.CurrencySymbol}{Money(Statement(s, customerId, req.Start, req.End).ClosingBalance)}."))));
         api.MapPost("/credit/{shopId}/customers/{customerId}/reminder", (string shopId, string customerId, SendCreditMessageRequest req, HttpContext ctx) =>
             Api.WithShop(ctx, shopId, s =>
             {
@@ -171,7 +171,7 @@ public static class CreditRoutes
                 if (summary.Outstanding <= 0) return Api.Fail($"{summary.CustomerName} owes nothing.");
                 var type = summary.OverdueAmount > 0 ? "overdue" : summary.NextDueDate == DateTime.Today ? "due_today" : "upcoming";
                 return Api.Ok(Send(s, summary, type, req.Channel, ctx.User().FullName,
-                    $"{summary.CustomerName} owes {Money(summary.Outstanding)}" + (summary.OverdueAmount > 0 ? $", {Money(summary.OverdueAmount)} of it overdue." : ".")));
+                    $"{summary.CustomerName} owes {s.Locale.CurrencySymbol}{Money(summary.Outstanding)}" + (summary.OverdueAmount > 0 ? $", {s.Locale.CurrencySymbol}{Money(summary.OverdueAmount)} of it overdue." : ".")));
             }));
         api.MapPost("/credit/{shopId}/customers/{customerId}/receive", (string shopId, string customerId, ReceivePaymentRequest req, HttpContext ctx) =>
             Api.WithShop(ctx, shopId, s => Receive(s, customerId, req)));
