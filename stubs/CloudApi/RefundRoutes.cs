@@ -39,7 +39,7 @@ public static class RefundRoutes
                 tx.Refunds.Add(refund);
                 tx.RefundedAmount += refund.Amount;
                 tx.Status = RefundMath.Remaining(tx).Sum() == 0 ? "Refunded" : "PartialRefund";
-                if (req.Method == "Account" && s.Credit.FirstOrDefault(c => c.CustomerId == tx.CustomerId) is { } credit) credit.Balance -= refund.Amount;
+                if (req.Method == "Account") CreditRoutes.Pay(s, tx.CustomerId!, refund.Amount, "Refund", refund.Number, null, null, null);
                 if (req.Method is "Cash" or "Original" && s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
                     drawer.ExpectedBalance -= req.Method == "Cash" ? refund.Amount : Math.Min(refund.Amount, tx.Payments.Where(p => p.Method == "Cash").Sum(p => p.Amount));
                 AuditRoutes.Log(s, ctx.User(), "TransactionRefunded", "Transaction", tx.Id);

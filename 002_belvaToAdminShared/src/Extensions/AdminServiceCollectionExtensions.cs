@@ -68,6 +68,8 @@ public static class AdminServiceCollectionExtensions
         Api<ILaybyeApi>();
         Api<IQrPaymentApi>();
         Api<IQuoteApi>();
+        Api<ILoyaltyApi>();
+        Api<ILaundryApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -104,6 +106,9 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IAllServices, AllServices>();
         services.AddScoped<belvaTo.Shared.Quotes.QuoteService>();
         services.AddScoped<PayrollTerms>();
+        services.AddScoped<ICreditService, CreditService>();
+        services.AddScoped<ILoyaltyService, LoyaltyService>();
+        services.AddScoped<ILaundryService, LaundryService>();
         return services;
     }
 }
