@@ -1,6 +1,8 @@
 // Stand-in for the cloud API server: `dotnet run --project stubs/CloudApi` listens on http://127.0.0.1:5080.
 using System.Text.Json.Serialization;
 using belvaTo.Admin.Shared.Hubs;
+using belvaTo.Admin.Shared.Infrastructure;
+using belvaTo.Shared.Services.Interfaces;
 using belvaTo.Stubs.CloudApi;
 
 var app = CloudApiHost.Build(args);
@@ -21,12 +23,14 @@ namespace belvaTo.Stubs.CloudApi
             store.Seed(builder.Configuration.GetSection("Seed"));
             builder.Services.AddSingleton(store);
             builder.Services.AddSingleton<ShopEvents>();
+            builder.Services.AddSingleton<ISmartDineHubNotifier, SmartDineHubNotifier>();
 
             var app = builder.Build();
             app.UseWebSockets();
             app.MapGet("/health", () => Results.Ok("ok"));
             AuthRoutes.Map(app);
             WhatsAppRoutes.Map(app);
+            SmartDineRoutes.MapPublic(app);
             var api = app.MapGroup("/api").AddEndpointFilter(Api.Authenticate);
             ShopRoutes.Map(api);
             CatalogRoutes.Map(api);
@@ -50,11 +54,12 @@ namespace belvaTo.Stubs.CloudApi
             RefundRoutes.Map(api);
             LaybyeRoutes.Map(api);
             QuoteRoutes.Map(api);
+            SmartDineRoutes.Map(api);
             ReportRoutes.Map(api);
             WorkforceRoutes.Map(api);
             PayrollRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
-            app.MapHub<SmartDineHub>("/hubs/smartdine");
+            app.MapHub<SmartDineHub>("/hubs/smart-dine");
             return app;
         }
     }

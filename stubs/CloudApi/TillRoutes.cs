@@ -101,17 +101,6 @@ public static class TillRoutes
         }));
         api.MapGet("/shops/{shopId}/whatsapp-orders/pending", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.WhatsAppOrders.Where(o => o.Status is not ("Collected" or "Cancelled")).ToList())));
-        api.MapGet("/smartdine/{shopId}/orders/active", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.DineOrders.Where(o => o.Status is not ("Completed" or "Cancelled")).ToList())));
-        api.MapGet("/smartdine/{shopId}/orders", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.DineOrders.ToList())));
-        api.MapPut("/smartdine/orders/{orderId}/status", (string orderId, UpdateSmartDineStatusRequest req, HttpContext ctx) =>
-            Api.WithItem(ctx, s => s.DineOrders, o => o.Id == orderId, "Order", (s, o) =>
-            {
-                if (o.Status is "Completed" or "Cancelled") return Api.Fail($"Order {o.OrderNumber} is already {o.Status.ToLowerInvariant()}.");
-                o.Status = req.Status;
-                AuditRoutes.Log(s, ctx.User(), "OrderStatusChanged", "SmartDineOrder", o.Id);
-                return Api.Ok(o);
-            }));
         api.MapPost("/stocktakes/{sessionId}/counts", (string sessionId, StockCountRequest req, HttpContext ctx, Store store) =>
         {
             var shopId = ctx.User().ShopId;

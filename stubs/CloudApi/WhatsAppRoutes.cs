@@ -6,7 +6,7 @@ namespace belvaTo.Stubs.CloudApi;
 /// <summary>An order as a customer sends it on WhatsApp: who, and how many of which product.</summary>
 public sealed record IncomingWhatsAppOrder(string From, string? Name, List<IncomingWhatsAppLine> Lines);
 
-public sealed record IncomingWhatsAppLine(string ProductId, decimal Quantity);
+public sealed record IncomingWhatsAppLine(string ProductId, int Quantity);
 
 public static class WhatsAppRoutes
 {
@@ -24,9 +24,13 @@ public static class WhatsAppRoutes
                 {
                     Id = Guid.NewGuid().ToString("N"), OrderNumber = $"W{s.DineOrders.Count(o => o.OrderSource == "WhatsApp") + 1:0000}", OrderSource = "WhatsApp",
                     CustomerName = msg.Name, CustomerPhone = msg.From, PlacedAt = DateTime.UtcNow,
-                    Items = lines.Select(l => new OrderLineDto { ProductId = l.Product!.Id, Name = l.Product.Name, Quantity = l.Line.Quantity, Price = l.Product.Price }).ToList(),
+                    Items = lines.Select(l => new SmartDineItemDto
+                    {
+                        ProductId = l.Product!.Id, ProductName = l.Product.Name, Quantity = l.Line.Quantity, UnitPrice = l.Product.Price,
+                        LineTotal = l.Product.Price * l.Line.Quantity,
+                    }).ToList(),
                 };
-                order.TotalAmount = order.Items.Sum(i => i.Price * i.Quantity);
+                order.TotalAmount = order.Items.Sum(i => i.LineTotal);
                 s.DineOrders.Add(order);
             }
             await events.PublishAsync(shopId, "order.created", new { orderId = order.Id, source = "WhatsApp" });

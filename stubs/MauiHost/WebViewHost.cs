@@ -61,11 +61,15 @@ sealed partial class WebViewHost : WebViewManager
         var port = FreePort();
         builder.WebHost.UseKestrel(k => k.Listen(IPAddress.Loopback, port));
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Services.AddHttpForwarder();
         var web = builder.Build();
         var host = new WebViewHost(services, new Uri($"http://127.0.0.1:{port}/"), web.Environment.WebRootFileProvider,
             Path.GetRelativePath(webRoot, hostPage)) { _web = web };
         web.UseWebSockets();
         web.Map("/_ws", host.AcceptAsync);
+        // Pages that open a hub at their own origin (the Smart Dine screens) reach the cloud's hubs, as the web host of
+        // those pages would serve them.
+        if (Environment.GetEnvironmentVariable("BELVATO_API") is { Length: > 0 } api) web.MapForwarder("/hubs/{**path}", api);
         web.MapFallback("{**path}", host.RespondAsync);
         await web.StartAsync();
         _ = host.PumpAsync();

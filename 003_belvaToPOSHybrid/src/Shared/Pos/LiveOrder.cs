@@ -20,7 +20,8 @@ public sealed record LiveOrder(string Id, string Source, string Number, string C
 
     public static LiveOrder FromSmartDine(SmartDineOrderDto o) => new(o.Id, "SmartDine", o.OrderNumber,
         o.TableNumber is { Length: > 0 } t ? "Table " + t : o.CustomerName ?? "Kiosk", null, o.Status,
-        (int)o.Items.Sum(i => i.Quantity), Summary(o.Items), o.TotalAmount, o.PlacedAt, o.Status == "Pending");
+        o.Items.Sum(i => i.Quantity), Summary(o.Items.Select(i => new OrderLineDto { Name = i.ProductName, Quantity = i.Quantity }).ToList()),
+        o.TotalAmount, o.PlacedAt, o.Status == "Pending");
 
     private static string Summary(List<OrderLineDto> items) =>
         string.Join(", ", items.Take(3).Select(i => $"{i.Quantity:0.##}× {i.Name}")) + (items.Count > 3 ? "…" : "");
