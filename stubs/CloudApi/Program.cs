@@ -46,6 +46,8 @@ namespace belvaTo.Stubs.CloudApi
             CardMachineRoutes.Map(api);
             ReceiptRoutes.Map(api);
             ReportRoutes.Map(api);
+            ExpenseRoutes.Map(api);
+            CashFlowRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

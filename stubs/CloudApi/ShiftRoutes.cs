@@ -8,7 +8,11 @@ public static class ShiftRoutes
     public static void Map(RouteGroupBuilder api)
     {
         api.MapGet("/shops/{shopId}/shifts", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.Shifts.OrderByDescending(x => x.StartTime).ToList())));
+        {
+            // An open shift's takings so far; a closed one keeps what its close counted.
+            foreach (var open in s.Shifts.Where(x => x.Status == "Open")) SetTotals(s, open);
+            return Api.Ok(s.Shifts.OrderByDescending(x => x.StartTime).ToList());
+        }));
         api.MapGet("/shops/{shopId}/shifts/active", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             s.Shifts.FirstOrDefault(x => x.Status == "Open") is { } open ? Api.Ok(open) : Api.NotFound("Open shift")));
         api.MapGet("/shops/{shopId}/shifts/active-by-staff/{userId}", (string shopId, string userId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
@@ -43,15 +47,20 @@ public static class ShiftRoutes
         {
             if (shift.Status != "Open") return Api.Fail("That shift is already closed.");
             var now = DateTime.UtcNow;
-            var sales = s.Transactions.Where(t => t.Status != "Voided" && t.Type == "Sale" && t.TransactionDate >= shift.StartTime).ToList();
+            SetTotals(s, shift);
             shift.Status = "Closed";
             shift.EndTime = now;
             shift.ClosingCash = req.ClosingCash;
             shift.Notes = req.Notes;
-            shift.TotalSales = sales.Sum(t => t.TotalAmount - t.RefundedAmount);
-            shift.TransactionCount = sales.Count;
             foreach (var p in shift.Staff.Where(p => p.IsClockedIn)) { p.IsClockedIn = false; p.ClockedOutAt = now; }
             return Api.Ok(shift);
+        }));
+        api.MapPost("/shifts/{shiftId}/incidents", (string shiftId, AddIncidentRequest req, HttpContext ctx) => WithShift(ctx, shiftId, (s, shift) =>
+        {
+            if (string.IsNullOrWhiteSpace(req.Description)) return Api.Fail("Say what happened.");
+            var incident = new ShiftIncidentDto { Id = Guid.NewGuid().ToString("N"), Type = req.Type, Severity = req.Severity, Description = req.Description.Trim() };
+            shift.Incidents.Add(incident);
+            return Api.Ok(incident);
         }));
 
         api.MapGet("/shops/{shopId}/cash-drawers/active", (string shopId, string userId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
@@ -103,6 +112,14 @@ public static class ShiftRoutes
         shop.CashMovements.Add(movement);
         drawer.ExpectedBalance += req.IsOutflow ? -req.Amount : req.Amount;
         return movement;
+    }
+
+    /// <summary>The sales rung up since the shift started, less what was refunded.</summary>
+    private static void SetTotals(ShopData s, ShiftDto shift)
+    {
+        var sales = s.Transactions.Where(t => t.Status != "Voided" && t.Type == "Sale" && t.TransactionDate >= shift.StartTime).ToList();
+        shift.TotalSales = sales.Sum(t => t.TotalAmount - t.RefundedAmount);
+        shift.TransactionCount = sales.Count;
     }
 
     private static IResult WithShift(HttpContext ctx, string shiftId, Func<ShopData, ShiftDto, IResult> act) =>

@@ -80,6 +80,14 @@ public sealed class ShopData
     public List<StoredSpecial> Specials { get; } = [];
     public List<StoredRecipe> Recipes { get; } = [];
     public List<ImportJobDto> ImportJobs { get; } = [];
+    // Expenses and the cash flow forecast.
+    public List<ExpenseDto> Expenses { get; } = [];
+    /// <summary>Slip photos by id, as uploaded.</summary>
+    public Dictionary<string, byte[]> ReceiptPhotos { get; } = [];
+    /// <summary>The fixed monthly costs as last saved.</summary>
+    public UpdateFixedCostsRequest? FixedCosts { get; set; }
+    /// <summary>The cash the owner gave when the forecast was last generated, and when.</summary>
+    public (decimal Cash, DateTime At)? CashFlowStart { get; set; }
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>

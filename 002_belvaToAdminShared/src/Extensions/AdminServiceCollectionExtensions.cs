@@ -62,6 +62,9 @@ public static class AdminServiceCollectionExtensions
         Api<IStocktakeApi>();
         Api<ISupplierApi>();
         Api<ICashDrawerApi>();
+        Api<IShiftApi>();
+        Api<ICashFlowApi>();
+        Api<IExpenseApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -78,6 +81,7 @@ public static class AdminServiceCollectionExtensions
             services.AddScoped<IStaffDirectory, StaffDirectory>();
             services.AddScoped<ICreditBalanceSync, CreditBalanceSync>();
             services.AddScoped<ICashDrawerService, CashDrawerService>();
+            services.AddScoped<IShiftService, ShiftService>();
         }
 
         services.AddSingleton<ModuleState>();
@@ -89,6 +93,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IAuditService, AuditService>();
         services.AddScoped<IStocktakeService, StocktakeService>();
         services.AddScoped<ISupplierService, SupplierService>();
+        services.AddScoped<IExpenseService, ExpenseService>();
         return services;
     }
 }

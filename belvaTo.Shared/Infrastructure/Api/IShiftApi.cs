@@ -26,6 +26,9 @@ public interface IShiftApi
     [Post("/api/shifts/{shiftId}/staff/{userId}/clock-out")]
     Task<ApiResponse<ShiftDto>> ClockOutStaffAsync(string shiftId, string userId);
 
+    [Post("/api/shifts/{shiftId}/incidents")]
+    Task<ApiResponse<ShiftIncidentDto>> AddIncidentAsync(string shiftId, [Body] AddIncidentRequest request);
+
     [Post("/api/shifts/{shiftId}/close")]
     Task<ApiResponse<ShiftDto>> CloseAsync(string shiftId, [Body] CloseShiftRequest request);
 }

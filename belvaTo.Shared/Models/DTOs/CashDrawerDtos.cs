@@ -28,7 +28,7 @@ public record OpenDrawerRequest(string ShopId, string CashierId, string CashierN
     decimal OpeningBalance, string? Notes, Dictionary<string, int> Denominations, decimal CountedTotal);
 
 /// <summary>Closes a drawer with the cash counted at the end.</summary>
-public record CloseDrawerRequest(string DrawerId, decimal ClosingBalance, string? Notes, Dictionary<string, int> Denominations);
+public record CloseDrawerRequest(string DrawerId, decimal ClosingBalance, string? Notes, Dictionary<string, int>? Denominations = null);
 
 /// <summary>Cash paid into or out of a drawer ("CashIn", "CashOut", "CashDrop", "PettyCash"; "PaidIn", "PaidOut"), with the manager's say where needed.</summary>
 public record CashMovementRequest(string DrawerId, string MovementType, decimal Amount, string? Reason,

@@ -18,6 +18,19 @@ public class ShiftDto
     public decimal TotalSales { get; set; }
     public int TransactionCount { get; set; }
     public List<ShiftStaffDto> Staff { get; set; } = [];
+    public List<ShiftIncidentDto> Incidents { get; set; } = [];
+}
+
+/// <summary>Something that went wrong on a shift (theft, a cash discrepancy, a broken device…), logged by a manager.</summary>
+public class ShiftIncidentDto
+{
+    public string Id { get; set; } = "";
+    /// <summary>"Theft", "Discrepancy", "Equipment", "Customer", "Staff" or "Other".</summary>
+    public string Type { get; set; } = "";
+    /// <summary>"Low", "Medium" or "High".</summary>
+    public string Severity { get; set; } = "";
+    public string Description { get; set; } = "";
+    public bool IsResolved { get; set; }
 }
 
 /// <summary>Someone working a shift, on a till.</summary>
@@ -37,3 +50,5 @@ public record StartShiftRequest(string ShopId, string ManagerId, string ManagerN
 public record AddStaffToShiftRequest(string UserId, string FullName, string Role, string? RegisterNumber);
 
 public record CloseShiftRequest(string ShiftId, decimal ClosingCash, string? Notes);
+
+public record AddIncidentRequest(string ShiftId, string Type, string Severity, string Description);

@@ -107,6 +107,9 @@ public sealed class CashDrawerService(ICashDrawerApi api, SQLiteAsyncConnection 
         return await db.Table<LocalCashMovement>().Where(m => m.DrawerId == drawerId).OrderBy(m => m.Timestamp).ToListAsync();
     }
 
+    public async Task<bool> RecordMovementAsync(CashMovementRequest request) =>
+        (await ApiCalls.TryAsync(() => api.RecordMovementAsync(request.DrawerId, request))).Data is not null;
+
     public async Task<(bool Ok, string? Error)> RecordMovementOfflineFirstAsync(CashMovementRequest request, string managerId, string managerName)
     {
         if (request.Amount <= 0) return (false, "Enter an amount above zero.");

@@ -70,6 +70,9 @@ public sealed class ShiftService(IShiftApi api, SQLiteAsyncConnection db, UserSe
         if (res.Success && res.Data is not null) await KeepAsync(res.Data);
     }
 
+    public Task<ShiftIncidentDto?> AddIncidentAsync(string shiftId, AddIncidentRequest request) =>
+        ApiCalls.DataOrNullAsync(() => api.AddIncidentAsync(shiftId, request));
+
     public async Task<(ShiftDto? Shift, string? Error)> CloseAsync(string shiftId, CloseShiftRequest request)
     {
         try

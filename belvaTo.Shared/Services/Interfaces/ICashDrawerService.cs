@@ -27,6 +27,9 @@ public interface ICashDrawerService
     /// <summary>Cash in and out of a drawer as recorded on this device, oldest first.</summary>
     Task<List<LocalCashMovement>> GetLocalMovementsAsync(string drawerId);
 
+    /// <summary>Records cash in or out of a drawer straight with the cloud (the back office); false when it was refused.</summary>
+    Task<bool> RecordMovementAsync(CashMovementRequest request);
+
     /// <summary>
     /// Records cash in or out on this device first, so it counts even offline, then sends it to
     /// the cloud (or leaves it queued). The error is why it could not be recorded at all.

@@ -20,6 +20,9 @@ public interface IShiftService
 
     Task ClockOutStaffAsync(string shiftId, string userId);
 
+    /// <summary>Logs an incident on a shift; null when the server did not take it.</summary>
+    Task<ShiftIncidentDto?> AddIncidentAsync(string shiftId, AddIncidentRequest request);
+
     /// <summary>Ends the shop's shift; offline the close is queued.</summary>
     Task<(ShiftDto? Shift, string? Error)> CloseAsync(string shiftId, CloseShiftRequest request);
 }

@@ -13,7 +13,7 @@ public partial class CashMovementDialog : ComponentBase
 
     /// <summary>
     /// Sent unchanged as the movement type, so it must match a radio value: "CashIn", "CashOut" or
-    /// "Drop".
+    /// "CashDrop".
     /// </summary>
     private string _type = "CashIn";
     private decimal _amount;

@@ -3,7 +3,6 @@ using System.Text.Json;
 using belvaTo.Admin.Shared.Shared.Components.Common;
 using belvaTo.Shared.Infrastructure;
 using belvaTo.Shared.Infrastructure.Api;
-using belvaTo.Shared.Infrastructure.Auth;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using Microsoft.AspNetCore.Components;
@@ -322,7 +321,7 @@ public class CashFlowPage : ComponentBase
                 b.OpenComponent<MudChart<double>>(77);
                 b.AddComponentParameter(78, "ChartType", ChartType.Line);
                 b.AddComponentParameter(79, "ChartSeries", _chartSeries);
-                b.AddComponentParameter(80, "XAxisLabels", _chartLabels);
+                b.AddComponentParameter(80, "ChartLabels", _chartLabels);
                 b.AddComponentParameter(81, "Width", "100%");
                 b.AddComponentParameter(82, "Height", "240px");
                 b.AddComponentParameter(83, "ChartOptions", _chartOptions);
