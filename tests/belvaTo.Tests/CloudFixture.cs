@@ -52,6 +52,14 @@ public sealed class CloudFixture : IAsyncLifetime
     public async Task<MauiApp> TillSignedInAsync(string user = "sipho", string password = "cashier-pass") =>
         await SignedInAsync(await TillSignedOutAsync(), user, password);
 
+    /// <summary>The admin app signed in as the owner, rendered on <paramref name="uri"/> in a bUnit context of its own.</summary>
+    public async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<belvaTo.Admin.Mobile.Components.App> Cut)> AdminOpenAsync(string uri)
+    {
+        var app = await AdminSignedInAsync();
+        var ctx = Blazor(app);
+        return (app, ctx, Open<belvaTo.Admin.Mobile.Components.App>(ctx, uri));
+    }
+
     private static async Task<MauiApp> SignedInAsync(MauiApp app, string user, string password)
     {
         using var scope = app.Services.CreateScope();

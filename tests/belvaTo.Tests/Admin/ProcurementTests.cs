@@ -15,13 +15,6 @@ public sealed class ProcurementTests(CloudFixture cloud)
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<AdminRoot> Cut)> OpenAsync(string uri)
-    {
-        var app = await cloud.AdminSignedInAsync();
-        var ctx = CloudFixture.Blazor(app);
-        return (app, ctx, CloudFixture.Open<AdminRoot>(ctx, uri));
-    }
-
     private static void Act(IRenderedComponent<AdminRoot> cut, Action step) => cut.WaitForAssertion(step, Wait);
 
     private static void Click(IRenderedComponent<AdminRoot> cut, string selector, string text) =>
@@ -51,7 +44,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
     [Fact]
     public async Task A_supplier_needs_a_name_and_can_be_edited_to_inactive()
     {
-        var (app, ctx, cut) = await OpenAsync("/");
+        var (app, ctx, cut) = await cloud.AdminOpenAsync("/");
         await using var _ = ctx;
         var dialogs = ctx.Services.GetRequiredService<IDialogService>();
         IDialogReference made = null!;
@@ -76,7 +69,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
     [Fact]
     public async Task An_order_with_no_lines_cant_be_made_and_a_part_delivery_raises_stock_and_the_status()
     {
-        var (app, ctx, cut) = await OpenAsync("/procurement/purchase-orders/create");
+        var (app, ctx, cut) = await cloud.AdminOpenAsync("/procurement/purchase-orders/create");
         await using var _ = ctx;
         Act(cut, () => Assert.True(cut.FindAll("button").First(b => b.TextContent.Contains("Create order")).HasAttribute("disabled")));
 
@@ -95,7 +88,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
     [Fact]
     public async Task A_sent_order_is_cancelled_with_a_reason()
     {
-        var (app, ctx, cut) = await OpenAsync("/");
+        var (app, ctx, cut) = await cloud.AdminOpenAsync("/");
         await using var _ = ctx;
         var (order, _, _) = await SentOrderAsync(app, "PO2");
         await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/procurement/purchase-orders/{order.Id}"));
@@ -111,7 +104,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
     [Fact]
     public async Task A_delivery_booked_on_the_intake_page_goes_into_stock_and_is_then_owed_paid_and_voided()
     {
-        var (app, ctx, cut) = await OpenAsync("/");
+        var (app, ctx, cut) = await cloud.AdminOpenAsync("/");
         await using var _ = ctx;
         var (order, milk, bread) = await SentOrderAsync(app, "PO3");
         await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/grn/new?poId={order.Id}"));
