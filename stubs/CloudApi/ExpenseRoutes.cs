@@ -73,7 +73,7 @@ public static partial class ExpenseRoutes
     }
 
     /// <summary>The fields a till slip's text shows, or null when it shows none of them.</summary>
-    public static ReceiptReadDto? Read(string text)
+    private static ReceiptReadDto? Read(string text)
     {
         var lines = text.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
         static decimal? LastAmount(string line) => Amount().Matches(line) is { Count: > 0 } m
