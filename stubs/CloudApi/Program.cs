@@ -58,6 +58,8 @@ namespace belvaTo.Stubs.CloudApi
             ReportRoutes.Map(api);
             WorkforceRoutes.Map(api);
             PayrollRoutes.Map(api);
+            ExpenseRoutes.Map(api);
+            CashFlowRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smart-dine");
             return app;

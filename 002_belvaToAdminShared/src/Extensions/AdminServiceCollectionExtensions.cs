@@ -70,6 +70,9 @@ public static class AdminServiceCollectionExtensions
         Api<IQuoteApi>();
         Api<ILoyaltyApi>();
         Api<ILaundryApi>();
+        Api<IShiftApi>();
+        Api<ICashFlowApi>();
+        Api<IExpenseApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -88,6 +91,7 @@ public static class AdminServiceCollectionExtensions
             services.AddScoped<ICashDrawerService, CashDrawerService>();
             services.AddScoped<ITransactionService, TransactionService>();
             services.AddScoped<ICustomerService, CustomerService>();
+            services.AddScoped<IShiftService, ShiftService>();
         }
 
         services.AddSingleton<ModuleState>();
@@ -109,6 +113,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<ICreditService, CreditService>();
         services.AddScoped<ILoyaltyService, LoyaltyService>();
         services.AddScoped<ILaundryService, LaundryService>();
+        services.AddScoped<IExpenseService, ExpenseService>();
         return services;
     }
 }
