@@ -16,6 +16,7 @@ public static class AuthRoutes
                 if (user is null || user.PasswordHash != Store.Hash(req.Password ?? ""))
                     return Api.Fail("Wrong username or password.", StatusCodes.Status401Unauthorized);
                 if (!user.IsActive) return Api.Fail("This account is switched off. Ask your manager.", StatusCodes.Status403Forbidden);
+                if (PlatformRoutes.Refusal(store, user) is { } refused) return Api.Fail(refused, StatusCodes.Status403Forbidden);
                 return Api.Ok(Login(store, user));
             }
         });
@@ -25,7 +26,8 @@ public static class AuthRoutes
             {
                 var hash = Store.Hash(req.ShopId + "|" + req.Pin);
                 var user = store.Users.FirstOrDefault(u => u.ShopId == req.ShopId && u.PinHash == hash && u.IsActive);
-                return user is null ? Api.Fail("PIN not recognised.", StatusCodes.Status401Unauthorized) : Api.Ok(Login(store, user));
+                if (user is null) return Api.Fail("PIN not recognised.", StatusCodes.Status401Unauthorized);
+                return PlatformRoutes.Refusal(store, user) is { } refused ? Api.Fail(refused, StatusCodes.Status403Forbidden) : Api.Ok(Login(store, user));
             }
         });
         open.MapPost("/refresh", (RefreshTokenRequest req, Store store) =>
@@ -35,6 +37,7 @@ public static class AuthRoutes
                 var old = store.Sessions.FirstOrDefault(s => s.RefreshToken == req.RefreshToken);
                 var user = old is null ? null : store.Users.FirstOrDefault(u => u.Id == old.UserId && u.IsActive);
                 if (old is null || user is null) return Api.Fail("Your session has ended. Sign in again.", StatusCodes.Status401Unauthorized);
+                if (PlatformRoutes.Refusal(store, user) is { } refused) return Api.Fail(refused, StatusCodes.Status403Forbidden);
                 store.Sessions.Remove(old);
                 return Api.Ok(Login(store, user));
             }
@@ -92,6 +95,7 @@ public static class AuthRoutes
     private static LoginResponse Login(Store store, StoredUser user)
     {
         var session = store.Issue(user);
+        user.LastLogin = DateTime.UtcNow;
         store.Shops.TryGetValue(user.ShopId ?? "", out var shop);
         return new LoginResponse
         {
@@ -101,7 +105,7 @@ public static class AuthRoutes
             User = new UserDto
             {
                 Id = user.Id, Username = user.Username, FullName = user.FullName, Role = user.Role,
-                ShopId = user.ShopId, ShopName = shop?.Name, BusinessType = shop?.BusinessType,
+                ShopId = user.ShopId, ShopName = shop?.Name, BusinessType = shop?.BusinessType, OrganisationId = shop?.OrganisationId,
                 IsPlatformAdmin = user.IsPlatformAdmin,
                 IsHospitality = shop?.BusinessType == "Hospitality",
                 EnableSmartDine = shop?.Modules.Contains("smartdine") == true,

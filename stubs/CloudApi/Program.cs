@@ -53,6 +53,7 @@ namespace belvaTo.Stubs.CloudApi
             ReportRoutes.Map(api);
             WorkforceRoutes.Map(api);
             PayrollRoutes.Map(api);
+            PlatformRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smartdine");
             return app;

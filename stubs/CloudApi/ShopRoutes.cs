@@ -36,6 +36,7 @@ public static class ShopRoutes
         TrialDays = TrialDays,
         Trials = shop.Modules.Where(m => Trialable.Contains(m) && !shop.Paid.Contains(m)).Select(m =>
         {
+            if (shop.KeptModules.Contains(m)) return new ModuleTrialDto { Module = m, State = "Kept" };
             var started = shop.TrialStarted.TryGetValue(m, out var d) ? d : shop.TrialStarted[m] = DateTime.UtcNow.Date;
             var ends = started.AddDays(TrialDays);
             return new ModuleTrialDto

@@ -22,7 +22,12 @@ public sealed class StoredUser
     public bool IsActive { get; set; } = true;
     /// <summary>How the person is paid; null for someone the shop's payroll does not pay.</summary>
     public StoredPay? Pay { get; set; }
-    public bool IsPlatformAdmin => Role == "Operator";
+    // The platform console: the seeded operator owns the team; others get access by PlatformAccess.
+    public bool PlatformAccess { get; set; }
+    public bool MustChangePassword { get; set; }
+    public DateTime? LastLogin { get; set; }
+    public string? Phone { get; set; }
+    public bool IsPlatformAdmin => Role == "Operator" || PlatformAccess;
 }
 
 /// <summary>An employee's pay: an hourly rate for the hours they clock, and their recurring items.</summary>
@@ -114,6 +119,22 @@ public sealed class ShopData
     public LoyaltyProgramDto LoyaltyProgram { get; } = new();
     public List<(string CustomerId, string Kind, LoyaltyHistoryItemDto Item)> PointsEntries { get; } = [];
     public List<LaundryOrderDto> LaundryOrders { get; } = [];
+
+    // The platform's hold on the shop: standing, plan and term (a Free plan runs as a trial to
+    // TrialEndsAt), limits the operator set over the plan's, modules kept on with no trial, and
+    // the organisation whose branches it is one of.
+    public string Status { get; set; } = "Active";
+    public string? StatusReason { get; set; }
+    public string Plan { get; set; } = "Free";
+    public DateTime? TrialEndsAt { get; set; } = DateTime.UtcNow.AddDays(ShopRoutes.TrialDays);
+    public DateTime? PaidUntil { get; set; }
+    public int? TransactionLimit { get; set; }
+    public int? UserLimit { get; set; }
+    public int? ProductLimit { get; set; }
+    public decimal? MonthlyFee { get; set; }
+    public HashSet<string> KeptModules { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public string? OrganisationId { get; set; }
+    public List<(DateTime At, string Who, string What)> History { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
@@ -146,6 +167,7 @@ public sealed class Store
                 Id = s["Id"]!,
                 Name = s["Name"] ?? "",
                 BusinessType = s["BusinessType"] ?? "Shop",
+                OrganisationId = s["OrganisationId"],
                 TargetMarginPercent = decimal.TryParse(s["TargetMarginPercent"], out var margin) ? margin : 0,
                 Locale = new ShopLocaleDto
                 {

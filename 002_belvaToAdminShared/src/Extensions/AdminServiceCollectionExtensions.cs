@@ -70,6 +70,7 @@ public static class AdminServiceCollectionExtensions
         Api<IQuoteApi>();
         Api<ILoyaltyApi>();
         Api<ILaundryApi>();
+        Api<IMultiLocationApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -77,6 +78,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IPurchaseOrderService, PurchaseOrderService>();
         services.AddScoped<IGoodsReceivedNoteService, GoodsReceivedNoteService>();
         services.AddScoped<IShopService, ShopService>();
+        services.AddScoped<IPlatformService, PlatformService>();
         services.AddScoped<IInventoryService, InventoryService>();
         if (addDatabase)
         {

@@ -8,4 +8,8 @@ public interface IShopApi
 {
     [Get("/api/shops/{shopId}/settings")]
     Task<ApiResponse<ShopSettingsDto>> GetSettingsAsync(string shopId);
+
+    /// <summary>The caller's own shop: its plan and standing.</summary>
+    [Get("/api/shops/mine")]
+    Task<ApiResponse<ShopDto>> GetMyShopAsync();
 }

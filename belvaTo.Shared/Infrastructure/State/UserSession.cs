@@ -16,6 +16,7 @@ public sealed class UserSession
     public string? ShopId { get; set; }
     public string? ShopName { get; set; }
     public string? BusinessType { get; set; }
+    public string? CurrentOrganisationId { get; set; }
     public string? AccessToken { get; set; }
     public string? RefreshToken { get; set; }
     public DateTime? AccessTokenExpiresAt { get; set; }
@@ -57,6 +58,7 @@ public sealed class UserSession
         ShopId = u.ShopId;
         ShopName = u.ShopName;
         BusinessType = u.BusinessType;
+        CurrentOrganisationId = u.OrganisationId;
         IsPlatformAdmin = u.IsPlatformAdmin;
         IsHospitality = u.IsHospitality;
         EnableSmartDine = u.EnableSmartDine;

@@ -23,6 +23,8 @@ public class UserDto
     public string? ShopId { get; set; }
     public string? ShopName { get; set; }
     public string? BusinessType { get; set; }
+    /// <summary>The organisation whose branches the shop is one of; null for a shop on its own.</summary>
+    public string? OrganisationId { get; set; }
     public bool IsPlatformAdmin { get; set; }
     public bool IsHospitality { get; set; }
     public bool EnableSmartDine { get; set; }

@@ -20,4 +20,12 @@ public class ModuleTrialDto
     public DateTime? StartedAt { get; set; }
     public DateTime? EndsAt { get; set; }
     public int DaysLeft { get; set; }
+    /// <summary>The state in words, for a chip: "Trial · 5 days left", "Trial ended", "Kept on".</summary>
+    public string Label => State switch
+    {
+        "Active" => $"Trial · {DaysLeft} day{(DaysLeft == 1 ? "" : "s")} left",
+        "Ended" => "Trial ended",
+        "Kept" => "Kept on",
+        _ => State,
+    };
 }

@@ -7,4 +7,6 @@ namespace belvaTo.Shared.Services.Implementations;
 public sealed class ShopService(IShopApi api) : IShopService
 {
     public async Task<ShopSettingsDto?> GetSettingsAsync(string shopId) => (await api.GetSettingsAsync(shopId)).Data;
+
+    public async Task<ShopDto?> GetMyShopAsync() => (await ApiCalls.TryAsync(api.GetMyShopAsync)).Data;
 }

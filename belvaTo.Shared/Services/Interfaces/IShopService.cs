@@ -6,4 +6,5 @@ namespace belvaTo.Shared.Services.Interfaces;
 public interface IShopService
 {
     Task<ShopSettingsDto?> GetSettingsAsync(string shopId);
+    Task<ShopDto?> GetMyShopAsync();
 }
