@@ -60,6 +60,7 @@ namespace belvaTo.Stubs.CloudApi
             PayrollRoutes.Map(api);
             ExpenseRoutes.Map(api);
             CashFlowRoutes.Map(api);
+            PlatformRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smart-dine");
             return app;

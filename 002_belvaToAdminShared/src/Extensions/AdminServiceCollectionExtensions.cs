@@ -73,6 +73,7 @@ public static class AdminServiceCollectionExtensions
         Api<IShiftApi>();
         Api<ICashFlowApi>();
         Api<IExpenseApi>();
+        Api<IMultiLocationApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -80,6 +81,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<IPurchaseOrderService, PurchaseOrderService>();
         services.AddScoped<IGoodsReceivedNoteService, GoodsReceivedNoteService>();
         services.AddScoped<IShopService, ShopService>();
+        services.AddScoped<IPlatformService, PlatformService>();
         services.AddScoped<IInventoryService, InventoryService>();
         if (addDatabase)
         {
