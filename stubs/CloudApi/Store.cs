@@ -114,6 +114,11 @@ public sealed class ShopData
     public LoyaltyProgramDto LoyaltyProgram { get; } = new();
     public List<(string CustomerId, string Kind, LoyaltyHistoryItemDto Item)> PointsEntries { get; } = [];
     public List<LaundryOrderDto> LaundryOrders { get; } = [];
+    // Laundry: the services it prices orders by, the operations done (a repeat answers the same order), and which stages message the customer.
+    public List<LaundryServiceDto> LaundryServices { get; } = [];
+    public Dictionary<string, string> LaundryOperations { get; } = [];
+    public List<string> LaundryNotifyOn { get; set; } = ["Ready"];
+    public string? LaundryTemplate { get; set; }
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
@@ -162,6 +167,7 @@ public sealed class Store
             shop.Locale.Loyalty = s.GetSection("Loyalty").Get<belvaTo.Shared.Loyalty.LoyaltyLocaleDto>();
             shop.Locale.WalletEnabled = shop.CreditSettings.WalletEnabled;
             CustomerRoutes.SeedProgram(shop);
+            LaundryRoutes.Seed(shop, s.GetSection("LaundryServices"));
             foreach (var name in s.GetSection("Suppliers").GetChildren())
                 shop.Suppliers.Add(new SupplierDto { Id = Guid.NewGuid().ToString("N"), ShopId = shop.Id, Name = name.Value! });
             foreach (var p in s.GetSection("Products").GetChildren())

@@ -14,6 +14,12 @@ public class LaundryOrderDto
     public DateTime DueAt { get; set; }
     public decimal Total { get; set; }
     public decimal Balance { get; set; }
+    public decimal AmountPaid { get; set; }
+    public List<LaundryPaymentDto> Payments { get; set; } = [];
+    public string? CancelReason { get; set; }
+    public string? CollectedBy { get; set; }
+    /// <summary>The stage messages sent to the customer, oldest first.</summary>
+    public List<LaundryMessageDto> Messages { get; set; } = [];
     public int Pieces => Lines.Sum(l => l.Pieces);
     /// <summary>Still at the shop: neither collected nor cancelled.</summary>
     public bool IsOpen => Status is not ("Collected" or "Cancelled");
@@ -24,6 +30,12 @@ public class LaundryOrderDto
 public static class LaundryStages
 {
     public static string Label(string stage) => stage == "Ready" ? "Ready to collect" : stage;
+
+    /// <summary>The stages the shop moves an order through, in order; collection and cancelling end it.</summary>
+    public static readonly string[] Flow = ["Received", "Tagged", "Washing", "Ready"];
+
+    /// <summary>The stage after <paramref name="stage"/>, or null where the shop can't move it on (ready waits for collection).</summary>
+    public static string? Next(string stage) => Array.IndexOf(Flow, stage) is var i && i >= 0 && i < Flow.Length - 1 ? Flow[i + 1] : null;
 }
 
 public class LaundryLineDto
@@ -34,3 +46,55 @@ public class LaundryLineDto
     public string? Notes { get; set; }
     public decimal Price { get; set; }
 }
+
+/// <summary>Money taken on an order, or given back when it was cancelled.</summary>
+public class LaundryPaymentDto
+{
+    public decimal Amount { get; set; }
+    public string Method { get; set; } = "";
+    public string? Reference { get; set; }
+    public bool IsRefund { get; set; }
+    public DateTime At { get; set; }
+}
+
+/// <summary>A stage message sent to the customer, and by which channel.</summary>
+public record LaundryMessageDto(string Stage, string Channel, string Text, DateTime At);
+
+/// <summary>A service the shop offers, priced per piece or per kg.</summary>
+public class LaundryServiceDto
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public decimal Price { get; set; }
+    public bool PerKg { get; set; }
+    public bool Active { get; set; } = true;
+}
+
+/// <summary>Which stages message the customer, and the approved WhatsApp template.</summary>
+public class LaundryMessagesDto
+{
+    public List<LaundryStageDto> Stages { get; set; } = [];
+    public List<string> NotifyOn { get; set; } = [];
+    public string? WhatsAppTemplate { get; set; }
+    public bool WhatsAppConnected { get; set; }
+    public string? WhatsAppNumber { get; set; }
+    public string TemplateExample { get; set; } = "";
+}
+
+public record LaundryStageDto(string Key, string Label);
+
+public record LaundryMessagesInput(List<string> NotifyOn, string? WhatsAppTemplate);
+
+/// <summary>Money taken on an order; <paramref name="OperationId"/> makes a repeat the same payment.</summary>
+public record LaundryPaymentInput(string OperationId, decimal Amount, string Method, string? Reference, string? DrawerId);
+
+/// <summary>Handing the order over: the customer's ticket number or the last digits of their phone, and the balance.</summary>
+public record LaundryCollectInput(string OperationId, string Check, string CheckValue, LaundryPaymentInput? Payment, string? CollectedBy);
+
+public record LaundryCancelInput(string OperationId, string Reason, string? RefundMethod, string? DrawerId);
+
+public record LaundryLineInput(string ServiceId, decimal Quantity, int? Pieces, string? Notes);
+
+/// <summary>An order taken in at the till, with an optional deposit.</summary>
+public record LaundryCreateInput(string OperationId, string CustomerId, List<LaundryLineInput> Lines, DateTime DueAt, string? Instructions,
+    decimal Discount, string? DiscountReason, LaundryPaymentInput? Deposit, string? Reference);

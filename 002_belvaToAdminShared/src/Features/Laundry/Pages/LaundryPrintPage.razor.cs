@@ -32,7 +32,10 @@ public partial class LaundryPrintPage : ComponentBase
     /// plain one.
     /// </summary>
     private static string Css(PrintLine l) =>
-        (l.Align == 1 ? "pl-c " : "") + (l.Bold ? "pl-b " : "") + (l.Big ? "pl-big" : "");
+        (l.Align == PrintAlign.Center ? "pl-c " : "") + (l.Bold ? "pl-b " : "") + (l.Large ? "pl-big" : "");
+
+    /// <summary>The 80 mm printer's font A, and a 58 mm bag tag.</summary>
+    private const int TicketColumns = 42, TagColumns = 32;
 
     protected override async Task OnParametersSetAsync()
     {
