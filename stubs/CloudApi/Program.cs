@@ -43,6 +43,7 @@ namespace belvaTo.Stubs.CloudApi
             CustomerRoutes.Map(api);
             CreditRoutes.Map(api);
             LaundryRoutes.Map(api);
+            HireRoutes.Map(api);
             QrPaymentRoutes.Map(api);
             MobileMoneyRoutes.Map(api);
             CardMachineRoutes.Map(api);

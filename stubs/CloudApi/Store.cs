@@ -114,6 +114,16 @@ public sealed class ShopData
     public LoyaltyProgramDto LoyaltyProgram { get; } = new();
     public List<(string CustomerId, string Kind, LoyaltyHistoryItemDto Item)> PointsEntries { get; } = [];
     public List<LaundryOrderDto> LaundryOrders { get; } = [];
+
+    // Hire: the equipment, the bookings (their totals follow from lines, charges and payments),
+    // venues, rent-to-own agreements, materials, the settings and the places an address search finds.
+    public List<HireAssetDto> HireAssets { get; } = [];
+    public List<HireBookingDto> HireBookings { get; } = [];
+    public List<(HirePlacementDto Placement, DateOnly Start)> HirePlacements { get; } = [];
+    public List<HireAgreementDto> HireAgreements { get; } = [];
+    public List<HireMaterialDto> HireMaterials { get; } = [];
+    public HireSettingsDto HireSettings { get; } = new();
+    public List<PlaceFoundDto> Places { get; } = [];
 }
 
 /// <summary>An issued sign-in: the access token the calls carry and the refresh token that renews it.</summary>
@@ -166,6 +176,7 @@ public sealed class Store
                 shop.Suppliers.Add(new SupplierDto { Id = Guid.NewGuid().ToString("N"), ShopId = shop.Id, Name = name.Value! });
             foreach (var p in s.GetSection("Products").GetChildren())
                 if (p.Get<ProductDto>() is { } product) { product.Id = Guid.NewGuid().ToString("N"); product.ShopId = shop.Id; shop.Products.Add(product); }
+            shop.Places.AddRange(s.GetSection("Places").Get<List<PlaceFoundDto>>() ?? []);
             Shops[shop.Id] = shop;
             AddUser(s.GetSection("Owner"), shop.Id, "Owner");
             foreach (var staff in s.GetSection("Staff").GetChildren()) AddUser(staff, shop.Id, staff["Role"] ?? "Cashier");

@@ -70,6 +70,7 @@ public static class AdminServiceCollectionExtensions
         Api<IQuoteApi>();
         Api<ILoyaltyApi>();
         Api<ILaundryApi>();
+        Api<IHireApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -109,6 +110,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<ICreditService, CreditService>();
         services.AddScoped<ILoyaltyService, LoyaltyService>();
         services.AddScoped<ILaundryService, LaundryService>();
+        services.AddScoped<IHireService, HireService>();
         return services;
     }
 }

@@ -42,6 +42,8 @@ public class ShopLocaleDto
     public bool TaxRegistered { get; set; }
     public string TaxName { get; set; } = "VAT";
     public decimal TaxRate { get; set; }
+    /// <summary>Prices include the tax (as the shop's tax settings default).</summary>
+    public bool TaxInclusive { get; set; } = true;
     /// <summary>Whether the shop gives customers credit (sales on account).</summary>
     public bool CreditEnabled { get; set; }
     /// <summary>Whether customers keep stored value (a wallet) at the shop.</summary>
