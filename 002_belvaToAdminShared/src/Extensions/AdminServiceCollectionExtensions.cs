@@ -74,6 +74,7 @@ public static class AdminServiceCollectionExtensions
         Api<ICashFlowApi>();
         Api<IExpenseApi>();
         Api<IMultiLocationApi>();
+        Api<IHireApi>();
 
         services.AddScoped<IAuthService, AuthService>();
         services.AddScoped<IDashboardService, DashboardService>();
@@ -116,6 +117,7 @@ public static class AdminServiceCollectionExtensions
         services.AddScoped<ILoyaltyService, LoyaltyService>();
         services.AddScoped<ILaundryService, LaundryService>();
         services.AddScoped<IExpenseService, ExpenseService>();
+        services.AddScoped<IHireService, HireService>();
         return services;
     }
 }
