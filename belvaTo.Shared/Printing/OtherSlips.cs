@@ -40,7 +40,7 @@ public static class LaundryPrint
             PrintLine.Rule,
         };
         foreach (var l in o.Lines)
-            lines.Add(new($"{l.Service} x{l.Pieces}{(l.Kg is { } kg ? $" {kg:0.##}kg" : "")}", Money.F(l.Price)));
+            lines.Add(new($"{l.Name} x{l.Pieces}{(l.Kg is { } kg ? $" {kg:0.##}kg" : "")}", Money.F(l.Price)));
         lines.Add(PrintLine.Rule);
         lines.Add(new("Total", Money.F(o.Total), Bold: true));
         if (o.Balance > 0) lines.Add(new("Still to pay", Money.F(o.Balance)));
@@ -54,6 +54,6 @@ public static class LaundryPrint
         var n = 0;
         foreach (var l in o.Lines)
             for (var i = 0; i < l.Pieces; i++)
-                yield return [new(o.OrderNumber, Align: PrintAlign.Center, Bold: true, Large: true), new($"{++n}/{o.Pieces} {l.Service}", Align: PrintAlign.Center)];
+                yield return [new(o.OrderNumber, Align: PrintAlign.Center, Bold: true, Large: true), new($"{++n}/{o.Pieces} {l.Name}", Align: PrintAlign.Center)];
     }
 }

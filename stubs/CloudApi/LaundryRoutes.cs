@@ -1,6 +1,7 @@
 // Stand-in for the cloud API's laundry routes: the shop's stored orders, priced from its services, their payments and stages, and the stage messages sent.
 using System.Globalization;
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 
 namespace belvaTo.Stubs.CloudApi;
@@ -16,11 +17,27 @@ public static class LaundryRoutes
 
     public static void Map(RouteGroupBuilder api)
     {
-        api.MapGet("/shops/{shopId}/laundry/orders", (string shopId, string? customerId, int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+        api.MapGet("/shops/{shopId}/laundry/orders", (string shopId, string? customerId, int? page, int? pageSize, string? status, string? search,
+            bool? overdueOnly, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
-            var rows = s.LaundryOrders.Where(o => customerId is null || o.CustomerId == customerId).OrderByDescending(o => o.ReceivedAt).ToList();
+            var rows = s.LaundryOrders.Where(o => (customerId is null || o.CustomerId == customerId)
+                    && (status is null || (status == "open" ? o.IsOpen : o.Status.Equals(status, StringComparison.OrdinalIgnoreCase)))
+                    && (overdueOnly != true || o.Overdue) && (search is null || Matches(o, search)))
+                .OrderByDescending(o => o.ReceivedAt).ToList();
             int p = Math.Max(0, page ?? 0), size = Math.Clamp(pageSize ?? 50, 1, 500);
             return Api.Ok(new PagedResult<LaundryOrderDto> { Items = rows.Skip(p * size).Take(size).ToList(), TotalCount = rows.Count, Page = p, PageSize = size });
+        }));
+        api.MapGet("/shops/{shopId}/laundry/summary", (string shopId, DateOnly from, DateOnly to, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+        {
+            bool InPeriod(DateTime at) => DateOnly.FromDateTime(at.ToLocalTime()) is var d && d >= from && d <= to;
+            return Api.Ok(new LaundrySummaryDto
+            {
+                InProgress = s.LaundryOrders.Count(o => o.IsOpen && !o.IsReady),
+                Ready = s.LaundryOrders.Count(o => o.IsReady),
+                Overdue = s.LaundryOrders.Count(o => o.Overdue),
+                ReceivedInPeriod = s.LaundryOrders.Count(o => InPeriod(o.ReceivedAt)),
+                CollectedInPeriod = s.LaundryOrders.Count(o => o.Status == "Collected" && o.CollectedAt is { } at && InPeriod(at)),
+            });
         }));
         api.MapGet("/shops/{shopId}/laundry/orders/{id}", (string shopId, string id, HttpContext ctx) =>
             WithOrder(ctx, shopId, id, (_, o) => Api.Ok(o)));
@@ -40,7 +57,7 @@ public static class LaundryRoutes
                 if (l.Quantity <= 0) return Api.Fail($"Give a quantity for {svc.Name}.");
                 lines.Add(new LaundryLineDto
                 {
-                    Service = svc.Name, Notes = l.Notes, Kg = svc.PerKg ? l.Quantity : null,
+                    Name = svc.Name, Notes = l.Notes, Kg = svc.PerKg ? l.Quantity : null,
                     Pieces = svc.PerKg ? Math.Max(1, l.Pieces ?? 1) : (int)Math.Ceiling(l.Quantity),
                     Price = Round(svc.Price * l.Quantity),
                 });
@@ -101,6 +118,7 @@ public static class LaundryRoutes
             if (o.Balance > 0 && input.Payment?.Amount != o.Balance) return Api.Fail($"Take the {Amount(s, o.Balance)} owing first.");
             if (input.Payment is { } pay) Take(o, pay);
             o.Status = "Collected";
+            o.CollectedAt = DateTime.UtcNow;
             o.CollectedBy = input.CollectedBy ?? o.CustomerName;
             s.LaundryOperations[input.OperationId] = o.Id;
             Notify(s, o);
@@ -139,6 +157,11 @@ public static class LaundryRoutes
         s.LaundryOrders.FirstOrDefault(o => o.Id == id) is { } o ? act(s, o) : Api.NotFound("Laundry order"));
 
     private static decimal Round(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
+
+    /// <summary>The ticket number, the customer's name, or a part of their phone (3 digits or more).</summary>
+    private static bool Matches(LaundryOrderDto o, string search) =>
+        o.OrderNumber.Contains(search, StringComparison.OrdinalIgnoreCase) || (o.CustomerName ?? "").Contains(search, StringComparison.OrdinalIgnoreCase)
+        || PhoneNumbers.Matches(o.CustomerPhone, search);
 
     private static string Amount(ShopData s, decimal v) => s.Locale.CurrencySymbol + v.ToString("0.00", CultureInfo.InvariantCulture);
 

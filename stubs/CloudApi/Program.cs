@@ -47,6 +47,7 @@ namespace belvaTo.Stubs.CloudApi
             CustomerRoutes.Map(api);
             CreditRoutes.Map(api);
             LaundryRoutes.Map(api);
+            VendingRoutes.Map(api);
             HireRoutes.Map(api);
             QrPaymentRoutes.Map(api);
             MobileMoneyRoutes.Map(api);

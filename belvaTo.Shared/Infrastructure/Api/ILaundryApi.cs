@@ -6,9 +6,13 @@ namespace belvaTo.Shared.Infrastructure.Api;
 /// <summary>Laundry orders and services.</summary>
 public interface ILaundryApi
 {
-    /// <summary>The shop's orders, newest first; one customer's where <paramref name="customerId"/> is given.</summary>
+    /// <summary>The shop's orders, newest first; one customer's where <paramref name="customerId"/> is given, "open" or one stage's for <paramref name="status"/>.</summary>
     [Get("/api/shops/{shopId}/laundry/orders")]
-    Task<ApiResponse<PagedResult<LaundryOrderDto>>> GetOrdersAsync(string shopId, string? customerId, int page, int pageSize);
+    Task<ApiResponse<PagedResult<LaundryOrderDto>>> GetOrdersAsync(string shopId, string? customerId, int page, int pageSize,
+        string? status = null, string? search = null, bool overdueOnly = false);
+
+    [Get("/api/shops/{shopId}/laundry/summary")]
+    Task<ApiResponse<LaundrySummaryDto>> GetSummaryAsync(string shopId, DateOnly from, DateOnly to);
 
     [Get("/api/shops/{shopId}/laundry/orders/{id}")]
     Task<ApiResponse<LaundryOrderDto>> GetOrderAsync(string shopId, string id);

@@ -7,6 +7,17 @@ public static class PhoneNumbers
     public static string WhatsAppLink(string internationalNumber, string body) =>
         $"https://wa.me/{new string(internationalNumber.Where(char.IsDigit).ToArray())}?text={Uri.EscapeDataString(body)}";
 
+    /// <summary>A country's dialling code and a local number as it is typed after it.</summary>
+    public sealed record Country(string Iso, string DialCode, string Example);
+
+    /// <summary>The country with ISO code <paramref name="countryIso"/>; South Africa where it is unknown.</summary>
+    public static Country For(string? countryIso) => (countryIso ?? "").ToUpperInvariant() switch
+    {
+        "BW" => new("BW", "+267", "71 123 456"), "NA" => new("NA", "+264", "81 123 4567"), "ZW" => new("ZW", "+263", "77 123 4567"),
+        "KE" => new("KE", "+254", "712 345 678"), "NG" => new("NG", "+234", "802 123 4567"), "GH" => new("GH", "+233", "24 123 4567"),
+        _ => new("ZA", "+27", "82 123 4567"),
+    };
+
     /// <summary>The number with its country code ("082 123 4567" in South Africa gives "+27821234567"), or null when it isn't one.</summary>
     public static string? ToInternational(string? number, string countryIso = "ZA")
     {

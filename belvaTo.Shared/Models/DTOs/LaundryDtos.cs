@@ -18,18 +18,34 @@ public class LaundryOrderDto
     public List<LaundryPaymentDto> Payments { get; set; } = [];
     public string? CancelReason { get; set; }
     public string? CollectedBy { get; set; }
+    public DateTime? CollectedAt { get; set; }
     /// <summary>The stage messages sent to the customer, oldest first.</summary>
     public List<LaundryMessageDto> Messages { get; set; } = [];
     public int Pieces => Lines.Sum(l => l.Pieces);
     /// <summary>Still at the shop: neither collected nor cancelled.</summary>
     public bool IsOpen => Status is not ("Collected" or "Cancelled");
     public bool IsReady => Status == "Ready";
+    /// <summary>Still open after its ready-by time.</summary>
+    public bool Overdue => IsOpen && DueAt < DateTime.UtcNow;
+}
+
+/// <summary>The headline counts of the laundry list: open orders now, and what came in and went out in the period.</summary>
+public class LaundrySummaryDto
+{
+    public int InProgress { get; set; }
+    public int Ready { get; set; }
+    public int Overdue { get; set; }
+    public int ReceivedInPeriod { get; set; }
+    public int CollectedInPeriod { get; set; }
 }
 
 /// <summary>The stages an order goes through, as the customer is told them.</summary>
 public static class LaundryStages
 {
     public static string Label(string stage) => stage == "Ready" ? "Ready to collect" : stage;
+
+    /// <summary>The stage as a list's pill shows it.</summary>
+    public static string Short(string stage) => stage;
 
     /// <summary>The stages the shop moves an order through, in order; collection and cancelling end it.</summary>
     public static readonly string[] Flow = ["Received", "Tagged", "Washing", "Ready"];
@@ -40,7 +56,7 @@ public static class LaundryStages
 
 public class LaundryLineDto
 {
-    public string Service { get; set; } = "";
+    public string Name { get; set; } = "";
     public int Pieces { get; set; }
     public decimal? Kg { get; set; }
     public string? Notes { get; set; }
@@ -68,6 +84,9 @@ public class LaundryServiceDto
     public decimal Price { get; set; }
     public bool PerKg { get; set; }
     public bool Active { get; set; } = true;
+    /// <summary>The garment the service is for ("Shirt"), or null for a general service.</summary>
+    public string? Garment { get; set; }
+    public string PriceText => Price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + (PerKg ? " / kg" : " each");
 }
 
 /// <summary>Which stages message the customer, and the approved WhatsApp template.</summary>

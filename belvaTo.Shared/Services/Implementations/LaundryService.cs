@@ -9,6 +9,12 @@ public sealed class LaundryService(ILaundryApi api) : ILaundryService
     public Task<CreditResult<PagedResult<LaundryOrderDto>>> GetOrdersAsync(string shopId, string? customerId = null, int page = 0, int pageSize = 50) =>
         ApiCalls.ResultAsync(() => api.GetOrdersAsync(shopId, customerId, page, pageSize));
 
+    public Task<CreditResult<PagedResult<LaundryOrderDto>>> GetOrdersAsync(string shopId, string? status = null, string? search = null, int take = 50, bool overdueOnly = false) =>
+        ApiCalls.ResultAsync(() => api.GetOrdersAsync(shopId, null, 0, take, status, string.IsNullOrEmpty(search) ? null : search, overdueOnly));
+
+    public Task<CreditResult<LaundrySummaryDto>> GetSummaryAsync(string shopId, DateOnly from, DateOnly to) =>
+        ApiCalls.ResultAsync(() => api.GetSummaryAsync(shopId, from, to));
+
     public Task<CreditResult<LaundryOrderDto>> GetOrderAsync(string shopId, string id) => ApiCalls.ResultAsync(() => api.GetOrderAsync(shopId, id));
 
     public Task<CreditResult<LaundryOrderDto>> CreateAsync(string shopId, LaundryCreateInput input) => ApiCalls.ResultAsync(() => api.CreateAsync(shopId, input));

@@ -9,6 +9,12 @@ public interface ILaundryService
     /// <summary>A page of the shop's orders, newest first; one customer's where <paramref name="customerId"/> is given.</summary>
     Task<CreditResult<PagedResult<LaundryOrderDto>>> GetOrdersAsync(string shopId, string? customerId = null, int page = 0, int pageSize = 50);
 
+    /// <summary>The first <paramref name="take"/> orders at one stage, or "open" ones, matching a ticket number, name or phone.</summary>
+    Task<CreditResult<PagedResult<LaundryOrderDto>>> GetOrdersAsync(string shopId, string? status = null, string? search = null, int take = 50, bool overdueOnly = false);
+
+    /// <summary>The counts for the days from <paramref name="from"/> to <paramref name="to"/>.</summary>
+    Task<CreditResult<LaundrySummaryDto>> GetSummaryAsync(string shopId, DateOnly from, DateOnly to);
+
     Task<CreditResult<LaundryOrderDto>> GetOrderAsync(string shopId, string id);
 
     /// <summary>Takes an order in; a repeat of the same operation gives back the order first made.</summary>
