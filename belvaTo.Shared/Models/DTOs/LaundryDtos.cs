@@ -86,7 +86,9 @@ public class LaundryServiceDto
     public bool Active { get; set; } = true;
     /// <summary>The garment the service is for ("Shirt"), or null for a general service.</summary>
     public string? Garment { get; set; }
-    public string PriceText => Price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + (PerKg ? " / kg" : " each");
+    /// <summary>The price as a tile shows it: "R30.00 / kg", "R25.00 each".</summary>
+    public string PriceText => belvaTo.Shared.Infrastructure.State.PosLocale.Current.CurrencySymbol
+        + Price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + (PerKg ? " / kg" : " each");
 }
 
 /// <summary>Which stages message the customer, and the approved WhatsApp template.</summary>

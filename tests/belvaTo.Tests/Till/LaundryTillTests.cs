@@ -80,8 +80,11 @@ public sealed class LaundryTillTests(CloudFixture cloud)
         Assert.Contains(kagiso, cut.Find(".ll-list").TextContent);
 
         Click(cut, ".pos-chip", b => b.TextContent == "Ready");
-        cut.WaitForAssertion(() => Assert.Contains(kagiso, cut.Find(".ll-list").TextContent), Wait);
-        Assert.DoesNotContain(palesa, cut.Find(".ll-list").TextContent);
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains(kagiso, cut.Find(".ll-list").TextContent);
+            Assert.DoesNotContain(palesa, cut.Find(".ll-list").TextContent);
+        }, Wait);
 
         Click(cut, ".pos-chip", b => b.TextContent == "All");
         cut.Find("input[type=search]").Input(palesa);
