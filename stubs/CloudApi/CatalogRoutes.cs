@@ -64,6 +64,8 @@ public static class CatalogRoutes
         api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>
         {
             if (req.Quantity < 0) return Api.Fail("Stock can't go below zero.");
+            if (req.Approval is { } approval && !CreditRoutes.IsManager(ctx, s.Id, approval.ManagerPin))
+                return Api.Fail("A manager's PIN is needed to correct stock.", StatusCodes.Status403Forbidden);
             if (req.Quantity != p.StockQuantity)
                 InventoryRoutes.Move(s, p, "Adjustment", Math.Abs(req.Quantity - p.StockQuantity), req.Quantity > p.StockQuantity, null, req.Reason, ctx.User(), null);
             p.StockQuantity = req.Quantity;

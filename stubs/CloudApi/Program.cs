@@ -56,6 +56,7 @@ namespace belvaTo.Stubs.CloudApi
             LaybyeRoutes.Map(api);
             QuoteRoutes.Map(api);
             SmartDineRoutes.Map(api);
+            TabRoutes.Map(api);
             ReportRoutes.Map(api);
             WorkforceRoutes.Map(api);
             PayrollRoutes.Map(api);

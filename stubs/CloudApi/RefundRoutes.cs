@@ -7,6 +7,20 @@ public static class RefundRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
+        api.MapPost("/transactions/{id}/void", (string id, VoidRequest req, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Transactions, t => t.Id == id, "Sale", (s, tx) =>
+            {
+                if (!CreditRoutes.IsManager(ctx, s.Id, req.ManagerPin)) return Api.Fail("A manager's PIN is needed to void.", StatusCodes.Status403Forbidden);
+                if (tx.Status == "Voided" || tx.Refunds.Count > 0) return Api.Fail($"{tx.TransactionNumber} is already {(tx.Status == "Voided" ? "voided" : "refunded")}.");
+                if (string.IsNullOrWhiteSpace(req.Reason)) return Api.Fail("A reason is needed to void a sale.");
+                foreach (var item in tx.Items)
+                    if (s.Products.FirstOrDefault(p => p.Id == item.ProductId) is { } product)
+                        InventoryRoutes.Move(s, product, "Return", item.Quantity, true, tx.TransactionNumber, "Voided: " + req.Reason.Trim(), ctx.User(), null);
+                tx.Status = "Voided";
+                tx.Notes = req.Reason.Trim();
+                AuditRoutes.Log(s, ctx.User(), "SaleVoided", "Transaction", tx.Id);
+                return Api.Ok(tx);
+            }));
         api.MapPost("/transactions/{id}/refund", (string id, RefundRequest req, HttpContext ctx) =>
             Api.WithItem(ctx, s => s.Transactions, t => t.Id == id, "Sale", (s, tx) =>
             {

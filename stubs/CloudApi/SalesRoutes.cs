@@ -26,10 +26,11 @@ public static class SalesRoutes
         api.MapGet("/transactions/{id}", (string id, HttpContext ctx) =>
             Api.WithItem(ctx, s => s.Transactions, t => t.Id == id, "Sale", (_, t) => Api.Ok(t)));
         api.MapGet("/shops/{shopId}/transactions", (string shopId, DateTime? from, DateTime? to, string? status, string? paymentMethod,
-            int? page, int? pageSize, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            int? page, int? pageSize, string? number, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
             var rows = s.Transactions.Where(t => (from is null || t.TransactionDate >= from) && (to is null || t.TransactionDate <= to)
-                    && (status is null || t.Status == status) && (paymentMethod is null || t.PaymentMethod == paymentMethod))
+                    && (status is null || t.Status == status) && (paymentMethod is null || t.PaymentMethod == paymentMethod)
+                    && (number is null || t.TransactionNumber.Contains(number, StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(t => t.TransactionDate).ToList();
             int p = Math.Max(1, page ?? 1), size = Math.Clamp(pageSize ?? 50, 1, 1000);
             return Api.Ok(new PagedResult<TransactionDto> { Items = rows.Skip((p - 1) * size).Take(size).ToList(), TotalCount = rows.Count, Page = p, PageSize = size });

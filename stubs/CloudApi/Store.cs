@@ -79,7 +79,6 @@ public sealed class ShopData
     public List<PayRunDto> PayRuns { get; } = [];
     public List<ApprovalDto> Approvals { get; } = [];
     public List<NoticeDto> Notices { get; } = [];
-    public List<WhatsAppOrderDto> WhatsAppOrders { get; } = [];
     public List<SmartDineOrderDto> DineOrders { get; } = [];
     public List<LaybyeContractDto> Laybyes { get; } = [];
     public List<belvaTo.Shared.Quotes.QuoteDto> Quotes { get; } = [];

@@ -100,7 +100,7 @@ public static class TillRoutes
             return Api.Ok(true);
         }));
         api.MapGet("/shops/{shopId}/whatsapp-orders/pending", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.WhatsAppOrders.Where(o => o.Status is not ("Collected" or "Cancelled")).ToList())));
+            Api.Ok(s.DineOrders.Where(o => o.OrderSource == "WhatsApp" && o.Status is not ("Completed" or "Collected" or "Cancelled")).Select(TabRoutes.AsWhatsApp).ToList())));
         api.MapPost("/stocktakes/{sessionId}/counts", (string sessionId, StockCountRequest req, HttpContext ctx, Store store) =>
         {
             var shopId = ctx.User().ShopId;

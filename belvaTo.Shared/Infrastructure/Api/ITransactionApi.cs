@@ -7,7 +7,7 @@ public interface ITransactionApi
 {
     [Get("/api/shops/{shopId}/transactions")]
     Task<ApiResponse<PagedResult<TransactionDto>>> GetByShopAsync(string shopId, DateTime? from = null, DateTime? to = null,
-        string? status = null, string? paymentMethod = null, int page = 1, int pageSize = 50);
+        string? status = null, string? paymentMethod = null, int page = 1, int pageSize = 50, string? number = null);
 
     /// <summary>The sale a till made under its own id; 404 until it reaches the server.</summary>
     [Get("/api/transactions/by-client/{clientId}")]
@@ -23,4 +23,8 @@ public interface ITransactionApi
     /// <summary>Refunds lines of a sale; a retry with the same OperationId answers the refund already made.</summary>
     [Post("/api/transactions/{id}/refund")]
     Task<ApiResponse<RefundResultDto>> RefundAsync(string id, [Body] RefundRequest request);
+
+    /// <summary>Voids a sale with a manager's PIN; refused for a sale already voided or refunded.</summary>
+    [Post("/api/transactions/{id}/void")]
+    Task<ApiResponse<TransactionDto>> VoidAsync(string id, [Body] VoidRequest request);
 }

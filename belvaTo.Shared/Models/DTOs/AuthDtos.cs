@@ -43,6 +43,8 @@ public class ShopLocaleDto
     public string CurrencySymbol { get; set; } = "R";
     public bool TaxRegistered { get; set; }
     public string TaxName { get; set; } = "VAT";
+    /// <summary>The tax line's caption, e.g. "VAT 15%".</summary>
+    public string TaxLabel => $"{TaxName} {TaxRate:0.##}%";
     public decimal TaxRate { get; set; }
     /// <summary>Prices include the tax (as the shop's tax settings default).</summary>
     public bool TaxInclusive { get; set; } = true;

@@ -14,6 +14,9 @@ public class WhatsAppOrderDto
     public DateTime CreatedAt { get; set; }
 }
 
+/// <summary>Why the shop turns an order down; the customer is told.</summary>
+public record RejectOrderRequest(string Reason);
+
 /// <summary>A SmartDine order from a table or the kiosk.</summary>
 public class SmartDineOrderDto
 {

@@ -48,7 +48,7 @@ public class ProductDto
     public string? CategoryName { get; set; }
     /// <summary>Whole units on hand.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public int CurrentStock => (int)Math.Floor(StockQuantity);
+    public int CurrentStock { get => (int)Math.Floor(StockQuantity); set => StockQuantity = value; }
     public bool IsOutOfStock => TrackInventory && StockQuantity <= 0;
     public bool IsLowStock => TrackInventory && StockQuantity > 0 && StockQuantity <= LowStockThreshold;
 }
@@ -71,7 +71,10 @@ public record UpdateProductRequest(string Name, decimal Price, decimal CostPrice
     List<VehicleFitmentDto> Fitments, bool IsDiscontinued, string Location, int ReorderLevel, int ReorderQuantity);
 
 /// <summary>Sets a product's stock to a new level, with why.</summary>
-public record UpdateStockRequest(decimal Quantity, string Reason);
+public record UpdateStockRequest(decimal Quantity, string Reason, StockCorrectionApproval? Approval = null, string? ProductId = null);
+
+/// <summary>The manager's PIN that allows a count correction, and the plain reason.</summary>
+public record StockCorrectionApproval(string ManagerPin, string Reason);
 
 /// <summary>A vehicle a spare part fits.</summary>
 public class VehicleFitmentDto

@@ -108,5 +108,8 @@ public record RefundLineRequest(string ProductId, int Quantity, int LineIndex, b
 
 /// <summary>A refund as the admin or the till asks for it. OperationId makes a retried refund count once;
 /// ManagerPin approves it on a till; cash paid back leaves DrawerSessionId's drawer.</summary>
+/// <summary>Why a sale is voided, and the approving manager's PIN.</summary>
+public record VoidRequest(string Reason, string? ManagerPin);
+
 public record RefundRequest(string Reason, string? Notes, List<RefundLineRequest> Lines, string Method, string? Reference,
     string OperationId, string? ManagerPin, string? DrawerSessionId);

@@ -18,6 +18,12 @@ public sealed class CustomerService(ICustomerApi api, SQLiteAsyncConnection db) 
         return rows.Select(r => JsonSerializer.Deserialize<CustomerDto>(r.Json, RefitDefaults.Json)!).ToList();
     }
 
+    public async Task<PagedResult<CustomerDto>> GetAllAsync(string shopId, int page, int pageSize)
+    {
+        var all = await SearchByNameAsync("", shopId);
+        return new PagedResult<CustomerDto> { Items = all.Skip((page - 1) * pageSize).Take(pageSize).ToList(), TotalCount = all.Count };
+    }
+
     public async Task<CustomerDto?> SearchByEmailAsync(string email, string shopId) =>
         (await SearchByNameAsync(email.Trim(), shopId)).FirstOrDefault(c => string.Equals(c.Email, email.Trim(), StringComparison.OrdinalIgnoreCase));
 

@@ -28,15 +28,27 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
     public async Task<ProductDto?> GetByIdAsync(string productId)
     {
         await db.CreateTableAsync<LocalProduct>();
-        return await db.FindAsync<LocalProduct>(productId) is { } p
-            ? new ProductDto
-            {
-                Id = p.Id, ShopId = p.ShopId, Name = p.Name, SKU = p.SKU ?? "", Barcode = p.Barcode, CategoryId = p.CategoryId, Price = p.Price,
-                CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = (int)p.ReorderLevel, IsActive = p.IsActive, ImageUrl = p.ImageUrl,
-                UpdatedAt = p.UpdatedAt,
-            }
-            : null;
+        return await db.FindAsync<LocalProduct>(productId) is { } p ? FromLocal(p) : null;
     }
+
+    public async Task<List<ProductDto>> GetCachedAsync(string shopId)
+    {
+        await db.CreateTableAsync<LocalProduct>();
+        return (await db.Table<LocalProduct>().Where(p => p.ShopId == shopId).ToListAsync()).Select(FromLocal).OrderBy(p => p.Name).ToList();
+    }
+
+    public async Task<(bool Ok, string? Error)> SetStockAsync(string productId, UpdateStockRequest request)
+    {
+        var (product, error) = await ApiCalls.TryAsync(() => api.UpdateStockAsync(productId, request));
+        return (product is not null, error);
+    }
+
+    private static ProductDto FromLocal(LocalProduct p) => new()
+    {
+        Id = p.Id, ShopId = p.ShopId, Name = p.Name, SKU = p.SKU ?? "", Barcode = p.Barcode, CategoryId = p.CategoryId, Price = p.Price,
+        CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = (int)p.ReorderLevel, IsActive = p.IsActive, ImageUrl = p.ImageUrl,
+        UpdatedAt = p.UpdatedAt,
+    };
 
     public async Task RefreshFromCloudAsync(IEnumerable<string> productIds)
     {

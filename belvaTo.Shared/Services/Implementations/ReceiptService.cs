@@ -19,6 +19,9 @@ public sealed class ReceiptService(IReceiptApi api) : IReceiptService
     public Task<ReceiptDto?> GenerateAsync(string transactionId, string format)
         => ReadAsync(() => api.GenerateRawAsync(new GenerateReceiptRequest(transactionId, format)));
 
+    /// <summary>The shared library holds no printer connection: the till then prints the page itself.</summary>
+    public Task<bool> PrintAsync(string receiptId) => Task.FromResult(false);
+
     /// <summary>The server's stored form: id, number and sale id outside, the receipt as printed under "data".</summary>
     private static async Task<ReceiptDto?> ReadAsync(Func<Task<ApiResponse<JsonElement>>> call)
     {

@@ -13,11 +13,11 @@ public sealed class SmartDineService(ISmartDineApi api) : ISmartDineService
 
     public async Task<List<SmartDineOrderDto>> GetAllOrdersAsync(string shopId) => (await api.GetAllOrdersAsync(shopId)).Data ?? [];
 
-    public async Task<bool> UpdateStatusAsync(string orderId, string status, string? reason = null)
+    public async Task<(SmartDineOrderDto? Order, string? Error)> UpdateStatusAsync(string orderId, string status, string? reason = null)
     {
-        var (order, _) = await ApiCalls.TryAsync(() => api.UpdateStatusAsync(orderId, new UpdateSmartDineStatusRequest(status, reason)));
+        var (order, error) = await ApiCalls.TryAsync(() => api.UpdateStatusAsync(orderId, new UpdateSmartDineStatusRequest(status, reason)));
         if (order is not null) OnOrderStatusChanged?.Invoke(order);
-        return order is not null;
+        return (order, error);
     }
 
     public Task<SmartDineMenuDto?> GetPublicMenuAsync(string shopId) => ApiCalls.DataOrNullAsync(() => api.GetMenuAsync(shopId));

@@ -80,6 +80,15 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
     public Task<(RefundResultDto? Result, string? Error)> RefundAsync(string transactionId, RefundRequest request)
         => ApiCalls.TryAsync(() => api.RefundAsync(transactionId, request));
 
+    public async Task<List<TransactionDto>> FindByNumberAsync(string shopId, string number)
+        => (await ApiCalls.DataOrNullAsync(() => api.GetByShopAsync(shopId, number: number, pageSize: 50)))?.Items ?? [];
+
+    public async Task<(bool Ok, string? Error)> VoidAsync(string transactionId, VoidRequest request)
+    {
+        var (voided, error) = await ApiCalls.TryAsync(() => api.VoidAsync(transactionId, request));
+        return (voided is not null, error);
+    }
+
     public async Task<List<TransactionDto>> GetLocalAsync(string shopId, DateTime? fromDate = null, int take = int.MaxValue)
     {
         await db.CreateTableAsync<LocalTransaction>();

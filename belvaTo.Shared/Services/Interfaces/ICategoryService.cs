@@ -8,6 +8,8 @@ public interface ICategoryService
     Task SyncCacheAsync(string shopId);
 
     Task<List<CategoryDto>> GetAllAsync(string shopId);
+    /// <summary>The categories this device has kept, as a tree (parents with their Children).</summary>
+    Task<List<CategoryDto>> GetCachedTreeAsync(string shopId);
 
     /// <summary>The category made, or null when the cloud refused it.</summary>
     Task<CategoryDto?> CreateAsync(CreateCategoryRequest request);

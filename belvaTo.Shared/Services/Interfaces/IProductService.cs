@@ -27,4 +27,8 @@ public interface IProductService
     Task<ProductDto?> UpdateAsync(string productId, UpdateProductRequest request);
 
     Task<ProductDto?> UpdateStockAsync(string productId, UpdateStockRequest request);
+    /// <summary>The products this device has kept, for a first paint and offline use.</summary>
+    Task<List<ProductDto>> GetCachedAsync(string shopId);
+    /// <summary>Sets the stock count; whether the server took it, or why not.</summary>
+    Task<(bool Ok, string? Error)> SetStockAsync(string productId, UpdateStockRequest request);
 }

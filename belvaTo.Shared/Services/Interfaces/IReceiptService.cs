@@ -13,4 +13,6 @@ public interface IReceiptService
 
     /// <summary>Makes the sale's receipt in a format ("Thermal"); null when the server can't.</summary>
     Task<ReceiptDto?> GenerateAsync(string transactionId, string format);
+    /// <summary>Prints the receipt on a printer this library reaches; false when there is none, so the caller prints another way.</summary>
+    Task<bool> PrintAsync(string receiptId);
 }

@@ -17,7 +17,7 @@ public interface ISmartDineService
     Task<List<SmartDineOrderDto>> GetAllOrdersAsync(string shopId);
 
     /// <summary>Moves an order to <paramref name="status"/>; false when the server refuses.</summary>
-    Task<bool> UpdateStatusAsync(string orderId, string status, string? reason = null);
+    Task<(SmartDineOrderDto? Order, string? Error)> UpdateStatusAsync(string orderId, string status, string? reason = null);
 
     /// <summary>The shop's menu for guests, or null when the shop isn't found.</summary>
     Task<SmartDineMenuDto?> GetPublicMenuAsync(string shopId);

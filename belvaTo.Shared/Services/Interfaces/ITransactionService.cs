@@ -21,4 +21,8 @@ public interface ITransactionService
 
     /// <summary>Refunds lines of a sale; the refund made, or why not.</summary>
     Task<(RefundResultDto? Result, string? Error)> RefundAsync(string transactionId, RefundRequest request);
+    /// <summary>The shop's sales in the cloud whose number holds <paramref name="number"/>, on any day.</summary>
+    Task<List<TransactionDto>> FindByNumberAsync(string shopId, string number);
+    /// <summary>Voids a sale; whether it was voided, or why not.</summary>
+    Task<(bool Ok, string? Error)> VoidAsync(string transactionId, VoidRequest request);
 }

@@ -121,8 +121,8 @@ public sealed class SalesTests(CloudFixture cloud)
         var first = (await (await Send("+27820000011", 2)).Content.ReadFromJsonAsync<belvaTo.Shared.Infrastructure.Api.ApiResponse<SmartDineOrderDto>>())!.Data!;
         await Send("+27820000012", 1);
         var dine = scope.ServiceProvider.GetRequiredService<ISmartDineService>();
-        Assert.True(await dine.UpdateStatusAsync(first.Id, "Completed"));
-        Assert.False(await dine.UpdateStatusAsync(first.Id, "Preparing"));
+        Assert.NotNull((await dine.UpdateStatusAsync(first.Id, "Completed")).Order);
+        Assert.NotNull((await dine.UpdateStatusAsync(first.Id, "Preparing")).Error);
 
         await using var ctx = CloudFixture.Blazor(admin);
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/orders/whatsapp");

@@ -24,6 +24,9 @@ public sealed class PosHubService(string apiBase, UserSession session, IServiceP
     /// <summary>Raised when the connection comes up, drops or comes back.</summary>
     public event Action? StateChanged;
 
+    /// <summary>Raised with the sale's id when a sale of this shop reaches the cloud.</summary>
+    public event Action<string>? OnTransactionSynced;
+
     public async Task StartAsync()
     {
         if (_hub is null)
@@ -77,6 +80,8 @@ public sealed class PosHubService(string apiBase, UserSession session, IServiceP
         var type = envelope.TryGetProperty("eventType", out var t) ? t.GetString() : null;
         if (type is null) return;
         var payload = envelope.TryGetProperty("payload", out var p) ? p : default;
+        if (type == "transaction.completed" && payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("transactionId", out var id))
+            OnTransactionSynced?.Invoke(id.GetString() ?? "");
         using var scope = services.CreateScope();
         foreach (var handler in scope.ServiceProvider.GetServices<IRealtimeEventHandler>())
         {

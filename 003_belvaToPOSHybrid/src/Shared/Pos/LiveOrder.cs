@@ -4,7 +4,7 @@ namespace belvaTo.POS.Hybrid.Shared.Pos;
 
 /// <summary>An order in the till's inbox, whichever channel it came in on.</summary>
 public sealed record LiveOrder(string Id, string Source, string Number, string Customer, string? Phone, string Status,
-    int ItemCount, string Preview, decimal Total, DateTime CreatedAt, bool IsNew, string? SessionState = null)
+    int ItemCount, List<string> Preview, decimal Total, DateTime CreatedAt, bool IsNew, string? SessionState = null)
 {
     /// <summary>How long ago it came in, e.g. "5 min".</summary>
     public string Age => (DateTime.UtcNow - CreatedAt) switch
@@ -23,6 +23,6 @@ public sealed record LiveOrder(string Id, string Source, string Number, string C
         o.Items.Sum(i => i.Quantity), Summary(o.Items.Select(i => new OrderLineDto { Name = i.ProductName, Quantity = i.Quantity }).ToList()),
         o.TotalAmount, o.PlacedAt, o.Status == "Pending");
 
-    private static string Summary(List<OrderLineDto> items) =>
-        string.Join(", ", items.Take(3).Select(i => $"{i.Quantity:0.##}× {i.Name}")) + (items.Count > 3 ? "…" : "");
+    private static List<string> Summary(List<OrderLineDto> items) =>
+        [.. items.Take(3).Select(i => $"{i.Quantity:0.##}× {i.Name}"), .. items.Count > 3 ? new[] { "…" } : []];
 }

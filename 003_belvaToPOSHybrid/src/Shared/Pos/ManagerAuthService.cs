@@ -20,6 +20,8 @@ public sealed record ManagerAuthOutcome(
 {
     /// <summary>Stamped on rows pushed through the approvals queue.</summary>
     public string Source => ServerVerified ? "online" : "cache";
+    /// <summary>The PIN as entered, sent with the request it approves.</summary>
+    public string Pin => EnteredPin;
 }
 
 /// <summary>

@@ -234,7 +234,7 @@ public sealed class PosLiveState
             // When both sources failed the previous list is kept. When either answered the list is
             // replaced, even by an empty one.
             if (OrdersError == null || merged.Count > 0)
-                Orders = merged.OrderByDescending(o => o.IsNew).ThenByDescending(o => o.CreatedAt).ToList();
+                Orders = merged.DistinctBy(o => o.Id).OrderByDescending(o => o.IsNew).ThenByDescending(o => o.CreatedAt).ToList();
 
             // Updated even when both sources failed, so this marks the last attempt rather than
             // the last success.

@@ -646,5 +646,5 @@ public class ManagePage : ComponentBase
     }
 
     // Seed new qty + reason fresh per open.
-    private void OpenAdjust(ProductDto p) { _adjust = p; _newQty = p.StockQuantity; _reason = ""; }
+    private void OpenAdjust(ProductDto p) { _adjust = p; _newQty = p.CurrentStock; _reason = ""; }
 }

@@ -1,5 +1,4 @@
 using belvaTo.POS.Hybrid.Shared.Pos;
-using belvaTo.Shared.Contracts.Pos;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
