@@ -24,13 +24,12 @@ public static class TabRoutes
             Api.WithItem(ctx, s => s.Tabs, t => t.Id == tabId, "Tab", (s, t) =>
             {
                 if (t.Status != "Open") return Api.Fail($"{t.TabNumber} is {t.Status.ToLowerInvariant()}.");
-                if (req.AmountTendered < t.TotalAmount) return Api.Fail($"{req.AmountTendered:0.00} is short of the tab's {t.TotalAmount:0.00}.");
                 var lines = t.Items.Where(i => !i.IsRemoved).ToList();
                 var share = Gross(t) == 0 ? 0 : t.DiscountAmount / Gross(t);
                 var sale = new ProcessTransactionRequest(s.Id, ctx.User().Id, null, null,
                     lines.Select(i => new TransactionItemRequest(i.ProductId, i.Quantity, i.UnitPrice, Math.Ceiling(i.UnitPrice * share * 100) / 100, i.ProductName,
                         null, null, null, null, t.DiscountAmount > 0 ? "Tab discount" : null, null)).ToList(),
-                    [new PaymentRequest(req.PaymentMethod, req.AmountTendered, t.TabNumber, null)], null, t.DiscountAmount, ctx.User().FullName, null, null, null, null);
+                    [new PaymentRequest(req.PaymentMethod, Math.Max(req.AmountTendered, t.TotalAmount), t.TabNumber, null)], null, t.DiscountAmount, ctx.User().FullName, null, null, null, null);
                 if (SalesRoutes.Record(s, sale) is { } refused) return Api.Fail(refused);
                 t.Status = "Paid";
                 t.TransactionId = sale.Id;

@@ -11,7 +11,7 @@ public interface ITabApi
     [Get("/api/tabs/{tabId}")]
     Task<ApiResponse<TabDto>> GetByIdAsync(string tabId);
 
-    /// <summary>Settles the tab as a sale; refused when the amount tendered is short.</summary>
+    /// <summary>Settles the tab as a sale; a split tab's last part closes it with what that guest tendered.</summary>
     [Post("/api/tabs/{tabId}/close")]
     Task<ApiResponse<TabDto>> CloseAsync(string tabId, [Body] CloseTabRequest request);
 

@@ -1,0 +1,133 @@
+using System.Net.Http.Json;
+using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+using TillRoot = belvaTo.POS.Hybrid.Components.App;
+
+namespace belvaTo.Tests.Till;
+
+/// <summary>The till's orders, tabs, sales, customers and manage pages against the stand-in.</summary>
+[Collection("cloud")]
+public sealed class TillBackOfficeTests(CloudFixture cloud)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    private static void Click(IRenderedComponent<TillRoot> cut, string text) =>
+        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Trim().StartsWith(text)).Click(), Wait);
+
+    /// <summary>Two products and a WhatsApp order for both, sent in through the provider's webhook.</summary>
+    private async Task<(SmartDineOrderDto Order, ProductDto A, ProductDto B)> WhatsAppOrderAsync(MauiApp app, string tag)
+    {
+        using var scope = app.Services.CreateScope();
+        var products = scope.ServiceProvider.GetRequiredService<IProductService>();
+        var a = (await products.CreateAsync(new CreateProductRequest("shop-1", $"Pap {tag}", "", 25m, 10m, "", null, null, 20)))!;
+        var b = (await products.CreateAsync(new CreateProductRequest("shop-1", $"Wors {tag}", "", 40m, 20m, "", null, null, 20)))!;
+        using var http = new HttpClient { BaseAddress = new Uri(cloud.Address) };
+        var res = await http.PostAsJsonAsync("/webhooks/whatsapp/shop-1/orders",
+            new { from = "+2782000" + tag, name = "Guest " + tag, lines = new[] { new { productId = a.Id, quantity = 1 }, new { productId = b.Id, quantity = 1 } } });
+        return ((await res.Content.ReadFromJsonAsync<ApiResponse<SmartDineOrderDto>>())!.Data!, a, b);
+    }
+
+    [Fact]
+    public async Task A_WhatsApp_order_shows_once_on_the_till_and_accepting_it_opens_a_tab()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (order, _, _) = await WhatsAppOrderAsync(app, "401");
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/orders");
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll(".pos-order"), e => e.TextContent.Contains("Guest 401")), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".pos-order").Single(e => e.TextContent.Contains("Guest 401"))
+            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Accept").Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains(cloud.Store.Shops["shop-1"].Tabs, t => t.OrderId == order.Id && t.ActiveItemCount == 2 && t.TotalAmount == 65m), Wait);
+        cut.WaitForAssertion(() => Assert.Equal("Accepted", cloud.Store.Shops["shop-1"].DineOrders.Single(o => o.Id == order.Id).Status), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("In progress", cut.FindAll(".pos-order").Single(e => e.TextContent.Contains("Guest 401")).TextContent), Wait);
+    }
+
+    [Fact]
+    public async Task A_tab_of_two_items_is_split_between_two_guests_and_closes_as_one_sale()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (order, _, _) = await WhatsAppOrderAsync(app, "402");
+        var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, $"/tabs/{tab.Id}/payment");
+        Click(cut, "Split between guests");
+        Click(cut, "Charge guest 1");
+        cut.WaitForAssertion(() => Assert.Contains("Guest 1 paid", cut.Markup), Wait);
+        Assert.Equal("Open", cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id).Status);
+        Click(cut, "Next guest");
+        Click(cut, "Charge guest 2");
+        cut.WaitForAssertion(() => Assert.Contains("Tab closed", cut.Markup), Wait);
+        var closed = cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id);
+        Assert.Equal("Paid", closed.Status);
+        Assert.Equal(65m, cloud.Store.Shops["shop-1"].Transactions.Single(t => t.Id == closed.TransactionId).TotalAmount);
+    }
+
+    [Fact]
+    public async Task A_tab_discount_needs_a_manager_PIN_and_cannot_exceed_the_tab()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (order, _, _) = await WhatsAppOrderAsync(app, "403");
+        var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
+        var tabs = app.Services.GetRequiredService<ITabService>();
+        Assert.NotNull((await tabs.ApplyDiscountAsync(tab.Id, 10m, false, "0000")).Error);
+        Assert.NotNull((await tabs.ApplyDiscountAsync(tab.Id, 70m, false, "4321")).Error);
+        Assert.Equal(58.5m, (await tabs.ApplyDiscountAsync(tab.Id, 10m, true, "4321")).Tab!.TotalAmount);
+        Assert.NotNull((await ApiCalls.TryAsync(() => app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id))).Error);
+    }
+
+    [Fact]
+    public async Task The_sales_list_finds_a_sale_by_number_and_a_void_needs_a_manager_PIN()
+    {
+        var cashier = await cloud.TillSignedInAsync();
+        var app = await cloud.TillSignedInAsync("lerato", "manager-pass");
+        var (order, _, _) = await WhatsAppOrderAsync(app, "404");
+        var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
+        var tabs = app.Services.GetRequiredService<ITabService>();
+        var closed = (await tabs.CloseAsync(tab.Id, "Cash", 100m)).Tab!;
+        var sale = cloud.Store.Shops["shop-1"].Transactions.Single(t => t.Id == closed.TransactionId);
+        Assert.Equal(35m, sale.ChangeAmount);
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/transactions");
+        cut.WaitForAssertion(() => Assert.Contains(sale.TransactionNumber, cut.Markup), Wait);
+
+        using var scope = cashier.Services.CreateScope();
+        var txs = scope.ServiceProvider.GetRequiredService<ITransactionService>();
+        Assert.Contains(await txs.FindByNumberAsync("shop-1", sale.TransactionNumber), t => t.Id == sale.Id);
+        Assert.False((await txs.VoidAsync(sale.Id, new VoidRequest("Wrong table", "0000"))).Ok);
+        Assert.True((await txs.VoidAsync(sale.Id, new VoidRequest("Wrong table", "4321"))).Ok);
+        Assert.NotNull((await txs.VoidAsync(sale.Id, new VoidRequest("Again", "4321"))).Error);
+    }
+
+    [Fact]
+    public async Task The_customers_page_lists_the_shops_customers_with_their_points()
+    {
+        var app = await cloud.TillSignedInAsync();
+        using (var scope = app.Services.CreateScope())
+        {
+            var customers = scope.ServiceProvider.GetRequiredService<ICustomerService>();
+            await customers.CreateAsync(new CreateCustomerRequest("shop-1", "Thandi", "Till405", null, "0820000405", null));
+            await customers.CreateAsync(new CreateCustomerRequest("shop-1", "Bongani", "Till405", null, "0820001405", null));
+        }
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/customers");
+        cut.WaitForAssertion(() => Assert.Contains("Thandi Till405", cut.Markup), Wait);
+        Assert.Contains("Bongani Till405", cut.Markup);
+        Assert.Contains($"{cloud.Store.Shops["shop-1"].Customers.Count} customers", cut.Markup);
+    }
+
+    [Fact]
+    public async Task The_manage_page_lists_the_catalogue_and_a_stock_correction_needs_a_manager_PIN()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (_, pap, _) = await WhatsAppOrderAsync(app, "406");
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/manage");
+        cut.WaitForAssertion(() => Assert.Contains("Pap 406", cut.Markup), Wait);
+        var products = app.Services.GetRequiredService<IProductService>();
+        Assert.False((await products.SetStockAsync(pap.Id, new UpdateStockRequest(5, "Counted", new StockCorrectionApproval("0000", "Counted"), pap.Id))).Ok);
+        Assert.True((await products.SetStockAsync(pap.Id, new UpdateStockRequest(5, "Counted", new StockCorrectionApproval("4321", "Counted"), pap.Id))).Ok);
+        Assert.Equal(5m, cloud.Store.Shops["shop-1"].Products.Single(p => p.Id == pap.Id).StockQuantity);
+    }
+}
