@@ -80,8 +80,7 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
     [Fact]
     public async Task The_sales_list_finds_a_sale_by_number_and_a_void_needs_a_manager_PIN()
     {
-        var cashier = await cloud.TillSignedInAsync();
-        var app = await cloud.TillSignedInAsync("lerato", "manager-pass");
+        var app = await cloud.TillSignedInAsync();
         var (order, _, _) = await WhatsAppOrderAsync(app, "404");
         var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
         var tabs = app.Services.GetRequiredService<ITabService>();
@@ -90,9 +89,11 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Assert.Equal(35m, sale.ChangeAmount);
         await using var ctx = CloudFixture.Blazor(app);
         var cut = CloudFixture.Open<TillRoot>(ctx, "/transactions");
-        cut.WaitForAssertion(() => Assert.Contains(sale.TransactionNumber, cut.Markup), Wait);
+        cut.WaitForAssertion(() => cut.Find("input[aria-label='Search sales']").Input(sale.TransactionNumber), Wait);
+        Click(cut, "Find receipt");
+        cut.WaitForAssertion(() => Assert.Contains("TAB-", cut.Markup), Wait);
 
-        using var scope = cashier.Services.CreateScope();
+        using var scope = app.Services.CreateScope();
         var txs = scope.ServiceProvider.GetRequiredService<ITransactionService>();
         Assert.Contains(await txs.FindByNumberAsync("shop-1", sale.TransactionNumber), t => t.Id == sale.Id);
         Assert.False((await txs.VoidAsync(sale.Id, new VoidRequest("Wrong table", "0000"))).Ok);
