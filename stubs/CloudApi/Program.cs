@@ -62,6 +62,7 @@ namespace belvaTo.Stubs.CloudApi
             ExpenseRoutes.Map(api);
             CashFlowRoutes.Map(api);
             PlatformRoutes.Map(api);
+            LoadSheddingRoutes.Map(api);
             app.MapHub<PosHub>("/hubs/pos");
             app.MapHub<SmartDineHub>("/hubs/smart-dine");
             return app;

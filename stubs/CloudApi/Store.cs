@@ -58,6 +58,8 @@ public sealed class ShopData
     public List<ProductDto> Products { get; } = [];
     public List<CategoryDto> Categories { get; } = [];
     public List<TransactionDto> Transactions { get; } = [];
+    /// <summary>The area's load-shedding slots: stage and daily start and end.</summary>
+    public List<(int Stage, TimeSpan Start, TimeSpan End)> LoadShedding { get; } = [];
     public List<TabDto> Tabs { get; } = [];
     public List<KitchenOrderDto> KitchenOrders { get; } = [];
     public List<PurchaseOrderDto> PurchaseOrders { get; } = [];
@@ -208,6 +210,7 @@ public sealed class Store
             shop.Locale.WalletEnabled = shop.CreditSettings.WalletEnabled;
             CustomerRoutes.SeedProgram(shop);
             LaundryRoutes.Seed(shop, s.GetSection("LaundryServices"));
+            LoadSheddingRoutes.Seed(shop, s.GetSection("LoadShedding"));
             foreach (var name in s.GetSection("Suppliers").GetChildren())
                 shop.Suppliers.Add(new SupplierDto { Id = Guid.NewGuid().ToString("N"), ShopId = shop.Id, Name = name.Value! });
             foreach (var p in s.GetSection("Products").GetChildren())
