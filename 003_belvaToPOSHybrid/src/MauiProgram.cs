@@ -125,7 +125,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<IDeviceNameProvider, MauiDeviceNameProvider>();
             builder.Services.AddSingleton<IHotspotService, MauiHotspotService>();
             builder.Services.AddScoped<IOfflineAnalyticsService, OfflineAnalyticsService>();
-            builder.Services.AddSingleton<IBleDiscoveryService, BleDiscoveryStub>();
+            builder.Services.AddSingleton<IBleDiscoveryService, LoopbackBle>();
             builder.Services.AddSingleton<IWifiDirectService, WifiDirectStub>();
             builder.Services.AddSingleton(new AzureSpeechSettings());
             builder.Services.AddSingleton<VoiceIntentParser>();

@@ -1,4 +1,5 @@
 using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Ble;
 
 namespace belvaTo.Shared.Sync;
 
@@ -24,6 +25,10 @@ public interface IPeerSyncService
 {
     /// <summary>Raised after each session, with what it moved.</summary>
     event Action<PeerSyncResult>? OnSessionCompleted;
+    /// <summary>Raised as a session moves on, for a progress bar.</summary>
+    event Action<PeerSyncProgress>? OnProgress;
+    /// <summary>Pulls the shop's data from the device serving at <paramref name="peerUrl"/>.</summary>
+    Task<PeerSyncResult> SyncWithPeerAsync(string peerUrl);
 }
 
 /// <summary>Finds the shop's other devices and keeps syncing with them while signed in.</summary>
@@ -32,7 +37,11 @@ public interface IPeerSyncCoordinator
     bool IsRunning { get; }
     /// <summary>Raised after each sync with a peer.</summary>
     event Action<PeerSyncResult>? OnSynced;
+    /// <summary>A status line: "Connecting…", then "Syncing…".</summary>
+    event Action<string>? OnStatus;
     Task StartAsync();
+    /// <summary>Reaches the shop's admin device just paired with and runs the first sync.</summary>
+    Task<PeerSyncResult> SyncWithAdminAsync(NearbyShop shop);
 }
 
 /// <summary>Seeds a device's local data and shop settings.</summary>
@@ -40,6 +49,8 @@ public interface ISyncBootstrapper
 {
     /// <summary>Keeps the shop's locale on the device and applies it, so offline screens and peers use it.</summary>
     Task PublishLocaleAsync(ShopLocaleDto locale);
+    /// <summary>Arms the shop's sync key on the device before its first sync.</summary>
+    Task OnSessionReadyAsync(string? syncKey);
 }
 
 /// <summary>Keeps sync running while the app is in the background, showing a status line.</summary>

@@ -46,5 +46,10 @@ public class LocalDeviceIdentity
     public string? ShopName { get; set; }
     public string? DeviceName { get; set; }
     public bool IsPaired { get; set; }
+    /// <summary>"Active" once a shop's admin approved this device.</summary>
+    public string? Status { get; set; }
+    /// <summary>The admin device that approved it, synced with afterwards.</summary>
+    public string? AdminDeviceId { get; set; }
+    public string? WifiPassword { get; set; }
     public DateTime CreatedAt { get; set; }
 }

@@ -8,7 +8,7 @@ public sealed record PairingResult(bool Approved, string? ShopId, string? ShopNa
     string? OfflineToken, string? SyncKey, string? WifiPassword, string? RejectionReason);
 
 /// <summary>A shop's admin phone seen nearby.</summary>
-public sealed record NearbyShop(string DeviceId, string ShopName, int SignalStrength, DateTime LastSeen);
+public sealed record NearbyShop(string DeviceId, string ShopId, string ShopName, int SignalStrength, DateTime LastSeen);
 
 /// <summary>What a nearby admin phone says about its shop.</summary>
 public sealed record NearbyShopInfo(string ShopId, string ShopName, string AdminDeviceId, string? AdminName);
@@ -28,7 +28,7 @@ public interface IBleDiscoveryService
         string offlineToken, string wifiPassword, CancellationToken cancellationToken = default);
     Task<bool> RejectPairingAsync(string requestId, string cashierDeviceId, string reason, CancellationToken ct = default);
     Task<NearbyShopInfo?> ReadShopInfoAsync(string adminDeviceId, CancellationToken ct = default);
-    void StartScanningShops(Action<IReadOnlyList<NearbyShop>> onChange, bool lowPower = false);
+    void StartScanningShops(Action<IReadOnlyList<NearbyShop>> onChange, bool acceptNearbyPhones = false);
     void StopScanningShops();
-    Task<bool> SendPairingRequestAsync(string adminDeviceId, string cashierDeviceId, string deviceName, string cashierName, CancellationToken ct = default);
+    Task<bool> SendPairingRequestAsync(string requestId, string cashierDeviceId, string deviceName, string adminDeviceId, CancellationToken ct = default);
 }

@@ -1,4 +1,5 @@
 using belvaTo.Shared.Models.Offline;
+using belvaTo.Shared.Services.Ble;
 using belvaTo.Shared.Services.Interfaces;
 using belvaTo.Shared.Sync;
 using SQLite;
@@ -32,5 +33,23 @@ public sealed class DeviceIdentityService(SQLiteAsyncConnection db, IDeviceNameP
             return identity;
         }
         finally { _gate.Release(); }
+    }
+
+    public async Task SavePairingResultAsync(PairingResult result, string adminDeviceId, string? wifiPassword)
+    {
+        var identity = await GetIdentityAsync();
+        identity.ShopId = result.ShopId;
+        identity.ShopName = result.ShopName;
+        identity.AdminDeviceId = adminDeviceId;
+        identity.WifiPassword = wifiPassword;
+        identity.IsPaired = result.Approved;
+        identity.Status = result.Approved ? "Active" : "Refused";
+        await db.UpdateAsync(identity);
+    }
+
+    public async Task<LocalStoreVersionManifest?> GetCurrentStoreVersionAsync()
+    {
+        await db.CreateTableAsync<LocalStoreVersionManifest>();
+        return await db.Table<LocalStoreVersionManifest>().OrderByDescending(m => m.UpdatedAt).FirstOrDefaultAsync();
     }
 }

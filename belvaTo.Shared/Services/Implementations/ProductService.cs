@@ -12,13 +12,16 @@ public sealed class ProductService(IProductApi api, SQLiteAsyncConnection db) : 
     {
         var res = await api.GetByShopAsync(shopId);
         if (!res.Success || res.Data is null) return;
-        await LocalCache.ReplaceShopRowsAsync(db, shopId, "Product", res.Data.Select(p => new LocalProduct
-        {
-            Id = p.Id, ShopId = shopId, Name = p.Name, SKU = p.SKU, Barcode = p.Barcode, CategoryId = p.CategoryId,
-            Price = p.Price, CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = p.ReorderLevel, IsActive = p.IsActive,
-            ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
-        }));
+        await LocalCache.ReplaceShopRowsAsync(db, shopId, "Product", res.Data.Select(p => ToLocal(p, shopId)));
     }
+
+    /// <summary>A product as the device's offline catalogue keeps it.</summary>
+    public static LocalProduct ToLocal(ProductDto p, string shopId) => new()
+    {
+        Id = p.Id, ShopId = shopId, Name = p.Name, SKU = p.SKU, Barcode = p.Barcode, CategoryId = p.CategoryId,
+        Price = p.Price, CostPrice = p.CostPrice, StockQuantity = p.StockQuantity, ReorderLevel = p.ReorderLevel, IsActive = p.IsActive,
+        ImageUrl = p.ImageUrl, UpdatedAt = p.UpdatedAt,
+    };
 
     public async Task<List<ProductDto>> GetAllAsync(string shopId, string? status = null, bool? purchasable = null) =>
         ((await api.GetByShopAsync(shopId)).Data ?? [])

@@ -1,4 +1,5 @@
 using belvaTo.Shared.Models.Offline;
+using belvaTo.Shared.Services.Ble;
 
 namespace belvaTo.Shared.Services.Interfaces;
 
@@ -10,4 +11,10 @@ public interface IDeviceIdentityService
 
     /// <summary>True once this device has been paired to a shop.</summary>
     Task<bool> IsPairedAsync();
+
+    /// <summary>Keeps the shop and admin device an approved pairing names; the device is then Active.</summary>
+    Task SavePairingResultAsync(PairingResult result, string adminDeviceId, string? wifiPassword);
+
+    /// <summary>The newest store version this device holds, if any.</summary>
+    Task<LocalStoreVersionManifest?> GetCurrentStoreVersionAsync();
 }

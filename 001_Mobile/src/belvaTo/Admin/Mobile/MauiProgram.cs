@@ -137,7 +137,7 @@ public static class MauiProgram
             builder.Services.AddSingleton<belvaTo.Shared.Scanning.IBarcodeScanner, belvaTo.Shared.Scanning.NoBarcodeScanner>();
             builder.Services.AddScoped<IOfflineAnalyticsService, OfflineAnalyticsService>();
             // BLE discovery: placeholder stub until a platform backend exists.
-            builder.Services.AddSingleton<belvaTo.Shared.Services.Ble.IBleDiscoveryService, Infrastructure.Ble.BleDiscoveryStub>();
+            builder.Services.AddSingleton<belvaTo.Shared.Services.Ble.IBleDiscoveryService, LoopbackBle>();
 
             // The base URL is read once here at startup. Later changes to the setting do not
             // change the HttpClient base address already registered.
