@@ -1,4 +1,5 @@
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Printing;
 
 namespace belvaTo.Shared.Quotes;
 
@@ -21,8 +22,7 @@ public sealed class QuoteService(IQuoteApi api)
     /// <summary>The quote as plain text <paramref name="width"/> characters wide: the one document that is sent or saved.</summary>
     public static string ToText(QuoteDto q, string shopName, int width)
     {
-        string Row(string left, string right) => left.Length + right.Length + 1 > width
-            ? left + "\n" + right.PadLeft(width) : left + right.PadLeft(width - left.Length);
+        string Row(string left, string right) => SlipText.Row(left, right, width);
         var rule = new string('-', width);
         var lines = new List<string> { shopName, "QUOTE " + q.Number, "For " + q.CustomerName, "Holds until " + q.ValidUntil.ToString("d MMM yyyy"), rule };
         lines.AddRange(q.Lines.Select(l => Row($"{l.Quantity} x {l.Name}", Infrastructure.State.Money.F(l.LineTotal))));

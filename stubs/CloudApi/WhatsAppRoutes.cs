@@ -1,5 +1,7 @@
-// Stand-in for the shop's WhatsApp line: the messaging provider posts a customer's order here, and it joins the shop's orders.
+// Stand-in for the shop's WhatsApp line: the messaging provider posts a customer's order here, and it joins the shop's orders
+// (told to its screens and tills as any new order is).
 using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
 
 namespace belvaTo.Stubs.CloudApi;
 
@@ -12,7 +14,7 @@ public static class WhatsAppRoutes
 {
     /// <summary>The provider's call for one incoming order, priced at the shop's prices; 400 for an order with nothing in it.</summary>
     public static void Map(IEndpointRouteBuilder app) =>
-        app.MapPost("/webhooks/whatsapp/{shopId}/orders", async (string shopId, IncomingWhatsAppOrder msg, Store store, ShopEvents events) =>
+        app.MapPost("/webhooks/whatsapp/{shopId}/orders", async (string shopId, IncomingWhatsAppOrder msg, Store store, ISmartDineHubNotifier screens, ShopEvents tills) =>
         {
             SmartDineOrderDto order;
             lock (store.Gate)
@@ -33,7 +35,7 @@ public static class WhatsAppRoutes
                 order.TotalAmount = order.Items.Sum(i => i.LineTotal);
                 s.DineOrders.Add(order);
             }
-            await events.PublishAsync(shopId, "order.created", new { orderId = order.Id, source = "WhatsApp" });
+            await SmartDineRoutes.Tell(screens, tills, shopId, "order.created", order);
             return Api.Ok(order);
         });
 }
