@@ -45,6 +45,13 @@ public static class Api
         return await next(ctx);
     }
 
+    /// <summary>Endpoint filter for routes a guest may call too: the caller, where the call carries a live access token.</summary>
+    public static async ValueTask<object?> Identify(EndpointFilterInvocationContext ctx, EndpointFilterDelegate next)
+    {
+        if (FindCaller(ctx.HttpContext.RequestServices.GetRequiredService<Store>(), ctx.HttpContext) is { } user) ctx.HttpContext.Items["user"] = user;
+        return await next(ctx);
+    }
+
     /// <summary>Runs <paramref name="read"/> on a shop under the store's lock, or answers 403.</summary>
     public static IResult WithShop(HttpContext ctx, string shopId, Func<ShopData, IResult> read)
     {

@@ -31,6 +31,7 @@ namespace belvaTo.Stubs.CloudApi
             AuthRoutes.Map(app);
             WhatsAppRoutes.Map(app);
             SmartDineRoutes.MapPublic(app);
+            QrPaymentRoutes.Map(app.MapGroup("/api").AddEndpointFilter(Api.Identify));
             var api = app.MapGroup("/api").AddEndpointFilter(Api.Authenticate);
             ShopRoutes.Map(api);
             CatalogRoutes.Map(api);
@@ -49,7 +50,6 @@ namespace belvaTo.Stubs.CloudApi
             LaundryRoutes.Map(api);
             VendingRoutes.Map(api);
             HireRoutes.Map(api);
-            QrPaymentRoutes.Map(api);
             MobileMoneyRoutes.Map(api);
             CardMachineRoutes.Map(api);
             ReceiptRoutes.Map(api);

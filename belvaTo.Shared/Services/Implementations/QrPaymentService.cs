@@ -6,11 +6,11 @@ namespace belvaTo.Shared.Services.Implementations;
 
 public sealed class QrPaymentService(IQrPaymentApi api) : IQrPaymentService
 {
-    public async Task<QrPaymentSessionDto?> CreateSnapScanSessionAsync(QrSessionRequest request) => (await api.CreateSessionAsync("snapscan", request)).Data;
+    public Task<QrPaymentSessionDto?> CreateSnapScanSessionAsync(QrSessionRequest request) => ApiCalls.DataOrNullAsync(() => api.CreateSessionAsync("snapscan", request));
 
-    public async Task<QrPaymentSessionDto?> CreateZapperSessionAsync(QrSessionRequest request) => (await api.CreateSessionAsync("zapper", request)).Data;
+    public Task<QrPaymentSessionDto?> CreateZapperSessionAsync(QrSessionRequest request) => ApiCalls.DataOrNullAsync(() => api.CreateSessionAsync("zapper", request));
 
-    public async Task<QrPaymentSessionDto?> GetSessionStatusAsync(string sessionId) => (await api.GetSessionAsync(sessionId)).Data;
+    public Task<QrPaymentSessionDto?> GetSessionStatusAsync(string sessionId) => ApiCalls.DataOrNullAsync(() => api.GetSessionAsync(sessionId));
 
     public Task CancelSessionAsync(string sessionId) => api.CancelSessionAsync(sessionId);
 }

@@ -48,7 +48,7 @@ public sealed class SmartDineTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task An_order_placed_at_the_kiosk_reaches_the_kitchen_bar_and_board_live_and_moves_on_them_and_an_empty_one_is_refused()
+    public async Task An_order_placed_at_the_kiosk_reaches_the_kitchen_bar_and_board_live_and_its_reloaded_tracker_follows_it()
     {
         await MenuAsync("SD1");
         var (kitchenCtx, kitchen) = await ScreenAsync("/smart-dine/kitchen/shop-1");
@@ -59,23 +59,36 @@ public sealed class SmartDineTests(CloudFixture cloud)
 
         var (kioskCtx, kiosk) = await ScreenAsync("/order/shop-1?table=7");
         await using var ____ = kioskCtx;
-        Click(kiosk, ".product-card", c => c.TextContent.Contains("Burger SD1"));
-        Click(kiosk, ".product-card", c => c.TextContent.Contains("Coke SD1"));
-        Click(kiosk, ".sticky-bar", _ => true);
-        kiosk.WaitForAssertion(() => kiosk.Find("input[placeholder='e.g. Sarah']").Change("Zanele SD1"), Wait);
+        void Choose()
+        {
+            Click(kiosk, ".product-card", c => c.TextContent.Contains("Burger SD1"));
+            Click(kiosk, ".product-card", c => c.TextContent.Contains("Coke SD1"));
+            Click(kiosk, ".product-card", c => c.TextContent.Contains("Coke SD1"));
+            Click(kiosk, ".sticky-bar", _ => true);
+        }
+        Choose();
+        Click(kiosk, "button", b => b.TextContent.Trim() == "Review my order");
+        kiosk.WaitForAssertion(() => Assert.Contains("Please enter your name.", kiosk.Markup), Wait);
+        kiosk.Find("input[placeholder='e.g. Sarah']").Change("Zanele SD1");
         Click(kiosk, "button", b => b.TextContent.Trim() == "Review my order");
         kiosk.WaitForAssertion(() => Assert.Contains("Estimated wait", kiosk.Markup), Wait);
         Click(kiosk, "[aria-label='Remove Burger SD1']", _ => true);
         Click(kiosk, "[aria-label='Remove Coke SD1']", _ => true);
         Click(kiosk, "button.btn-primary.btn-lg", _ => true);
         kiosk.WaitForAssertion(() => Assert.Contains("Add something to your order first.", kiosk.Markup), Wait);
+        Click(kiosk, "button", b => b.TextContent.Contains("Edit order"));
+        Choose();
+        Click(kiosk, "button", b => b.TextContent.Trim() == "Review my order");
+        Click(kiosk, "button.btn-primary.btn-lg", b => b.TextContent.Contains("Place order"));
 
-        using var scope = (await cloud.AdminSignedInAsync()).Services.CreateScope();
-        var dine = scope.ServiceProvider.GetRequiredService<ISmartDineService>();
-        var (burger, coke) = (cloud.Store.Shops["shop-1"].Products.First(p => p.Name == "Burger SD1"), cloud.Store.Shops["shop-1"].Products.First(p => p.Name == "Coke SD1"));
-        var (order, _) = await dine.PlaceOrderAsync(new PlaceSmartDineOrderRequest("shop-1", "Zanele SD1", null, "7",
-            [new SmartDineItemDto { ProductId = burger.Id, Quantity = 1 }, new SmartDineItemDto { ProductId = coke.Id, Quantity = 2 }], null, "QR"));
-        Assert.Equal((101m, "Bar"), (order!.TotalAmount, order.PrepStation));
+        // Placing reloads the page on the order's tracker, which follows the order through its own hub.
+        var nav = kioskCtx.Services.GetRequiredService<NavigationManager>();
+        kiosk.WaitForAssertion(() => Assert.Contains("?track=", nav.Uri), Wait);
+        var order = cloud.Store.Shops["shop-1"].DineOrders.Single(o => o.CustomerName == "Zanele SD1");
+        Assert.Equal((101m, "Bar", "7"), (order.TotalAmount, order.PrepStation, order.TableNumber));
+        var (trackerCtx, tracker) = await ScreenAsync(nav.ToBaseRelativePath(nav.Uri).Insert(0, "/"));
+        await using var _____ = trackerCtx;
+        tracker.WaitForAssertion(() => Assert.Contains("Ready in about", tracker.Markup), Wait);
 
         kitchen.WaitForAssertion(() => Assert.Contains("Zanele SD1", kitchen.Markup), Wait);
         bar.WaitForAssertion(() => Assert.Contains("Zanele SD1", bar.Markup), Wait);
@@ -86,18 +99,28 @@ public sealed class SmartDineTests(CloudFixture cloud)
         foreach (var step in new[] { "Start cooking", "Send to oven", "Mark ready" })
             Click(kitchen, "button", b => b.TextContent.Trim() == step);
         board.WaitForAssertion(() => Assert.Contains("On its way to table 7", board.Markup), Wait);
+        tracker.WaitForAssertion(() => Assert.Contains("We're bringing it to table 7", tracker.Markup), Wait);
     }
 
     [Fact]
-    public async Task SnapScan_shows_the_code_waits_unpaid_and_confirms_once_the_provider_is_paid()
+    public async Task SnapScan_for_a_guest_shows_the_code_waits_unpaid_and_confirms_once_paid_and_refuses_a_bad_amount_or_order()
     {
         var (burger, _) = await MenuAsync("SD2");
-        var (ctx, cut) = await ScreenAsync("/");
-        await using var _ = ctx;
         using var scope = (await cloud.AdminSignedInAsync()).Services.CreateScope();
         var (order, _) = await scope.ServiceProvider.GetRequiredService<ISmartDineService>().PlaceOrderAsync(new PlaceSmartDineOrderRequest(
             "shop-1", "Pay SD2", null, null, [new SmartDineItemDto { ProductId = burger.Id, Quantity = 2 }], null, "QR"));
-        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/order/shop-1/pay/snapscan?orderId={order!.Id}&amount=130.00"));
+        var ctx = CloudFixture.Blazor(await cloud.AdminSignedOutAsync());
+        ctx.Services.AddSingleton<NavigationManager>(new CloudOrigin(cloud.Address));
+        await using var _ = ctx;
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/order/shop-1/pay/snapscan?orderId=no-such-order&amount=130.00");
+        cut.WaitForAssertion(() => Assert.Contains("We couldn't create a QR code just now.", cut.Markup), Wait);
+        Click(cut, "button", b => b.TextContent.Contains("Back to my order"));
+        await cut.InvokeAsync(() => nav.NavigateTo($"/order/shop-1/pay/snapscan?orderId={order!.Id}&amount=0"));
+        cut.WaitForAssertion(() => Assert.Contains("We couldn't find this payment.", cut.Markup), Wait);
+        Click(cut, "button", b => b.TextContent.Contains("Back to my order"));
+
+        await cut.InvokeAsync(() => nav.NavigateTo($"/order/shop-1/pay/snapscan?orderId={order!.Id}&amount=130.00"));
         cut.WaitForAssertion(() => Assert.Contains("Waiting for your payment", cut.Markup), Wait);
         var session = cloud.Store.Shops["shop-1"].QrSessions.Last(q => q.Amount == 130m);
         Assert.Equal("Pending", session.Status);

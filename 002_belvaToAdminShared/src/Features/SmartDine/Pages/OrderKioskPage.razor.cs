@@ -228,9 +228,9 @@ public partial class OrderKioskPage : ComponentBase, IAsyncDisposable
         _placedOrder = order!;
         _step = Step.Tracker;
         // forceLoad reloads the page with ?track=, so the tracker survives a refresh: on the next
-        // load OnInitializedAsync fetches the order by Id instead of showing the menu.
+        // load OnInitializedAsync fetches the order by Id instead of showing the menu, and connects
+        // the hub; this page is being torn down, so it connects none.
         Nav.NavigateTo($"/order/{ShopId}?track={order!.Id}", forceLoad: true);
-        await ConnectHubAsync();
     }
 
     private async Task PayWith(string method)
@@ -282,11 +282,10 @@ public partial class OrderKioskPage : ComponentBase, IAsyncDisposable
         finally { _paying = false; }
     }
 
-    private async Task PayAtCounter()
+    private void PayAtCounter()
     {
         _step = Step.Tracker;
         Nav.NavigateTo($"/order/{ShopId}?track={_placedOrder!.Id}", forceLoad: true);
-        await ConnectHubAsync();
     }
 
     private async Task ConnectHubAsync()
