@@ -49,6 +49,7 @@ public static class CatalogImportRoutes
                 var product = CatalogRoutes.AddProduct(s, new CreateProductRequest(s.Id, item.Name, "", item.Price, item.CostPrice ?? 0, categoryId, item.Code, null,
                     item.Stock ?? 0, ImageUrl: item.Emoji is null ? null : "emoji:" + item.Emoji));
                 row.Status = "Created"; row.ProductId = product.Id; result.Created++;
+                AuditRoutes.Log(s, ctx.User(), "ProductCreated", "Product", product.Id);
             }
             return Api.Ok(result);
         }));

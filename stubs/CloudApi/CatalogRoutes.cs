@@ -58,7 +58,11 @@ public static class CatalogRoutes
         {
             var updated = 0;
             foreach (var u in req.Updates.Where(u => u.NewPrice > 0))
-                if (s.Products.FirstOrDefault(p => p.Id == u.ProductId) is { } p) { p.Price = u.NewPrice; p.UpdatedAt = DateTime.UtcNow; updated++; }
+                if (s.Products.FirstOrDefault(p => p.Id == u.ProductId) is { } p)
+                {
+                    p.Price = u.NewPrice; p.UpdatedAt = DateTime.UtcNow; updated++;
+                    AuditRoutes.Log(s, ctx.User(), "PriceChanged", "Product", p.Id);
+                }
             return Api.Ok(new PriceReviewResultDto { Updated = updated });
         }));
         api.MapPut("/products/{productId}/stock", (string productId, UpdateStockRequest req, HttpContext ctx) => WithProduct(ctx, productId, (s, p) =>

@@ -55,7 +55,7 @@ public static class CreditReportRoutes
             TotalOverdue = accounts.Sum(a => a.OverdueAmount), DueToday = open.Where(i => i.DueDate == DateTime.Today).Sum(i => i.Outstanding),
             DueThisWeek = open.Where(i => i.DueDate >= DateTime.Today && i.DueDate < DateTime.Today.AddDays(7)).Sum(i => i.Outstanding),
             PaymentsInPeriod = Entries(s, "Payment", since, null).Where(e => !Reversed(s, e.Entry)).Sum(e => e.Entry.Credit),
-            CreditSalesInPeriod = Entries(s, "CreditSale", since, null).Sum(e => e.Entry.Debit), Ageing = CreditRoutes.Ageing(open),
+            CreditSalesInPeriod = Entries(s, "CreditSale", since, null).Sum(e => e.Entry.Debit), Ageing = Enumerable.Range(0, 6).Select(b => accounts.Where(a => a.Balance > 0).Sum(a => a.Ageing[b])).ToArray(),
             Overdue7Plus = Late(7), Overdue30Plus = Late(30), Overdue60Plus = Late(60), Overdue90Plus = Late(90),
             CustomersOverLimit = accounts.Count(a => a.LimitLevel == "OverLimit"), CustomersApproachingLimit = accounts.Count(a => a.LimitLevel is "Approaching" or "AtLimit"),
             CustomersSuspended = accounts.Count(a => a.Status is "Suspended" or "Blocked"),

@@ -215,7 +215,7 @@ public static class CreditRoutes
             OverLimitPolicy = set.OverLimitPolicy, WarningThresholdPercent = set.WarningThresholdPercent,
             OverdueAmount = overdue.Sum(i => i.Outstanding), OldestUnpaidInvoice = invoices.MinBy(i => i.IssuedAt)?.Number,
             OldestUnpaidDate = invoices.MinBy(i => i.IssuedAt)?.IssuedAt, NextDueDate = next?.DueDate,
-            NextDueAmount = next is null ? 0 : invoices.Where(i => i.DueDate == next.DueDate).Sum(i => i.Outstanding), Ageing = Ageing(invoices),
+            NextDueAmount = next is null ? 0 : invoices.Where(i => i.DueDate == next.DueDate).Sum(i => i.Outstanding), Ageing = Ageing(invoices, balance),
             RemindersEnabled = account?.RemindersEnabled ?? set.Reminders.Enabled,
             Channel = account?.PreferredChannel is { Length: > 0 } own ? own : set.Reminders.Channel,
             WhatsAppOptIn = account?.WhatsAppOptIn ?? false, WhatsAppNumber = account?.WhatsAppNumber ?? customer.Phone,
@@ -265,12 +265,14 @@ public static class CreditRoutes
         }).ToList();
     }
 
-    /// <summary>What open invoices owe by how late they are: not yet due, 1–7, 8–30, 31–60, 61–90 and over 90 days.</summary>
-    public static decimal[] Ageing(IEnumerable<CreditInvoiceDto> open)
+    /// <summary>What open invoices owe by how late they are: not yet due, 1–7, 8–30, 31–60, 61–90 and over 90 days; the rest of the
+    /// balance summed from the entries (adjustments, credit not yet on an invoice) is current.</summary>
+    public static decimal[] Ageing(IEnumerable<CreditInvoiceDto> open, decimal balance)
     {
         var buckets = new decimal[6];
         foreach (var i in open.Where(i => i.Outstanding > 0))
             buckets[i.DaysPastDue <= 0 ? 0 : i.DaysPastDue <= 7 ? 1 : i.DaysPastDue <= 30 ? 2 : i.DaysPastDue <= 60 ? 3 : i.DaysPastDue <= 90 ? 4 : 5] += i.Outstanding;
+        buckets[0] += balance - buckets.Sum();
         return buckets;
     }
 

@@ -32,6 +32,7 @@ public static class SpecialsRoutes
             if (Refusal(s, input, null) is { } refused) return refused;
             var special = new StoredSpecial { Rule = Tidy(input) };
             s.Specials.Add(special);
+            AuditRoutes.Log(s, ctx.User(), "SpecialCreated", "Special", special.Id);
             return Api.Ok(View(s, special, DateTime.UtcNow));
         }));
 
@@ -67,6 +68,7 @@ public static class SpecialsRoutes
                 default:
                     return Refuse($"“{action}” is not something a special can do.");
             }
+            AuditRoutes.Log(s, ctx.User(), special.Cancelled ? "SpecialCancelled" : special.Paused ? "SpecialPaused" : "SpecialResumed", "Special", special.Id);
             return Api.Ok(View(s, special, now));
         }));
     }

@@ -191,6 +191,8 @@ public class StockCheckPage : Microsoft.AspNetCore.Components.ComponentBase {
     builder.AddComponentParameter(147, "OnKeyDown",
       EventCallback.Factory.Create<KeyboardEventArgs>(this, OnManualKeyDown));
     builder.AddComponentParameter(148, "HelperText", "Press Enter or select the search icon");
+    // Updated as typed, so Enter checks what is in the box.
+    builder.AddComponentParameter(151, "Immediate", true);
     builder.AddComponentParameter(149, "Value", _manualId);
     builder.AddComponentParameter(150, "ValueChanged",
       EventCallback.Factory.Create<string>(this, value => _manualId = value));

@@ -212,6 +212,8 @@ namespace belvaTo.Admin.Shared.Features.Inventory.Pages
                     }
                     ));
                     __builder3.CloseComponent();
+                    __builder3.OpenComponent<MudTh>(179);
+                    __builder3.CloseComponent();
                 }
                 ));
                 __builder2.AddAttribute(115, "RowTemplate", (RenderFragment<ProductDto>)(context => __builder3 => {
@@ -317,6 +319,18 @@ namespace belvaTo.Admin.Shared.Features.Inventory.Pages
                             __builder5.AddContent(170, label);
                         }
                         ));
+                        __builder4.CloseComponent();
+                    }
+                    ));
+                    __builder3.CloseComponent();
+                    __builder3.OpenComponent<MudTd>(180);
+                    __builder3.AddComponentParameter(181, "DataLabel", "");
+                    __builder3.AddAttribute(182, "ChildContent", (RenderFragment)(__builder4 => {
+                        __builder4.OpenComponent<MudButton>(183);
+                        __builder4.AddComponentParameter(184, "Size", Size.Small);
+                        __builder4.AddComponentParameter(185, "Color", Color.Primary);
+                        __builder4.AddComponentParameter(186, "OnClick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => AdjustStock(context)));
+                        __builder4.AddAttribute(187, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(188, "Adjust stock")));
                         __builder4.CloseComponent();
                     }
                     ));

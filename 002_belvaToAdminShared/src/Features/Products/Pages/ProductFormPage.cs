@@ -364,7 +364,7 @@ public class ProductFormPage : ComponentBase
                 var req = new CreateProductRequest(
                     Session.ShopId ?? "", _name, _sku, _price, _cost, _categoryId ?? "",
                     _barcode.Length > 0 ? _barcode : null, _description.Length > 0 ? _description : null, _initialStock,
-                    ReorderThreshold: 15, PrepStation: _prepStation, PrepTimeMinutes: _prepTimeMinutes, TaxCategory: _taxCategory,
+                    ReorderThreshold: _lowStockThreshold, PrepStation: _prepStation, PrepTimeMinutes: _prepTimeMinutes, TaxCategory: _taxCategory,
                     ImageUrl: CurrentEmoji == null ? null : _imageUrl,
                     TargetMarginPercent: _ownMargin is > 0 ? _ownMargin : null,
                     Brand: _brand.Trim(), PartNumber: _partNumber.Trim(),
