@@ -175,7 +175,9 @@ public sealed class SalesTests(CloudFixture cloud)
         Click(cut, "tr", r => r.TextContent.Contains("Lindiwe QT1"));
         cut.WaitForAssertion(() => cut.Find("input[aria-label='How many Milk QT1']").Change("5"), Wait);
         Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Save changes");
-        cut.WaitForAssertion(() => Assert.Contains("Total R105.00", cut.Markup), Wait);
+        // The total follows the typed quantity at once; Cancel quote stays disabled (a click on it is lost) until the save lands.
+        cut.WaitForAssertion(() => Assert.Contains($"Quote {quote!.Number} saved", cut.Markup), Wait);
+        Assert.Contains("Total R105.00", cut.Markup);
         Click(cut, ".mud-dialog button", b => b.TextContent.Trim() == "Cancel quote");
         cut.WaitForAssertion(() => Assert.DoesNotContain("Lindiwe QT1", cut.Markup), Wait);
         Assert.Equal("Cancelled", (await quotes.ListAsync("shop-1", null, quote!.Number)).Items.Single().Status);
