@@ -80,6 +80,14 @@ public sealed class CloudFixture : IAsyncLifetime
         return app;
     }
 
+    /// <summary>What the audit log holds done to the record <paramref name="entityId"/>, newest first.</summary>
+    public static async Task<List<string>> AuditedAsync(MauiApp app, string entityId)
+    {
+        using var scope = app.Services.CreateScope();
+        return (await scope.ServiceProvider.GetRequiredService<IAuditService>().GetLogsAsync("shop-1", null, null, null, entityId, null, null, 1, 50))
+            .Items.Select(l => l.Action).ToList();
+    }
+
     /// <summary>A bUnit context that renders on the app's own services, with loose JS interop.</summary>
     public static BunitContext Blazor(MauiApp app)
     {

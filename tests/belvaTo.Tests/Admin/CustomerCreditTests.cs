@@ -123,6 +123,8 @@ public sealed class CustomerCreditTests(CloudFixture cloud)
         try
         {
             Act(cut, () => Field(cut, "Points per R1", "").Change("2"));
+            // Its icons reach the SVG with their quotes, so each path is drawn.
+            Assert.DoesNotContain(cut.FindAll("svg path"), p => p.GetAttribute("d")?.StartsWith('"') == true);
             Click(cut, "button", "Add a tier");
             Click(cut, "button", "Save");
             Act(cut, () => Assert.Contains("Give every tier a name (or remove it).", cut.Markup));
@@ -260,6 +262,17 @@ public sealed class CustomerCreditTests(CloudFixture cloud)
         var second = (await credit.GetAccountAsync("shop-1", customer.Id)).Data!.Invoices.First(i => i.State == "Open");
         Assert.True((await credit.CancelInvoiceAsync("shop-1", second.Id, "Wrong customer")).Ok);
         Assert.Equal(-20m, (await SummaryAsync(admin, customer.Id)).Balance);
+    }
+
+    [Fact]
+    public async Task Ageing_sums_every_entry_so_an_adjustment_is_owed_as_current()
+    {
+        var admin = await cloud.AdminSignedInAsync();
+        var customer = await CustomerAsync(admin, "Zodwa", onAccount: 50m);
+        using var scope = admin.Services.CreateScope();
+        Assert.True((await scope.ServiceProvider.GetRequiredService<ICreditService>().AdjustAsync("shop-1", customer.Id, 25m, "Delivery fee")).Ok);
+        var summary = await SummaryAsync(admin, customer.Id);
+        Assert.Equal((75m, 75m), (summary.Balance, summary.Ageing[0]));
     }
 
     [Fact]

@@ -46,6 +46,8 @@ public sealed class InventoryTests(CloudFixture cloud)
         await using var _ = ctx;
         Act(cut, () => Button(cut, "Record movement").Click());
         Act(cut, () => Assert.Contains("4 in stock now", cut.Find(".mud-dialog").TextContent));
+        // The page's icons reach the SVG with their quotes, so each path is drawn.
+        Assert.DoesNotContain(cut.FindAll("svg path"), p => p.GetAttribute("d")?.StartsWith('"') == true);
         // The quantity field holds a zero up to its least, one.
         Act(cut, () => cut.Find(".mud-dialog input[inputmode=numeric], .mud-dialog input[type=number]").Input("0"));
         Act(cut, () => Assert.Contains("4 in stock now → 5 after", cut.Find(".mud-dialog").TextContent));
@@ -131,7 +133,7 @@ public sealed class InventoryTests(CloudFixture cloud)
         AngleSharp.Dom.IElement Manual() => cut.Find("#" + cut.FindAll("label").First(l => l.TextContent.Trim() == "Or enter a product ID or SKU").GetAttribute("for"));
         void Check(string id)
         {
-            Act(cut, () => Manual().Change(id));
+            Act(cut, () => Manual().Input(id));
             Act(cut, () => Manual().KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" }));
         }
 
@@ -140,7 +142,8 @@ public sealed class InventoryTests(CloudFixture cloud)
                 new RecordMovementRequest("shop-1", product.Id, 2, "StockIn", "GRN-7", null, null, null))).Error);
         Check("no-such-product");
         Act(cut, () => Assert.Contains("No stock record found for", cut.Markup));
-        Check(product.Id);
+        // Enter checks what is in the box as typed, here the SKU.
+        Check(product.SKU);
         Act(cut, () => Assert.Contains("units in stock", cut.Markup));
         Assert.Contains("Stock received", cut.Markup);
     }

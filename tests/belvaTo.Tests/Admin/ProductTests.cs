@@ -1,4 +1,3 @@
-using belvaTo.Admin.Shared.Features.Categories.Dialogs;
 using belvaTo.Admin.Shared.Features.Products;
 using belvaTo.Admin.Shared.Features.Products.Dialogs;
 using belvaTo.Shared.Models.DTOs;
@@ -44,14 +43,17 @@ public sealed class ProductTests(CloudFixture cloud)
         Field(cut, "Product name").Change("Maize meal 5kg");
         Field(cut, "Cost price (R)").Change("16");
         Field(cut, "Barcode").Change("6009001000017");
+        Field(cut, "Low stock alert").Change("3");
         cut.WaitForAssertion(() => Create().Click(), Wait);
 
+        // It lands on the products list, with the form's word that it was made.
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         cut.WaitForAssertion(() => Assert.EndsWith("/admin/products", nav.Uri), Wait);
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains("Maize meal 5kg") && r.TextContent.Contains("R24.50")), Wait);
+        Assert.Contains("Product created", cut.Markup);
         using var scope = app.Services.CreateScope();
         var made = (await scope.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1")).Single(p => p.Name == "Maize meal 5kg");
-        Assert.Equal(24.50m, made.Price);
-        Assert.Equal("6009001000017", made.Barcode);
+        Assert.Equal((24.50m, "6009001000017", 3), (made.Price, made.Barcode, made.LowStockThreshold));
     }
 
     [Fact]
@@ -83,10 +85,10 @@ public sealed class ProductTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("Candles 6s", cut.Markup), Wait);
         Assert.DoesNotContain("Matches 10s", cut.Markup);
 
-        // The stock levels page opens the adjustment dialog this way.
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        await cut.InvokeAsync(() => dialogs.ShowAsync<StockAdjustmentDialog>("Adjust Stock",
-            new DialogParameters<StockAdjustmentDialog> { { x => x.Product, low } }));
+        // Stock levels adjusts it from its row.
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/inventory/stock"));
+        cut.WaitForAssertion(() => Field(cut, "Search").Input("Candles 6s"), Wait);
+        cut.WaitForAssertion(() => AdjustButton(cut, "Candles 6s").Click(), Wait);
         // "Add stock" is the adjustment the dialog starts on.
         cut.WaitForAssertion(() => cut.Find(".mud-dialog input[inputmode=numeric]").Change("10"), Wait);
         cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Apply")).Click(), Wait);
@@ -96,32 +98,80 @@ public sealed class ProductTests(CloudFixture cloud)
         Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<IProductService>().GetLowStockAsync("shop-1"), p => p.Id == low.Id);
     }
 
+    /// <summary>The Adjust stock button on the row of the product named.</summary>
+    private static AngleSharp.Dom.IElement AdjustButton(IRenderedComponent<AdminRoot> cut, string name) =>
+        cut.FindAll("tr").Single(r => r.TextContent.Contains(name)).QuerySelectorAll("button").Single(b => b.TextContent.Trim() == "Adjust stock");
+
     [Fact]
-    public async Task A_category_needs_a_name_and_a_nested_one_takes_its_parents_margin()
+    public async Task The_products_list_finds_a_product_by_its_SKU_and_adjusts_its_stock()
+    {
+        var app = await cloud.AdminSignedInAsync();
+        var product = await MakeAsync(app, "List soap 3s", 4, 1);
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/products");
+
+        cut.WaitForAssertion(() => Field(cut, "Search").Input("no such product"), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("No products match", cut.Markup), Wait);
+        Field(cut, "Search").Input(product.SKU);
+        cut.WaitForAssertion(() => AdjustButton(cut, "List soap 3s").Click(), Wait);
+        cut.WaitForAssertion(() => cut.Find(".mud-dialog input[inputmode=numeric]").Change("6"), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Apply")).Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Equal("10", cut.FindAll("tr").Single(r => r.TextContent.Contains("List soap 3s")).Children[4].TextContent.Trim()), Wait);
+    }
+
+    [Fact]
+    public async Task Categories_made_on_the_products_list_need_a_name_nest_take_their_parents_margin_and_filter_the_list()
     {
         var app = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        using var scope = app.Services.CreateScope();
-        var categories = scope.ServiceProvider.GetRequiredService<ICategoryService>();
-        var parent = (await categories.CreateAsync(new CreateCategoryRequest("shop-1", "Groceries", null, 0, 25m)))!;
-
-        var all = await categories.GetAllAsync("shop-1");
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        await cut.InvokeAsync(() => dialogs.ShowAsync<CategoryFormDialog>("New category", new DialogParameters<CategoryFormDialog>
-        {
-            { x => x.ParentId, parent.Id }, { x => x.AllCategories, all },
-        }));
-        cut.WaitForAssertion(() => Assert.Contains("Empty = the Groceries category's 25%.", cut.Markup), Wait);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/products");
         AngleSharp.Dom.IElement Save() => cut.FindAll(".mud-dialog button").Last();
-        cut.WaitForAssertion(() => Save().Click(), Wait);
-        cut.WaitForAssertion(() => Assert.Contains("Name is required", cut.Markup), Wait);
+        void Pick(string name) => cut.WaitForAssertion(() => cut.FindAll(".tree-node-row").Single(r => r.QuerySelector("p")!.TextContent == name).Click(), Wait);
+        void Press(string text) => cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click(), Wait);
 
-        cut.WaitForAssertion(() => Field(cut, "Category name").Change("Baking"), Wait);
+        Press("Add category");
+        cut.WaitForAssertion(() => Field(cut, "Category name").Change("Groceries"), Wait);
+        Field(cut, "Target margin (%)").Change("25");
         cut.WaitForAssertion(() => Save().Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("Category created", cut.Markup), Wait);
-        var child = (await categories.GetAllAsync("shop-1")).Single(c => c.Name == "Baking");
-        Assert.Equal(parent.Id, child.ParentId);
+
+        Pick("Groceries");
+        Press("Add sub-category");
+        cut.WaitForAssertion(() => Assert.Contains("Empty = the Groceries category's 25%.", cut.Markup), Wait);
+        cut.WaitForAssertion(() => Save().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Name is required", cut.Markup), Wait);
+        cut.WaitForAssertion(() => Field(cut, "Category name").Change("Baking"), Wait);
+        cut.WaitForAssertion(() => Save().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".tree-children .tree-node-row p"), p => p.TextContent == "Baking"), Wait);
+
+        Pick("Baking");
+        Press("Edit Baking");
+        cut.WaitForAssertion(() => Field(cut, "Category name").Change("Baking goods"), Wait);
+        cut.WaitForAssertion(() => Save().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Category updated", cut.Markup), Wait);
+
+        using (var scope = app.Services.CreateScope())
+        {
+            var all = await scope.ServiceProvider.GetRequiredService<ICategoryService>().GetAllAsync("shop-1");
+            Assert.Equal(all.Single(c => c.Name == "Groceries").Id, all.Single(c => c.Name == "Baking goods").ParentId);
+        }
+
+        // A product is put in the sub-category from its row's Edit, and picking the sub-category lists only it.
+        await MakeAsync(app, "Cake flour 1kg", 5, 1);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        await cut.InvokeAsync(() => nav.NavigateTo("/admin/products/new"));
+        await cut.InvokeAsync(() => nav.NavigateTo("/admin/products"));
+        // Its Edit is a link, which the browser follows.
+        var edit = "";
+        cut.WaitForAssertion(() => edit = cut.FindAll("tr").Single(r => r.TextContent.Contains("Cake flour 1kg")).QuerySelector("a[href$='/edit']")!.GetAttribute("href")!, Wait);
+        await cut.InvokeAsync(() => nav.NavigateTo(edit));
+        cut.WaitForAssertion(() => cut.FindAll(".mud-select").First(c => c.QuerySelector("label")?.TextContent.Trim() == "Category")
+            .QuerySelector(".mud-input-control-input-container, .mud-input")!.MouseDown(), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".mud-popover-open .mud-list-item").First(i => i.TextContent.Trim() == "Baking goods").Click(), Wait);
+        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Contains("Save")).Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("Product updated", cut.Markup), Wait);
+        Pick("Baking goods");
+        cut.WaitForAssertion(() => Assert.Equal(["Cake flour 1kg"], cut.FindAll("tbody tr").Select(r => r.Children[0].TextContent.Trim())), Wait);
     }
 
     [Fact]
@@ -145,6 +195,7 @@ public sealed class ProductTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("1 price updated", cut.Markup), Wait);
         using var check = app.Services.CreateScope();
         Assert.Equal(32.86m, (await check.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1")).Single(p => p.Id == product.Id).Price);
+        Assert.Equal(["PriceChanged", "ProductCreated"], await CloudFixture.AuditedAsync(app, product.Id));
     }
 
     [Fact]
@@ -184,6 +235,7 @@ public sealed class ProductTests(CloudFixture cloud)
         var products = await scope.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1");
         Assert.Equal(27.99m, products.Single(p => p.Barcode == "5449000000286").Price);
         Assert.Equal(32m, products.Single(p => p.Barcode == "6009555000011").Price);
+        Assert.Equal(["ProductCreated"], await CloudFixture.AuditedAsync(app, products.Single(p => p.Barcode == "6009555000011").Id));
     }
 
     [Fact]
@@ -210,15 +262,16 @@ public sealed class ProductTests(CloudFixture cloud)
         var app = await cloud.AdminSignedInAsync();
         var sku = (await MakeAsync(app, "Sugar 2kg", 3, 0)).SKU;
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        await cut.InvokeAsync(() => dialogs.ShowAsync<BulkImportDialog>("Import products", new DialogParameters<BulkImportDialog> { { x => x.ShopId, "shop-1" } }));
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/products");
+        cut.WaitForAssertion(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == "Import").Click(), Wait);
 
         var csv = $"Name,Price,SKU,Category,Stock\n\"Samp, 1kg\",21.5,,Grains,6\n{"Sugar 2kg"},44,{sku},,\nNo price,,,,\n";
         cut.WaitForAssertion(() => cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(csv, "products.csv")), Wait);
         cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Import products.csv")).Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("Import complete", cut.Markup), Wait);
         Assert.Contains("Row 4 (No price): Price must be a number above zero.", cut.Find(".mud-dialog").TextContent);
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Trim() == "Close").Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tr"), r => r.TextContent.Contains("Samp, 1kg") && r.TextContent.Contains("Grains")), Wait);
 
         using var check = app.Services.CreateScope();
         var products = await check.ServiceProvider.GetRequiredService<IProductService>().GetAllAsync("shop-1");

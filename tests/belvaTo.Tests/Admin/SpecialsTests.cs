@@ -68,6 +68,7 @@ public sealed class SpecialsTests(CloudFixture cloud)
         Assert.Equal(SpecialPhase.Paused, saved.Phase);
         Assert.Equal([product.Id], saved.ProductIds);
         Assert.Equal(65m, saved.PromoPrice);
+        Assert.Equal(["SpecialPaused", "SpecialCreated"], await CloudFixture.AuditedAsync(app, saved.Id));
     }
 
     [Fact]
