@@ -28,7 +28,8 @@ public static class EscPosReceipt
         var lines = new List<PrintLine>
         {
             new(shopName, Align: PrintAlign.Center, Bold: true, Large: true),
-            new(tx.TransactionNumber, tx.TransactionDate.ToLocalTime().ToString("yyyy-MM-dd HH:mm")),
+            new(tx.TransactionNumber),
+            new(tx.TransactionDate.ToLocalTime().ToString("yyyy-MM-dd HH:mm")),
         };
         if (!string.IsNullOrEmpty(tx.CashierName)) lines.Add(new("Served by " + tx.CashierName));
         if (!string.IsNullOrEmpty(tx.CustomerName)) lines.Add(new("Customer: " + tx.CustomerName));

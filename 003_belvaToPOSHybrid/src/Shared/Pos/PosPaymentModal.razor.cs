@@ -556,6 +556,7 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
     private bool _ptsLoading;
     private bool _ptsLive;
     private int? _ptsBalance;
+    private decimal _ptsMultiplier = 1m;
     private bool _usePoints;
     private LoyaltyResult _loyaltyResult;
 
@@ -615,6 +616,7 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
             // Only replace the snapshot value if online fetch succeeded.
             _ptsBalance = p.CurrentBalance;
             _ptsTier = p.Tier;
+            _ptsMultiplier = p.EarnMultiplier;
             _ptsLive = true;
         }
         StateHasChanged();
@@ -1071,16 +1073,17 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
 
             if (Lp is { } lp && !string.IsNullOrEmpty(Cart.CustomerId))
             {
-                var earned = (int)Math.Floor((Cart.Total - PointsPay) * lp.PointsPerRand);
+                var earned = (int)Math.Floor(Math.Floor((Cart.Total - PointsPay) * lp.PointsPerRand) * _ptsMultiplier);
                 var redeemed = (int)Math.Ceiling(PointsPay * lp.PointsPerRandRedemption);
                 _loyaltyResult = new LoyaltyResult(FirstName, earned, redeemed, _ptsLive ? _ptsBalance - redeemed + earned : null);
             }
             if (IsAccount && !LegacyAccount && AcctNewCredit > 0 && _credit is { } credit)
-                _accountResult = new AccountResult(credit.CustomerName, tx.TransactionNumber, credit.NextDueDate ?? DateTime.Today.AddDays(30),
+                _accountResult = new AccountResult(credit.CustomerName, tx.TransactionNumber, credit.NextDueDate ?? DateTime.Today.AddDays(credit.TermsDays),
                     AcctBalanceAfter, Math.Max(0, credit.CreditLimit - AcctBalanceAfter));
 
             _done = true;
             Cart.Clear();
+            Ui.SaleCompleted(new PosUiService.SaleSummary(tx.TransactionNumber, tx.TotalAmount, _split != null ? "Split" : _method.Name, _change, DateTime.Now));
             _ = RefreshLiveAsync();
             await OnCompleted.InvokeAsync();
         }
