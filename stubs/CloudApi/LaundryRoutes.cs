@@ -79,7 +79,7 @@ public static class LaundryRoutes
                 Total = total,
                 Balance = total,
             };
-            if (input.Deposit is { } deposit) Take(order, deposit);
+            if (input.Deposit is { } deposit) Take(s, order, deposit);
             s.LaundryOrders.Add(order);
             s.LaundryOperations[input.OperationId] = order.Id;
             Notify(s, order);
@@ -101,7 +101,7 @@ public static class LaundryRoutes
             if (s.LaundryOperations.ContainsKey(input.OperationId)) return Api.Ok(o);
             if (!o.IsOpen) return Api.Fail($"The order is {o.Status.ToLowerInvariant()}.");
             if (input.Amount > o.Balance) return Api.Fail($"That is more than the {Amount(s, o.Balance)} owing.");
-            Take(o, input);
+            Take(s, o, input);
             s.LaundryOperations[input.OperationId] = o.Id;
             return Api.Ok(o);
         }));
@@ -116,7 +116,7 @@ public static class LaundryRoutes
                 : given.Length > 0 && int.TryParse(given, out var n) && $"L-{n:000000}" == o.OrderNumber;
             if (!ok) return Api.Fail(input.Check == "phone" ? "Those aren't the last 4 digits of the customer's phone." : "That isn't this order's ticket number.");
             if (o.Balance > 0 && input.Payment?.Amount != o.Balance) return Api.Fail($"Take the {Amount(s, o.Balance)} owing first.");
-            if (input.Payment is { } pay) Take(o, pay);
+            if (input.Payment is { } pay) Take(s, o, pay);
             o.Status = "Collected";
             o.CollectedAt = DateTime.UtcNow;
             o.CollectedBy = input.CollectedBy ?? o.CustomerName;
@@ -132,7 +132,10 @@ public static class LaundryRoutes
             if (!o.IsOpen) return Api.Fail($"The order is {o.Status.ToLowerInvariant()}.");
             // What was paid goes back the way it was paid.
             foreach (var paid in o.Payments.Where(p => !p.IsRefund).GroupBy(p => input.RefundMethod ?? p.Method).ToList())
+            {
                 o.Payments.Add(new LaundryPaymentDto { Amount = paid.Sum(p => p.Amount), Method = paid.Key, IsRefund = true, At = DateTime.UtcNow });
+                Drawer(s, paid.Key, input.DrawerId, -paid.Sum(p => p.Amount));
+            }
             o.AmountPaid = 0;
             o.Balance = 0;
             o.Status = "Cancelled";
@@ -165,11 +168,18 @@ public static class LaundryRoutes
 
     private static string Amount(ShopData s, decimal v) => s.Locale.CurrencySymbol + v.ToString("0.00", CultureInfo.InvariantCulture);
 
-    private static void Take(LaundryOrderDto o, LaundryPaymentInput pay)
+    private static void Take(ShopData s, LaundryOrderDto o, LaundryPaymentInput pay)
     {
+        Drawer(s, pay.Method, pay.DrawerId, pay.Amount);
         o.Payments.Add(new LaundryPaymentDto { Amount = pay.Amount, Method = pay.Method, Reference = pay.Reference, At = DateTime.UtcNow });
         o.AmountPaid += pay.Amount;
         o.Balance = o.Total - o.AmountPaid;
+    }
+
+    /// <summary>Cash taken (or given back) goes through the drawer the request names.</summary>
+    private static void Drawer(ShopData s, string method, string? drawerId, decimal amount)
+    {
+        if (method == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == drawerId && d.Status == "Open") is { } drawer) drawer.ExpectedBalance += amount;
     }
 
     private static List<LaundryStageDto> Stages() => [.. LaundryStages.Flow.Append("Collected").Append("Cancelled").Select(k => new LaundryStageDto(k, LaundryStages.Label(k)))];

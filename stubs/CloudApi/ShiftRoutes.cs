@@ -64,7 +64,7 @@ public static class ShiftRoutes
         }));
 
         api.MapGet("/shops/{shopId}/cash-drawers/active", (string shopId, string userId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
-            Api.Ok(s.Drawers.FirstOrDefault(d => d.CashierId == userId && d.Status == "Open"))));
+            Api.Ok(OpenDrawer(s, userId))));
         api.MapGet("/shops/{shopId}/cash-drawers/open", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.Drawers.Where(d => d.Status == "Open").ToList())));
         api.MapPost("/cash-drawers/open", (OpenDrawerRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
@@ -99,6 +99,9 @@ public static class ShiftRoutes
             return Api.Ok(AddMovement(s, drawer, req, ctx.User().FullName));
         }));
     }
+
+    /// <summary>The cashier's open drawer, where the cash they take is counted.</summary>
+    public static CashDrawerDto? OpenDrawer(ShopData s, string? cashierId) => s.Drawers.FirstOrDefault(d => d.CashierId == cashierId && d.Status == "Open");
 
     /// <summary>Cash in or out of a drawer, once per client reference.</summary>
     public static CashMovementDto AddMovement(ShopData shop, CashDrawerDto drawer, CashMovementRequest req, string? byName)

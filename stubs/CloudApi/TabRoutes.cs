@@ -26,7 +26,8 @@ public static class TabRoutes
                 if (t.Status != "Open") return Api.Fail($"{t.TabNumber} is {t.Status.ToLowerInvariant()}.");
                 var lines = t.Items.Where(i => !i.IsRemoved).ToList();
                 var share = Gross(t) == 0 ? 0 : t.DiscountAmount / Gross(t);
-                var sale = new ProcessTransactionRequest(s.Id, ctx.User().Id, null, null,
+                var drawer = ShiftRoutes.OpenDrawer(s, ctx.User().Id);
+                var sale = new ProcessTransactionRequest(s.Id, ctx.User().Id, drawer?.ShiftId, drawer?.Id,
                     lines.Select(i => new TransactionItemRequest(i.ProductId, i.Quantity, i.UnitPrice, Math.Ceiling(i.UnitPrice * share * 100) / 100, i.ProductName,
                         null, null, null, null, t.DiscountAmount > 0 ? "Tab discount" : null, null)).ToList(),
                     [new PaymentRequest(req.PaymentMethod, Math.Max(req.AmountTendered, t.TotalAmount), t.TabNumber, null)], null, t.DiscountAmount, ctx.User().FullName, null, null, null, null);

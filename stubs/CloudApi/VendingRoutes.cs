@@ -1,5 +1,5 @@
 // Stand-in for the prepaid vending provider behind the cloud API: checks the phone or meter number, issues a voucher PIN or an
-// electricity token worked out from the request, and records the money as a sale of the shop.
+// electricity token worked out from the request, and records the money as a cash sale of the shop, in the cashier's open drawer.
 using System.Security.Cryptography;
 using System.Text;
 using belvaTo.Shared.Infrastructure.State;
@@ -44,6 +44,12 @@ public static class VendingRoutes
             Items = [new TransactionItemDto { Id = Guid.NewGuid().ToString("N"), ProductId = "vending", ProductName = what, Quantity = 1, UnitPrice = amount, LineTotal = amount }],
         };
         s.Transactions.Add(tx);
+        if (ShiftRoutes.OpenDrawer(s, tx.CashierId) is { } drawer)
+        {
+            drawer.ExpectedBalance += amount;
+            drawer.TotalSales += amount;
+            drawer.TotalTransactions++;
+        }
         var reference = "VND-" + tx.Id[..10].ToUpperInvariant();
         tx.Notes = "Vending " + reference;
         return (reference, tx);

@@ -411,10 +411,10 @@ public class LaundryNewPage : ComponentBase
             builder.AddAttribute(187, "type", "datetime-local");
             builder.AddAttribute(188, "aria-label", "Ready by");
             builder.AddAttribute(189, "value", BindConverter.FormatValue(_due, "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture));
-            // Bound on change, not on input, so the value updates once the picker commits. The
-            // format is the one datetime-local uses, and the result is a local time with no
-            // offset.
-            builder.AddAttribute(190, "onchange", EventCallback.Factory.CreateBinder(this, (DateTime v) => _due = v, _due, "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture));
+            // Bound on change, not on input, so the value updates once the picker commits. Blazor
+            // sends a datetime-local value with its seconds, so that is the format parsed, and the
+            // result is a local time with no offset.
+            builder.AddAttribute(190, "onchange", EventCallback.Factory.CreateBinder(this, (DateTime v) => _due = v, _due, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
             builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.AddMarkupContent(191, "\n\n");
