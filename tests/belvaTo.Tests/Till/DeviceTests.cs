@@ -68,4 +68,20 @@ public sealed class DeviceTests(CloudFixture cloud)
         till.Services.GetRequiredService<belvaTo.POS.Hybrid.Shared.Pos.PosUiService>().IsNotificationsOpen = true;
         cut.WaitForAssertion(() => Assert.Contains("Bell check: the bread van is late.", cut.Markup), Wait);
     }
+
+    [Fact]
+    public async Task A_notice_sent_while_the_cashier_is_signed_in_reaches_the_bell_live()
+    {
+        var admin = await cloud.AdminSignedInAsync();
+        var till = await cloud.TillSignedInAsync();
+        var hub = till.Services.GetRequiredService<belvaTo.POS.Hybrid.Infrastructure.SignalR.PosHubService>();
+        var bell = till.Services.GetRequiredService<IPosNotificationCenter>();
+        for (var i = 0; i < 100 && !hub.IsConnected; i++) await Task.Delay(200);
+        // The notices at sign-in are read before the hub connects; give it a moment to join the shop.
+        await Task.Delay(1000);
+
+        await admin.Services.GetRequiredService<INoticeApi>().CreateAsync(new CreateNoticeRequest("shop-1", "Stock", "Live check: the milk is in.", "info"));
+        for (var i = 0; i < 50 && !(await bell.ListAsync(50)).Any(n => n.Body == "Live check: the milk is in."); i++) await Task.Delay(200);
+        Assert.Contains(await bell.ListAsync(50), n => n.Body == "Live check: the milk is in." && n.Kind == "notice");
+    }
 }

@@ -5,7 +5,7 @@ using TillRoot = belvaTo.POS.Hybrid.Components.App;
 
 namespace belvaTo.Tests.Till;
 
-/// <summary>The till's laundry against the stand-in: taking an order in with a deposit, and the list by stage with its counts.</summary>
+/// <summary>The till's laundry against the stand-in: taking an order in with a deposit and its ready time, and the list by stage with its counts.</summary>
 [Collection("cloud")]
 public sealed class LaundryTillTests(CloudFixture cloud)
 {
@@ -54,6 +54,32 @@ public sealed class LaundryTillTests(CloudFixture cloud)
         Assert.Equal(["Shirt washed & ironed", "Wash & fold"], order.Lines.Select(l => l.Name));
         Assert.Equal(2, order.Lines[0].Pieces);
         Assert.Equal("Stain", order.Lines[0].Notes);
+        // Ready by was left as it was: two days on, at four.
+        Assert.Equal(DateTime.Today.AddDays(2).AddHours(16), order.DueAt.ToLocalTime());
+    }
+
+    [Fact]
+    public async Task Intake_keeps_the_ready_by_time_typed()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var name = "Sizwe" + Unique();
+        var customer = await CustomerAsync(app, name);
+        var ctx = CloudFixture.Blazor(app);
+        await using var _ = ctx;
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/laundry/new");
+        Click(cut, "button", b => b.TextContent.Contains("Choose the customer"));
+        cut.WaitForAssertion(() => cut.Find("input[placeholder='Phone, name or email']").Input(name), Wait);
+        Click(cut, ".pos-device--clickable", b => b.TextContent.Contains(name));
+        Click(cut, "[aria-label^='Add Shirt']");
+        var ready = DateTime.Today.AddDays(3).AddHours(10);
+        cut.WaitForAssertion(() => cut.Find("input[aria-label='Ready by']").Change(ready.ToString("yyyy-MM-ddTHH:mm:ss")), Wait);
+        Click(cut, "button", b => b.TextContent.Contains("Create order"));
+
+        using var scope = app.Services.CreateScope();
+        var laundry = scope.ServiceProvider.GetRequiredService<ILaundryService>();
+        LaundryOrderDto? order = null;
+        await cut.WaitForAssertionAsync(async () => order = Assert.Single((await laundry.GetOrdersAsync("shop-1", customerId: customer.Id)).Data!.Items), Wait);
+        Assert.Equal(ready, order!.DueAt.ToLocalTime());
     }
 
     [Fact]

@@ -1,13 +1,18 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using belvaTo.POS.Hybrid.Infrastructure;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Shared.Services.Realtime;
+using belvaTo.Stubs.CloudApi;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using TillRoot = belvaTo.POS.Hybrid.Components.App;
 
 namespace belvaTo.Tests.Till;
 
-/// <summary>The till's sell page and payment against the stand-in: cash with change, a short tender, a split bill.</summary>
+/// <summary>The till's sell page and payment against the stand-in: cash with change, a short tender, a split bill, what follows a sale.</summary>
 [Collection("cloud")]
 public sealed class SellTests(CloudFixture cloud)
 {
@@ -184,6 +189,104 @@ public sealed class SellTests(CloudFixture cloud)
         Click(cut, "[aria-label^='Add Bread REG-17']");
         display.WaitForAssertion(() => Assert.Contains("2 × R18.50", display.Markup), Wait);
         Assert.Contains("R37.00", display.Markup);
+        using var scope = app.Services.CreateScope();
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
+
+    [Fact]
+    public async Task A_cash_sale_thanks_the_customer_with_the_change_marks_the_till_paid_and_its_slip_holds_the_whole_number()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-18");
+        await using var _ = ctx;
+        var display = ctx.Render<belvaTo.POS.Hybrid.Components.CustomerDisplayRoot>();
+        Click(cut, "[aria-label^='Add Bread REG-18']");
+        Click(cut, "button", Text("Pay R18.50"));
+        foreach (var key in "50") Click(cut, "[aria-label=Payment] button", e => e.TextContent.Trim() == key.ToString());
+        Click(cut, "button", e => e.TextContent.Contains("Complete sale"));
+        cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+
+        display.WaitForAssertion(() => Assert.Contains("Thank you!", display.Markup), Wait);
+        Assert.Equal("R31.50", display.Find(".pos-change-box__val").TextContent);
+        using var scope = app.Services.CreateScope();
+        var number = (await scope.ServiceProvider.GetRequiredService<ITransactionService>().GetLocalAsync("shop-1", take: 1)).Single().TransactionNumber;
+        var shown = app.Services.GetRequiredService<TillCartBroadcaster>().Snapshot();
+        Assert.Equal(("paid", number, 31.50m), (shown.State, shown.LastSale?.TransactionNumber, shown.LastSale?.Change));
+
+        Click(cut, "button", Text("Receipt"));
+        cut.WaitForAssertion(() => Assert.Contains(number, cut.Find("pre[aria-label='Receipt text']").TextContent.Split('\n')), Wait);
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
+
+    [Fact]
+    public async Task A_gold_customers_points_and_a_14_day_accounts_due_date_are_what_the_shop_records()
+    {
+        var shop = cloud.Store.Shops["shop-1"];
+        shop.LoyaltyProgram.Tiers.Add(new LoyaltyTierDto { Name = "Gold", MinimumPoints = 1000, EarnMultiplier = 1.5m });
+        try
+        {
+            CustomerDto customer;
+            using (var admin = (await cloud.AdminSignedInAsync()).Services.CreateScope())
+            {
+                var sp = admin.ServiceProvider;
+                customer = (await sp.GetRequiredService<ICustomerService>().CreateAsync(new CreateCustomerRequest("shop-1", "Lindiwe", "Gold", null, "0825551919", null)))!;
+                Assert.True((await sp.GetRequiredService<ILoyaltyService>().AdjustPointsAsync("shop-1", new AdjustPointsRequest(customer.Id, 1000, "Welcome"))).Ok);
+                Assert.True((await sp.GetRequiredService<ICreditService>().UpdateAccountAsync("shop-1", customer.Id, new UpdateCreditAccountRequest { CreditEnabled = true, TermsDays = 14 })).Ok);
+            }
+            var (app, ctx, cut, drawer) = await SellingAsync("REG-19");
+            await using var _ = ctx;
+            await cut.InvokeAsync(() => app.Services.GetRequiredService<CartState>().SetCustomer(customer.Id, "Lindiwe Gold"));
+            Click(cut, "[aria-label^='Add Bread REG-19']");
+            Click(cut, "button", Text("Pay R18.50"));
+            cut.WaitForAssertion(() => Assert.Contains("Worth R10.00", cut.Markup), Wait);
+            Click(cut, ".pos-paytile", Text("On account"));
+            Click(cut, "button", e => e.TextContent.Contains("Complete sale") && !e.HasAttribute("disabled"));
+            cut.WaitForAssertion(() => Assert.Contains("Sale complete", cut.Markup), Wait);
+
+            // 18 points on R18.50, at Gold's ×1.5; the invoice falls due after the customer's 14 days.
+            var earned = shop.PointsEntries.Single(e => e.CustomerId == customer.Id && e.Kind == "Earned").Item.Points;
+            var invoice = CreditRoutes.Invoices(shop, customer.Id).Single();
+            Assert.Equal((27, DateTime.Today.AddDays(14)), (earned, invoice.DueDate));
+            Assert.Contains("Lindiwe earned 27 points", cut.Markup);
+            Assert.Contains(invoice.DueDate.ToString("d MMM yyyy"), cut.Markup);
+            using var scope = app.Services.CreateScope();
+            Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+        }
+        finally { shop.LoyaltyProgram.Tiers.RemoveAll(t => t.Name == "Gold"); }
+    }
+
+    [Fact]
+    public async Task A_product_a_realtime_event_brings_in_shows_on_the_open_sell_page()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-20");
+        await using var _ = ctx;
+        cut.WaitForAssertion(() => Assert.Contains("Bread REG-20", cut.Markup), Wait);
+        using var scope = app.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IProductService>().CreateAsync(new CreateProductRequest("shop-1", "Rusks REG-20", "", 32m, 20m, "", null, null, 10));
+        Assert.DoesNotContain("Rusks REG-20", cut.Markup);
+
+        foreach (var handler in scope.ServiceProvider.GetServices<IRealtimeEventHandler>())
+            await handler.HandleAsync("product.created", JsonDocument.Parse("""{"names":"Rusks REG-20"}""").RootElement);
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll("[aria-label^='Add Rusks REG-20']")), Wait);
+        Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
+    }
+
+    [Fact]
+    public async Task The_product_cards_and_the_join_wizard_have_rules_in_the_tills_stylesheet()
+    {
+        var (app, ctx, cut, drawer) = await SellingAsync("REG-21");
+        await using var _ = ctx;
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "belvaTo.slnx"))) dir = dir.Parent!;
+        var css = File.ReadAllText(Path.Combine(dir.FullName, "003_belvaToPOSHybrid", "wwwroot", "css", "pos.css"));
+        // A modifier (block--modifier) may lean on its block's rule alone.
+        void HasRules(string pattern) => Assert.All(Regex.Matches(cut.Markup, pattern).Select(m => m.Value.Split("--")[0]).Distinct(),
+            c => Assert.Matches($@"\.{c}[\s,{{.:]", css));
+
+        cut.WaitForAssertion(() => Assert.Contains("pos-product__price", cut.Markup), Wait);
+        HasRules(@"\b(grid-4|pos-product[\w-]*)");
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/register"));
+        cut.WaitForAssertion(() => Assert.Contains("pos-wizard__card", cut.Markup), Wait);
+        HasRules(@"\bpos-wizard[\w-]*");
         using var scope = app.Services.CreateScope();
         Assert.Null((await scope.ServiceProvider.GetRequiredService<ICashDrawerService>().CloseAsync(new CloseDrawerRequest(drawer.Id, 0m, null, []))).Error);
     }

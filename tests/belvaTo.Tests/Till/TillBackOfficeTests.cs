@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,7 +8,7 @@ using TillRoot = belvaTo.POS.Hybrid.Components.App;
 
 namespace belvaTo.Tests.Till;
 
-/// <summary>The till's orders, tabs, sales, customers and manage pages against the stand-in.</summary>
+/// <summary>The till's orders, tabs, sales, customers and manage pages against the stand-in, and the cash they take in the drawer.</summary>
 [Collection("cloud")]
 public sealed class TillBackOfficeTests(CloudFixture cloud)
 {
@@ -130,5 +131,35 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Assert.False((await products.SetStockAsync(pap.Id, new UpdateStockRequest(5, "Counted", new StockCorrectionApproval("0000", "Counted"), pap.Id))).Ok);
         Assert.True((await products.SetStockAsync(pap.Id, new UpdateStockRequest(5, "Counted", new StockCorrectionApproval("4321", "Counted"), pap.Id))).Ok);
         Assert.Equal(5m, cloud.Store.Shops["shop-1"].Products.Single(p => p.Id == pap.Id).StockQuantity);
+    }
+
+    [Fact]
+    public async Task Cash_from_a_tab_a_vending_sale_and_a_laundry_deposit_moves_the_drawers_expected_cash()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (order, _, _) = await WhatsAppOrderAsync(app, "407");
+        var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
+        var session = app.Services.GetRequiredService<UserSession>();
+        using var scope = app.Services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var drawers = sp.GetRequiredService<ICashDrawerService>();
+        var drawer = (await drawers.OpenAsync(new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, "REG-40", null, 100m, null, [], 100m))).Drawer!;
+        var customer = (await sp.GetRequiredService<ICustomerService>().CreateAsync(new CreateCustomerRequest("shop-1", "Zodwa", "Till407", null, "0820000407", null)))!;
+        var laundry = sp.GetRequiredService<ILaundryService>();
+        var suit = (await laundry.GetServicesAsync("shop-1", activeOnly: true)).Data!.First(x => x.Name.StartsWith("Suit"));
+
+        Assert.NotNull((await sp.GetRequiredService<ITabService>().CloseAsync(tab.Id, "Cash", 100m)).Tab);
+        Assert.NotNull(await sp.GetRequiredService<IVendingService>().SellAirtimeAsync("shop-1", new SellAirtimeRequest("0821234407", "MTN", 10m, null)));
+        Assert.True((await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"), customer.Id, [new(suit.Id, 1, null, null)],
+            DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("407:deposit", 60m, "Cash", null, drawer.Id), null))).Ok);
+        // A card deposit is no cash in the drawer.
+        Assert.True((await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"), customer.Id, [new(suit.Id, 1, null, null)],
+            DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("407:card", 60m, "Card", null, drawer.Id), null))).Ok);
+
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/money");
+        // 100 float + 65 for the tab + 10 airtime + 60 deposit.
+        cut.WaitForAssertion(() => Assert.Contains("R235.00", cut.Find(".pos-stat").TextContent), Wait);
+        Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 235m, null, []))).Error);
     }
 }
