@@ -24,19 +24,35 @@ public sealed class LaundryTillTests(CloudFixture cloud)
     /// <summary>Letters that keep a name apart from the other tests' customers.</summary>
     private static string Unique() => new(Guid.NewGuid().ToString("N").Select(c => (char)('a' + c % 26)).Take(6).ToArray());
 
-    [Fact]
-    public async Task Intake_takes_the_customer_lines_per_piece_and_per_kg_and_a_half_deposit()
+    /// <summary>The intake page open with a new customer chosen as the cashier does.</summary>
+    private async Task<(MauiApp App, BunitContext Ctx, IRenderedComponent<TillRoot> Cut, CustomerDto Customer)> IntakeAsync(string first)
     {
         var app = await cloud.TillSignedInAsync();
-        var name = "Nomsa" + Unique();
+        var name = first + Unique();
         var customer = await CustomerAsync(app, name);
         var ctx = CloudFixture.Blazor(app);
-        await using var _ = ctx;
         var cut = CloudFixture.Open<TillRoot>(ctx, "/laundry/new");
-
         Click(cut, "button", b => b.TextContent.Contains("Choose the customer"));
         cut.WaitForAssertion(() => cut.Find("input[placeholder='Phone, name or email']").Input(name), Wait);
         Click(cut, ".pos-device--clickable", b => b.TextContent.Contains(name));
+        return (app, ctx, cut, customer);
+    }
+
+    /// <summary>The customer's one order, once Create order has reached the stand-in.</summary>
+    private static async Task<LaundryOrderDto> OrderAsync(MauiApp app, IRenderedComponent<TillRoot> cut, CustomerDto customer)
+    {
+        using var scope = app.Services.CreateScope();
+        var laundry = scope.ServiceProvider.GetRequiredService<ILaundryService>();
+        LaundryOrderDto? order = null;
+        await cut.WaitForAssertionAsync(async () => order = Assert.Single((await laundry.GetOrdersAsync("shop-1", customerId: customer.Id)).Data!.Items), Wait);
+        return order!;
+    }
+
+    [Fact]
+    public async Task Intake_takes_the_customer_lines_per_piece_and_per_kg_and_a_half_deposit()
+    {
+        var (app, ctx, cut, customer) = await IntakeAsync("Nomsa");
+        await using var _ = ctx;
         Click(cut, "[aria-label^='Add Shirt']");
         Click(cut, "[aria-label^='Add Shirt']");
         Click(cut, "[aria-label^='Add Wash']");
@@ -45,11 +61,8 @@ public sealed class LaundryTillTests(CloudFixture cloud)
         Click(cut, ".pos-chip", b => b.TextContent.StartsWith("Half"));
         Click(cut, "button", b => b.TextContent.Contains("Create order"));
 
-        using var scope = app.Services.CreateScope();
-        var laundry = scope.ServiceProvider.GetRequiredService<ILaundryService>();
-        LaundryOrderDto? order = null;
-        await cut.WaitForAssertionAsync(async () => order = Assert.Single((await laundry.GetOrdersAsync("shop-1", customerId: customer.Id)).Data!.Items), Wait);
-        Assert.Equal(80m, order!.Total);
+        var order = await OrderAsync(app, cut, customer);
+        Assert.Equal(80m, order.Total);
         Assert.Equal(40m, order.Balance);
         Assert.Equal(["Shirt washed & ironed", "Wash & fold"], order.Lines.Select(l => l.Name));
         Assert.Equal(2, order.Lines[0].Pieces);
@@ -61,25 +74,13 @@ public sealed class LaundryTillTests(CloudFixture cloud)
     [Fact]
     public async Task Intake_keeps_the_ready_by_time_typed()
     {
-        var app = await cloud.TillSignedInAsync();
-        var name = "Sizwe" + Unique();
-        var customer = await CustomerAsync(app, name);
-        var ctx = CloudFixture.Blazor(app);
+        var (app, ctx, cut, customer) = await IntakeAsync("Sizwe");
         await using var _ = ctx;
-        var cut = CloudFixture.Open<TillRoot>(ctx, "/laundry/new");
-        Click(cut, "button", b => b.TextContent.Contains("Choose the customer"));
-        cut.WaitForAssertion(() => cut.Find("input[placeholder='Phone, name or email']").Input(name), Wait);
-        Click(cut, ".pos-device--clickable", b => b.TextContent.Contains(name));
         Click(cut, "[aria-label^='Add Shirt']");
         var ready = DateTime.Today.AddDays(3).AddHours(10);
         cut.WaitForAssertion(() => cut.Find("input[aria-label='Ready by']").Change(ready.ToString("yyyy-MM-ddTHH:mm:ss")), Wait);
         Click(cut, "button", b => b.TextContent.Contains("Create order"));
-
-        using var scope = app.Services.CreateScope();
-        var laundry = scope.ServiceProvider.GetRequiredService<ILaundryService>();
-        LaundryOrderDto? order = null;
-        await cut.WaitForAssertionAsync(async () => order = Assert.Single((await laundry.GetOrdersAsync("shop-1", customerId: customer.Id)).Data!.Items), Wait);
-        Assert.Equal(ready, order!.DueAt.ToLocalTime());
+        Assert.Equal(ready, (await OrderAsync(app, cut, customer)).DueAt.ToLocalTime());
     }
 
     [Fact]
