@@ -86,6 +86,8 @@ public static class InventoryRoutes
                 return Api.Ok(ret);
             }));
 
+        api.MapGet("/shops/{shopId}/stocktakes/open", (string shopId, HttpContext ctx) =>
+            Api.WithShop(ctx, shopId, s => Api.Ok(s.Stocktakes.FirstOrDefault(t => t.Status == "Open"))));
         api.MapPost("/stocktakes", (OpenStocktakeRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
         {
             if (s.Stocktakes.Any(t => t.Status == "Open")) return Api.Fail("A stocktake is already open.", StatusCodes.Status409Conflict);

@@ -7,7 +7,18 @@ public static class TabRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
+        api.MapGet("/shops/{shopId}/tabs", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Tabs)));
         api.MapGet("/tabs/{tabId}", (string tabId, HttpContext ctx) => Api.WithItem(ctx, s => s.Tabs, t => t.Id == tabId, "Tab", (_, t) => Api.Ok(t)));
+        api.MapPost("/tabs/{tabId}/items", (string tabId, AddTabItemRequest req, HttpContext ctx) =>
+            Api.WithItem(ctx, s => s.Tabs, t => t.Id == tabId, "Tab", (s, t) =>
+            {
+                if (t.Status != "Open") return Api.Fail($"{t.TabNumber} is {t.Status.ToLowerInvariant()}.");
+                if (s.Products.FirstOrDefault(p => p.Id == req.ProductId && p.IsActive) is not { } product) return Api.NotFound("Product");
+                if (t.Items.FirstOrDefault(i => i.ProductId == product.Id && !i.IsRemoved) is { } line) line.Quantity++;
+                else t.Items.Add(new TabItemDto { ProductId = product.Id, ProductName = product.Name, Quantity = 1, UnitPrice = product.Price });
+                Total(s, t);
+                return Api.Ok(t);
+            }));
         api.MapPost("/tabs/{tabId}/discount", (string tabId, TabDiscountRequest req, HttpContext ctx) =>
             Api.WithItem(ctx, s => s.Tabs, t => t.Id == tabId, "Tab", (s, t) =>
             {

@@ -9,6 +9,9 @@ public interface IStocktakeApi
     [Post("/api/stocktakes/{sessionId}/counts")]
     Task<ApiResponse<bool>> SubmitCountAsync(string sessionId, [Body] StockCountRequest request);
 
+    [Get("/api/shops/{shopId}/stocktakes/open")]
+    Task<ApiResponse<StocktakeSessionDto>> GetOpenAsync(string shopId);
+
     [Post("/api/stocktakes")]
     Task<ApiResponse<StocktakeSessionDto>> OpenAsync([Body] OpenStocktakeRequest request);
 

@@ -15,6 +15,9 @@ public interface ITabApi
     [Post("/api/tabs/{tabId}/close")]
     Task<ApiResponse<TabDto>> CloseAsync(string tabId, [Body] CloseTabRequest request);
 
+    [Post("/api/tabs/{tabId}/items")]
+    Task<ApiResponse<TabDto>> AddItemAsync(string tabId, [Body] AddTabItemRequest request);
+
     [Post("/api/tabs/{tabId}/discount")]
     Task<ApiResponse<TabDto>> ApplyDiscountAsync(string tabId, [Body] TabDiscountRequest request);
 

@@ -37,6 +37,9 @@ public class TabItemDto
 /// <summary>Closes a tab with one payment.</summary>
 public record CloseTabRequest(string PaymentMethod, decimal AmountTendered);
 
+/// <summary>Adds one of a product to a tab.</summary>
+public record AddTabItemRequest(string ProductId);
+
 /// <summary>Takes an amount off a tab with a manager's PIN.</summary>
 public record TabDiscountRequest(decimal Amount, bool IsPercentage, string? ManagerPin);
 

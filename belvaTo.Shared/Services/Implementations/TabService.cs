@@ -15,6 +15,9 @@ public sealed class TabService(ITabApi api) : ITabService
     public Task<(TabDto? Tab, string? Error)> CloseAsync(string tabId, string method, decimal amountTendered)
         => ApiCalls.TryAsync(() => api.CloseAsync(tabId, new CloseTabRequest(method, amountTendered)));
 
+    public Task<(TabDto? Tab, string? Error)> AddItemAsync(string tabId, string productId)
+        => ApiCalls.TryAsync(() => api.AddItemAsync(tabId, new AddTabItemRequest(productId)));
+
     public Task<(TabDto? Tab, string? Error)> ApplyDiscountAsync(string tabId, decimal amount, bool isPercentage, string? managerPin)
         => ApiCalls.TryAsync(() => api.ApplyDiscountAsync(tabId, new TabDiscountRequest(amount, isPercentage, managerPin)));
 }

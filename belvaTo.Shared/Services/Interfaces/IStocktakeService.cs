@@ -8,6 +8,9 @@ public interface IStocktakeService
     /// <summary>Adds a count to a stocktake; false when the server refused it.</summary>
     Task<bool> SubmitCountAsync(string sessionId, StockCountRequest request);
 
+    /// <summary>The shop's open count session, or null when none is open.</summary>
+    Task<StocktakeSessionDto?> GetOpenAsync(string shopId);
+
     /// <summary>The new count session, or null when it couldn't start (one is already open).</summary>
     Task<StocktakeSessionDto?> OpenAsync(OpenStocktakeRequest request);
 
