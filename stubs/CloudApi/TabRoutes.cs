@@ -7,7 +7,6 @@ public static class TabRoutes
 {
     public static void Map(RouteGroupBuilder api)
     {
-        api.MapGet("/shops/{shopId}/tabs", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.Tabs)));
         api.MapGet("/tabs/{tabId}", (string tabId, HttpContext ctx) => Api.WithItem(ctx, s => s.Tabs, t => t.Id == tabId, "Tab", (_, t) => Api.Ok(t)));
         api.MapPost("/tabs/{tabId}/items", (string tabId, AddTabItemRequest req, HttpContext ctx) =>
             Api.WithItem(ctx, s => s.Tabs, t => t.Id == tabId, "Tab", (s, t) =>

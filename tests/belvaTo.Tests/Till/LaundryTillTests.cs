@@ -44,6 +44,7 @@ public sealed class LaundryTillTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("Create order · R80.00", cut.Markup), Wait);
         Click(cut, ".pos-chip", b => b.TextContent.StartsWith("Half"));
         Click(cut, "button", b => b.TextContent.Contains("Create order"));
+        cut.WaitForAssertion(() => Assert.Contains("created", cut.Find(".pos-alert--success").TextContent), Wait);
 
         using var scope = app.Services.CreateScope();
         var laundry = scope.ServiceProvider.GetRequiredService<ILaundryService>();
@@ -90,5 +91,40 @@ public sealed class LaundryTillTests(CloudFixture cloud)
         cut.Find("input[type=search]").Input(palesa);
         cut.WaitForAssertion(() => Assert.Equal(waiting.OrderNumber, cut.Find(".ll-card__num").TextContent), Wait);
         Assert.Single(cut.FindAll(".ll-card"));
+    }
+
+    [Fact]
+    public async Task An_order_opens_from_the_list_moves_on_to_ready_and_is_handed_over_on_its_ticket_number()
+    {
+        var app = await cloud.TillSignedInAsync();
+        using var scope = app.Services.CreateScope();
+        var laundry = scope.ServiceProvider.GetRequiredService<ILaundryService>();
+        var suit = (await laundry.GetServicesAsync("shop-1", activeOnly: true)).Data!.First(s => s.Name.StartsWith("Suit"));
+        var name = "Lindiwe" + Unique();
+        var order = (await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"),
+            (await CustomerAsync(app, name)).Id, [new(suit.Id, 1, null, null)], DateTime.UtcNow.AddDays(1), null, 0, null, null, null))).Data!;
+
+        var ctx = CloudFixture.Blazor(app);
+        await using var _ = ctx;
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/laundry");
+        cut.WaitForAssertion(() => cut.Find("input[type=search]").Input(name), Wait);
+        Click(cut, ".ll-card", c => c.TextContent.Contains(name));
+        cut.WaitForAssertion(() => Assert.Contains(order.OrderNumber, cut.Find(".pos-h2").TextContent), Wait);
+        Assert.Contains(name, cut.Markup);
+        foreach (var stage in LaundryStages.Flow.Skip(1))
+        {
+            Click(cut, "button", b => b.TextContent.StartsWith("Move to"));
+            cut.WaitForAssertion(() => Assert.Equal(stage, cloud.Store.Shops["shop-1"].LaundryOrders.Single(o => o.Id == order.Id).Status), Wait);
+        }
+
+        Click(cut, "button", b => b.TextContent.Trim() == "Hand over");
+        cut.WaitForAssertion(() => cut.Find(".mud-dialog input[type=text]").Change("999999"), Wait);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Contains("hand over"));
+        cut.WaitForAssertion(() => Assert.Contains("isn't this order's ticket number", cut.Find(".mud-dialog").TextContent), Wait);
+        cut.Find(".mud-dialog input[type=text]").Change(order.OrderNumber);
+        Click(cut, ".mud-dialog button", b => b.TextContent.Contains("hand over"));
+        cut.WaitForAssertion(() => Assert.Contains("Collected", cut.Find(".pos-pill").TextContent), Wait);
+        var collected = cloud.Store.Shops["shop-1"].LaundryOrders.Single(o => o.Id == order.Id);
+        Assert.Equal((0m, 120m), (collected.Balance, collected.AmountPaid));
     }
 }

@@ -1,13 +1,15 @@
 using System.Net.Http.Json;
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Shared.StockCount;
 using Microsoft.Extensions.DependencyInjection;
 using TillRoot = belvaTo.POS.Hybrid.Components.App;
 
 namespace belvaTo.Tests.Till;
 
-/// <summary>The till's orders, tabs, sales, customers and manage pages against the stand-in.</summary>
+/// <summary>The till's orders, tabs, sales, customers, manage and count stock pages against the stand-in.</summary>
 [Collection("cloud")]
 public sealed class TillBackOfficeTests(CloudFixture cloud)
 {
@@ -130,5 +132,80 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Assert.False((await products.SetStockAsync(pap.Id, new UpdateStockRequest(5, "Counted", new StockCorrectionApproval("0000", "Counted"), pap.Id))).Ok);
         Assert.True((await products.SetStockAsync(pap.Id, new UpdateStockRequest(5, "Counted", new StockCorrectionApproval("4321", "Counted"), pap.Id))).Ok);
         Assert.Equal(5m, cloud.Store.Shops["shop-1"].Products.Single(p => p.Id == pap.Id).StockQuantity);
+    }
+
+    [Fact]
+    public async Task An_accepted_order_shows_on_tabs_and_its_tab_takes_two_items_a_discount_with_a_manager_PIN_and_is_paid()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (order, _, _) = await WhatsAppOrderAsync(app, "407");
+        var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
+        var stored = cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id);
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/tabs");
+        cut.WaitForAssertion(() => cut.FindAll(".tab-card").Single(c => c.TextContent.Contains("Guest 407")).Click(), Wait);
+        foreach (var (product, total) in new[] { ("Pap 407", 90m), ("Wors 407", 130m) })
+        {
+            Click(cut, "Add item");
+            cut.WaitForAssertion(() => cut.FindAll(".addtab-pick").Single(b => b.TextContent.Contains(product)).Click(), Wait);
+            cut.WaitForAssertion(() => Assert.Equal(total, stored.TotalAmount), Wait);
+        }
+
+        Click(cut, "Discount");
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog .pos-chip").Single(c => c.TextContent == "10%").Click(), Wait);
+        cut.Find(".mud-dialog input[type=password]").Change("0000");
+        Click(cut, "Apply");
+        cut.WaitForAssertion(() => Assert.Contains("manager's PIN", cut.Find(".mud-dialog [role=alert]").TextContent), Wait);
+        Assert.Equal(0m, stored.DiscountAmount);
+        cut.Find(".mud-dialog input[type=password]").Change("4321");
+        Click(cut, "Apply");
+        cut.WaitForAssertion(() => Assert.Equal((13m, 117m), (stored.DiscountAmount, stored.TotalAmount)), Wait);
+
+        Click(cut, "Pay");
+        Click(cut, "Close tab");
+        cut.WaitForAssertion(() => Assert.Equal("Paid", stored.Status), Wait);
+        Click(cut, "Back to tables");
+        cut.WaitForAssertion(() => Assert.EndsWith("/tabs", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri), Wait);
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Guest 407", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Count_stock_starts_a_stocktake_and_counts_typed_or_scanned_reach_it_or_wait_offline()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var products = app.Services.GetRequiredService<IProductService>();
+        var sugar = (await products.CreateAsync(new CreateProductRequest("shop-1", "Sugar 408", "SUGAR408", 30m, 20m, "", null, null, 20)))!;
+        var salt = (await products.CreateAsync(new CreateProductRequest("shop-1", "Salt 408", "SALT408", 12m, 6m, "", null, null, 9)))!;
+        var queue = app.Services.GetRequiredService<StockCountQueue>();
+        var queued = await queue.PendingCountAsync();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/stock-count");
+        Click(cut, "Start stocktake");
+        cut.WaitForAssertion(() => Assert.Contains("Sugar 408", cut.Markup), Wait);
+        var session = cloud.Store.Shops["shop-1"].Stocktakes.Single(t => t.Status == "Open");
+        StocktakeItemDto Item(ProductDto p) => session.Items.Single(i => i.ProductId == p.Id);
+        AngleSharp.Dom.IElement Row(string name) => cut.FindAll(".sc-line").Single(r => r.TextContent.Contains(name));
+
+        Row("Sugar 408").QuerySelector("button")!.Click();
+        cut.WaitForAssertion(() => Assert.Contains("Type or scan the count of Sugar 408 first", cut.Markup), Wait);
+        Assert.Null(Item(sugar).CountedQty);
+        Row("Sugar 408").QuerySelector("input")!.Input("18");
+        Row("Sugar 408").QuerySelector("button")!.Click();
+        cut.WaitForAssertion(() => Assert.Equal(18, Item(sugar).CountedQty), Wait);
+        foreach (var _ in new[] { 1, 2 })
+        {
+            cut.Find("input[aria-label='Scan a product']").Input("salt408");
+            cut.Find("input[aria-label='Scan a product']").KeyDown("Enter");
+        }
+        Row("Salt 408").QuerySelector("button")!.Click();
+        cut.WaitForAssertion(() => Assert.Equal(2, Item(salt).CountedQty), Wait);
+
+        app.Services.GetRequiredService<AppState>().IsOnline = false;
+        Row("Sugar 408").QuerySelector("input")!.Input("17");
+        Row("Sugar 408").QuerySelector("button")!.Click();
+        cut.WaitForAssertion(() => Assert.Contains("kept on this till", cut.Markup), Wait);
+        Assert.Equal(queued + 1, await queue.PendingCountAsync());
+        Assert.Equal(18, Item(sugar).CountedQty);
+        session.Status = "Closed";
     }
 }
