@@ -26,10 +26,10 @@ public partial class StockCountPage : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // Offline there is no stocktake to read; the page says to reconnect.
-        if (AppState.IsOnline) _session = await Stocktake.GetOpenAsync(ShopId);
-        // The device's products give the barcodes a scan is matched on.
-        _products = await Products.GetCachedAsync(ShopId);
+        // The shop's products give the barcodes a scan is matched on. Offline there is no
+        // stocktake to read (the page says to reconnect), and the device's products stand in.
+        if (!AppState.IsOnline) _products = await Products.GetCachedAsync(ShopId);
+        else (_session, _products) = (await Stocktake.GetOpenAsync(ShopId), await Products.GetAllAsync(ShopId));
         _loading = false;
     }
 
