@@ -114,7 +114,7 @@ public sealed class LaundryTillTests(CloudFixture cloud)
         foreach (var stage in LaundryStages.Flow.Skip(1))
         {
             Click(cut, "button", b => b.TextContent.StartsWith("Move to"));
-            cut.WaitForAssertion(() => Assert.Equal(stage, cloud.Store.Shops["shop-1"].LaundryOrders.Single(o => o.Id == order.Id).Status), Wait);
+            cut.WaitForAssertion(() => Assert.Equal(LaundryStages.Label(stage), cut.Find(".pos-pill").TextContent), Wait);
         }
 
         Click(cut, "button", b => b.TextContent.Trim() == "Hand over");

@@ -148,7 +148,8 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         {
             Click(cut, "Add item");
             cut.WaitForAssertion(() => cut.FindAll(".addtab-pick").Single(b => b.TextContent.Contains(product)).Click(), Wait);
-            cut.WaitForAssertion(() => Assert.Equal(total, stored.TotalAmount), Wait);
+            cut.WaitForAssertion(() => Assert.Contains("Pay " + Money.F(total), cut.Markup), Wait);
+            Assert.Equal(total, stored.TotalAmount);
         }
 
         Click(cut, "Discount");
@@ -191,14 +192,16 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Assert.Null(Item(sugar).CountedQty);
         Row("Sugar 408").QuerySelector("input")!.Input("18");
         Row("Sugar 408").QuerySelector("button")!.Click();
-        cut.WaitForAssertion(() => Assert.Equal(18, Item(sugar).CountedQty), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("counted 18", Row("Sugar 408").TextContent), Wait);
+        Assert.Equal(18, Item(sugar).CountedQty);
         foreach (var _ in new[] { 1, 2 })
         {
             cut.Find("input[aria-label='Scan a product']").Input("salt408");
             cut.Find("input[aria-label='Scan a product']").KeyDown("Enter");
         }
         Row("Salt 408").QuerySelector("button")!.Click();
-        cut.WaitForAssertion(() => Assert.Equal(2, Item(salt).CountedQty), Wait);
+        cut.WaitForAssertion(() => Assert.Contains("counted 2", Row("Salt 408").TextContent), Wait);
+        Assert.Equal(2, Item(salt).CountedQty);
 
         app.Services.GetRequiredService<AppState>().IsOnline = false;
         Row("Sugar 408").QuerySelector("input")!.Input("17");
