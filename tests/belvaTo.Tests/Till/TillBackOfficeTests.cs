@@ -186,26 +186,28 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         var session = cloud.Store.Shops["shop-1"].Stocktakes.Single(t => t.Status == "Open");
         StocktakeItemDto Item(ProductDto p) => session.Items.Single(i => i.ProductId == p.Id);
         AngleSharp.Dom.IElement Row(string name) => cut.FindAll(".sc-line").Single(r => r.TextContent.Contains(name));
+        void Save(string name) => cut.WaitForAssertion(() => Row(name).QuerySelector("button")!.Click(), Wait);
+        void Count(string name, string value) => cut.WaitForAssertion(() => Row(name).QuerySelector("input")!.Input(value), Wait);
 
-        Row("Sugar 408").QuerySelector("button")!.Click();
+        Save("Sugar 408");
         cut.WaitForAssertion(() => Assert.Contains("Type or scan the count of Sugar 408 first", cut.Markup), Wait);
         Assert.Null(Item(sugar).CountedQty);
-        Row("Sugar 408").QuerySelector("input")!.Input("18");
-        Row("Sugar 408").QuerySelector("button")!.Click();
+        Count("Sugar 408", "18");
+        Save("Sugar 408");
         cut.WaitForAssertion(() => Assert.Contains("counted 18", Row("Sugar 408").TextContent), Wait);
         Assert.Equal(18, Item(sugar).CountedQty);
         foreach (var _ in new[] { 1, 2 })
         {
-            cut.Find("input[aria-label='Scan a product']").Input("salt408");
-            cut.Find("input[aria-label='Scan a product']").KeyDown("Enter");
+            cut.WaitForAssertion(() => cut.Find("input[aria-label='Scan a product']").Input("salt408"), Wait);
+            cut.WaitForAssertion(() => cut.Find("input[aria-label='Scan a product']").KeyDown("Enter"), Wait);
         }
-        Row("Salt 408").QuerySelector("button")!.Click();
+        Save("Salt 408");
         cut.WaitForAssertion(() => Assert.Contains("counted 2", Row("Salt 408").TextContent), Wait);
         Assert.Equal(2, Item(salt).CountedQty);
 
         app.Services.GetRequiredService<AppState>().IsOnline = false;
-        Row("Sugar 408").QuerySelector("input")!.Input("17");
-        Row("Sugar 408").QuerySelector("button")!.Click();
+        Count("Sugar 408", "17");
+        Save("Sugar 408");
         cut.WaitForAssertion(() => Assert.Contains("kept on this till", cut.Markup), Wait);
         Assert.Equal(queued + 1, await queue.PendingCountAsync());
         Assert.Equal(18, Item(sugar).CountedQty);
