@@ -3,12 +3,13 @@ using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Shared.StockCount;
 using Microsoft.Extensions.DependencyInjection;
 using TillRoot = belvaTo.POS.Hybrid.Components.App;
 
 namespace belvaTo.Tests.Till;
 
-/// <summary>The till's orders, tabs, sales, customers and manage pages against the stand-in, and the cash they take in the drawer.</summary>
+/// <summary>The till's orders, tabs, sales, customers, manage and count stock pages against the stand-in, and the cash they take in the drawer.</summary>
 [Collection("cloud")]
 public sealed class TillBackOfficeTests(CloudFixture cloud)
 {
@@ -137,29 +138,109 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
     public async Task Cash_from_a_tab_a_vending_sale_and_a_laundry_deposit_moves_the_drawers_expected_cash()
     {
         var app = await cloud.TillSignedInAsync();
-        var (order, _, _) = await WhatsAppOrderAsync(app, "407");
+        var (order, _, _) = await WhatsAppOrderAsync(app, "409");
         var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
         var session = app.Services.GetRequiredService<UserSession>();
         using var scope = app.Services.CreateScope();
         var sp = scope.ServiceProvider;
         var drawers = sp.GetRequiredService<ICashDrawerService>();
         var drawer = (await drawers.OpenAsync(new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, "REG-40", null, 100m, null, [], 100m))).Drawer!;
-        var customer = (await sp.GetRequiredService<ICustomerService>().CreateAsync(new CreateCustomerRequest("shop-1", "Zodwa", "Till407", null, "0820000407", null)))!;
+        var customer = (await sp.GetRequiredService<ICustomerService>().CreateAsync(new CreateCustomerRequest("shop-1", "Zodwa", "Till409", null, "0820000409", null)))!;
         var laundry = sp.GetRequiredService<ILaundryService>();
         var suit = (await laundry.GetServicesAsync("shop-1", activeOnly: true)).Data!.First(x => x.Name.StartsWith("Suit"));
 
         Assert.NotNull((await sp.GetRequiredService<ITabService>().CloseAsync(tab.Id, "Cash", 100m)).Tab);
-        Assert.NotNull(await sp.GetRequiredService<IVendingService>().SellAirtimeAsync("shop-1", new SellAirtimeRequest("0821234407", "MTN", 10m, null)));
+        Assert.NotNull(await sp.GetRequiredService<IVendingService>().SellAirtimeAsync("shop-1", new SellAirtimeRequest("0821234409", "MTN", 10m, null)));
         Assert.True((await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"), customer.Id, [new(suit.Id, 1, null, null)],
-            DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("407:deposit", 60m, "Cash", null, drawer.Id), null))).Ok);
+            DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("409:deposit", 60m, "Cash", null, drawer.Id), null))).Ok);
         // A card deposit is no cash in the drawer.
         Assert.True((await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"), customer.Id, [new(suit.Id, 1, null, null)],
-            DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("407:card", 60m, "Card", null, drawer.Id), null))).Ok);
+            DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("409:card", 60m, "Card", null, drawer.Id), null))).Ok);
 
         await using var ctx = CloudFixture.Blazor(app);
         var cut = CloudFixture.Open<TillRoot>(ctx, "/money");
         // 100 float + 65 for the tab + 10 airtime + 60 deposit.
         cut.WaitForAssertion(() => Assert.Contains("R235.00", cut.Find(".pos-stat").TextContent), Wait);
         Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 235m, null, []))).Error);
+    }
+
+    [Fact]
+    public async Task An_accepted_order_shows_on_tabs_and_its_tab_takes_two_items_a_discount_with_a_manager_PIN_and_is_paid()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var (order, _, _) = await WhatsAppOrderAsync(app, "407");
+        var tab = (await app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id)).Data!;
+        var stored = cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id);
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/tabs");
+        cut.WaitForAssertion(() => cut.FindAll(".tab-card").Single(c => c.TextContent.Contains("Guest 407")).Click(), Wait);
+        foreach (var (product, total) in new[] { ("Pap 407", 90m), ("Wors 407", 130m) })
+        {
+            Click(cut, "Add item");
+            cut.WaitForAssertion(() => cut.FindAll(".addtab-pick").Single(b => b.TextContent.Contains(product)).Click(), Wait);
+            cut.WaitForAssertion(() => Assert.Contains("Pay " + Money.F(total), cut.Markup), Wait);
+            Assert.Equal(total, stored.TotalAmount);
+        }
+
+        Click(cut, "Discount");
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog .pos-chip").Single(c => c.TextContent == "10%").Click(), Wait);
+        cut.Find(".mud-dialog input[type=password]").Change("0000");
+        Click(cut, "Apply");
+        cut.WaitForAssertion(() => Assert.Contains("manager's PIN", cut.Find(".mud-dialog [role=alert]").TextContent), Wait);
+        Assert.Equal(0m, stored.DiscountAmount);
+        cut.Find(".mud-dialog input[type=password]").Change("4321");
+        Click(cut, "Apply");
+        cut.WaitForAssertion(() => Assert.Equal((13m, 117m), (stored.DiscountAmount, stored.TotalAmount)), Wait);
+
+        Click(cut, "Pay");
+        Click(cut, "Close tab");
+        cut.WaitForAssertion(() => Assert.Equal("Paid", stored.Status), Wait);
+        Click(cut, "Back to tables");
+        cut.WaitForAssertion(() => Assert.EndsWith("/tabs", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri), Wait);
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Guest 407", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task Count_stock_starts_a_stocktake_and_counts_typed_or_scanned_reach_it_or_wait_offline()
+    {
+        var app = await cloud.TillSignedInAsync();
+        var products = app.Services.GetRequiredService<IProductService>();
+        var sugar = (await products.CreateAsync(new CreateProductRequest("shop-1", "Sugar 408", "SUGAR408", 30m, 20m, "", null, null, 20)))!;
+        var salt = (await products.CreateAsync(new CreateProductRequest("shop-1", "Salt 408", "SALT408", 12m, 6m, "", null, null, 9)))!;
+        var queue = app.Services.GetRequiredService<StockCountQueue>();
+        var queued = await queue.PendingCountAsync();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/stock-count");
+        Click(cut, "Start stocktake");
+        cut.WaitForAssertion(() => Assert.Contains("Sugar 408", cut.Markup), Wait);
+        var session = cloud.Store.Shops["shop-1"].Stocktakes.Single(t => t.Status == "Open");
+        StocktakeItemDto Item(ProductDto p) => session.Items.Single(i => i.ProductId == p.Id);
+        AngleSharp.Dom.IElement Row(string name) => cut.FindAll(".sc-line").Single(r => r.TextContent.Contains(name));
+        void Save(string name) => cut.WaitForAssertion(() => Row(name).QuerySelector("button")!.Click(), Wait);
+        void Count(string name, string value) => cut.WaitForAssertion(() => Row(name).QuerySelector("input")!.Input(value), Wait);
+
+        Save("Sugar 408");
+        cut.WaitForAssertion(() => Assert.Contains("Type or scan the count of Sugar 408 first", cut.Markup), Wait);
+        Assert.Null(Item(sugar).CountedQty);
+        Count("Sugar 408", "18");
+        Save("Sugar 408");
+        cut.WaitForAssertion(() => Assert.Contains("counted 18", Row("Sugar 408").TextContent), Wait);
+        Assert.Equal(18, Item(sugar).CountedQty);
+        foreach (var _ in new[] { 1, 2 })
+        {
+            cut.WaitForAssertion(() => cut.Find("input[aria-label='Scan a product']").Input("salt408"), Wait);
+            cut.WaitForAssertion(() => cut.Find("input[aria-label='Scan a product']").KeyDown("Enter"), Wait);
+        }
+        Save("Salt 408");
+        cut.WaitForAssertion(() => Assert.Contains("counted 2", Row("Salt 408").TextContent), Wait);
+        Assert.Equal(2, Item(salt).CountedQty);
+
+        app.Services.GetRequiredService<AppState>().IsOnline = false;
+        Count("Sugar 408", "17");
+        Save("Sugar 408");
+        cut.WaitForAssertion(() => Assert.Contains("kept on this till", cut.Markup), Wait);
+        Assert.Equal(queued + 1, await queue.PendingCountAsync());
+        Assert.Equal(18, Item(sugar).CountedQty);
+        session.Status = "Closed";
     }
 }
