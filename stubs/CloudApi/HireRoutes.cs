@@ -252,6 +252,9 @@ public static class HireRoutes
             return Api.Ok(s.Places.Where(p => words.All(w => p.Address.Contains(w, StringComparison.OrdinalIgnoreCase))).Take(6).ToList());
         }));
 
+        api.MapGet(H + "/venues", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            Api.Ok(s.HirePlacements.Select(p => Venue(p.Placement, p.Start)).Reverse().ToList())));
+        api.MapGet(H + "/venues/{id}", (string shopId, string id, HttpContext ctx) => WithVenue(ctx, shopId, id, (s, p, start) => Api.Ok(Venue(p, start))));
         api.MapPost(H + "/venues", (string shopId, HirePlacementInput input, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
             if (s.HirePlacements.FirstOrDefault(p => p.Placement.Id == input.OperationId) is { Placement: { } again }) return Api.Ok(Venue(again, default));

@@ -106,7 +106,7 @@ public static class ProcurementRoutes
             var shortOrOver = order is not null && order.Items.Any(i => i.ReceivedQty + lines.Where(l => l.ProductId == i.ProductId).Sum(l => l.ReceivedQty) != i.Quantity);
             var grn = new GoodsReceivedNoteDto
             {
-                Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, GrnNumber = $"GRN-{s.Grns.Count + 1:0000}", PurchaseOrderId = order?.Id,
+                Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, GrnNumber = $"GRN-{s.Grns.Count + 1:0000}", PurchaseOrderId = order?.Id, PurchaseOrderNumber = order?.OrderNumber,
                 SupplierId = order?.SupplierId, SupplierName = order?.SupplierName, Lines = lines, DeliveryNoteNumber = req.DeliveryNoteNumber,
                 SupplierInvoiceNumber = req.SupplierInvoiceNumber, InvoicedAmount = req.InvoicedAmount, Total = total, Notes = req.Notes,
                 ReceivedAt = req.ReceivedAt ?? DateTime.UtcNow, HasInvoiceDiscrepancy = invoiceDiffers,
@@ -211,6 +211,7 @@ public static class ProcurementRoutes
         return new SupplierOwedDetailDto
         {
             Deliveries = deliveries,
+            Payments = s.SupplierPayments.Where(p => p.Payment.SupplierId == supplier.Id).Select(p => p.Payment).Reverse().ToList(),
             Bank = new SupplierBankDto { BankName = supplier.BankName, BankAccountNo = supplier.BankAccountNo, BankBranchCode = supplier.BankBranchCode },
             Summary = new SupplierOwedSummaryDto
             {

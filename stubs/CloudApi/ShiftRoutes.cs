@@ -67,6 +67,8 @@ public static class ShiftRoutes
             Api.Ok(s.Drawers.FirstOrDefault(d => d.CashierId == userId && d.Status == "Open"))));
         api.MapGet("/shops/{shopId}/cash-drawers/open", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(s.Drawers.Where(d => d.Status == "Open").ToList())));
+        api.MapGet("/shifts/{shiftId}/cash-drawers", (string shiftId, HttpContext ctx) => WithShift(ctx, shiftId, (s, shift) =>
+            Api.Ok(s.Drawers.Where(d => d.ShiftId == shift.Id).OrderBy(d => d.OpenedAt).ToList())));
         api.MapPost("/cash-drawers/open", (OpenDrawerRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
         {
             if (s.Drawers.FirstOrDefault(d => d.Status == "Open" && d.CashierId == req.CashierId) is { } mine) return Api.Ok(mine);

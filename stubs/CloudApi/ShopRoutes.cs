@@ -19,6 +19,14 @@ public static class ShopRoutes
             Tax = new ShopTaxSettingsDto { Registered = shop.Locale.TaxRegistered, DefaultTaxRate = shop.Locale.TaxRate },
             Credit = CreditRoutes.Settings(shop),
         })));
+        api.MapPut("/shops/{shopId}/settings/credit", (string shopId, CreditSettingsDto req, HttpContext ctx) => Api.WithShop(ctx, shopId, shop =>
+        {
+            if (ctx.User().Role is not ("Owner" or "Manager" or "Operator")) return Api.Fail("Only a manager sets the credit rules.", StatusCodes.Status403Forbidden);
+            if (req.DefaultCreditLimit < 0 || req.DefaultTermsDays < 0) return Api.Fail("The limit and the terms can't be below zero.");
+            shop.CreditSettings = req;
+            shop.Locale.WalletEnabled = req.WalletEnabled;
+            return Api.Ok(CreditRoutes.Settings(shop));
+        }));
         api.MapGet("/shops/{shopId}/staff", (string shopId, HttpContext ctx, Store store) => Api.WithShop(ctx, shopId, shop =>
             Api.Ok(store.Users.Where(u => u.ShopId == shop.Id)
                 .Select(u => new StaffDto { Id = u.Id, Username = u.Username, FullName = u.FullName, Role = u.Role, IsActive = u.IsActive }).ToList())));

@@ -109,7 +109,7 @@ public sealed class ShopData
     public List<SupplierPayoutBatchDto> SupplierPayouts { get; } = [];
 
     // Customers' credit, wallets and points: every balance is the sum of its entries.
-    public CreditSettingsDto CreditSettings { get; } = new() { DefaultCreditLimit = 500, DefaultTermsDays = 30, WalletEnabled = true };
+    public CreditSettingsDto CreditSettings { get; set; } = new() { DefaultCreditLimit = 500, DefaultTermsDays = 30, WalletEnabled = true };
     public List<StoredCreditAccount> CreditAccounts { get; } = [];
     public List<StoredCreditEntry> CreditEntries { get; } = [];
     public List<StoredCreditInvoice> CreditInvoices { get; } = [];

@@ -17,6 +17,10 @@ public interface ICashDrawerApi
     [Get("/api/shops/{shopId}/cash-drawers/open")]
     Task<ApiResponse<List<CashDrawerDto>>> GetOpenByShopAsync(string shopId);
 
+    /// <summary>The drawers opened on a shift, open or closed.</summary>
+    [Get("/api/shifts/{shiftId}/cash-drawers")]
+    Task<ApiResponse<List<CashDrawerDto>>> GetByShiftAsync(string shiftId);
+
     [Post("/api/cash-drawers/open")]
     Task<ApiResponse<CashDrawerDto>> OpenAsync([Body] OpenDrawerRequest request);
 

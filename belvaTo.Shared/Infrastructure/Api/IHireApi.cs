@@ -64,6 +64,12 @@ public interface IHireApi
     [Get("/api/shops/{shopId}/hire/places")]
     Task<ApiResponse<List<PlaceFoundDto>>> FindPlacesAsync(string shopId, string q);
 
+    [Get("/api/shops/{shopId}/hire/venues")]
+    Task<ApiResponse<List<HirePlacementDto>>> GetVenuesAsync(string shopId);
+
+    [Get("/api/shops/{shopId}/hire/venues/{id}")]
+    Task<ApiResponse<HirePlacementDto>> GetVenueAsync(string shopId, string id);
+
     [Post("/api/shops/{shopId}/hire/venues")]
     Task<ApiResponse<HirePlacementDto>> PlaceAsync(string shopId, [Body] HirePlacementInput input);
 

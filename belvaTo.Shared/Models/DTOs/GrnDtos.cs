@@ -7,6 +7,7 @@ public class GoodsReceivedNoteDto
     public string GrnNumber { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string? PurchaseOrderId { get; set; }
+    public string? PurchaseOrderNumber { get; set; }
     public string? SupplierId { get; set; }
     public string? SupplierName { get; set; }
     public List<GrnLineItemRequest> Lines { get; set; } = [];

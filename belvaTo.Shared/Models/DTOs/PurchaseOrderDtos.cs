@@ -110,6 +110,8 @@ public class SupplierOwedDetailDto
     public SupplierOwedSummaryDto Summary { get; set; } = new();
     public List<SupplierOwedDeliveryDto> Deliveries { get; set; } = [];
     public SupplierBankDto? Bank { get; set; }
+    /// <summary>The payments made to the supplier, newest first, voided ones too.</summary>
+    public List<SupplierPaymentDto> Payments { get; set; } = [];
 }
 
 public class SupplierOwedSummaryDto

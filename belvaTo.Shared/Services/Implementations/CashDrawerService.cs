@@ -35,6 +35,8 @@ public sealed class CashDrawerService(ICashDrawerApi api, SQLiteAsyncConnection 
 
     public async Task<List<CashDrawerDto>> GetOpenByShopAsync(string shopId) => (await api.GetOpenByShopAsync(shopId)).Data ?? [];
 
+    public async Task<List<CashDrawerDto>> GetByShiftAsync(string shiftId) => (await api.GetByShiftAsync(shiftId)).Data ?? [];
+
     public async Task<(CashDrawerDto? Drawer, string? Error)> OpenAsync(OpenDrawerRequest request)
     {
         CashDrawerDto drawer;

@@ -44,6 +44,10 @@ public sealed class HireService(IHireApi api) : IHireService
         ApiCalls.ResultAsync(() => api.GetStickersAsync(shopId, assetIds is null ? null : string.Join(',', assetIds)));
     public Task<CreditResult<List<PlaceFoundDto>>> FindPlacesAsync(string shopId, string query) =>
         ApiCalls.ResultAsync(() => api.FindPlacesAsync(shopId, query));
+    public Task<CreditResult<List<HirePlacementDto>>> GetVenuesAsync(string shopId) =>
+        ApiCalls.ResultAsync(() => api.GetVenuesAsync(shopId));
+    public Task<CreditResult<HirePlacementDto>> GetVenueAsync(string shopId, string placementId) =>
+        ApiCalls.ResultAsync(() => api.GetVenueAsync(shopId, placementId));
     public Task<CreditResult<HirePlacementDto>> PlaceAsync(string shopId, HirePlacementInput input) =>
         ApiCalls.ResultAsync(() => api.PlaceAsync(shopId, input));
     public Task<CreditResult<HirePlacementDto>> UpdateVenueAsync(string shopId, string placementId, HirePlacementInput input) =>

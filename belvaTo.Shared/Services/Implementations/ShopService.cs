@@ -8,5 +8,8 @@ public sealed class ShopService(IShopApi api) : IShopService
 {
     public async Task<ShopSettingsDto?> GetSettingsAsync(string shopId) => (await api.GetSettingsAsync(shopId)).Data;
 
+    public Task<(CreditSettingsDto? Settings, string? Error)> SaveCreditSettingsAsync(string shopId, CreditSettingsDto settings) =>
+        ApiCalls.TryAsync(() => api.SaveCreditSettingsAsync(shopId, settings));
+
     public async Task<ShopDto?> GetMyShopAsync() => (await ApiCalls.TryAsync(api.GetMyShopAsync)).Data;
 }

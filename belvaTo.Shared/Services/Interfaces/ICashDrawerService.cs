@@ -15,6 +15,9 @@ public interface ICashDrawerService
     /// <summary>Every drawer open in the shop, on any till.</summary>
     Task<List<CashDrawerDto>> GetOpenByShopAsync(string shopId);
 
+    /// <summary>The drawers opened on a shift, open or closed.</summary>
+    Task<List<CashDrawerDto>> GetByShiftAsync(string shiftId);
+
     /// <summary>Opens a drawer with its float; offline it is opened on this device and queued. The error is why it could not open.</summary>
     Task<(CashDrawerDto? Drawer, string? Error)> OpenAsync(OpenDrawerRequest request);
 

@@ -28,6 +28,9 @@ public interface IHireService
     /// <summary>Stickers for the given asset ids, or for every asset.</summary>
     Task<CreditResult<List<HireStickerDto>>> GetStickersAsync(string shopId, IEnumerable<string>? assetIds);
     Task<CreditResult<List<PlaceFoundDto>>> FindPlacesAsync(string shopId, string query);
+    /// <summary>The shop's placements at venues, newest first.</summary>
+    Task<CreditResult<List<HirePlacementDto>>> GetVenuesAsync(string shopId);
+    Task<CreditResult<HirePlacementDto>> GetVenueAsync(string shopId, string placementId);
     Task<CreditResult<HirePlacementDto>> PlaceAsync(string shopId, HirePlacementInput input);
     Task<CreditResult<HirePlacementDto>> UpdateVenueAsync(string shopId, string placementId, HirePlacementInput input);
     Task<CreditResult<HirePlacementDto>> CollectAsync(string shopId, string placementId, HireCollectInput input);

@@ -6,5 +6,7 @@ namespace belvaTo.Shared.Services.Interfaces;
 public interface IShopService
 {
     Task<ShopSettingsDto?> GetSettingsAsync(string shopId);
+    /// <summary>Saves the shop's credit rules; the error is why they were not saved.</summary>
+    Task<(CreditSettingsDto? Settings, string? Error)> SaveCreditSettingsAsync(string shopId, CreditSettingsDto settings);
     Task<ShopDto?> GetMyShopAsync();
 }

@@ -7,6 +7,10 @@ public static class HireText
 {
     /// <summary>A day rate: "R350.00 / day".</summary>
     public static string Rate(decimal dailyRate) => Money.F(dailyRate, 2) + " / day";
+
+    /// <summary>A venue's deal: "Coin share 40% to you, collect every 7 days" or "Rent R500.00 a Month, collect every 30 days".</summary>
+    public static string Deal(belvaTo.Shared.Models.DTOs.HirePlacementDto p) =>
+        (p.IsCoinShare ? $"Coin share {p.OurSharePercent:0.#}% to you" : $"Rent {Money.F(p.RentAmount, 2)} a {p.RentEvery.ToLowerInvariant()}") + $", collect every {p.CollectEveryDays} days";
 }
 
 /// <summary>Asset numbers as staff type or scan them.</summary>
