@@ -22,7 +22,6 @@ public static class ShopRoutes
         api.MapPut("/shops/{shopId}/settings/credit", (string shopId, CreditSettingsDto req, HttpContext ctx) => Api.WithShop(ctx, shopId, shop =>
         {
             if (ctx.User().Role is not ("Owner" or "Manager" or "Operator")) return Api.Fail("Only a manager sets the credit rules.", StatusCodes.Status403Forbidden);
-            if (req.DefaultCreditLimit < 0 || req.DefaultTermsDays < 0) return Api.Fail("The limit and the terms can't be below zero.");
             shop.CreditSettings = req;
             shop.Locale.WalletEnabled = req.WalletEnabled;
             return Api.Ok(CreditRoutes.Settings(shop));
