@@ -121,30 +121,49 @@ public sealed class CashAndShiftTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task A_tills_shift_is_listed_with_its_open_incident_and_counted_in_performance()
+    public async Task A_tills_shift_opens_from_the_list_takes_an_incident_and_its_drawers_cash_and_shows_its_variance_once_closed()
     {
         var till = await cloud.TillSignedInAsync();
         var session = till.Services.GetRequiredService<UserSession>();
         var (shift, _) = await ScopedAsync(till, sp => sp.GetRequiredService<IShiftService>().StartAsync(
             new StartShiftRequest("shop-1", session.UserId!, session.FullName!, "Morning", 100m)));
         shift ??= (await ScopedAsync(till, sp => sp.GetRequiredService<IShiftService>().GetByShopAsync("shop-1"))).First(s => s.Status == "Open");
+        var (_, error) = await ScopedAsync(till, sp => sp.GetRequiredService<ICashDrawerService>().OpenAsync(
+            new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, "REG-06", shift.Id, 100m, null, [], 100m)));
+        Assert.Null(error);
 
         var (app, ctx, cut) = await cloud.OpenAdminAsync("/admin/shifts");
         await using var _ = ctx;
-        Act(cut, () => Assert.Contains(shift.ManagerName!, cut.Find("tbody").TextContent));
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        IDialogReference logged = null!;
-        await cut.InvokeAsync(async () => logged = await dialogs.ShowAsync<AddIncidentDialog>("Log incident",
-            new DialogParameters<AddIncidentDialog> { { x => x.ShiftId, shift.Id } }));
+        // Leaving the list disposes its pager's popover, which asks the renderer what it is.
+        ctx.SetRendererInfo(new Microsoft.AspNetCore.Components.RendererInfo("WebView", true));
+        Act(cut, () => cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Open")).Click());
+        Act(cut, () => Assert.Contains("Shift opened by " + shift.ManagerName, cut.Markup));
+        Act(cut, () => Button(cut, "Add incident").Click());
         Act(cut, () => Assert.True(Button(cut, "Log incident").HasAttribute("disabled")));
         Act(cut, () => cut.Find(".mud-dialog textarea").Change("Customer's card was charged twice"));
         Act(cut, () => Button(cut, "Log incident").Click());
-        Assert.False((await logged.Result.WaitAsync(Wait))!.Canceled);
+        Act(cut, () => Assert.Contains("Customer's card was charged twice", cut.Markup));
 
-        var closed = await ScopedAsync(till, sp => sp.GetRequiredService<IShiftService>().CloseAsync(shift.Id, new CloseShiftRequest(shift.Id, 100m, null)));
-        Assert.Null(closed.Error);
+        Act(cut, () => cut.FindAll("tbody tr").First(r => r.TextContent.Contains("REG-06")).QuerySelectorAll("button").First(b => b.TextContent.Contains("Cash in/out")).Click());
+        Act(cut, () => Field(cut, "Amount").Change("20"));
+        Act(cut, () => Field(cut, "Reason").Change("Change from the bank"));
+        Act(cut, () => Button(cut, "Add movement").Click());
+        Act(cut, () => Assert.Contains(Money.F(120m, 2), cut.FindAll("tbody tr").First(r => r.TextContent.Contains("REG-06")).TextContent));
+        Act(cut, () => cut.FindAll("tbody tr").First(r => r.TextContent.Contains("REG-06")).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Close").Click());
+        Act(cut, () => Field(cut, "Actual cash in drawer").Change("115"));
+        Act(cut, () => Button(cut, "Close drawer").Click());
+        Act(cut, () => Assert.Contains("Closed", cut.FindAll("tbody tr").First(r => r.TextContent.Contains("REG-06")).TextContent));
+
+        Assert.Null((await ScopedAsync(till, sp => sp.GetRequiredService<IShiftService>().CloseAsync(shift.Id, new CloseShiftRequest(shift.Id, 115m, "Five short")))).Error);
+        var expected = (await ScopedAsync(app, sp => sp.GetRequiredService<ICashDrawerService>().GetByShiftAsync(shift.Id))).Sum(d => d.ExpectedBalance);
+        var nav = ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>();
+        await cut.InvokeAsync(() => nav.NavigateTo("/admin/shifts"));
+        await cut.InvokeAsync(() => nav.NavigateTo($"/admin/shifts/{shift.Id}"));
+        Act(cut, () => Assert.Contains($"Variance {(115m - expected >= 0 ? "+" : "")}{Money.F(115m - expected, 2)}", cut.Find(".mud-main-content").TextContent));
+        Assert.Contains("Five short", cut.Markup);
+
         var all = await ScopedAsync(app, sp => sp.GetRequiredService<IShiftService>().GetByShopAsync("shop-1"));
-        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo("/admin/shifts/performance"));
+        await cut.InvokeAsync(() => nav.NavigateTo("/admin/shifts/performance"));
         Act(cut, () => Assert.Contains("1 open incident(s)", cut.Markup));
         Act(cut, () => Assert.Contains(Money.F(all.Sum(s => s.TotalSales), 2), cut.Markup));
         Assert.Contains(all, s => s.Id == shift.Id && s.Status == "Closed" && s.Incidents.Single().Type == "Other");

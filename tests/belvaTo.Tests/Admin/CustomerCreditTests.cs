@@ -95,6 +95,44 @@ public sealed class CustomerCreditTests(CloudFixture cloud)
     }
 
     [Fact]
+    public async Task Customers_added_on_their_page_are_found_by_name_or_phone_and_open_their_profile()
+    {
+        var (_, ctx, cut) = await cloud.OpenAdminAsync("/admin/customers");
+        await using var _ = ctx;
+        foreach (var (name, phone) in new[] { ("Nomathemba", "0825550101"), ("Pieter", "0835550202") })
+        {
+            Click(cut, "button", "Add customer");
+            Act(cut, () => Field(cut, "First name").Change(name));
+            Act(cut, () => Field(cut, "Phone").Change(phone));
+            Click(cut, ".mud-dialog button", "Add customer");
+            Act(cut, () => Assert.Contains(name, cut.Find("tbody").TextContent));
+        }
+        Act(cut, () => Field(cut, "Name or phone", "").Input("Nomathemba"));
+        Act(cut, () => Assert.Equal("Nomathemba", Assert.Single(cut.FindAll("tbody tr")).QuerySelector("a")!.TextContent.Trim()));
+        Act(cut, () => Field(cut, "Name or phone", "").Input("0835550202"));
+        Act(cut, () => Assert.Contains("Pieter", Assert.Single(cut.FindAll("tbody tr")).TextContent));
+        Act(cut, () => cut.Find("tbody a").Click());
+        Act(cut, () => Assert.Contains("0835550202", cut.Markup));
+    }
+
+    [Fact]
+    public async Task A_manager_saves_the_credit_rules_on_the_shop_settings_page_and_a_cashier_cant()
+    {
+        var (_, ctx, cut) = await cloud.OpenAdminAsync("/admin/shop/settings");
+        await using var _ = ctx;
+        Act(cut, () => Field(cut, "How customers can pay you", "").Change("EFT to FNB 62000000000"));
+        Click(cut, "button", "Save");
+        Act(cut, () => Assert.Contains("Shop settings saved", cut.Markup));
+        Assert.Equal("EFT to FNB 62000000000", cloud.Store.Shops["shop-1"].CreditSettings.PaymentDetails);
+
+        var till = await cloud.TillSignedInAsync();
+        using var scope = till.Services.CreateScope();
+        var (_, error) = await scope.ServiceProvider.GetRequiredService<IShopService>().SaveCreditSettingsAsync("shop-1", new CreditSettingsDto { PaymentDetails = "Cash only" });
+        Assert.Equal("Only a manager sets the credit rules.", error);
+        Assert.Equal("EFT to FNB 62000000000", cloud.Store.Shops["shop-1"].CreditSettings.PaymentDetails);
+    }
+
+    [Fact]
     public async Task Points_are_added_with_a_reason_and_show_in_the_history()
     {
         var admin = await cloud.AdminSignedInAsync();

@@ -92,4 +92,42 @@ public sealed class HireTests(CloudFixture cloud)
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/hire/a/" + table.AssetNumber.Replace("A-", "").TrimStart('0'));
         cut.WaitForAssertion(() => Assert.Contains($"{table.AssetNumber} · Red table", cut.Markup), Wait);
     }
+
+    [Fact]
+    public async Task A_placement_lands_on_its_venue_where_takings_are_collected_a_piece_taken_back_and_the_deal_changed()
+    {
+        var (app, hire, _) = await ShopAsync("Venue");
+        var (blue, black) = (await AssetAsync(hire, "Blue table", 200m), await AssetAsync(hire, "Black table", 200m));
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/hire/venues/new");
+        void Act(Action step) => cut.WaitForAssertion(step, Wait);
+        AngleSharp.Dom.IElement Button(string text) => cut.FindAll("button").First(b => b.TextContent.Trim().StartsWith(text));
+        AngleSharp.Dom.IElement Field(string label) => cut.Find("#" + cut.FindAll("label").First(l => l.TextContent.Trim() == label).GetAttribute("for"));
+
+        Act(() => Field("Venue name").Input("Corner Tavern"));
+        Act(() => Assert.True(Button("Place 0 at the venue").HasAttribute("disabled")));
+        foreach (var t in new[] { blue, black }) Act(() => cut.FindAll("button.nv-asset").First(b => b.TextContent.Contains(t.AssetNumber)).Click());
+        Act(() => Button("Place 2 at the venue").Click());
+        Act(() => Assert.Contains("Corner Tavern", cut.Find(".mud-main-content").TextContent));
+        var venue = cloud.Store.Shops[Shop].HirePlacements.Last().Placement;
+        Assert.EndsWith($"/admin/hire/venues/{venue.Id}", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
+
+        Act(() => Button("Collect").Click());
+        Act(() => Field($"{blue.AssetNumber} Blue table").Input("100"));
+        Act(() => Button("Save · ").Click());
+        Act(() => Assert.Contains("Collected R60.00", cut.Find(".mud-main-content").TextContent.Replace("\u00a0", " ")));
+
+        Act(() => Button("Take back").Click());
+        Act(() => cut.FindAll(".mud-dialog .mud-checkbox input").First().Change(true));
+        Act(() => Button("Take back 1").Click());
+        Act(() => Assert.Contains("Taken back", cut.Find("tbody").TextContent));
+
+        Act(() => Button("Change deal").Click());
+        Act(() => Field("Your share").Input("50"));
+        Act(() => cut.FindAll(".mud-dialog button").Last().Click());
+        Act(() => Assert.Contains("Coin share 50% to you", cut.Markup));
+        Assert.Equal((60m, 50m, 1), (venue.Collected, venue.OurSharePercent, venue.Here.Count()));
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo("/admin/hire/venues"));
+        Act(() => Assert.Contains($"{venue.PlacementNumber} · Corner Tavern", cut.Find("tbody").TextContent));
+    }
 }

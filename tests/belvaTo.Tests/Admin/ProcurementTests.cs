@@ -1,10 +1,8 @@
-using belvaTo.Admin.Shared.Features.SupplierPayments.Dialogs;
-using belvaTo.Admin.Shared.Features.Suppliers.Dialogs;
+using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using MudBlazor;
 using AdminRoot = belvaTo.Admin.Mobile.Components.App;
 
 namespace belvaTo.Tests.Admin;
@@ -42,28 +40,28 @@ public sealed class ProcurementTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task A_supplier_needs_a_name_and_can_be_edited_to_inactive()
+    public async Task Suppliers_are_added_on_their_page_once_without_a_name_and_one_is_edited_there()
     {
-        var (app, ctx, cut) = await cloud.OpenAdminAsync("/");
+        var (app, ctx, cut) = await cloud.OpenAdminAsync("/suppliers");
         await using var _ = ctx;
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        IDialogReference made = null!;
-        await cut.InvokeAsync(async () => made = await dialogs.ShowAsync<SupplierFormDialog>("New supplier"));
         AngleSharp.Dom.IElement Field(string label) => cut.Find("#" + cut.FindAll(".mud-dialog label").First(l => l.TextContent.Trim() == label).GetAttribute("for"));
+        Click(cut, "button", "Add supplier");
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
         Act(cut, () => Assert.Contains("Supplier name is required", cut.Markup));
         Act(cut, () => Field("Supplier name").Change("Valley Farm Eggs"));
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
-        var supplier = (SupplierDto)(await made.Result.WaitAsync(Wait))!.Data!;
+        Act(cut, () => Assert.Empty(cut.FindAll(".mud-dialog")));
+        Click(cut, "button", "Add supplier");
+        Act(cut, () => Field("Supplier name").Change("Karoo Meat Co"));
+        Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
+        Act(cut, () => Assert.Contains("Karoo Meat Co", cut.Find("tbody").TextContent));
 
-        IDialogReference edited = null!;
-        await cut.InvokeAsync(async () => edited = await dialogs.ShowAsync<SupplierFormDialog>("Edit supplier",
-            new DialogParameters<SupplierFormDialog> { { x => x.Supplier, supplier } }));
+        Act(cut, () => cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Valley Farm Eggs")).QuerySelector("button")!.Click());
         Act(cut, () => Field("Phone").Change("0215550100"));
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
-        Assert.False((await edited.Result.WaitAsync(Wait))!.Canceled);
+        Act(cut, () => Assert.Contains("0215550100", cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Valley Farm Eggs")).TextContent));
         using var scope = app.Services.CreateScope();
-        Assert.Equal("0215550100", (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).Single(s => s.Id == supplier.Id).Phone);
+        Assert.Equal("0215550100", (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).Single(s => s.Name == "Valley Farm Eggs").Phone);
     }
 
     [Fact]
@@ -114,29 +112,28 @@ public sealed class ProcurementTests(CloudFixture cloud)
         // The new costs leave the prices under the shop's margin, so the price review asks first.
         Click(cut, ".mud-dialog button", "Keep current prices");
 
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/procurement/goods-received"));
+        Act(cut, () => Assert.Contains(order.OrderNumber, cut.FindAll("tbody tr").First().TextContent));
+
         using var scope = app.Services.CreateScope();
         var inventory = scope.ServiceProvider.GetRequiredService<IInventoryService>();
         async Task<decimal> OwedAsync() { var (detail, error) = await inventory.GetSupplierOwedAsync("shop-1", order.SupplierId); Assert.Null(error); return detail!.Summary.Owed; }
         var owedBefore = await OwedAsync();
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        IDialogReference paid = null!;
-        await cut.InvokeAsync(async () => paid = await dialogs.ShowAsync<PaySupplierDialog>("Pay supplier",
-            new DialogParameters<PaySupplierDialog> { { x => x.SupplierId, order.SupplierId } }));
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/suppliers/{order.SupplierId}"));
+        Act(cut, () => Assert.Contains("You owe " + Money.F(owedBefore, 2), cut.Markup));
+        Click(cut, "button", "Pay");
         Act(cut, () => Assert.Contains("You owe", cut.Find(".mud-dialog").TextContent));
         // Pay waits for how it was paid.
         Act(cut, () => Assert.True(cut.FindAll(".mud-dialog button").First(b => b.TextContent.StartsWith("Pay R")).HasAttribute("disabled")));
         Act(cut, () => cut.FindAll(".mud-dialog .mud-radio").First(r => r.TextContent.Contains("Bank transfer (EFT)")).QuerySelector("input")!.Click());
         Click(cut, ".mud-dialog button", "Pay R");
-        var payment = (SupplierPaymentDto)(await paid.Result.WaitAsync(Wait))!.Data!;
-        Assert.Equal(owedBefore - payment.Amount, await OwedAsync());
+        Act(cut, () => Assert.Contains("You owe " + Money.F(0m, 2), cut.Markup));
 
-        IDialogReference voided = null!;
-        await cut.InvokeAsync(async () => voided = await dialogs.ShowAsync<VoidSupplierPaymentDialog>("Void",
-            new DialogParameters<VoidSupplierPaymentDialog> { { x => x.Payment, payment } }));
+        Click(cut, "tbody button", "Void");
         Act(cut, () => Assert.True(cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Void payment")).HasAttribute("disabled")));
         Act(cut, () => cut.Find(".mud-dialog textarea, .mud-dialog input").Input("Paid twice by mistake"));
         Click(cut, ".mud-dialog button", "Void payment");
-        Assert.False((await voided.Result.WaitAsync(Wait))!.Canceled);
+        Act(cut, () => Assert.Contains("Voided: Paid twice by mistake", cut.Markup));
         Assert.Equal(owedBefore, await OwedAsync());
     }
 }
