@@ -70,6 +70,19 @@ public static class PayrollRoutes
             s.Payslips.AddRange(slips);
             return Api.Ok(run);
         }));
+        api.MapGet("/payroll/runs/{runId}", (string runId, HttpContext ctx) => Api.WithItem(ctx, s => s.PayRuns, r => r.Id == runId, "Pay run", (_, run) => Api.Ok(run)));
+        api.MapGet("/payroll/runs/{runId}/payslips", (string runId, HttpContext ctx) => Api.WithItem(ctx, s => s.PayRuns, r => r.Id == runId, "Pay run", (s, run) =>
+            Api.Ok(s.Payslips.Where(p => p.PayRunId == run.Id).ToList())));
+        // Calculated → Approved (once no payslip has time to review) → Finalised, which locks the payslips and counts on the EMP201.
+        api.MapPost("/payroll/runs/{runId}/status", (string runId, PayRunStatus status, HttpContext ctx) => Api.WithItem(ctx, s => s.PayRuns, r => r.Id == runId, "Pay run", (s, run) =>
+        {
+            var from = status switch { PayRunStatus.Approved => PayRunStatus.Calculated, PayRunStatus.Finalised => PayRunStatus.Approved, _ => (PayRunStatus?)null };
+            if (run.Status != from) return Api.Fail($"A {run.Status.ToString().ToLowerInvariant()} run can't be made {status.ToString().ToLowerInvariant()}.");
+            if (status == PayRunStatus.Approved && run.Blockers > 0) return Api.Fail($"{run.Blockers} payslip(s) have time to review: fix the time entries and make the run again.");
+            run.Status = status;
+            foreach (var p in s.Payslips.Where(p => p.PayRunId == run.Id)) p.Finalised = status == PayRunStatus.Finalised;
+            return Api.Ok(run);
+        }));
         api.MapGet("/payroll/{shopId}/emp201", (string shopId, int year, int month, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
         {
             var runs = s.PayRuns.Where(r => r.Status is PayRunStatus.Finalised or PayRunStatus.Paid
@@ -84,6 +97,7 @@ public static class PayrollRoutes
             d201.TotalDue = d201.Paye + d201.UifTotal + d201.Sdl;
             return Api.Ok(d201);
         }));
+        api.MapGet("/payroll/{shopId}/supplier-payouts", (string shopId, HttpContext ctx) => Api.WithShop(ctx, shopId, s => Api.Ok(s.SupplierPayouts.ToList())));
         api.MapPost("/payroll/supplier-payouts", (SupplierPayoutRequest req, HttpContext ctx) => Api.WithShop(ctx, req.ShopId, s =>
         {
             if (req.Lines.Any(l => l.Amount <= 0)) return Api.Fail("Every payment needs an amount above zero.");
@@ -197,10 +211,13 @@ public static class PayrollRoutes
         slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = "PAYE", Amount = t.Paye });
         slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = rules.Country.SocialSecurityName ?? "Social security", Amount = t.UifEmployee });
         slip.Lines.AddRange(deductions);
-        // The run takes each instalment off the loan as it is made; the last one settles it.
+        // The run takes each instalment off the loan as it is made, at most what the pay leaves (the
+        // rest stays on the loan); the last one settles it.
         foreach (var loan in s.Loans.Where(l => l.Employee.Id == who.Id && l.Status == LoanStatus.Active && l.Balance > 0))
         {
-            var instalment = Math.Min(loan.Balance, Math.Round(loan.Amount / loan.Instalments, 2));
+            var left = t.Gross - slip.Lines.Where(l => l.Category == PayLineCategory.Deduction).Sum(l => l.Amount);
+            var instalment = Math.Min(Math.Max(0, left), Math.Min(loan.Balance, Math.Round(loan.Amount / loan.Instalments, 2)));
+            if (instalment == 0) continue;
             slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = "Loan repayment", Amount = instalment });
             loan.Balance -= instalment;
             if (loan.Balance == 0) loan.Status = LoanStatus.Settled;

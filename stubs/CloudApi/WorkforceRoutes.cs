@@ -27,8 +27,16 @@ public static class WorkforceRoutes
         api.MapGet("/workforce/{shopId}/employees", (string shopId, HttpContext ctx, Store store) => Api.WithShop(ctx, shopId, s =>
             Api.Ok(Employees(store, s).Select(u => new EmployeeDto
             {
-                Id = u.Id, DisplayName = u.FullName, EmployeeNumber = u.EmployeeNumber ?? "", Pay = new EmployeePayDto { Frequency = u.Pay!.Frequency },
+                Id = u.Id, DisplayName = u.FullName, EmployeeNumber = u.EmployeeNumber ?? "", Leave = Balances(s, u, DateOnly.MaxValue, DateOnly.MaxValue),
+                Pay = new EmployeePayDto { Frequency = u.Pay!.Frequency, HourlyRate = u.Pay.HourlyRate, Earnings = u.Pay.Earnings, Deductions = u.Pay.Deductions },
             }).ToList())));
+        api.MapPut("/workforce/employees/{employeeId}/pay", (string employeeId, EmployeePayDto pay, HttpContext ctx, Store store) => WithEmployee(ctx, store, employeeId, (_, who) =>
+        {
+            (who.Pay!.Frequency, who.Pay.HourlyRate, who.Pay.Earnings, who.Pay.Deductions) = (pay.Frequency, pay.HourlyRate, pay.Earnings, pay.Deductions);
+            return Api.Ok(pay);
+        }));
+        api.MapGet("/workforce/{shopId}/entries", (string shopId, DateOnly from, DateOnly to, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
+            Api.Ok(s.TimeEntries.Where(e => DateOnly.Parse(e.WorkDate) is var d && d >= from && d <= to).OrderByDescending(e => e.ClockIn).ToList())));
 
         api.MapPost("/workforce/entries", (ManualEntryRequest req, HttpContext ctx, Store store) => Api.WithShop(ctx, req.ShopId, s =>
         {
@@ -71,6 +79,15 @@ public static class WorkforceRoutes
             WithEmployee(ctx, store, body.EmployeeId ?? "", (s, who) => AddLeave(s, who, body, body.AutoApprove)));
         api.MapPost("/workforce/me/leave", (LeaveRequestBody body, HttpContext ctx, Store store) =>
             WithEmployee(ctx, store, ctx.User().Id, (s, who) => AddLeave(s, who, body, false)));
+        api.MapPost("/workforce/leave/{leaveId}/decide", (string leaveId, LeaveRequestStatus status, HttpContext ctx, Store store) =>
+            Api.WithItem(ctx, s => s.Leave, l => l.Id == leaveId, "Leave request", (s, leave) =>
+            {
+                if (leave.Status != LeaveRequestStatus.Pending) return Api.Fail("That request has been decided.");
+                if (status == LeaveRequestStatus.Approved && Short(s, store.Users.Single(u => u.Id == leave.Employee.Id), leave.Type, leave.Days) is { } shortBy)
+                    return Api.Fail(shortBy);
+                leave.Status = status == LeaveRequestStatus.Approved ? status : LeaveRequestStatus.Declined;
+                return Api.Ok(leave);
+            }));
         api.MapPost("/workforce/leave/adjust", (LeaveAdjustRequest req, HttpContext ctx, Store store) => WithEmployee(ctx, store, req.EmployeeId, (s, who) =>
         {
             if (req.Days == 0) return Api.Fail("Enter the days to add or take away.");
@@ -155,11 +172,7 @@ public static class WorkforceRoutes
         if (body.End < body.Start) return Api.Fail("The last day is before the first.");
         var days = body.Days ?? WorkingDays(s, body.Start, body.End);
         if (days <= 0) return Api.Fail("There are no working days between those dates.");
-        if (PaidLeave.Contains(body.Type))
-        {
-            var left = Balances(s, who, DateOnly.MaxValue, DateOnly.MaxValue).Single(b => b.Type == body.Type).Closing;
-            if (days > left) return Api.Fail($"{who.FullName} has {left:0.##} day(s) of {Name(body.Type)} leave left, and this asks for {days:0.##}.");
-        }
+        if (Short(s, who, body.Type, days) is { } shortBy) return Api.Fail(shortBy);
         var leave = new LeaveRequestDto
         {
             Id = Guid.NewGuid().ToString("N"), Employee = new NamedItemDto { Id = who.Id, Name = who.FullName }, Type = body.Type,
@@ -168,6 +181,14 @@ public static class WorkforceRoutes
         };
         s.Leave.Add(leave);
         return Api.Ok(leave);
+    }
+
+    /// <summary>Why paid leave of so many days is more than the balance left, or null when it fits.</summary>
+    private static string? Short(ShopData s, StoredUser who, LeaveType type, decimal days)
+    {
+        if (!PaidLeave.Contains(type)) return null;
+        var left = Balances(s, who, DateOnly.MaxValue, DateOnly.MaxValue).Single(b => b.Type == type).Closing;
+        return days > left ? $"{who.FullName} has {left:0.##} day(s) of {Name(type)} leave left, and this asks for {days:0.##}." : null;
     }
 
     private static string Name(LeaveType t) => t == LeaveType.FamilyResponsibility ? "family responsibility" : t.ToString().ToLowerInvariant();

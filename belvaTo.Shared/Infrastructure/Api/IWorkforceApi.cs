@@ -31,6 +31,14 @@ public interface IWorkforceApi
     [Get("/api/workforce/{shopId}/employees")]
     Task<ApiResponse<List<EmployeeDto>>> GetEmployeesAsync(string shopId);
 
+    /// <summary>The shop's time entries worked between two dates (yyyy-MM-dd), both included.</summary>
+    [Get("/api/workforce/{shopId}/entries")]
+    Task<ApiResponse<List<TimeEntryDto>>> GetEntriesAsync(string shopId, string from, string to);
+
+    /// <summary>How someone is paid: frequency, hourly rate and recurring items.</summary>
+    [Put("/api/workforce/employees/{employeeId}/pay")]
+    Task<ApiResponse<EmployeePayDto>> SavePayAsync(string employeeId, [Body] EmployeePayDto pay);
+
     /// <summary>A manager's own entry for someone (the reason is kept on it).</summary>
     [Post("/api/workforce/entries")]
     Task<ApiResponse<TimeEntryDto>> AddManualEntryAsync([Body] ManualEntryRequest request);
@@ -53,6 +61,10 @@ public interface IWorkforceApi
     /// <summary>The signed-in employee asks for leave; it waits for a manager.</summary>
     [Post("/api/workforce/me/leave")]
     Task<ApiResponse<LeaveRequestDto>> RequestMyLeaveAsync([Body] LeaveRequestBody body);
+
+    /// <summary>Approves or declines a waiting request (400 when approving it is more than the balance left).</summary>
+    [Post("/api/workforce/leave/{leaveId}/decide")]
+    Task<ApiResponse<LeaveRequestDto>> DecideLeaveAsync(string leaveId, LeaveRequestStatus status);
 
     [Post("/api/workforce/leave/adjust")]
     Task<ApiResponse<LeaveBalanceDto>> AdjustLeaveAsync([Body] LeaveAdjustRequest request);

@@ -166,11 +166,16 @@ public class EmployeeDto
     public string DisplayName { get; set; } = "";
     public string EmployeeNumber { get; set; } = "";
     public EmployeePayDto Pay { get; set; } = new();
+    /// <summary>Each paid kind of leave as it stands today.</summary>
+    public List<LeaveBalanceDto> Leave { get; set; } = [];
 }
 
 public class EmployeePayDto
 {
     public PayFrequency Frequency { get; set; } = PayFrequency.Monthly;
+    public decimal HourlyRate { get; set; }
+    public List<RecurringPayItemDto> Earnings { get; set; } = [];
+    public List<RecurringPayItemDto> Deductions { get; set; } = [];
 }
 
 /// <summary>An earning or deduction on every payslip: an amount, or a percentage of gross.</summary>
