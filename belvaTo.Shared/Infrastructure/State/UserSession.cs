@@ -97,8 +97,6 @@ public sealed class UserSession
         try { saved = JsonSerializer.Deserialize<UserSession>(json); }
         catch (JsonException) { return false; }
         if (saved is null || string.IsNullOrEmpty(saved.UserId)) return false;
-        // The session is saved at sign-in, before the shop's locale is loaded: a locale already loaded stays.
-        saved.Locale ??= Locale;
         foreach (var p in typeof(UserSession).GetProperties().Where(p => p.CanWrite))
             p.SetValue(this, p.GetValue(saved));
         NotifyChanged();

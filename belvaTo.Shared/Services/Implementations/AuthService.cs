@@ -4,6 +4,7 @@ using belvaTo.Shared.Infrastructure.Http;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
+using belvaTo.Shared.Sync;
 
 namespace belvaTo.Shared.Services.Implementations;
 
@@ -19,7 +20,9 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
     public async Task InitializeAsync()
     {
         if (session.IsAuthenticated) return;
-        session.Restore(await storage.GetAsync(SessionKeys.Session));
+        // The session is saved at sign-in, before the shop's locale is loaded: the locale the app loaded since comes back with it.
+        if (session.Restore(await storage.GetAsync(SessionKeys.Session)) && await storage.GetAsync(SyncBootstrapper.LocaleKey) is { } locale)
+            session.Locale ??= JsonSerializer.Deserialize<ShopLocaleDto>(locale);
     }
 
     public async Task<(bool Success, string? Error)> LoginAsync(string username, string password, bool reconnect = false)
