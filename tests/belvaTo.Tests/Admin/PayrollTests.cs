@@ -1,10 +1,9 @@
-using belvaTo.Admin.Shared.Features.Payroll.Dialogs;
-using belvaTo.Admin.Shared.Features.Workforce.Dialogs;
 using belvaTo.Shared.Infrastructure.Api;
+using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Sync;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using MudBlazor;
 using AdminRoot = belvaTo.Admin.Mobile.Components.App;
 
 namespace belvaTo.Tests.Admin;
@@ -37,7 +36,7 @@ public sealed class PayrollTests(CloudFixture cloud)
         cut.WaitForAssertion(() => cut.FindAll(selector).First(b => b.TextContent.Trim().StartsWith(text)).Click(), Wait);
 
     /// <summary>Opens the dialog's select labelled <paramref name="label"/> and picks <paramref name="item"/>.</summary>
-    private static void Pick(IRenderedComponent<AdminRoot> cut, string label, string item)
+    internal static void Pick(IRenderedComponent<AdminRoot> cut, string label, string item)
     {
         cut.WaitForAssertion(() => cut.FindAll(".mud-dialog .mud-select").First(c => c.QuerySelector("label")?.TextContent.Trim() == label)
             .QuerySelector(".mud-input-control-input-container, .mud-input")!.MouseDown(), Wait);
@@ -73,13 +72,10 @@ public sealed class PayrollTests(CloudFixture cloud)
         }, Wait);
         // 9 weekday hours at R32, 4 on Saturday at R32 and 2 on Sunday at double: R544; UIF takes 1 %.
         Assert.Equal((544m, 538.56m), (slip.Totals.Gross, slip.Totals.Net));
-        // The new run opens its own page, which the first commit only links to; the list shows it.
+        // The new run opens its own page, where a payslip's row opens the payslip.
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         cut.WaitForAssertion(() => Assert.EndsWith("/admin/payroll/" + slip.PayRunId, nav.Uri), Wait);
-        await cut.InvokeAsync(() => nav.NavigateTo("/admin/payroll"));
-        cut.WaitForAssertion(() => Assert.Contains("R538.56", cut.FindAll("tr").Single(r => r.TextContent.Contains(slip.PayRunReference)).TextContent), Wait);
-        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<PayslipDialog>("Payslip",
-            new DialogParameters<PayslipDialog> { { x => x.Slip, slip } }));
+        Click(cut, "tbody tr", "Sipho Dlamini");
         cut.WaitForAssertion(() =>
         {
             var text = cut.Find(".mud-dialog").TextContent;
@@ -95,14 +91,15 @@ public sealed class PayrollTests(CloudFixture cloud)
         var app = await cloud.AdminSignedInAsync();
         var lerato = (await Call<List<EmployeeDto>, IWorkforceApi>(app, api => api.GetEmployeesAsync("shop-1"))).Single(e => e.DisplayName == "Lerato Khumalo");
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        IDialogReference given = null!;
-        await cut.InvokeAsync(async () => given = await ctx.Services.GetRequiredService<IDialogService>().ShowAsync<LoanDialog>("Loan",
-            new DialogParameters<LoanDialog> { { x => x.Employee, lerato } }));
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/leave");
+        cut.WaitForAssertion(() => cut.FindAll("tr").First(r => r.TextContent.Contains("Lerato Khumalo") && r.TextContent.Contains("Adjust"))
+            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Loan").Click(), Wait);
         cut.WaitForAssertion(() => cut.FindAll(".mud-dialog .mud-input-control").First(c => c.TextContent.Contains("Amount")).QuerySelector("input")!.Change("300"), Wait);
         Pick(cut, "Repay over", "3 pay runs");
         Click(cut, ".mud-dialog button", "Give loan");
-        var loan = (LoanDto)(await given.Result.WaitAsync(Wait))!.Data!;
+        cut.WaitForAssertion(() => Assert.Contains("R300.00", cut.FindAll("tr").Last(r => r.TextContent.Contains("Lerato Khumalo")).TextContent), Wait);
+        LoanDto loan;
+        lock (cloud.Store.Gate) loan = cloud.Store.Shops["shop-1"].Loans.Last(l => l.Employee.Id == lerato.Id);
         Assert.Equal((300m, LoanStatus.Active), (loan.Balance, loan.Status));
 
         var month = await Call<PeriodSuggestionDto, IPayrollApi>(app, api => api.SuggestAsync("shop-1", PayFrequency.Monthly));
@@ -131,11 +128,12 @@ public sealed class PayrollTests(CloudFixture cloud)
         var run = await Call<PayRunDto, IPayrollApi>(app, api => api.CreateRunAsync(new CreatePayRunRequest("shop-3", PayFrequency.Weekly,
             monday, monday.AddDays(6), today, [thabo.Id], null)));
         Assert.Equal(294m, run.Totals.Gross);
-        // Finalising happens on the run's own page, which the first commit only links to.
-        lock (cloud.Store.Gate) cloud.Store.Shops["shop-3"].PayRuns.Single(r => r.Id == run.Id).Status = PayRunStatus.Finalised;
-
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/payroll/emp201");
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/payroll/" + run.Id);
+        Click(cut, "button", "Approve");
+        Click(cut, "button", "Finalise");
+        cut.WaitForAssertion(() => Assert.Contains("Finalised — pay staff", cut.Markup), Wait);
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/payroll/emp201"));
         cut.WaitForAssertion(() =>
         {
             var text = cut.Markup;
@@ -147,6 +145,43 @@ public sealed class PayrollTests(CloudFixture cloud)
     }
 
     [Fact]
+    public async Task A_loan_instalment_takes_at_most_what_the_pay_leaves_and_the_rest_stays_on_the_loan()
+    {
+        var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
+        var ayanda = (await Call<List<EmployeeDto>, IWorkforceApi>(app, api => api.GetEmployeesAsync("shop-3"))).Single(e => e.DisplayName == "Ayanda Zungu");
+        var loan = await Call<LoanDto, IWorkforceApi>(app, api => api.CreateLoanAsync(new LoanRequestBody(ayanda.Id, 1000, 1, "Advance")));
+        var monday = DateOnly.FromDateTime(DateTime.Today).AddDays(-140 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+        await WorkAsync(app, "shop-3", ayanda.Id, monday, 8, 10);
+        var run = await Call<PayRunDto, IPayrollApi>(app, api => api.CreateRunAsync(new CreatePayRunRequest("shop-3", PayFrequency.Weekly,
+            monday, monday.AddDays(6), monday.AddDays(6), [ayanda.Id], null)));
+        lock (cloud.Store.Gate)
+        {
+            var slip = cloud.Store.Shops["shop-3"].Payslips.Single(p => p.PayRunId == run.Id);
+            var taken = slip.Lines.Single(l => l.Description == "Loan repayment").Amount;
+            Assert.Equal((0m, slip.Totals.Gross - slip.Totals.Paye - slip.Totals.UifEmployee), (slip.Totals.Net, taken));
+            var left = cloud.Store.Shops["shop-3"].Loans.Single(l => l.Id == loan.Id);
+            Assert.Equal((1000 - taken, LoanStatus.Active), (left.Balance, left.Status));
+        }
+    }
+
+    [Fact]
+    public async Task The_emp201_button_is_there_when_the_app_starts_again()
+    {
+        var app = await cloud.AdminSignedInAsync();
+        using (var scope = app.Services.CreateScope())
+        {
+            // What the background sync does once signed in: load the shop's locale and keep it.
+            var locale = await Call<ShopLocaleDto, IAuthApi>(app, api => api.GetLocaleAsync());
+            await scope.ServiceProvider.GetRequiredService<ISyncBootstrapper>().PublishLocaleAsync(locale);
+        }
+        // A new start: nothing in memory, the device still holds the session saved at sign-in.
+        app.Services.GetRequiredService<UserSession>().Clear();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/payroll");
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Trim() == "EMP201"), Wait);
+    }
+
+    [Fact]
     public async Task A_supplier_payout_batch_skips_suppliers_without_bank_details()
     {
         var app = await cloud.AdminSignedInAsync();
@@ -154,9 +189,9 @@ public sealed class PayrollTests(CloudFixture cloud)
         var farm = await Call<SupplierDto, ISupplierApi>(app, api => api.CreateAsync(new CreateSupplierRequest("shop-1", "Farm " + tag, null, null, null, null,
             null, null, null, 30, 7, 0, "FNB", "62000000001", "250655", null)));
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        IDialogReference made = null!;
-        await cut.InvokeAsync(async () => made = await ctx.Services.GetRequiredService<IDialogService>().ShowAsync<SupplierPayoutDialog>("Payouts"));
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/payroll");
+        Click(cut, "button", "Payouts");
+        Click(cut, "button", "New payout");
         void Pay(string supplier, string amount)
         {
             AngleSharp.Dom.IElement Row() => cut.FindAll(".mud-dialog .d-flex.flex-wrap.mb-2").Single(r => r.TextContent.Contains(supplier));
@@ -167,8 +202,30 @@ public sealed class PayrollTests(CloudFixture cloud)
         Pay(farm.Name, "450.50");
         cut.WaitForAssertion(() => Assert.Contains("Total: R570.50", cut.Find(".mud-dialog").TextContent), Wait);
         Click(cut, ".mud-dialog button", "Create batch");
-        var batch = (SupplierPayoutBatchDto)(await made.Result.WaitAsync(Wait))!.Data!;
-        Assert.Equal((450.50m, farm.Id), (batch.Total, batch.Lines.Single().SupplierId));
-        Assert.Equal(["Metro Wholesalers"], batch.Skipped);
+        cut.WaitForAssertion(() =>
+        {
+            var row = cut.FindAll("tbody tr").Single(r => r.TextContent.Contains(farm.Name));
+            Assert.Equal([$"{farm.Name} R450.50", "Metro Wholesalers", "R450.50"], row.QuerySelectorAll("td").Select(c => c.TextContent.Trim()));
+        }, Wait);
+    }
+
+    [Fact]
+    public async Task A_recurring_earning_set_on_a_team_member_is_kept_for_their_pay()
+    {
+        var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/team");
+        Click(cut, "tbody tr", "Ayanda Zungu");
+        Click(cut, "button", "Add earning");
+        AngleSharp.Dom.IElement Input(string label) => cut.FindAll(".mud-input-control").Last(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input")!;
+        cut.WaitForAssertion(() => Input("Description").Change("Night shift allowance"), Wait);
+        cut.WaitForAssertion(() => Input("Amount (R)").Change("150"), Wait);
+        Click(cut, "button", "Save pay");
+        cut.WaitForAssertion(() => Assert.Contains("Pay saved", cut.Markup), Wait);
+        lock (cloud.Store.Gate)
+        {
+            var item = cloud.Store.Users.Single(u => u.FullName == "Ayanda Zungu").Pay!.Earnings.Single();
+            Assert.Equal(("Night shift allowance", 150m, true), (item.Description, item.Amount, item.Taxable));
+        }
     }
 }

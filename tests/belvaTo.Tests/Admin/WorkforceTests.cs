@@ -1,8 +1,7 @@
-using belvaTo.Admin.Shared.Features.Workforce.Dialogs;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Models.DTOs;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using MudBlazor;
 using AdminRoot = belvaTo.Admin.Mobile.Components.App;
 
 namespace belvaTo.Tests.Admin;
@@ -23,8 +22,6 @@ public sealed class WorkforceTests(CloudFixture cloud)
         Assert.True(res.Success, res.Message);
         return res.Data!;
     }
-
-    private static async Task<T> ResultOf<T>(IDialogReference dialog) => (T)(await dialog.Result.WaitAsync(Wait))!.Data!;
 
     private static void Click(IRenderedComponent<AdminRoot> cut, string selector, string text) =>
         cut.WaitForAssertion(() => cut.FindAll(selector).First(b => b.TextContent.Trim().StartsWith(text)).Click(), Wait);
@@ -52,57 +49,62 @@ public sealed class WorkforceTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task A_manager_adds_an_entry_with_a_reason_and_saving_a_flagged_one_approves_it()
+    public async Task On_attendance_a_manager_adds_an_entry_with_a_reason_and_fixing_a_flagged_one_approves_it()
     {
         var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
         var ayanda = (await Call(app, api => api.GetEmployeesAsync("shop-3"))).Single(e => e.DisplayName == "Ayanda Zungu");
         await using var ctx = CloudFixture.Blazor(app);
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
+        Click(cut, "button.th-kpi", "In now");
 
-        IDialogReference added = null!;
-        await cut.InvokeAsync(async () => added = await dialogs.ShowAsync<TimeEntryDialog>("Add entry", new DialogParameters<TimeEntryDialog>
-            { { x => x.Employees, [ayanda] }, { x => x.EmployeeId, ayanda.Id } }));
+        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Add entry" && !b.HasAttribute("disabled")).Click(), Wait);
+        PayrollTests.Pick(cut, "Employee", "Ayanda Zungu");
+        // Without a reason the entry can't be saved.
         cut.WaitForAssertion(() => Assert.True(cut.FindAll(".mud-dialog button").Single(b => b.TextContent.Contains("Add entry")).HasAttribute("disabled")), Wait);
         cut.WaitForAssertion(() => Field(cut, "Reason").Change("Forgot to clock in"), Wait);
         Click(cut, ".mud-dialog button", "Add entry");
-        var entry = await ResultOf<TimeEntryDto>(added);
-        Assert.Equal(DateTime.Today.AddHours(8), entry.ClockIn.ToLocalTime());
-        Assert.Equal(DateTime.Today.AddHours(17), entry.ClockOut!.Value.ToLocalTime());
+        TimeEntryDto entry = null!;
+        cut.WaitForAssertion(() => { lock (cloud.Store.Gate) entry = cloud.Store.Shops["shop-3"].TimeEntries.Single(e => e.EmployeeId == ayanda.Id); }, Wait);
+        Assert.Equal((DateTime.Today.AddHours(8), DateTime.Today.AddHours(17)), (entry.ClockIn.ToLocalTime(), entry.ClockOut!.Value.ToLocalTime()));
 
-        // A second entry over the same hours is flagged for review.
+        // A second entry over the same hours is flagged for review, and listed first.
         var overlap = await Call(app, api => api.AddManualEntryAsync(new ManualEntryRequest("shop-3", ayanda.Id,
             entry.ClockIn.AddHours(1), entry.ClockIn.AddHours(3), null, null, "Second shift", null)));
-        Assert.Contains(overlap.Exceptions, x => x.Type == AttendanceExceptionType.Duplicate && x.ResolvedAt is null);
-
-        IDialogReference edited = null!;
-        await cut.InvokeAsync(async () => edited = await dialogs.ShowAsync<TimeEntryDialog>("Fix entry", new DialogParameters<TimeEntryDialog>
-            { { x => x.Entry, overlap } }));
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/"));
+        Click(cut, "button.th-kpi", "Needs review");
+        cut.WaitForAssertion(() => Assert.Contains("Duplicate", cut.Find("tbody tr").TextContent), Wait);
+        cut.Find("tbody tr").QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Fix").Click();
         cut.WaitForAssertion(() => Assert.Contains("Duplicate", cut.Find(".mud-dialog .mud-alert").TextContent), Wait);
         cut.WaitForAssertion(() => Field(cut, "Reason").Change("Checked with Ayanda: she did both"), Wait);
         Click(cut, ".mud-dialog button", "Save & approve");
-        var saved = await ResultOf<TimeEntryDto>(edited);
-        Assert.All(saved.Exceptions, x => Assert.NotNull(x.ResolvedAt));
-        Assert.Contains(saved.Exceptions, x => x.Type == AttendanceExceptionType.EditedByManager);
+        cut.WaitForAssertion(() => Assert.DoesNotContain("Duplicate", cut.Find("tbody").TextContent), Wait);
+        lock (cloud.Store.Gate)
+        {
+            var saved = cloud.Store.Shops["shop-3"].TimeEntries.Single(e => e.Id == overlap.Id);
+            Assert.All(saved.Exceptions, x => Assert.NotNull(x.ResolvedAt));
+            Assert.Contains(saved.Exceptions, x => x.Type == AttendanceExceptionType.EditedByManager);
+        }
     }
 
     [Fact]
     public async Task A_clocking_selfie_is_shown_with_its_distance_from_the_site()
     {
         var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
-        // A selfie that came with a WhatsApp clocking (the shop's WhatsApp is not connected here).
+        // A clocking that came on WhatsApp with a selfie (the shop's WhatsApp is not connected here).
         lock (cloud.Store.Gate)
-            cloud.Store.Shops["shop-3"].ClockPhotos["selfie-1"] = new ClockPhotoDto { ContentType = "image/png", Base64 = "iVBORw0KGgo=", ReceivedAt = DateTime.UtcNow };
-        var entry = new TimeEntryDto
         {
-            Id = "e1", EmployeeName = "Thabo Nkosi", WorkDate = "2026-03-02", ClockIn = DateTime.UtcNow,
-            ClockInLocation = new GeoPointDto(-26.1, 28.05) { PhotoId = "selfie-1", DistanceToSiteMetres = 12.6 },
-            ClockOutLocation = new GeoPointDto(-26.1, 28.05) { PhotoId = "gone" },
-        };
+            var shop = cloud.Store.Shops["shop-3"];
+            shop.ClockPhotos["selfie-1"] = new ClockPhotoDto { ContentType = "image/png", Base64 = "iVBORw0KGgo=", ReceivedAt = DateTime.UtcNow };
+            shop.TimeEntries.Add(new TimeEntryDto
+            {
+                Id = "e1", EmployeeName = "Selfie Sender", WorkDate = DateTime.Today.ToString("yyyy-MM-dd"), ClockIn = DateTime.UtcNow.AddHours(-2), ClockOut = DateTime.UtcNow.AddHours(-1),
+                ClockInLocation = new GeoPointDto(-26.1, 28.05) { PhotoId = "selfie-1", DistanceToSiteMetres = 12.6 },
+                ClockOutLocation = new GeoPointDto(-26.1, 28.05) { PhotoId = "gone" },
+            });
+        }
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<IDialogService>().ShowAsync<ClockPhotoDialog>("Photos",
-            new DialogParameters<ClockPhotoDialog> { { x => x.Entry, entry } }));
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/attendance");
+        cut.WaitForAssertion(() => cut.FindAll("tbody tr").Single(r => r.TextContent.Contains("Selfie Sender")).QuerySelectorAll("button").Single(b => b.TextContent.Trim() == "Photos").Click(), Wait);
         cut.WaitForAssertion(() =>
         {
             Assert.Equal("data:image/png;base64,iVBORw0KGgo=", cut.Find(".mud-dialog img.cp-img").GetAttribute("src"));
@@ -112,45 +114,35 @@ public sealed class WorkforceTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task Leave_longer_than_the_balance_is_refused_until_the_balance_is_adjusted()
+    public async Task Leave_waiting_is_approved_and_a_second_request_past_the_balance_is_refused()
     {
         var app = await cloud.AdminSignedInAsync();
-        var lerato = (await Call(app, api => api.GetEmployeesAsync("shop-1"))).Single(e => e.DisplayName == "Lerato Khumalo");
         await using var ctx = CloudFixture.Blazor(app);
-        var cut = CloudFixture.Open<AdminRoot>(ctx, "/");
-        var dialogs = ctx.Services.GetRequiredService<IDialogService>();
-        const int days = 20;
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/leave");
+        void OnLerato(string button) => cut.WaitForAssertion(() => cut.FindAll("tr").First(r => r.TextContent.Contains("Lerato Khumalo") && r.TextContent.Contains("Adjust"))
+            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == button).Click(), Wait);
 
-        async Task<IDialogReference> AskAsync()
-        {
-            IDialogReference asked = null!;
-            await cut.InvokeAsync(async () => asked = await dialogs.ShowAsync<LeaveRequestDialog>("Leave", new DialogParameters<LeaveRequestDialog>
-                { { x => x.Employee, lerato }, { x => x.AsManager, true } }));
-            cut.WaitForAssertion(() => Field(cut, "Working days").Change(days.ToString()), Wait);
-            Click(cut, ".mud-dialog button", "Apply & approve");
-            return asked;
-        }
-
-        var refused = await AskAsync();
-        cut.WaitForAssertion(() => Assert.Contains($"day(s) of annual leave left, and this asks for {days}.", cut.Find(".mud-dialog .mud-alert").TextContent), Wait);
-        await cut.InvokeAsync(() => refused.Close());
-
-        IDialogReference adjusted = null!;
-        await cut.InvokeAsync(async () => adjusted = await dialogs.ShowAsync<LeaveAdjustDialog>("Adjust", new DialogParameters<LeaveAdjustDialog>
-            { { x => x.Employee, lerato } }));
-        cut.WaitForAssertion(() => Field(cut, "Days (+ / −)").Change(days.ToString()), Wait);
+        OnLerato("Adjust");
+        cut.WaitForAssertion(() => Field(cut, "Days (+ / −)").Change("3"), Wait);
         cut.WaitForAssertion(() => Field(cut, "Note").Input("Opening balance from the old system"), Wait);
         Click(cut, ".mud-dialog button", "Adjust");
-        Assert.True(await ResultOf<bool>(adjusted));
-
-        var leave = await ResultOf<LeaveRequestDto>(await AskAsync());
-        Assert.Equal((LeaveType.Annual, LeaveRequestStatus.Approved, (decimal)days), (leave.Type, leave.Status, leave.Days));
-        // The days it drew on are spent: one more is more than is left.
-        using var scope = app.Services.CreateScope();
-        var today = DateOnly.FromDateTime(DateTime.Today);
-        var more = await Assert.ThrowsAsync<Refit.ApiException>(() => scope.ServiceProvider.GetRequiredService<IWorkforceApi>()
-            .CreateLeaveAsync(new LeaveRequestBody(lerato.Id, LeaveType.Annual, today, today, 1, null, null, true)));
-        Assert.Contains("annual leave left", more.Content);
+        // Two requests of two days each fit the balance while they wait.
+        for (var i = 0; i < 2; i++)
+        {
+            cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".mud-dialog")), Wait);
+            OnLerato("Leave");
+            cut.WaitForAssertion(() => Field(cut, "Working days").Change("2"), Wait);
+            Click(cut, ".mud-dialog button", "Save as pending");
+        }
+        AngleSharp.Dom.IElement Waiting(int i) => cut.FindAll("tr").Where(r => r.TextContent.Contains("Lerato Khumalo") && r.TextContent.Contains("Decline")).ElementAt(i);
+        cut.WaitForAssertion(() => Waiting(1), Wait);
+        Waiting(0).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Approve").Click();
+        cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tr"), r => r.TextContent.Contains("Lerato Khumalo") && r.TextContent.Contains("Decline")), Wait);
+        Waiting(0).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Approve").Click();
+        cut.WaitForAssertion(() => Assert.Contains("day(s) of annual leave left, and this asks for 2.", cut.Markup), Wait);
+        lock (cloud.Store.Gate)
+            Assert.Equal([LeaveRequestStatus.Approved, LeaveRequestStatus.Pending], cloud.Store.Shops["shop-1"].Leave
+                .Where(l => l.Employee.Name == "Lerato Khumalo" && l.Days == 2).TakeLast(2).Select(l => l.Status));
     }
 
     [Fact]
