@@ -154,7 +154,7 @@ public static class HireRoutes
             {
                 if (d.Amount > b.Total) return Api.Fail("The deposit is more than the booking.");
                 b.Payments.Add(new HirePaymentDto { Amount = d.Amount, Method = d.Method, Note = "Deposit", At = DateTime.UtcNow });
-                Drawer(s, d, d.Amount);
+                ShiftRoutes.TakeCash(s, d.Method, d.DrawerId, d.Amount);
             }
             s.HireBookings.Add(b);
             return Api.Ok(Refresh(s, b));
@@ -178,7 +178,7 @@ public static class HireRoutes
             if (input.Amount <= 0) return Api.Fail("Enter an amount.");
             if (input.Amount > b.Balance) return Api.Fail($"That is more than the {b.Balance:0.00} still to pay.");
             b.Payments.Add(new HirePaymentDto { Amount = input.Amount, Method = input.Method, Note = input.Reference, At = DateTime.UtcNow });
-            Drawer(s, input, input.Amount);
+            ShiftRoutes.TakeCash(s, input.Method, input.DrawerId, input.Amount);
             Step(ctx, b, "Payment", $"{input.Amount:0.00} {input.Method}");
             return Api.Ok(CloseIfPaid(s, Refresh(s, b)));
         }));
@@ -215,7 +215,7 @@ public static class HireRoutes
                 var back = paid.Sum(p => p.Amount) - b.Payments.Where(p => p.IsRefund && p.Method == paid.Key).Sum(p => p.Amount);
                 if (back <= 0) continue;
                 b.Payments.Add(new HirePaymentDto { Amount = back, Method = paid.Key, IsRefund = true, Note = "Refund", At = DateTime.UtcNow });
-                Drawer(s, new HirePaymentInput(input.OperationId, back, paid.Key, null, input.DrawerId), -back);
+                ShiftRoutes.TakeCash(s, paid.Key, input.DrawerId, -back);
             }
             (b.Status, b.CancelReason) = ("Cancelled", input.Reason.Trim());
             Step(ctx, b, "Cancelled", b.CancelReason);
@@ -292,7 +292,7 @@ public static class HireRoutes
             }
             else if ((ours = input.Amount) <= 0) return Api.Fail("Enter the rent paid.");
             p.Collected += ours;
-            Drawer(s, new HirePaymentInput(input.OperationId, ours, input.Method, null, input.DrawerId), ours);
+            ShiftRoutes.TakeCash(s, input.Method, input.DrawerId, ours);
             return Api.Ok(Venue(p, start));
         }));
 
@@ -317,7 +317,7 @@ public static class HireRoutes
             g.AmountPaid += input.Amount;
             (g.Balance, g.Arrears) = (g.Price - g.AmountPaid, Math.Max(0, g.Arrears - input.Amount));
             if (g.Balance <= 0) g.Status = "Owned";
-            Drawer(s, input, input.Amount);
+            ShiftRoutes.TakeCash(s, input.Method, input.DrawerId, input.Amount);
             return Api.Ok(g);
         }));
 
@@ -343,13 +343,6 @@ public static class HireRoutes
 
     private static void Step(HttpContext ctx, HireBookingDto b, string label, string? note) =>
         b.History.Add(new HireHistoryDto { At = DateTime.UtcNow, Label = label, Note = note, ByName = ctx.User().FullName });
-
-    /// <summary>Cash taken (or given back) goes through the drawer the payment names.</summary>
-    private static void Drawer(ShopData s, HirePaymentInput pay, decimal amount)
-    {
-        if (pay.Method == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == pay.DrawerId && d.Status == "Open") is { } drawer)
-            drawer.ExpectedBalance += amount;
-    }
 
     /// <summary>The booking holding an asset now: out with a customer.</summary>
     private static HireBookingDto? Holder(ShopData s, string assetId) =>

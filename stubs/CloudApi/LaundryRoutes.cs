@@ -134,7 +134,7 @@ public static class LaundryRoutes
             foreach (var paid in o.Payments.Where(p => !p.IsRefund).GroupBy(p => input.RefundMethod ?? p.Method).ToList())
             {
                 o.Payments.Add(new LaundryPaymentDto { Amount = paid.Sum(p => p.Amount), Method = paid.Key, IsRefund = true, At = DateTime.UtcNow });
-                Drawer(s, paid.Key, input.DrawerId, -paid.Sum(p => p.Amount));
+                ShiftRoutes.TakeCash(s, paid.Key, input.DrawerId, -paid.Sum(p => p.Amount));
             }
             o.AmountPaid = 0;
             o.Balance = 0;
@@ -170,16 +170,10 @@ public static class LaundryRoutes
 
     private static void Take(ShopData s, LaundryOrderDto o, LaundryPaymentInput pay)
     {
-        Drawer(s, pay.Method, pay.DrawerId, pay.Amount);
+        ShiftRoutes.TakeCash(s, pay.Method, pay.DrawerId, pay.Amount);
         o.Payments.Add(new LaundryPaymentDto { Amount = pay.Amount, Method = pay.Method, Reference = pay.Reference, At = DateTime.UtcNow });
         o.AmountPaid += pay.Amount;
         o.Balance = o.Total - o.AmountPaid;
-    }
-
-    /// <summary>Cash taken (or given back) goes through the drawer the request names.</summary>
-    private static void Drawer(ShopData s, string method, string? drawerId, decimal amount)
-    {
-        if (method == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == drawerId && d.Status == "Open") is { } drawer) drawer.ExpectedBalance += amount;
     }
 
     private static List<LaundryStageDto> Stages() => [.. LaundryStages.Flow.Append("Collected").Append("Cancelled").Select(k => new LaundryStageDto(k, LaundryStages.Label(k)))];

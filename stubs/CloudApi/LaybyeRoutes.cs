@@ -15,8 +15,7 @@ public static class LaybyeRoutes
                 s.LaybyePayments.Add((l.Id, req.Amount, req.PaymentMethod, DateTime.UtcNow));
                 l.TotalPaid = s.LaybyePayments.Where(p => p.ContractId == l.Id).Sum(p => p.Amount);
                 if (l.Balance == 0) l.Status = "Completed";
-                if (req.PaymentMethod == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
-                    drawer.ExpectedBalance += req.Amount;
+                ShiftRoutes.TakeCash(s, req.PaymentMethod, req.DrawerSessionId, req.Amount);
                 AuditRoutes.Log(s, ctx.User(), "LaybyeInstalment", "Laybye", l.Id);
                 return Api.Ok(l);
             }));

@@ -105,6 +105,20 @@ public static class ShiftRoutes
     /// <summary>The cashier's open drawer, where the cash they take is counted.</summary>
     public static CashDrawerDto? OpenDrawer(ShopData s, string? cashierId) => s.Drawers.FirstOrDefault(d => d.CashierId == cashierId && d.Status == "Open");
 
+    /// <summary>Cash taken (or given back, as a negative amount) goes through the open drawer named; other methods leave it.</summary>
+    public static void TakeCash(ShopData s, string method, string? drawerId, decimal amount)
+    {
+        if (method == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == drawerId && d.Status == "Open") is { } drawer) drawer.ExpectedBalance += amount;
+    }
+
+    /// <summary>A sale counted in its drawer: the cash it left there, its total, one sale more.</summary>
+    public static void CountSale(CashDrawerDto drawer, decimal cash, decimal total)
+    {
+        drawer.ExpectedBalance += cash;
+        drawer.TotalSales += total;
+        drawer.TotalTransactions++;
+    }
+
     /// <summary>Cash in or out of a drawer, once per client reference.</summary>
     public static CashMovementDto AddMovement(ShopData shop, CashDrawerDto drawer, CashMovementRequest req, string? byName)
     {
