@@ -134,7 +134,7 @@ public static class SalesRoutes
         var tx = new TransactionDto
         {
             Id = req.Id, ShopId = s.Id, TransactionNumber = req.TransactionNumber ?? $"T{s.Transactions.Count + 1:00000}",
-            TransactionDate = req.PaperSaleDate ?? req.TransactionDate, CustomerId = req.CustomerId, CashierId = req.UserId, CashierName = req.CashierName,
+            TransactionDate = req.PaperSaleDate ?? req.TransactionDate, CustomerId = req.CustomerId, CashierId = req.UserId, CashierName = req.CashierName, DrawerSessionId = req.DrawerSessionId,
             CustomerName = customer is null ? null : $"{customer.FirstName} {customer.LastName}".Trim(),
             PaymentMethod = req.Payments.Count == 1 ? req.Payments[0].PaymentMethod : "Split", Status = "Completed", IsSynced = true,
             Payments = req.Payments.Select(p => new PaymentDto

@@ -36,10 +36,16 @@ public static class TabRoutes
                 if (t.Status != "Open") return Api.Fail($"{t.TabNumber} is {t.Status.ToLowerInvariant()}.");
                 var lines = t.Items.Where(i => !i.IsRemoved).ToList();
                 var share = Gross(t) == 0 ? 0 : t.DiscountAmount / Gross(t);
+                var left = t.DiscountAmount; // each line takes its share of the discount, the last what rounding left, so they add up to the tab's
                 var drawer = ShiftRoutes.OpenDrawer(s, ctx.User().Id);
                 var sale = new ProcessTransactionRequest(s.Id, ctx.User().Id, drawer?.ShiftId, drawer?.Id,
-                    lines.Select(i => new TransactionItemRequest(i.ProductId, i.Quantity, i.UnitPrice, Math.Ceiling(i.UnitPrice * share * 100) / 100, i.ProductName,
-                        null, null, null, null, t.DiscountAmount > 0 ? "Tab discount" : null, null)).ToList(),
+                    lines.Select((i, n) =>
+                    {
+                        var off = n == lines.Count - 1 ? left : Math.Round(i.UnitPrice * i.Quantity * share, 2);
+                        left -= off;
+                        return new TransactionItemRequest(i.ProductId, i.Quantity, i.UnitPrice, off / i.Quantity, i.ProductName,
+                            null, null, null, null, t.DiscountAmount > 0 ? "Tab discount" : null, null);
+                    }).ToList(),
                     [new PaymentRequest(req.PaymentMethod, Math.Max(req.AmountTendered, t.TotalAmount), t.TabNumber, null)], null, t.DiscountAmount, ctx.User().FullName, null, null, null, null);
                 if (SalesRoutes.Record(s, sale) is { } refused) return Api.Fail(refused);
                 t.Status = "Paid";

@@ -81,7 +81,7 @@ public record GrnLineItemRequest(string ProductId, int ReceivedQty, string Produ
 public record CreateGrnRequest(string ShopId, string? PurchaseOrderId, List<GrnLineItemRequest> Lines, DateTime? ReceivedAt,
     string? DeliveryNoteNumber = null, string? SupplierInvoiceNumber = null, decimal? InvoicedAmount = null, string? Notes = null);
 
-/// <summary>A payment to a supplier: "Cash", "TillCash" (from a drawer), "EFT" …; Voided with the reason when taken back.</summary>
+/// <summary>A payment to a supplier: "Cash", "TillCash" (from a drawer), "Bank" …; Voided with the reason when taken back.</summary>
 public class SupplierPaymentDto
 {
     public string Id { get; set; } = "";

@@ -16,6 +16,8 @@ public class TransactionDto
     /// <summary>The tenders, several for a split payment.</summary>
     public List<PaymentDto> Payments { get; set; } = [];
     public decimal ChangeAmount { get; set; }
+    /// <summary>The drawer its cash went into.</summary>
+    public string? DrawerSessionId { get; set; }
     /// <summary>True once the cloud has the sale.</summary>
     public bool IsSynced { get; set; }
     /// <summary>"Completed", "PartialRefund", "Refunded" or "Voided".</summary>

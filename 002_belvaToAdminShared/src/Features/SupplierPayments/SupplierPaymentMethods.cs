@@ -5,7 +5,7 @@ public static class SupplierPaymentMethods
 {
     public static readonly (string Value, string Label)[] All =
     [
-        ("EFT", "Bank transfer (EFT)"),
+        ("Bank", "Bank transfer (EFT)"),
         ("TillCash", "Cash from a till drawer"),
         ("Cash", "Cash from the safe"),
         ("Card", "Card"),
