@@ -126,7 +126,7 @@ public sealed class CashAndShiftTests(CloudFixture cloud)
         var till = await cloud.TillSignedInAsync();
         var session = till.Services.GetRequiredService<UserSession>();
         var (shift, _) = await ScopedAsync(till, sp => sp.GetRequiredService<IShiftService>().StartAsync(
-            new StartShiftRequest("shop-1", session.UserId!, session.FullName!, "Morning", 100m)));
+            new StartShiftRequest("shop-1", session.UserId!, session.FullName!, "Morning", 0m)));
         shift ??= (await ScopedAsync(till, sp => sp.GetRequiredService<IShiftService>().GetByShopAsync("shop-1"))).First(s => s.Status == "Open");
         var (_, error) = await ScopedAsync(till, sp => sp.GetRequiredService<ICashDrawerService>().OpenAsync(
             new OpenDrawerRequest("shop-1", session.UserId!, session.FullName!, "REG-06", shift.Id, 100m, null, [], 100m)));
@@ -138,6 +138,9 @@ public sealed class CashAndShiftTests(CloudFixture cloud)
         ctx.SetRendererInfo(new Microsoft.AspNetCore.Components.RendererInfo("WebView", true));
         Act(cut, () => cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Open")).Click());
         Act(cut, () => Assert.Contains("Shift opened by " + shift.ManagerName, cut.Markup));
+        // The till opens the shift with no float and counts it into the drawer.
+        var floats = (await ScopedAsync(app, sp => sp.GetRequiredService<ICashDrawerService>().GetByShiftAsync(shift.Id))).Sum(d => d.OpeningBalance);
+        Act(cut, () => Assert.Contains("Float " + Money.F(floats, 2), cut.Find(".mud-main-content").TextContent));
         Act(cut, () => Button(cut, "Add incident").Click());
         Act(cut, () => Assert.True(Button(cut, "Log incident").HasAttribute("disabled")));
         Act(cut, () => cut.Find(".mud-dialog textarea").Change("Customer's card was charged twice"));

@@ -126,6 +126,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
         // Pay waits for how it was paid.
         Act(cut, () => Assert.True(cut.FindAll(".mud-dialog button").First(b => b.TextContent.StartsWith("Pay R")).HasAttribute("disabled")));
         Act(cut, () => cut.FindAll(".mud-dialog .mud-radio").First(r => r.TextContent.Contains("Bank transfer (EFT)")).QuerySelector("input")!.Click());
+        Act(cut, () => Assert.Contains("Bank reference", cut.Find(".mud-dialog").TextContent));
         Click(cut, ".mud-dialog button", "Pay R");
         Act(cut, () => Assert.Contains("You owe " + Money.F(0m, 2), cut.Markup));
 

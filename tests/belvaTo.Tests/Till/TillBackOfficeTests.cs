@@ -67,7 +67,7 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task A_tab_discount_needs_a_manager_PIN_and_cannot_exceed_the_tab()
+    public async Task A_tab_discount_needs_a_manager_PIN_cannot_exceed_the_tab_and_its_sale_carries_it_to_the_cent()
     {
         var app = await cloud.TillSignedInAsync();
         var (order, _, _) = await WhatsAppOrderAsync(app, "403");
@@ -76,6 +76,11 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Assert.NotNull((await tabs.ApplyDiscountAsync(tab.Id, 10m, false, "0000")).Error);
         Assert.NotNull((await tabs.ApplyDiscountAsync(tab.Id, 70m, false, "4321")).Error);
         Assert.Equal(58.5m, (await tabs.ApplyDiscountAsync(tab.Id, 10m, true, "4321")).Tab!.TotalAmount);
+        // R10 off R25 + R40 doesn't split into whole cents by share; the sale still carries the tab's discount, total and change.
+        Assert.Equal(55m, (await tabs.ApplyDiscountAsync(tab.Id, 10m, false, "4321")).Tab!.TotalAmount);
+        var closed = (await tabs.CloseAsync(tab.Id, "Cash", 60m)).Tab!;
+        var sale = cloud.Store.Shops["shop-1"].Transactions.Single(t => t.Id == closed.TransactionId);
+        Assert.Equal((10m, 55m, 5m), (sale.DiscountAmount, sale.TotalAmount, sale.ChangeAmount));
         Assert.NotNull((await ApiCalls.TryAsync(() => app.Services.GetRequiredService<IWhatsAppOrderApi>().ConfirmOrderAsync("shop-1", order.Id))).Error);
     }
 
@@ -135,7 +140,7 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task Cash_from_a_tab_a_vending_sale_and_a_laundry_deposit_moves_the_drawers_expected_cash()
+    public async Task Cash_from_a_tab_a_vending_sale_and_a_laundry_deposit_moves_the_drawers_expected_cash_and_a_void_takes_it_back()
     {
         var app = await cloud.TillSignedInAsync();
         var (order, _, _) = await WhatsAppOrderAsync(app, "409");
@@ -149,7 +154,7 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         var laundry = sp.GetRequiredService<ILaundryService>();
         var suit = (await laundry.GetServicesAsync("shop-1", activeOnly: true)).Data!.First(x => x.Name.StartsWith("Suit"));
 
-        Assert.NotNull((await sp.GetRequiredService<ITabService>().CloseAsync(tab.Id, "Cash", 100m)).Tab);
+        var sale = (await sp.GetRequiredService<ITabService>().CloseAsync(tab.Id, "Cash", 100m)).Tab!.TransactionId!;
         Assert.NotNull(await sp.GetRequiredService<IVendingService>().SellAirtimeAsync("shop-1", new SellAirtimeRequest("0821234409", "MTN", 10m, null)));
         Assert.True((await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"), customer.Id, [new(suit.Id, 1, null, null)],
             DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("409:deposit", 60m, "Cash", null, drawer.Id), null))).Ok);
@@ -161,7 +166,10 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         var cut = CloudFixture.Open<TillRoot>(ctx, "/money");
         // 100 float + 65 for the tab + 10 airtime + 60 deposit.
         cut.WaitForAssertion(() => Assert.Contains("R235.00", cut.Find(".pos-stat").TextContent), Wait);
-        Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 235m, null, []))).Error);
+        // A void takes the tab's cash back out.
+        Assert.True((await sp.GetRequiredService<ITransactionService>().VoidAsync(sale, new VoidRequest("Wrong table", "4321"))).Ok);
+        Assert.Equal(170m, cloud.Store.Shops["shop-1"].Drawers.Single(d => d.Id == drawer.Id).ExpectedBalance);
+        Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 170m, null, []))).Error);
     }
 
     [Fact]
@@ -198,6 +206,16 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Click(cut, "Back to tables");
         cut.WaitForAssertion(() => Assert.EndsWith("/tabs", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri), Wait);
         cut.WaitForAssertion(() => Assert.DoesNotContain("Guest 407", cut.Markup), Wait);
+    }
+
+    [Fact]
+    public async Task The_More_sheet_opens_tabs()
+    {
+        await using var ctx = CloudFixture.Blazor(await cloud.TillSignedInAsync());
+        var cut = CloudFixture.Open<TillRoot>(ctx, "/transactions");
+        cut.WaitForAssertion(() => cut.Find("button[aria-label=More]").Click(), Wait);
+        Click(cut, "Tabs");
+        cut.WaitForAssertion(() => Assert.EndsWith("/tabs", ctx.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri), Wait);
     }
 
     [Fact]
