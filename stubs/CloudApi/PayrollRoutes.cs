@@ -73,14 +73,18 @@ public static class PayrollRoutes
         api.MapGet("/payroll/runs/{runId}", (string runId, HttpContext ctx) => Api.WithItem(ctx, s => s.PayRuns, r => r.Id == runId, "Pay run", (_, run) => Api.Ok(run)));
         api.MapGet("/payroll/runs/{runId}/payslips", (string runId, HttpContext ctx) => Api.WithItem(ctx, s => s.PayRuns, r => r.Id == runId, "Pay run", (s, run) =>
             Api.Ok(s.Payslips.Where(p => p.PayRunId == run.Id).ToList())));
-        // Calculated → Approved (once no payslip has time to review) → Finalised, which locks the payslips and counts on the EMP201.
+        // Calculated → Approved (once no payslip has time to review) → Finalised, which locks the payslips, takes their loan repayments off the loans and counts on the EMP201.
         api.MapPost("/payroll/runs/{runId}/status", (string runId, PayRunStatus status, HttpContext ctx) => Api.WithItem(ctx, s => s.PayRuns, r => r.Id == runId, "Pay run", (s, run) =>
         {
             var from = status switch { PayRunStatus.Approved => PayRunStatus.Calculated, PayRunStatus.Finalised => PayRunStatus.Approved, _ => (PayRunStatus?)null };
             if (run.Status != from) return Api.Fail($"A {run.Status.ToString().ToLowerInvariant()} run can't be made {status.ToString().ToLowerInvariant()}.");
             if (status == PayRunStatus.Approved && run.Blockers > 0) return Api.Fail($"{run.Blockers} payslip(s) have time to review: fix the time entries and make the run again.");
             run.Status = status;
-            foreach (var p in s.Payslips.Where(p => p.PayRunId == run.Id)) p.Finalised = status == PayRunStatus.Finalised;
+            foreach (var p in s.Payslips.Where(p => p.PayRunId == run.Id))
+            {
+                p.Finalised = status == PayRunStatus.Finalised;
+                if (p.Finalised) Repay(s, p);
+            }
             return Api.Ok(run);
         }));
         api.MapGet("/payroll/{shopId}/emp201", (string shopId, int year, int month, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
@@ -211,22 +215,35 @@ public static class PayrollRoutes
         slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = "PAYE", Amount = t.Paye });
         slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = rules.Country.SocialSecurityName ?? "Social security", Amount = t.UifEmployee });
         slip.Lines.AddRange(deductions);
-        // The run takes each instalment off the loan as it is made, at most what the pay leaves (the
-        // rest stays on the loan); the last one settles it.
-        foreach (var loan in s.Loans.Where(l => l.Employee.Id == who.Id && l.Status == LoanStatus.Active && l.Balance > 0))
+        // Each active loan's instalment, at most what the pay leaves (the rest stays on the loan); the
+        // loan's balance moves when the run is finalised (Repay).
+        foreach (var loan in ActiveLoans(s, who.Id))
         {
             var left = t.Gross - slip.Lines.Where(l => l.Category == PayLineCategory.Deduction).Sum(l => l.Amount);
             var instalment = Math.Min(Math.Max(0, left), Math.Min(loan.Balance, Math.Round(loan.Amount / loan.Instalments, 2)));
             if (instalment == 0) continue;
-            slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = "Loan repayment", Amount = instalment });
-            loan.Balance -= instalment;
-            if (loan.Balance == 0) loan.Status = LoanStatus.Settled;
+            slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = LoanRepayment, Amount = instalment });
         }
         t.TotalDeductions = slip.Lines.Where(l => l.Category == PayLineCategory.Deduction).Sum(l => l.Amount);
         t.Net = t.Gross - t.TotalDeductions;
         t.EmployerCost = t.Gross + t.UifEmployer + t.Sdl;
         slip.InputHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { entries, slip.Lines, slip.Leave }))));
         return slip;
+    }
+
+    private const string LoanRepayment = "Loan repayment";
+
+    private static IEnumerable<LoanDto> ActiveLoans(ShopData s, string employeeId) =>
+        s.Loans.Where(l => l.Employee.Id == employeeId && l.Status == LoanStatus.Active && l.Balance > 0);
+
+    /// <summary>Takes a finalised payslip's loan repayments off the loans they were made for, in the order the run took them; the last one settles a loan.</summary>
+    private static void Repay(ShopData s, PayslipDto slip)
+    {
+        foreach (var (line, loan) in slip.Lines.Where(l => l.Description == LoanRepayment).Zip(ActiveLoans(s, slip.EmployeeId).ToList()))
+        {
+            loan.Balance -= Math.Min(loan.Balance, line.Amount);
+            if (loan.Balance == 0) loan.Status = LoanStatus.Settled;
+        }
     }
 
     /// <summary>Minutes rounded down to the shop's step (0: the minute).</summary>

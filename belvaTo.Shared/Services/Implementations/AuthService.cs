@@ -13,7 +13,7 @@ namespace belvaTo.Shared.Services.Implementations;
 /// still signed in, and remembers which shop the device belongs to for PIN sign-in.
 /// </summary>
 public sealed class AuthService(IAuthApi api, UserSession session, IStorageService storage, IDeviceIdentityService? device = null,
-    IOfflineCredentialStore? offline = null) : IAuthService
+    IOfflineCredentialStore? offline = null, ISyncBootstrapper? sync = null) : IAuthService
 {
     private const string DeviceShopKey = "device_shop";
 
@@ -129,6 +129,9 @@ public sealed class AuthService(IAuthApi api, UserSession session, IStorageServi
         if (!res.Success || res.Data is null) return ((false, res.Message ?? "Sign-in failed."), null);
         session.SignIn(res.Data);
         await storage.SetAsync(SessionKeys.Session, session.ToJson());
+        // The shop's locale (what payroll's EMP201 hangs on) is loaded as the app's sync pass loads it; signed in either way.
+        try { if (sync is not null && await api.GetLocaleAsync() is { Success: true, Data: { } locale }) await sync.PublishLocaleAsync(locale); }
+        catch (Exception ex) when (ex is Refit.ApiException or HttpRequestException or TaskCanceledException) { }
         return ((true, null), res.Data);
     }
 

@@ -1,6 +1,7 @@
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Infrastructure.State;
 using belvaTo.Shared.Models.DTOs;
+using belvaTo.Shared.Services.Interfaces;
 using belvaTo.Shared.Sync;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -109,7 +110,8 @@ public sealed class PayrollTests(CloudFixture cloud)
         lock (cloud.Store.Gate)
         {
             slip = cloud.Store.Shops["shop-1"].Payslips.Single(p => p.PayRunId == run.Id);
-            Assert.Equal(200m, cloud.Store.Shops["shop-1"].Loans.Single(l => l.Id == loan.Id).Balance);
+            // The loan's balance moves when the run is finalised.
+            Assert.Equal(300m, cloud.Store.Shops["shop-1"].Loans.Single(l => l.Id == loan.Id).Balance);
         }
         Assert.Equal(100m, slip.Lines.Single(l => l.Description == "Loan repayment").Amount);
         Assert.Equal(500m, slip.Lines.Single(l => l.Description == "Travel allowance").Amount);
@@ -133,6 +135,9 @@ public sealed class PayrollTests(CloudFixture cloud)
         Click(cut, "button", "Approve");
         Click(cut, "button", "Finalise");
         cut.WaitForAssertion(() => Assert.Contains("Finalised — pay staff", cut.Markup), Wait);
+        // Its payslips say so without a reload.
+        Click(cut, "tbody tr", "Thabo Nkosi");
+        cut.WaitForAssertion(() => Assert.Contains("· finalised", cut.Find(".mud-dialog").TextContent), Wait);
         await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/payroll/emp201"));
         cut.WaitForAssertion(() =>
         {
@@ -154,6 +159,7 @@ public sealed class PayrollTests(CloudFixture cloud)
         await WorkAsync(app, "shop-3", ayanda.Id, monday, 8, 10);
         var run = await Call<PayRunDto, IPayrollApi>(app, api => api.CreateRunAsync(new CreatePayRunRequest("shop-3", PayFrequency.Weekly,
             monday, monday.AddDays(6), monday.AddDays(6), [ayanda.Id], null)));
+        foreach (var step in new[] { PayRunStatus.Approved, PayRunStatus.Finalised }) await Call<PayRunDto, IPayrollApi>(app, api => api.SetRunStatusAsync(run.Id, step));
         lock (cloud.Store.Gate)
         {
             var slip = cloud.Store.Shops["shop-3"].Payslips.Single(p => p.PayRunId == run.Id);
@@ -162,6 +168,51 @@ public sealed class PayrollTests(CloudFixture cloud)
             var left = cloud.Store.Shops["shop-3"].Loans.Single(l => l.Id == loan.Id);
             Assert.Equal((1000 - taken, LoanStatus.Active), (left.Balance, left.Status));
         }
+    }
+
+    [Fact]
+    public async Task A_run_refused_for_a_flagged_entry_and_made_again_takes_the_loan_instalment_once_when_finalised()
+    {
+        var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
+        var thabo = (await Call<List<EmployeeDto>, IWorkforceApi>(app, api => api.GetEmployeesAsync("shop-3"))).Single(e => e.DisplayName == "Thabo Nkosi");
+        var loan = await Call<LoanDto, IWorkforceApi>(app, api => api.CreateLoanAsync(new LoanRequestBody(thabo.Id, 100, 2, "Advance")));
+        var monday = DateOnly.FromDateTime(DateTime.Today).AddDays(-210 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+        // Fourteen hours, past the long-shift limit: the entry is flagged.
+        var entry = await WorkAsync(app, "shop-3", thabo.Id, monday, 5, 19);
+        Task<PayRunDto> Run() => Call<PayRunDto, IPayrollApi>(app, api => api.CreateRunAsync(new CreatePayRunRequest("shop-3", PayFrequency.Weekly,
+            monday, monday.AddDays(6), monday.AddDays(6), [thabo.Id], null)));
+        var first = await Run();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/payroll/" + first.Id);
+        Click(cut, "button", "Approve");
+        cut.WaitForAssertion(() => Assert.Contains("fix the time entries and make the run again", cut.Markup), Wait);
+        await Call<TimeEntryDto, IWorkforceApi>(app, api => api.EditEntryAsync(entry.Id, new EditEntryRequest(null, entry.ClockOut, null, null, "Double shift agreed")));
+        var again = await Run();
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/payroll/" + again.Id));
+        cut.WaitForAssertion(() => Assert.Contains("Pay run " + again.Reference, cut.Markup), Wait);
+        Click(cut, "button", "Approve");
+        Click(cut, "button", "Finalise");
+        cut.WaitForAssertion(() => Assert.Contains("Finalised — pay staff", cut.Markup), Wait);
+        lock (cloud.Store.Gate)
+        {
+            var left = cloud.Store.Shops["shop-3"].Loans.Single(l => l.Id == loan.Id);
+            Assert.Equal((50m, LoanStatus.Active), (left.Balance, left.Status));
+        }
+    }
+
+    [Fact]
+    public async Task The_emp201_button_is_there_right_after_signing_out_and_in()
+    {
+        var app = await cloud.AdminSignedInAsync();
+        using (var scope = app.Services.CreateScope()) await scope.ServiceProvider.GetRequiredService<IAuthService>().LogoutAsync();
+        await using var ctx = CloudFixture.Blazor(app);
+        var cut = ctx.Render<AdminRoot>();
+        cut.WaitForElement("#login-user", Wait).Change("owner");
+        cut.Find("#login-password").Change("owner-pass");
+        cut.Find("form").Submit();
+        cut.WaitForAssertion(() => Assert.Contains("Revenue today", cut.Markup), Wait);
+        await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/admin/payroll"));
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), b => b.TextContent.Trim() == "EMP201"), Wait);
     }
 
     [Fact]

@@ -52,6 +52,7 @@ public partial class PayRunPage : ComponentBase
         try
         {
             _run = (await Api.SetRunStatusAsync(Id, status)).Data ?? _run;
+            _slips = (await Api.GetPayslipsAsync(Id)).Data ?? _slips;
             Snackbar.Add(status == PayRunStatus.Approved ? "Approved: finalise it to lock it" : "Finalised: it counts on the month's EMP201", Severity.Success);
         }
         catch (ApiException ex) { Snackbar.Add(LeaveRequestDialog.Extract(ex), Severity.Error); }
