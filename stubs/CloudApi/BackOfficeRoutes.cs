@@ -55,7 +55,7 @@ public static class BackOfficeRoutes
     }
 
     /// <summary>Where someone is on the clock, from their time entries.</summary>
-    private static AttendanceStatusDto Status(ShopData s, StoredUser u)
+    internal static AttendanceStatusDto Status(ShopData s, StoredUser u)
     {
         var now = DateTime.UtcNow;
         var open = s.TimeEntries.FirstOrDefault(e => e.EmployeeId == u.Id && e.ClockOut is null);
@@ -69,7 +69,8 @@ public static class BackOfficeRoutes
         };
     }
 
-    private static IResult Clock(ShopData s, StoredUser who, ClockAction action)
+    /// <summary>A clocking at the kiosk, or from <paramref name="at"/> (a phone's location, with its selfie), kept on the entry.</summary>
+    internal static IResult Clock(ShopData s, StoredUser who, ClockAction action, GeoPointDto? at = null)
     {
         var now = DateTime.UtcNow;
         var status = Status(s, who);
@@ -86,7 +87,7 @@ public static class BackOfficeRoutes
         switch (action)
         {
             case ClockAction.ClockIn:
-                entry = new TimeEntryDto { Id = Guid.NewGuid().ToString("N"), EmployeeId = who.Id, EmployeeName = who.FullName, WorkDate = WorkforceRoutes.Day(now), ClockIn = now };
+                entry = new TimeEntryDto { Id = Guid.NewGuid().ToString("N"), EmployeeId = who.Id, EmployeeName = who.FullName, WorkDate = WorkforceRoutes.Day(now), ClockIn = now, ClockInLocation = at };
                 s.TimeEntries.Add(entry);
                 break;
             case ClockAction.StartBreak: entry!.Breaks.Add(new BreakPeriodDto { Start = now }); break;
@@ -94,6 +95,7 @@ public static class BackOfficeRoutes
             case ClockAction.ClockOut:
                 foreach (var b in entry!.Breaks.Where(b => b.End is null)) b.End = now;
                 entry.ClockOut = now;
+                entry.ClockOutLocation = at;
                 WorkforceRoutes.Flag(s, entry);
                 break;
         }

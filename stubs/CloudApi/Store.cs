@@ -234,6 +234,7 @@ public sealed class Store
             PasswordHash = Hash(u["Password"]!),
             PinHash = u["Pin"] is { Length: > 0 } pin ? Hash(shopId + "|" + pin) : null,
             EmployeeNumber = u["EmployeeNumber"],
+            Phone = u["Phone"],
             Pay = u.GetSection("Pay").Get<StoredPay>(),
         });
     }

@@ -1,5 +1,5 @@
 // Stand-in for the shop's WhatsApp line: the messaging provider posts a customer's order here, and it joins the shop's orders
-// (told to its screens and tills as any new order is).
+// (told to its screens and tills as any new order is); and a staff member's clocking, their location with a selfie.
 using belvaTo.Shared.Models.DTOs;
 using belvaTo.Shared.Services.Interfaces;
 
@@ -10,10 +10,14 @@ public sealed record IncomingWhatsAppOrder(string From, string? Name, List<Incom
 
 public sealed record IncomingWhatsAppLine(string ProductId, int Quantity);
 
+/// <summary>A clocking as a staff member sends it on WhatsApp: their phone, their current location and a selfie.</summary>
+public sealed record IncomingWhatsAppClocking(string From, double Latitude, double Longitude, ClockPhotoDto? Selfie);
+
 public static class WhatsAppRoutes
 {
     /// <summary>The provider's call for one incoming order, priced at the shop's prices; 400 for an order with nothing in it.</summary>
-    public static void Map(IEndpointRouteBuilder app) =>
+    public static void Map(IEndpointRouteBuilder app)
+    {
         app.MapPost("/webhooks/whatsapp/{shopId}/orders", async (string shopId, IncomingWhatsAppOrder msg, Store store, ISmartDineHubNotifier screens, ShopEvents tills) =>
         {
             SmartDineOrderDto order;
@@ -38,4 +42,39 @@ public static class WhatsAppRoutes
             await SmartDineRoutes.Tell(screens, tills, shopId, "order.created", order);
             return Api.Ok(order);
         });
+        // The provider's call for one clocking: in, or out when the person is in; the entry keeps the point, its distance to
+        // the nearest of the shop's sites and the selfie's id. 400 for a phone none of the shop's staff has, or no selfie
+        // where the times settings ask for one.
+        app.MapPost("/webhooks/whatsapp/{shopId}/clockings", (string shopId, IncomingWhatsAppClocking msg, Store store) =>
+        {
+            lock (store.Gate)
+            {
+                if (!store.Shops.TryGetValue(shopId, out var s)) return Api.NotFound("Shop");
+                if (store.Users.FirstOrDefault(u => u.ShopId == s.Id && u.IsActive && u.Phone is not null && Digits(u.Phone) == Digits(msg.From)) is not { } who)
+                    return Api.Fail("This phone is not on the shop's staff list.");
+                var settings = WorkforceRoutes.Settings(s);
+                var selfie = msg.Selfie is { Base64.Length: > 0 } ? msg.Selfie : null;
+                if (selfie is null && settings.Clocking.RequireWhatsAppSelfie) return Api.Fail("Send a selfie with your location to clock in or out.");
+                string? photoId = null;
+                if (selfie is not null)
+                {
+                    selfie.ReceivedAt = DateTime.UtcNow;
+                    s.ClockPhotos[photoId = Guid.NewGuid().ToString("N")] = selfie;
+                }
+                var metres = settings.Sites.Min(x => (double?)Metres(msg.Latitude, msg.Longitude, x.Latitude, x.Longitude));
+                var action = BackOfficeRoutes.Status(s, who).State == ClockState.Out ? ClockAction.ClockIn : ClockAction.ClockOut;
+                return BackOfficeRoutes.Clock(s, who, action, new GeoPointDto(msg.Latitude, msg.Longitude) { PhotoId = photoId, DistanceToSiteMetres = metres });
+            }
+        });
+    }
+
+    private static string Digits(string phone) => new(phone.Where(char.IsDigit).ToArray());
+
+    /// <summary>Metres between two points on the earth (the haversine formula).</summary>
+    private static double Metres(double lat1, double lon1, double lat2, double lon2)
+    {
+        static double Rad(double degrees) => degrees * Math.PI / 180;
+        var a = Math.Pow(Math.Sin(Rad(lat2 - lat1) / 2), 2) + Math.Cos(Rad(lat1)) * Math.Cos(Rad(lat2)) * Math.Pow(Math.Sin(Rad(lon2 - lon1) / 2), 2);
+        return 2 * 6_371_000 * Math.Asin(Math.Sqrt(a));
+    }
 }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using belvaTo.Shared.Infrastructure.Api;
 using belvaTo.Shared.Models.DTOs;
 using Microsoft.AspNetCore.Components;
@@ -111,6 +113,38 @@ public sealed class WorkforceTests(CloudFixture cloud)
             Assert.Contains("13 m from the site", cut.Find(".mud-dialog").TextContent);
             Assert.Contains("Photo not found.", cut.Find(".mud-dialog").TextContent);
         }, Wait);
+    }
+
+    [Fact]
+    public async Task A_clocking_sent_on_WhatsApp_with_a_selfie_shows_on_attendance_and_one_without_or_from_a_stranger_is_refused()
+    {
+        var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
+        var settings = await Call(app, api => api.GetSettingsAsync("shop-3"));
+        settings.Sites = [new WorkSiteDto { Name = "Gate", Latitude = -26.1, Longitude = 28.05 }];
+        settings.Clocking.RequireWhatsAppSelfie = true;
+        await Call(app, api => api.SaveSettingsAsync(settings));
+        using var http = new HttpClient { BaseAddress = new Uri(cloud.Address) };
+        Task<HttpResponseMessage> Send(string from, object? selfie) =>
+            http.PostAsJsonAsync("/webhooks/whatsapp/shop-3/clockings", new { from, latitude = -26.1, longitude = 28.0505, selfie });
+        var selfie = new { contentType = "image/png", base64 = "iVBORw0KGgo=" };
+        try
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send("27821110002", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send("27829999999", selfie)).StatusCode);
+            // Thabo clocks in, then out.
+            (await Send("27821110002", selfie)).EnsureSuccessStatusCode();
+            (await Send("+27 82 111 0002", selfie)).EnsureSuccessStatusCode();
+            await using var ctx = CloudFixture.Blazor(app);
+            var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/attendance");
+            cut.WaitForAssertion(() => cut.FindAll("tbody tr button").First(b => b.TextContent.Trim() == "Photos" && b.Closest("tr")!.TextContent.Contains("Thabo Nkosi")).Click(), Wait);
+            cut.WaitForAssertion(() =>
+            {
+                Assert.All(cut.FindAll(".mud-dialog img.cp-img"), i => Assert.Equal("data:image/png;base64,iVBORw0KGgo=", i.GetAttribute("src")));
+                Assert.Equal(2, cut.FindAll(".mud-dialog img.cp-img").Count);
+                Assert.Contains("50 m from the site", cut.Find(".mud-dialog").TextContent);
+            }, Wait);
+        }
+        finally { lock (cloud.Store.Gate) cloud.Store.Shops["shop-3"].Workforce = null; }
     }
 
     [Fact]
