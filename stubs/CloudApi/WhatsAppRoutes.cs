@@ -43,8 +43,9 @@ public static class WhatsAppRoutes
             return Api.Ok(order);
         });
         // The provider's call for one clocking: in, or out when the person is in; the entry keeps the point, its distance to
-        // the nearest of the shop's sites and the selfie's id. 400 for a phone none of the shop's staff has, or no selfie
-        // where the times settings ask for one.
+        // the nearest of the shop's sites and the selfie's id, and is flagged when outside that site's radius. 400 where the
+        // times settings take no WhatsApp clockings, for a phone none of the shop's staff has, no selfie where the settings ask
+        // for one, or a point outside the site where they refuse those.
         app.MapPost("/webhooks/whatsapp/{shopId}/clockings", (string shopId, IncomingWhatsAppClocking msg, Store store) =>
         {
             lock (store.Gate)
@@ -53,6 +54,7 @@ public static class WhatsAppRoutes
                 if (store.Users.FirstOrDefault(u => u.ShopId == s.Id && u.IsActive && u.Phone is not null && Digits(u.Phone) == Digits(msg.From)) is not { } who)
                     return Api.Fail("This phone is not on the shop's staff list.");
                 var settings = WorkforceRoutes.Settings(s);
+                if (!settings.Clocking.AllowWhatsAppClocking) return Api.Fail("This shop doesn't take clockings on WhatsApp.");
                 var selfie = msg.Selfie is { Base64.Length: > 0 } ? msg.Selfie : null;
                 if (selfie is null && settings.Clocking.RequireWhatsAppSelfie) return Api.Fail("Send a selfie with your location to clock in or out.");
                 string? photoId = null;
@@ -61,9 +63,15 @@ public static class WhatsAppRoutes
                     selfie.ReceivedAt = DateTime.UtcNow;
                     s.ClockPhotos[photoId = Guid.NewGuid().ToString("N")] = selfie;
                 }
-                var metres = settings.Sites.Min(x => (double?)Metres(msg.Latitude, msg.Longitude, x.Latitude, x.Longitude));
-                var action = BackOfficeRoutes.Status(s, who).State == ClockState.Out ? ClockAction.ClockIn : ClockAction.ClockOut;
-                return BackOfficeRoutes.Clock(s, who, action, new GeoPointDto(msg.Latitude, msg.Longitude) { PhotoId = photoId, DistanceToSiteMetres = metres });
+                var site = settings.Sites.MinBy(x => Metres(msg.Latitude, msg.Longitude, x.Latitude, x.Longitude));
+                double? metres = site is null ? null : Metres(msg.Latitude, msg.Longitude, site.Latitude, site.Longitude);
+                var outside = metres > site?.RadiusMetres;
+                if (outside && settings.Clocking.GeofenceMode == GeofenceMode.Block) return Api.Fail($"You are {metres:0} m from {site!.Name}: clock in or out at the site.");
+                var open = BackOfficeRoutes.Status(s, who).OpenEntry;
+                var result = BackOfficeRoutes.Clock(s, who, open is null ? ClockAction.ClockIn : ClockAction.ClockOut,
+                    new GeoPointDto(msg.Latitude, msg.Longitude) { PhotoId = photoId, DistanceToSiteMetres = metres });
+                if (outside) (open ?? s.TimeEntries[^1]).Exceptions.Add(new() { Type = AttendanceExceptionType.OutsideGeofence, Detail = $"{metres:0} m from {site!.Name}" });
+                return result;
             }
         });
     }

@@ -119,18 +119,21 @@ public sealed class WorkforceTests(CloudFixture cloud)
     public async Task A_clocking_sent_on_WhatsApp_with_a_selfie_shows_on_attendance_and_one_without_or_from_a_stranger_is_refused()
     {
         var app = await cloud.AdminSignedInAsync("hillside", "hillside-pass");
-        var settings = await Call(app, api => api.GetSettingsAsync("shop-3"));
-        settings.Sites = [new WorkSiteDto { Name = "Gate", Latitude = -26.1, Longitude = 28.05 }];
-        settings.Clocking.RequireWhatsAppSelfie = true;
-        await Call(app, api => api.SaveSettingsAsync(settings));
         using var http = new HttpClient { BaseAddress = new Uri(cloud.Address) };
-        Task<HttpResponseMessage> Send(string from, object? selfie) =>
-            http.PostAsJsonAsync("/webhooks/whatsapp/shop-3/clockings", new { from, latitude = -26.1, longitude = 28.0505, selfie });
+        Task<HttpResponseMessage> Send(string from, object? selfie, double longitude = 28.0505) =>
+            http.PostAsJsonAsync("/webhooks/whatsapp/shop-3/clockings", new { from, latitude = -26.1, longitude, selfie });
         var selfie = new { contentType = "image/png", base64 = "iVBORw0KGgo=" };
+        var settings = await Call(app, api => api.GetSettingsAsync("shop-3"));
         try
         {
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send("27821110002", selfie)).StatusCode); // the settings take none yet
+            settings.Sites = [new WorkSiteDto { Name = "Gate", Latitude = -26.1, Longitude = 28.05 }];
+            settings.Clocking.AllowWhatsAppClocking = settings.Clocking.RequireWhatsAppSelfie = true;
+            settings.Clocking.GeofenceMode = GeofenceMode.Block;
+            await Call(app, api => api.SaveSettingsAsync(settings));
             Assert.Equal(HttpStatusCode.BadRequest, (await Send("27821110002", null)).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, (await Send("27829999999", selfie)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send("27821110002", selfie, 28.06)).StatusCode); // a kilometre off
             // Thabo clocks in, then out.
             (await Send("27821110002", selfie)).EnsureSuccessStatusCode();
             (await Send("+27 82 111 0002", selfie)).EnsureSuccessStatusCode();
