@@ -86,6 +86,7 @@ public sealed class TransactionService(SQLiteAsyncConnection db, ITransactionApi
     public async Task<(bool Ok, string? Error)> VoidAsync(string transactionId, VoidRequest request)
     {
         var (voided, error) = await ApiCalls.TryAsync(() => api.VoidAsync(transactionId, request));
+        if (voided is not null) await KeepAsync(voided, true); // the till's own copy, which its sales and cash-up read
         return (voided is not null, error);
     }
 

@@ -105,6 +105,7 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         Assert.Contains(await txs.FindByNumberAsync("shop-1", sale.TransactionNumber), t => t.Id == sale.Id);
         Assert.False((await txs.VoidAsync(sale.Id, new VoidRequest("Wrong table", "0000"))).Ok);
         Assert.True((await txs.VoidAsync(sale.Id, new VoidRequest("Wrong table", "4321"))).Ok);
+        Assert.Equal("Voided", (await txs.GetLocalAsync("shop-1")).Single(t => t.Id == sale.Id).Status); // what the till's sales and cash-up read
         Assert.NotNull((await txs.VoidAsync(sale.Id, new VoidRequest("Again", "4321"))).Error);
     }
 
