@@ -17,7 +17,8 @@ public static class RefundRoutes
                     if (s.Products.FirstOrDefault(p => p.Id == item.ProductId) is { } product)
                         InventoryRoutes.Move(s, product, "Return", item.Quantity, true, tx.TransactionNumber, "Voided: " + req.Reason.Trim(), ctx.User(), null);
                 tx.Status = "Voided";
-                ShiftRoutes.TakeCash(s, "Cash", tx.DrawerSessionId, tx.ChangeAmount - tx.Payments.Where(p => p.Method == "Cash").Sum(p => p.Amount));
+                if (s.Drawers.FirstOrDefault(d => d.Id == tx.DrawerSessionId && d.Status == "Open") is { } drawer)
+                    ShiftRoutes.CountSale(drawer, tx.ChangeAmount - tx.Payments.Where(p => p.Method == "Cash").Sum(p => p.Amount), -tx.TotalAmount, -1);
                 tx.Notes = req.Reason.Trim();
                 AuditRoutes.Log(s, ctx.User(), "SaleVoided", "Transaction", tx.Id);
                 return Api.Ok(tx);

@@ -111,12 +111,12 @@ public static class ShiftRoutes
         if (method == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == drawerId && d.Status == "Open") is { } drawer) drawer.ExpectedBalance += amount;
     }
 
-    /// <summary>A sale counted in its drawer: the cash it left there, its total, one sale more.</summary>
-    public static void CountSale(CashDrawerDto drawer, decimal cash, decimal total)
+    /// <summary>A sale counted in its drawer: the cash it left there, its total, one sale more (or, voided, taken back out with -1).</summary>
+    public static void CountSale(CashDrawerDto drawer, decimal cash, decimal total, int sales = 1)
     {
         drawer.ExpectedBalance += cash;
         drawer.TotalSales += total;
-        drawer.TotalTransactions++;
+        drawer.TotalTransactions += sales;
     }
 
     /// <summary>Cash in or out of a drawer, once per client reference.</summary>

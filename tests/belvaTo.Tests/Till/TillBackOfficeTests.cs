@@ -169,7 +169,8 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("R235.00", cut.Find(".pos-stat").TextContent), Wait);
         // A void takes the tab's cash back out.
         Assert.True((await sp.GetRequiredService<ITransactionService>().VoidAsync(sale, new VoidRequest("Wrong table", "4321"))).Ok);
-        Assert.Equal(170m, cloud.Store.Shops["shop-1"].Drawers.Single(d => d.Id == drawer.Id).ExpectedBalance);
+        var after = cloud.Store.Shops["shop-1"].Drawers.Single(d => d.Id == drawer.Id);
+        Assert.Equal((170m, 10m, 1), (after.ExpectedBalance, after.TotalSales, after.TotalTransactions)); // the airtime alone is left as a sale
         Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 170m, null, []))).Error);
     }
 
