@@ -80,11 +80,13 @@ public static class PayrollRoutes
             if (run.Status != from) return Api.Fail($"A {run.Status.ToString().ToLowerInvariant()} run can't be made {status.ToString().ToLowerInvariant()}.");
             if (status == PayRunStatus.Approved && run.Blockers > 0) return Api.Fail($"{run.Blockers} payslip(s) have time to review: fix the time entries and make the run again.");
             run.Status = status;
-            foreach (var p in s.Payslips.Where(p => p.PayRunId == run.Id))
+            var slips = s.Payslips.Where(p => p.PayRunId == run.Id).ToList();
+            foreach (var p in slips)
             {
                 p.Finalised = status == PayRunStatus.Finalised;
                 if (p.Finalised) Repay(s, p);
             }
+            if (status == PayRunStatus.Finalised) run.Totals = Sum(slips);
             return Api.Ok(run);
         }));
         api.MapGet("/payroll/{shopId}/emp201", (string shopId, int year, int month, HttpContext ctx) => Api.WithShop(ctx, shopId, s =>
@@ -216,16 +218,17 @@ public static class PayrollRoutes
         slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = rules.Country.SocialSecurityName ?? "Social security", Amount = t.UifEmployee });
         slip.Lines.AddRange(deductions);
         // Each active loan's instalment, at most what the pay leaves (the rest stays on the loan); the
-        // loan's balance moves when the run is finalised (Repay).
+        // loan's balance moves when the run is finalised (Repay), which cuts the line to what the loan then owes.
         foreach (var loan in ActiveLoans(s, who.Id))
         {
             var left = t.Gross - slip.Lines.Where(l => l.Category == PayLineCategory.Deduction).Sum(l => l.Amount);
             var instalment = Math.Min(Math.Max(0, left), Math.Min(loan.Balance, Math.Round(loan.Amount / loan.Instalments, 2)));
             if (instalment == 0) continue;
-            slip.Lines.Add(new PayLineDto { Category = PayLineCategory.Deduction, Description = LoanRepayment, Amount = instalment });
+            var line = new PayLineDto { Category = PayLineCategory.Deduction, Description = LoanRepayment, Amount = instalment };
+            slip.Lines.Add(line);
+            s.LoanLines[line] = loan;
         }
-        t.TotalDeductions = slip.Lines.Where(l => l.Category == PayLineCategory.Deduction).Sum(l => l.Amount);
-        t.Net = t.Gross - t.TotalDeductions;
+        Net(slip);
         t.EmployerCost = t.Gross + t.UifEmployer + t.Sdl;
         slip.InputHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { entries, slip.Lines, slip.Leave }))));
         return slip;
@@ -236,14 +239,26 @@ public static class PayrollRoutes
     private static IEnumerable<LoanDto> ActiveLoans(ShopData s, string employeeId) =>
         s.Loans.Where(l => l.Employee.Id == employeeId && l.Status == LoanStatus.Active && l.Balance > 0);
 
-    /// <summary>Takes a finalised payslip's loan repayments off the loans they were made for, in the order the run took them; the last one settles a loan.</summary>
+    /// <summary>A payslip's total deductions and net pay, from its lines.</summary>
+    private static void Net(PayslipDto slip)
+    {
+        slip.Totals.TotalDeductions = slip.Lines.Where(l => l.Category == PayLineCategory.Deduction).Sum(l => l.Amount);
+        slip.Totals.Net = slip.Totals.Gross - slip.Totals.TotalDeductions;
+    }
+
+    /// <summary>Takes a finalised payslip's loan repayments off the loans they were made for, each cut to what its loan
+    /// still owes (gone when it owes nothing, as when another run has settled it), so the payslip's net follows; the last one settles a loan.</summary>
     private static void Repay(ShopData s, PayslipDto slip)
     {
-        foreach (var (line, loan) in slip.Lines.Where(l => l.Description == LoanRepayment).Zip(ActiveLoans(s, slip.EmployeeId).ToList()))
+        foreach (var line in slip.Lines.Where(s.LoanLines.ContainsKey).ToList())
         {
-            loan.Balance -= Math.Min(loan.Balance, line.Amount);
+            var loan = s.LoanLines[line];
+            line.Amount = loan.Status == LoanStatus.Active ? Math.Min(line.Amount, loan.Balance) : 0;
+            if (line.Amount == 0) { slip.Lines.Remove(line); continue; }
+            loan.Balance -= line.Amount;
             if (loan.Balance == 0) loan.Status = LoanStatus.Settled;
         }
+        Net(slip);
     }
 
     /// <summary>Minutes rounded down to the shop's step (0: the minute).</summary>

@@ -106,6 +106,8 @@ public sealed class ShopData
     public List<(string EmployeeId, LeaveAdjustRequest Change, DateTime At)> LeaveAdjustments { get; } = [];
     public Dictionary<string, ClockPhotoDto> ClockPhotos { get; } = [];
     public List<PayslipDto> Payslips { get; } = [];
+    /// <summary>Each payslip's loan repayment line, with the loan it repays.</summary>
+    public Dictionary<PayLineDto, LoanDto> LoanLines { get; } = [];
     public List<SupplierPayoutBatchDto> SupplierPayouts { get; } = [];
 
     // Customers' credit, wallets and points: every balance is the sum of its entries.

@@ -201,6 +201,34 @@ public sealed class PayrollTests(CloudFixture cloud)
     }
 
     [Fact]
+    public async Task A_loan_settled_by_one_run_takes_nothing_from_a_run_made_before_it_was_finalised()
+    {
+        var app = await cloud.AdminSignedInAsync();
+        var sipho = (await Call<List<EmployeeDto>, IWorkforceApi>(app, api => api.GetEmployeesAsync("shop-1"))).Single(e => e.DisplayName == "Sipho Dlamini");
+        var loan = await Call<LoanDto, IWorkforceApi>(app, api => api.CreateLoanAsync(new LoanRequestBody(sipho.Id, 60, 1, "Advance")));
+        var monday = DateOnly.FromDateTime(DateTime.Today).AddDays(-280 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
+        var runs = new List<PayRunDto>();
+        foreach (var week in new[] { monday, monday.AddDays(21) })
+        {
+            await WorkAsync(app, "shop-1", sipho.Id, week, 8, 17);
+            runs.Add(await Call<PayRunDto, IPayrollApi>(app, api => api.CreateRunAsync(new CreatePayRunRequest("shop-1", PayFrequency.Weekly,
+                week, week.AddDays(6), week.AddDays(6), [sipho.Id], null))));
+        }
+        foreach (var run in runs)
+            foreach (var step in new[] { PayRunStatus.Approved, PayRunStatus.Finalised }) await Call<PayRunDto, IPayrollApi>(app, api => api.SetRunStatusAsync(run.Id, step));
+        lock (cloud.Store.Gate)
+        {
+            var shop = cloud.Store.Shops["shop-1"];
+            var slips = runs.Select(r => shop.Payslips.Single(p => p.PayRunId == r.Id)).ToList();
+            // The same hours both weeks: the second payslip keeps the R60 the settled loan no longer owes, and its run's totals follow.
+            Assert.Equal([60m, 0m], slips.Select(p => p.Lines.Where(l => l.Description == "Loan repayment").Sum(l => l.Amount)));
+            Assert.Equal((slips[0].Totals.Net + 60, slips[1].Totals.Net), (slips[1].Totals.Net, shop.PayRuns.Single(r => r.Id == runs[1].Id).Totals.Net));
+            var left = shop.Loans.Single(l => l.Id == loan.Id);
+            Assert.Equal((0m, LoanStatus.Settled), (left.Balance, left.Status));
+        }
+    }
+
+    [Fact]
     public async Task The_emp201_button_is_there_right_after_signing_out_and_in()
     {
         var app = await cloud.AdminSignedInAsync();
