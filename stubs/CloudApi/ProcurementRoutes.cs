@@ -154,7 +154,7 @@ public static class ProcurementRoutes
             CashDrawerDto? drawer = null;
             if (req.Method == "TillCash")
             {
-                drawer = s.Drawers.FirstOrDefault(d => d.Id == req.DrawerId && d.Status == "Open");
+                drawer = ShiftRoutes.Drawer(s, req.DrawerId);
                 if (drawer is null) return Api.Fail("Choose an open drawer to pay from.");
                 if (drawer.ExpectedBalance < req.Amount) return Api.Fail($"The drawer holds only {drawer.ExpectedBalance:0.00}.");
             }

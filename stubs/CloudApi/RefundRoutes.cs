@@ -17,8 +17,7 @@ public static class RefundRoutes
                     if (s.Products.FirstOrDefault(p => p.Id == item.ProductId) is { } product)
                         InventoryRoutes.Move(s, product, "Return", item.Quantity, true, tx.TransactionNumber, "Voided: " + req.Reason.Trim(), ctx.User(), null);
                 tx.Status = "Voided";
-                if (s.Drawers.FirstOrDefault(d => d.Id == tx.DrawerSessionId && d.Status == "Open") is { } drawer)
-                    ShiftRoutes.CountSale(drawer, tx.ChangeAmount - tx.Payments.Where(p => p.Method == "Cash").Sum(p => p.Amount), -tx.TotalAmount, -1);
+                if (ShiftRoutes.Drawer(s, tx.DrawerSessionId) is { } drawer) ShiftRoutes.CountSale(drawer, tx, -1);
                 tx.Notes = req.Reason.Trim();
                 AuditRoutes.Log(s, ctx.User(), "SaleVoided", "Transaction", tx.Id);
                 return Api.Ok(tx);
@@ -56,7 +55,7 @@ public static class RefundRoutes
                 tx.RefundedAmount += refund.Amount;
                 tx.Status = RefundMath.Remaining(tx).Sum() == 0 ? "Refunded" : "PartialRefund";
                 if (req.Method == "Account") CreditRoutes.Pay(s, tx.CustomerId!, refund.Amount, "Refund", refund.Number, null, null, null);
-                if (req.Method is "Cash" or "Original" && s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
+                if (req.Method is "Cash" or "Original" && ShiftRoutes.Drawer(s, req.DrawerSessionId) is { } drawer)
                     drawer.ExpectedBalance -= req.Method == "Cash" ? refund.Amount : Math.Min(refund.Amount, tx.Payments.Where(p => p.Method == "Cash").Sum(p => p.Amount));
                 AuditRoutes.Log(s, ctx.User(), "TransactionRefunded", "Transaction", tx.Id);
                 return Api.Ok(Result(tx, refund));

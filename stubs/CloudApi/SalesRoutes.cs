@@ -153,8 +153,7 @@ public static class SalesRoutes
         if (onAccount > 0) CreditRoutes.Charge(s, customer!.Id, tx.TransactionNumber, onAccount);
         if (wallet > 0) CreditRoutes.AddWallet(s, customer!.Id, "Spend", -wallet, null, tx.TransactionNumber, null, null);
         if (customer is not null && s.Locale.Loyalty is not null) CustomerRoutes.PointsForSale(s, customer, tx.TransactionNumber, total - paidByPoints, (int)Math.Ceiling(points));
-        if (s.Drawers.FirstOrDefault(d => d.Id == req.DrawerSessionId && d.Status == "Open") is { } drawer)
-            ShiftRoutes.CountSale(drawer, req.Payments.Where(p => p.PaymentMethod == "Cash").Sum(p => p.Amount) - tx.ChangeAmount, total);
+        if (ShiftRoutes.Drawer(s, tx.DrawerSessionId) is { } drawer) ShiftRoutes.CountSale(drawer, tx);
         return null;
     }
 }

@@ -105,18 +105,21 @@ public static class ShiftRoutes
     /// <summary>The cashier's open drawer, where the cash they take is counted.</summary>
     public static CashDrawerDto? OpenDrawer(ShopData s, string? cashierId) => s.Drawers.FirstOrDefault(d => d.CashierId == cashierId && d.Status == "Open");
 
+    /// <summary>The open drawer with this id, where cash is counted.</summary>
+    public static CashDrawerDto? Drawer(ShopData s, string? drawerId) => s.Drawers.FirstOrDefault(d => d.Id == drawerId && d.Status == "Open");
+
     /// <summary>Cash taken (or given back, as a negative amount) goes through the open drawer named; other methods leave it.</summary>
     public static void TakeCash(ShopData s, string method, string? drawerId, decimal amount)
     {
-        if (method == "Cash" && s.Drawers.FirstOrDefault(d => d.Id == drawerId && d.Status == "Open") is { } drawer) drawer.ExpectedBalance += amount;
+        if (method == "Cash" && Drawer(s, drawerId) is { } drawer) drawer.ExpectedBalance += amount;
     }
 
-    /// <summary>A sale counted in its drawer: the cash it left there, its total, one sale more (or, voided, taken back out with -1).</summary>
-    public static void CountSale(CashDrawerDto drawer, decimal cash, decimal total, int sales = 1)
+    /// <summary>A sale counted in its drawer: the cash it left there (paid less change), its total and one sale more; a void (-1) takes them back out.</summary>
+    public static void CountSale(CashDrawerDto drawer, TransactionDto tx, int sign = 1)
     {
-        drawer.ExpectedBalance += cash;
-        drawer.TotalSales += total;
-        drawer.TotalTransactions += sales;
+        drawer.ExpectedBalance += sign * (tx.Payments.Where(p => p.Method == "Cash").Sum(p => p.Amount) - tx.ChangeAmount);
+        drawer.TotalSales += sign * tx.TotalAmount;
+        drawer.TotalTransactions += sign;
     }
 
     /// <summary>Cash in or out of a drawer, once per client reference.</summary>
