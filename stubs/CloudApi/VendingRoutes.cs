@@ -44,7 +44,11 @@ public static class VendingRoutes
             Items = [new TransactionItemDto { Id = Guid.NewGuid().ToString("N"), ProductId = "vending", ProductName = what, Quantity = 1, UnitPrice = amount, LineTotal = amount }],
         };
         s.Transactions.Add(tx);
-        if (ShiftRoutes.OpenDrawer(s, tx.CashierId) is { } drawer) ShiftRoutes.CountSale(drawer, tx);
+        if (ShiftRoutes.OpenDrawer(s, tx.CashierId) is { } drawer)
+        {
+            tx.DrawerSessionId = drawer.Id; // so a void takes it back out of this drawer
+            ShiftRoutes.CountSale(drawer, tx);
+        }
         var reference = "VND-" + tx.Id[..10].ToUpperInvariant();
         tx.Notes = "Vending " + reference;
         return (reference, tx);

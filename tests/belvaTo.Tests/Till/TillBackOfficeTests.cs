@@ -156,7 +156,8 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         var suit = (await laundry.GetServicesAsync("shop-1", activeOnly: true)).Data!.First(x => x.Name.StartsWith("Suit"));
 
         var sale = (await sp.GetRequiredService<ITabService>().CloseAsync(tab.Id, "Cash", 100m)).Tab!.TransactionId!;
-        Assert.NotNull(await sp.GetRequiredService<IVendingService>().SellAirtimeAsync("shop-1", new SellAirtimeRequest("0821234409", "MTN", 10m, null)));
+        var airtime = (await sp.GetRequiredService<IVendingService>().SellAirtimeAsync("shop-1", new SellAirtimeRequest("0821234409", "MTN", 10m, null)))!;
+        var vended = cloud.Store.Shops["shop-1"].Transactions.Single(t => t.Notes == "Vending " + airtime.ProviderReference).Id;
         Assert.True((await laundry.CreateAsync("shop-1", new LaundryCreateInput(Guid.NewGuid().ToString("N"), customer.Id, [new(suit.Id, 1, null, null)],
             DateTime.UtcNow.AddDays(1), null, 0, null, new LaundryPaymentInput("409:deposit", 60m, "Cash", null, drawer.Id), null))).Ok);
         // A card deposit is no cash in the drawer.
@@ -167,11 +168,13 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         var cut = CloudFixture.Open<TillRoot>(ctx, "/money");
         // 100 float + 65 for the tab + 10 airtime + 60 deposit.
         cut.WaitForAssertion(() => Assert.Contains("R235.00", cut.Find(".pos-stat").TextContent), Wait);
-        // A void takes the tab's cash back out.
+        // A void takes the tab's cash back out, and the airtime's.
         Assert.True((await sp.GetRequiredService<ITransactionService>().VoidAsync(sale, new VoidRequest("Wrong table", "4321"))).Ok);
         var after = cloud.Store.Shops["shop-1"].Drawers.Single(d => d.Id == drawer.Id);
         Assert.Equal((170m, 10m, 1), (after.ExpectedBalance, after.TotalSales, after.TotalTransactions)); // the airtime alone is left as a sale
-        Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 170m, null, []))).Error);
+        Assert.True((await sp.GetRequiredService<ITransactionService>().VoidAsync(vended, new VoidRequest("Wrong number", "4321"))).Ok);
+        Assert.Equal((160m, 0m, 0), (after.ExpectedBalance, after.TotalSales, after.TotalTransactions));
+        Assert.Null((await drawers.CloseAsync(new CloseDrawerRequest(drawer.Id, 160m, null, []))).Error);
     }
 
     [Fact]
