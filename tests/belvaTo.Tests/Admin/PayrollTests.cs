@@ -57,6 +57,8 @@ public sealed class PayrollTests(CloudFixture cloud)
         await using var ctx = CloudFixture.Blazor(app);
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/payroll");
         Click(cut, "button", "New pay run");
+        // The dialog picks its own frequency once the staff have loaded: wait for that before choosing another.
+        cut.WaitForAssertion(() => Assert.Contains("employee(s) paid", cut.Find(".mud-dialog").TextContent), Wait);
         // Nobody is paid fortnightly: the run is refused and says why.
         Pick(cut, "Who gets paid", "Fortnightly-paid staff");
         cut.WaitForAssertion(() => Assert.Contains("0 employee(s) paid fortnightly", cut.Find(".mud-dialog").TextContent), Wait);
