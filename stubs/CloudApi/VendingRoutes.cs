@@ -36,19 +36,16 @@ public static class VendingRoutes
     /// <summary>The money taken: a completed cash sale of one line.</summary>
     private static (string Ref, TransactionDto Tx) Sell(ShopData s, HttpContext ctx, string what, decimal amount)
     {
+        var drawer = ShiftRoutes.OpenDrawer(s, ctx.User().Id);
         var tx = new TransactionDto
         {
             Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, TransactionNumber = $"T{s.Transactions.Count + 1:00000}", TransactionDate = DateTime.UtcNow,
-            CashierId = ctx.User().Id, CashierName = ctx.User().FullName, Status = "Completed", IsSynced = true, PaymentMethod = "Cash",
+            CashierId = ctx.User().Id, CashierName = ctx.User().FullName, DrawerSessionId = drawer?.Id, Status = "Completed", IsSynced = true, PaymentMethod = "Cash",
             Payments = [new PaymentDto { Method = "Cash", Amount = amount }], Subtotal = amount, TotalAmount = amount,
             Items = [new TransactionItemDto { Id = Guid.NewGuid().ToString("N"), ProductId = "vending", ProductName = what, Quantity = 1, UnitPrice = amount, LineTotal = amount }],
         };
         s.Transactions.Add(tx);
-        if (ShiftRoutes.OpenDrawer(s, tx.CashierId) is { } drawer)
-        {
-            tx.DrawerSessionId = drawer.Id; // so a void takes it back out of this drawer
-            ShiftRoutes.CountSale(drawer, tx);
-        }
+        if (drawer is not null) ShiftRoutes.CountSale(drawer, tx);
         var reference = "VND-" + tx.Id[..10].ToUpperInvariant();
         tx.Notes = "Vending " + reference;
         return (reference, tx);
