@@ -17,6 +17,7 @@ public class AuditPage : ComponentBase
 
     private List<AuditLogDto> _logs = new();
     private bool _loading = true;
+    private string? _error;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -31,11 +32,18 @@ public class AuditPage : ComponentBase
         builder.AddComponentParameter(7, "Subtitle", "Who changed what in your shop, newest first");
         builder.CloseComponent();
 
-        // The skeleton shows until the fetch finishes. If GetLogsAsync throws, _loading stays true
-        // and the skeleton never goes away.
+        // The skeleton shows until the fetch finishes. If GetLogsAsync throws, an error message
+        // replaces the table.
         if (_loading)
         {
             builder.OpenComponent<DataTableSkeleton>(8);
+            builder.CloseComponent();
+        }
+        else if (_error != null)
+        {
+            builder.OpenComponent<MudAlert>(14);
+            builder.AddComponentParameter(15, "Severity", Severity.Error);
+            builder.AddAttribute(16, "ChildContent", (RenderFragment)(alert => alert.AddContent(17, _error)));
             builder.CloseComponent();
         }
         else
@@ -174,9 +182,19 @@ public class AuditPage : ComponentBase
         // Only the first page of 50 entries is requested, with every filter left null. The table's
         // pager pages through these 50 only. A missing ShopId is sent as an empty string rather
         // than null.
-        var page = await AuditService.GetLogsAsync(Session.ShopId ?? "", null, null, null, null, null, null, 1, 50);
-        _logs = page.Items;
-        _loading = false;
+        try
+        {
+            var page = await AuditService.GetLogsAsync(Session.ShopId ?? "", null, null, null, null, null, null, 1, 50);
+            _logs = page.Items;
+        }
+        catch (Exception)
+        {
+            _error = "Audit logs could not be loaded. Please try again later.";
+        }
+        finally
+        {
+            _loading = false;
+        }
     }
 
     /// <summary>
