@@ -217,6 +217,8 @@ private async Task Submit()
                 var req = new CreateCategoryRequest(Session.ShopId ?? "", _name, ParentId, _sortOrder,
                     _targetMargin is > 0 ? _targetMargin : null);
                 var created = await CategoryService.CreateAsync(req);
+                if (created is not null && !_isActive)
+                    created = await CategoryService.UpdateAsync(created.Id, new UpdateCategoryRequest(_name, _sortOrder, false, _targetMargin ?? 0)) ?? created;
                 if (created is not null)
                 {
                     Snackbar.Add("Category created", Severity.Success);
