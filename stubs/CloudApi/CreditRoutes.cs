@@ -211,7 +211,7 @@ public static class CreditRoutes
             CreditBalance = Math.Max(0, -balance), Status = account?.Status ?? "None", StatusReason = account?.StatusReason, HasAccount = account is not null,
             CreditEnabled = account?.CreditEnabled ?? false, ShopCreditEnabled = s.Modules.Contains("credit"),
             CreditLimit = account?.OwnLimit ?? set.DefaultCreditLimit, UsesDefaultLimit = account?.OwnLimit is null,
-            TermsDays = account?.OwnTerms ?? set.DefaultTermsDays, UsesDefaultTerms = account?.OwnTerms is null, GraceDays = account?.OwnGrace ?? set.DefaultGraceDays,
+            TermsDays = account?.OwnTerms ?? set.DefaultTermsDays, UsesDefaultTerms = account?.OwnTerms is null, GraceDays = account?.OwnGrace ?? set.DefaultGraceDays, UsesDefaultGrace = account?.OwnGrace is null,
             OverLimitPolicy = set.OverLimitPolicy, WarningThresholdPercent = set.WarningThresholdPercent,
             OverdueAmount = overdue.Sum(i => i.Outstanding), OldestUnpaidInvoice = invoices.MinBy(i => i.IssuedAt)?.Number,
             OldestUnpaidDate = invoices.MinBy(i => i.IssuedAt)?.IssuedAt, NextDueDate = next?.DueDate,

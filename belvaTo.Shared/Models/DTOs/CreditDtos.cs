@@ -31,6 +31,7 @@ public class CreditSummaryDto
     public bool UsesDefaultLimit { get; set; }
     public bool UsesDefaultTerms { get; set; }
     public int TermsDays { get; set; }
+    public bool UsesDefaultGrace { get; set; }
     public int GraceDays { get; set; }
     /// <summary>Money paid beyond what is owed, kept on the account.</summary>
     public decimal CreditBalance { get; set; }

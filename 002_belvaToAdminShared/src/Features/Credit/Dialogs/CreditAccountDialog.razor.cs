@@ -84,6 +84,7 @@ public class CreditAccountDialog : ComponentBase
         _ownTerms = !s.UsesDefaultTerms;
         _terms = s.TermsDays;
 
+        _ownGrace = !s.UsesDefaultGrace;
         _grace = s.GraceDays;
 
         _reminders = s.RemindersEnabled;
