@@ -21,7 +21,7 @@ public class SalesChart : ComponentBase
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (firstRender && Data is not null && Data.Any())
+        if (!_rendered && Data is not null && Data.Any())
         {
             await RenderAsync();
         }
@@ -30,7 +30,7 @@ public class SalesChart : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         // Parameter updates redraw only after one draw has succeeded. Before that, the
-        // first-render path handles drawing.
+        // after-render path handles drawing.
         if (_rendered && Data is not null && Data.Any())
         {
             await RenderAsync();
