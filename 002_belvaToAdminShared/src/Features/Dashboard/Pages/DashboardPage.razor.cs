@@ -91,15 +91,21 @@ public partial class DashboardPage : ComponentBase, IAsyncDisposable
         var t1 = DashboardService.GetSummaryAsync(from, to);
         var t2 = DashboardService.GetTopProductsAsync(from, to, 5);
         var t5 = SafeGetTransactionsAsync(from, to);
-        await Task.WhenAll(t1, t2, t5);
+        try
+        {
+            await Task.WhenAll(t1, t2, t5);
 
-        _data        = t1.Result;
-        _topProducts = t2.Result;
-        _recentTx    = t5.Result;
+            _data        = t1.Result;
+            _topProducts = t2.Result;
+            _recentTx    = t5.Result;
 
-        _lastUpdated = DateTime.UtcNow;
-        _loading = false;
-        _refreshing = false;
+            _lastUpdated = DateTime.UtcNow;
+        }
+        finally
+        {
+            _loading = false;
+            _refreshing = false;
+        }
 
         // Let the skeleton→cards swap paint before drawing the chart.
         _chartPending = true;
