@@ -44,6 +44,7 @@ public class PurchaseOrderDetailPage : ComponentBase
     /// </summary>
     private bool IsOverdue => _order is not null
         && (_order.Status == "Sent" || _order.Status == "Acknowledged" || _order.Status == "PartiallyReceived")
+        && _order.ExpectedDeliveryDate.Year > 1
         && _order.ExpectedDeliveryDate < DateTime.UtcNow;
 
     /// <summary>
