@@ -266,6 +266,7 @@ public class BarDisplayPage : ComponentBase, IAsyncDisposable
         SmartDine.OnOrderStatusChanged += OnOrderEvent;
 
         await LoadOrdersAsync();
+        if (_closed) return;
         await ConnectHubAsync();
 
         // The user may have navigated away during the connect handshake.
@@ -302,7 +303,7 @@ public class BarDisplayPage : ComponentBase, IAsyncDisposable
             .WithUrl(Nav.ToAbsoluteUri("/hubs/smart-dine"))
             .WithAutomaticReconnect()
             .Build();
-        _hub.Reconnected += _ => { _hubConnected = true;  return InvokeAsync(StateHasChanged); };
+        _hub.Reconnected += async _ => { await _hub!.SendAsync("JoinShop", ShopId); _hubConnected = true; await InvokeAsync(StateHasChanged); };
         _hub.Reconnecting += _ => { _hubConnected = false; return InvokeAsync(StateHasChanged); };
         _hub.Closed       += _ => { _hubConnected = false; return InvokeAsync(StateHasChanged); };
         _hub.On<string, string>("ReceiveDineEvent", async (_, _) =>
@@ -310,9 +311,16 @@ public class BarDisplayPage : ComponentBase, IAsyncDisposable
             await LoadOrdersAsync();
             await InvokeAsync(StateHasChanged);
         });
-        await _hub.StartAsync();
-        await _hub.SendAsync("JoinShop", ShopId);
-        _hubConnected = true;
+        try
+        {
+            await _hub.StartAsync();
+            await _hub.SendAsync("JoinShop", ShopId);
+            _hubConnected = true;
+        }
+        catch (Exception)
+        {
+            _hubConnected = false;
+        }
     }
 
     void OnOrderEvent(SmartDineOrderDto order)
