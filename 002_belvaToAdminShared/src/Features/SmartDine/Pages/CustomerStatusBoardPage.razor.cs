@@ -221,6 +221,7 @@ public class CustomerStatusBoardPage : ComponentBase, IAsyncDisposable
     protected override async Task OnInitializedAsync()
     {
         await LoadAsync();
+        if (_closed) return;
         await ConnectHubAsync();
         // Disposal can happen while the awaits above are still running; checking the flag here
         // keeps a disposed page from starting a timer that nothing would ever stop.
@@ -269,10 +270,10 @@ public class CustomerStatusBoardPage : ComponentBase, IAsyncDisposable
             await LoadAsync();
             await InvokeAsync(StateHasChanged);
         });
+        _hub.Reconnected += _ => _hub!.SendAsync("JoinShop", ShopId);
         await _hub.StartAsync();
-        // The join is sent once after the first start. Automatic reconnect restores the
-        // connection, but whether the group membership survives a reconnect depends on the server
-        // side.
+        // The join is sent after the first start and again after every automatic reconnect, since
+        // a reconnect brings a new connection id.
         await _hub.SendAsync("JoinShop", ShopId);
     }
 
