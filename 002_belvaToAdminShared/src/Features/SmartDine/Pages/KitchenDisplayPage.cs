@@ -269,6 +269,10 @@ public class KitchenDisplayPage : ComponentBase, IAsyncDisposable
         SmartDine.OnOrderPlaced += OnOrderEvent;
         SmartDine.OnOrderStatusChanged += OnOrderEvent;
         await LoadOrdersAsync();
+        if (_closed)
+        {
+            return;
+        }
         await ConnectHubAsync();
         if (_closed)
         {
@@ -304,10 +308,11 @@ public class KitchenDisplayPage : ComponentBase, IAsyncDisposable
     {
         _hub = new HubConnectionBuilder().WithUrl(Nav.ToAbsoluteUri("/hubs/smart-dine")).WithAutomaticReconnect().Build();
 
-        _hub.Reconnected += _ =>
+        _hub.Reconnected += async _ =>
                             {
+                                await _hub!.SendAsync("JoinShop", ShopId);
                                 _hubConnected = true;
-                                return InvokeAsync(StateHasChanged);
+                                await InvokeAsync(StateHasChanged);
                             };
         _hub.Reconnecting += _ =>
                              {
@@ -325,9 +330,16 @@ public class KitchenDisplayPage : ComponentBase, IAsyncDisposable
                                                         await InvokeAsync(StateHasChanged);
                                                     });
 
-        await _hub.StartAsync();
-        await _hub.SendAsync("JoinShop", ShopId);
-        _hubConnected = true;
+        try
+        {
+            await _hub.StartAsync();
+            await _hub.SendAsync("JoinShop", ShopId);
+            _hubConnected = true;
+        }
+        catch (Exception)
+        {
+            _hubConnected = false;
+        }
     }
 
     private void OnOrderEvent(SmartDineOrderDto order)
