@@ -313,6 +313,8 @@ public partial class OrderKioskPage : ComponentBase, IAsyncDisposable
             }
             catch { /* ignore parse errors */ }
         });
+        // A reconnect brings a new connection id, so the shop's group is joined again.
+        _hub.Reconnected += _ => _hub!.SendAsync("JoinShop", ShopId);
 
         await _hub.StartAsync();
         await _hub.SendAsync("JoinShop", ShopId);
@@ -322,11 +324,12 @@ public partial class OrderKioskPage : ComponentBase, IAsyncDisposable
     {
         _cart.Clear();
         // The name, phone and notes are cleared, but the table number from the QR is kept for the
-        // next order.
+        // next order; the tracker was loaded without it, so it is read from the order just placed.
+        var table = Table ?? _placedOrder?.TableNumber;
         _customerName = _phone = _specialInstructions = "";
         _placedOrder = null;
         _step = Step.Menu;
-        Nav.NavigateTo($"/order/{ShopId}", forceLoad: true);
+        Nav.NavigateTo(table is null ? $"/order/{ShopId}" : $"/order/{ShopId}?table={Uri.EscapeDataString(table)}", forceLoad: true);
         await LoadMenuAsync();
     }
 
