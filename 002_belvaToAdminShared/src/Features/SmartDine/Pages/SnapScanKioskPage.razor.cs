@@ -63,9 +63,16 @@ public partial class SnapScanKioskPage
         _pollTimer = new System.Threading.Timer(async _ =>
         {
             if (_paid) return;
-            var status = await QrPayment.GetSessionStatusAsync(_sessionId);
-            if (status?.Status == "Paid")
-                await ConfirmPaymentAsync();
+            try
+            {
+                var status = await QrPayment.GetSessionStatusAsync(_sessionId);
+                if (status?.Status == "Paid")
+                    await ConfirmPaymentAsync();
+            }
+            catch (Exception)
+            {
+                // Transient failure or page already closed; the next tick retries.
+            }
         }, null, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(4));
 
         // SignalR for instant webhook confirmation
@@ -84,9 +91,17 @@ public partial class SnapScanKioskPage
             if (evt == "order.paid" && !_paid && IsThisOrder(payload))
                 await ConfirmPaymentAsync();
         });
+        _hub.Reconnected += _ => _hub!.SendAsync("JoinShop", ShopId);
 
-        await _hub.StartAsync();
-        await _hub.SendAsync("JoinShop", ShopId);
+        // Without the hub the 4 s poll above still confirms the payment.
+        try
+        {
+            await _hub.StartAsync();
+            await _hub.SendAsync("JoinShop", ShopId);
+        }
+        catch (Exception)
+        {
+        }
     }
 
     private async Task ConfirmPaymentAsync()
