@@ -385,6 +385,7 @@ public class SupplierFormDialog : ComponentBase
         _email = Supplier.Email ?? "";
         _phone = Supplier.Phone ?? "";
         _whatsapp = Supplier.WhatsApp ?? "";
+        _notes = Supplier.Notes ?? "";
         _paymentTermsDays = Supplier.PaymentTermsDays;
         _leadTimeDays = Supplier.LeadTimeDays;
         _minimumOrderAmount = Supplier.MinimumOrderAmount;
