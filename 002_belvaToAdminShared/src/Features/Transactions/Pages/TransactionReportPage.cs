@@ -402,13 +402,31 @@ public class TransactionReportPage : ComponentBase
         // AddDays(1).AddTicks(-1), sales after midnight on that day would be dropped.
         var toUtc = (_to ?? DateTime.Today).AddDays(1).AddTicks(-1).ToUniversalTime();
 
-        // Only the first page of up to 1000 transactions is requested, so a range with more
-        // matching sales than that is summed from a partial set. An empty string is passed when
-        // the session has no shop id.
-        var resp = await TxService.GetByShopAsync(Session.ShopId ?? "", fromUtc, toUtc, 1, 1000);
+        // Pages of up to 1000 transactions are requested until a short page comes back, so every
+        // matching sale in the range is summed. An empty string is passed when the session has no
+        // shop id.
+        var fetched = new List<TransactionDto>();
+        try
+        {
+            var page = 1;
+            while (true)
+            {
+                var resp = await TxService.GetByShopAsync(Session.ShopId ?? "", fromUtc, toUtc, page, 1000);
+                var batch = resp.Items.ToList();
+                fetched.AddRange(batch);
+                if (batch.Count < 1000) break;
+                page++;
+            }
+        }
+        catch (Exception)
+        {
+            Snackbar.Add("Could not load the report", Severity.Error);
+            _loading = false;
+            return;
+        }
 
         // Completed sales, including partly or fully refunded ones.
-        _transactions = resp.Items
+        _transactions = fetched
             .Where(t =>
             {
                 // The stored date is treated as UTC whatever its Kind says, so the comparison
@@ -423,11 +441,11 @@ public class TransactionReportPage : ComponentBase
 
         // Revenue shown to the operator is net of refunds (what is still counted).
         _revenue = _transactions.Sum(Kept);
-        // Days are grouped by the calendar date of TransactionDate as stored, not converted to
-        // local time, so a sale near midnight can land on a different day than the local range
-        // bounds suggest. Newest day first; days with no sales get no row.
+        // Days are grouped by the local calendar date of TransactionDate (stored as UTC), so
+        // each sale lands on the same day as the local range bounds. Newest day first; days with
+        // no sales get no row.
         _daily = _transactions
-            .GroupBy(t => t.TransactionDate.Date)
+            .GroupBy(t => DateTime.SpecifyKind(t.TransactionDate, DateTimeKind.Utc).ToLocalTime().Date)
             .Select(g => new DailySummary(
                 g.Key,
                 g.Count(),
@@ -437,8 +455,8 @@ public class TransactionReportPage : ComponentBase
             .ToList();
 
         // Set after all lists are rebuilt; the event callback that called this re-renders
-        // afterwards. If the service call throws, this line is not reached and the page stays in
-        // the loading state.
+        // afterwards. If the service call throws, the catch above shows a notice and clears the
+        // loading state instead.
         _loading = false;
     }
 
