@@ -146,6 +146,10 @@ public sealed class AdminHubService(
             return;
         }
 
+        var oldHub = _hub;
+        _hub = null;
+        if (oldHub is not null) await oldHub.DisposeAsync();
+
         _hub = new HubConnectionBuilder()
             .WithUrl(_baseUrl + "/hubs/pos",
                 // Re-read the token on every connect attempt. Access tokens are short-lived,
