@@ -38,6 +38,7 @@ public class ReceiptEmailPanel : ComponentBase
     /// lookup in OnParametersSetAsync.
     /// </summary>
     private string? _knownEmail;
+    private string? _knownEmailFor;
     private string _email = "";
     private bool _busy;
     private bool _typeOther;
@@ -201,9 +202,10 @@ public class ReceiptEmailPanel : ComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
-        // The lookup runs at most once per instance after it finds an address. A changed
-        // CustomerId does not replace an address already loaded. Lookup failures are swallowed and
+        // The lookup runs at most once per CustomerId after it finds an address. A changed
+        // CustomerId drops the address already loaded. Lookup failures are swallowed and
         // leave the typed-address form showing.
+        if (CustomerId != _knownEmailFor) { _knownEmail = null; _knownEmailFor = CustomerId; }
         if (string.IsNullOrEmpty(CustomerId) || _knownEmail != null) return;
         try { var c = await Customers.GetByIdAsync(CustomerId!); if (!string.IsNullOrWhiteSpace(c?.Email)) _knownEmail = c!.Email!.Trim(); } catch { }
     }
