@@ -22,6 +22,8 @@ public class ImageUpload : ComponentBase
     [Parameter] public string Placeholder { get; set; } = "No image chosen yet";
     [Parameter] public string ButtonText { get; set; } = "Choose image";
 
+    private string? _sizeError;
+
     /// <summary>
     /// Sequence numbers must stay fixed literals per source position, because Blazor diffs on them.
     /// Each branch keeps its own range (2–17 preview, 18–36 empty) and the shared tail starts at
@@ -111,17 +113,34 @@ public class ImageUpload : ComponentBase
         // The style block is emitted after the root div, so it sits outside the element that
         // carries Class.
         builder.AddMarkupContent(50, "<style>\n    .iu-drop { display:flex; flex-direction:column; align-items:center; text-align:center; padding:24px 16px;\n               border:1px dashed var(--mud-palette-lines-inputs); border-radius:var(--ix-r-md, 10px); background:var(--ix-neutral-soft); }\n    .iu-drop .iu-icon { color:var(--mud-palette-text-secondary); }\n</style>");
+        if (_sizeError != null)
+        {
+            builder.OpenComponent<MudText>(51);
+            builder.AddComponentParameter(52, "Typo", Typo.caption);
+            builder.AddComponentParameter(53, "Color", Color.Error);
+            builder.AddAttribute(54, "ChildContent", (RenderFragment)(text => text.AddContent(55, _sizeError)));
+            builder.CloseComponent();
+        }
     }
 
     /// <summary>Reads the chosen file into a base64 data URI and reports it.</summary>
     private async Task OnFileSelected(IBrowserFile file)
     {
-        // A file over 5,242,880 bytes makes the stream throw. Nothing here catches it, so ImageUrl
-        // and the parent keep their old value. Base64 grows the size by 4/3, so a full 5 MB file
+        // A file over 5,242,880 bytes makes the stream throw. That is caught and shown as a size
+        // error, so ImageUrl and the parent keep their old value. Base64 grows the size by 4/3, so a full 5 MB file
         // becomes about 6,990,508 characters.
-        using var stream = file.OpenReadStream(5 * 1024 * 1024);//capped at 5 MB
+        _sizeError = null;
         using var ms = new MemoryStream();
-        await stream.CopyToAsync(ms);
+        try
+        {
+            using var stream = file.OpenReadStream(5 * 1024 * 1024);//capped at 5 MB
+            await stream.CopyToAsync(ms);
+        }
+        catch (IOException)
+        {
+            _sizeError = "The image is larger than 5 MB.";
+            return;
+        }
         // ContentType is whatever the browser reports, for example "data:image/png;base64,…".
         // Accept only filters the dialog. The field is set before notifying so the preview shows
         // even if the parent does not bind back.
