@@ -22,6 +22,7 @@ public class CustomersPage : ComponentBase, IDisposable
     private int _total;
     private string _search = "";
     private CancellationTokenSource? _debounce;
+    private int _loadVersion;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -303,6 +304,7 @@ public class CustomersPage : ComponentBase, IDisposable
         // The error is reset before loading so that on retry the skeleton shows, rather than the
         // previous error card.
         _loading = true; _error = null;
+        var version = ++_loadVersion;
         try
         {
             // Without a shop in the session, the empty string is passed to the service rather than
@@ -320,6 +322,7 @@ public class CustomersPage : ComponentBase, IDisposable
                 if (nextPage.Items.Count == 0) break;
                 all.AddRange(nextPage.Items);
             }
+            if (version != _loadVersion) return;
             _customers = all;
             // The header count takes the larger of the reported total and the rows loaded. So if
             // TotalCount is 950 but only 900 rows arrive, it shows 950, and if the service reports
@@ -328,6 +331,7 @@ public class CustomersPage : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
+            if (version != _loadVersion) return;
             // On failure the list and count are cleared, so the error card never sits beside stale
             // rows from an earlier load.
             _customers = new();
@@ -366,6 +370,7 @@ public class CustomersPage : ComponentBase, IDisposable
         // deleting the text by hand behaves like Clear search.
         if (string.IsNullOrWhiteSpace(_search)) { await LoadAsync(); return; }
         _loading = true; _error = null;
+        var version = ++_loadVersion;
         try
         {
             // Any input containing "@" is treated as an email, and everything else as a phone
@@ -374,6 +379,7 @@ public class CustomersPage : ComponentBase, IDisposable
             var found = _search.Contains("@")
                 ? await CustomerService.SearchByEmailAsync(_search, Session.ShopId ?? "")
                 : await CustomerService.SearchByPhoneAsync(_search, Session.ShopId ?? "");
+            if (version != _loadVersion) return;
             // A null result becomes an empty list, so the page shows the "No match" state instead
             // of an error.
             _customers = found is null ? new() : new() { found };
@@ -381,6 +387,7 @@ public class CustomersPage : ComponentBase, IDisposable
         }
         catch (Exception ex)
         {
+            if (version != _loadVersion) return;
             _customers = new(); _total = 0;
             _error = UserMessages.ToUserMessage(ex);
         }
