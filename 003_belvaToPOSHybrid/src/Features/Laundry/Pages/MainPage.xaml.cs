@@ -589,8 +589,9 @@ public class LaundryNewPage : ComponentBase
         }).ToList();
         // No deposit means no payment object at all. The payment key is the order key plus
         // ":deposit", so it is also fixed for this page.
-        LaundryPaymentInput? pay = _deposit <= 0 ? null
-            : new LaundryPaymentInput(_op + ":deposit", _deposit, _method, null, Session.ActiveDrawerId);
+        var deposit = Math.Min(_deposit, Sum);
+        LaundryPaymentInput? pay = deposit <= 0 ? null
+            : new LaundryPaymentInput(_op + ":deposit", deposit, _method, null, Session.ActiveDrawerId);
         // The due time is converted to UTC here. A parsed value of unspecified kind is treated as
         // local time by ToUniversalTime. Whitespace-only instructions are sent as null, and the
         // rest are trimmed.
