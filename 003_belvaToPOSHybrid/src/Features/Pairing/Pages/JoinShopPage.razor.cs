@@ -796,6 +796,8 @@ public class JoinShopPage : ComponentBase, IDisposable
     {
         _ = InvokeAsync(async () =>
         {
+            if (_step != 2 || _selectedShop is null)
+                return;
             _pairingResult = result;
             _busy = false;
 
@@ -810,38 +812,55 @@ public class JoinShopPage : ComponentBase, IDisposable
             // shop key, session and stored shop id, then the sync bootstrap, and only after that
             // does sync start. The null-forgiving _selectedShop relies on a result arriving only
             // after SelectShop has set it.
-            await DeviceIdentity.SavePairingResultAsync(
-                result, _selectedShop!.DeviceId, result.WifiPassword);
-            if (!string.IsNullOrEmpty(result.SyncKey))
-            { try { await SyncKeys.SetShopKeyAsync(Convert.FromBase64String(result.SyncKey)); } catch { } }
-            // An existing session shop is kept. Only an empty one is filled, preferring the
-            // result's values over the advertised shop.
-            if (string.IsNullOrEmpty(Session.ShopId))
+            try
             {
-                Session.ShopId = result.ShopId ?? _selectedShop!.ShopId;
-                Session.ShopName = result.ShopName ?? _selectedShop!.ShopName;
-            }
-            // These are stored only when the result names a shop id. Storage errors are ignored so
-            // they cannot block pairing.
-            if (!string.IsNullOrEmpty(result.ShopId))
-            {
-                try
+                await DeviceIdentity.SavePairingResultAsync(
+                    result, _selectedShop!.DeviceId, result.WifiPassword);
+                if (!string.IsNullOrEmpty(result.SyncKey))
+                { try { await SyncKeys.SetShopKeyAsync(Convert.FromBase64String(result.SyncKey)); } catch { } }
+                // An existing session shop is kept. Only an empty one is filled, preferring the
+                // result's values over the advertised shop.
+                if (string.IsNullOrEmpty(Session.ShopId))
                 {
-                    await Storage.SetAsync("pos_device_shop_id", result.ShopId);
-                    await Storage.SetAsync("pos_device_shop_name",
-                        result.ShopName ?? _selectedShop!.ShopName);
+                    Session.ShopId = result.ShopId ?? _selectedShop!.ShopId;
+                    Session.ShopName = result.ShopName ?? _selectedShop!.ShopName;
                 }
-                catch { }
+                // These are stored only when the result names a shop id. Storage errors are ignored so
+                // they cannot block pairing.
+                if (!string.IsNullOrEmpty(result.ShopId))
+                {
+                    try
+                    {
+                        await Storage.SetAsync("pos_device_shop_id", result.ShopId);
+                        await Storage.SetAsync("pos_device_shop_name",
+                            result.ShopName ?? _selectedShop!.ShopName);
+                    }
+                    catch { }
+                }
+                // E2EE: derive the exchange key + arm decryption BEFORE the first sync.
+                await SyncBootstrap.OnSessionReadyAsync(result.SyncKey);
+
+                // The connect and sync card is shown before the slow sync starts, so its progress is
+                // visible.
+                _step = 3;
+                StateHasChanged();
+
+                await RunWifiAndSync();
             }
-            // E2EE: derive the exchange key + arm decryption BEFORE the first sync.
-            await SyncBootstrap.OnSessionReadyAsync(result.SyncKey);
-
-            // The connect and sync card is shown before the slow sync starts, so its progress is
-            // visible.
-            _step = 3;
-            StateHasChanged();
-
-            await RunWifiAndSync();
+            catch (Exception ex)
+            {
+                if (_step == 3)
+                {
+                    _wifiState = StepState.Failed;
+                    _wifiError = ex.Message;
+                }
+                else
+                {
+                    Snackbar.Add("Pairing could not be completed — try again", Severity.Error);
+                    RestartFlow();
+                }
+                StateHasChanged();
+            }
         });
     }
 
