@@ -182,9 +182,9 @@ public partial class TabPaymentPage : ComponentBase
             // includes them. If the close fails, the flag is cleared again.
             _splitPaid[_activeSplit] = true;
             _lastPaidSplit = _activeSplit;
-            // A non-cash payment counts as exactly the part amount. A tip then only comes from
-            // manual +/− adjustments above the equal share.
-            var tendered = _selectedMethod == "Cash" ? CashTendered : _splitParts[_activeSplit].Amount;
+            // Every payment counts as exactly the part amount, and cash change is not counted. A
+            // tip then only comes from manual +/− adjustments above the equal share.
+            var tendered = _splitParts[_activeSplit].Amount;
             // Track anything paid above the equal share as tip for that guest.
             var equalShare = Math.Round(_tab.TotalAmount / _splitCount, 2);
             // The count check guards the tip write if the list is ever shorter than the parts.
