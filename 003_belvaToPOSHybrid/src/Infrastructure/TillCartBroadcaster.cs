@@ -65,9 +65,12 @@ public sealed class TillCartBroadcaster : IDisposable
         };
         _ = PublishAsync();
         // Display monitor shows "paid" briefly, then returns to idle/cart state.
+        var sale = _lastSale;
         _ = Task.Delay(15000).ContinueWith(_ =>
         {
-            if (_cart.IsEmpty) { _lastSale = null; _ = PublishAsync(); }
+            if (!ReferenceEquals(_lastSale, sale)) return;
+            _lastSale = null;
+            if (_cart.IsEmpty) _ = PublishAsync();
         });
     }
 
