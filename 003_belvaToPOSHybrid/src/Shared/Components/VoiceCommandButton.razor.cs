@@ -88,11 +88,12 @@ public partial class VoiceCommandButton : ComponentBase, IDisposable
     // Confirmation
     private async Task ConfirmIntent()
     {
-        // Cleared after raising so the prompt closes and a second Yes tap cannot raise the same
+        // Cleared before raising so the prompt closes and a second Yes tap cannot raise the same
         // intent twice.
-        if (_pendingIntent != null)
-            await OnIntent.InvokeAsync(_pendingIntent);
+        var intent = _pendingIntent;
         _pendingIntent = null;
+        if (intent != null)
+            await OnIntent.InvokeAsync(intent);
     }
 
     private void DismissIntent()
