@@ -91,6 +91,14 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
 
     private async Task StartSplit()
     {
+        // Once the machine reports paid, splitting is refused, because DropYoco below would
+        // discard the approved charge.
+        if (_yoco is { IsPaid: true } && !_done)
+        {
+            _error = "The customer has paid on the card machine. Complete the sale.";
+            return;
+        }
+
         // Any QR, mobile-money or card-machine request started for the whole Due is abandoned
         // before the bill is split.
         _poll?.Cancel();
@@ -938,6 +946,7 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
                 return;
             }
 
+            _poll?.Cancel();
             _poll = new CancellationTokenSource();
             _ = PollMoMo(_momoSession.Id, _poll.Token);
         }
