@@ -49,6 +49,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
         Act(cut, () => Assert.Contains("Supplier name is required", cut.Markup));
         Act(cut, () => Field("Supplier name").Change("Valley Farm Eggs"));
+        Act(cut, () => Field("Notes").Change("Eggs on Tuesdays"));
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
         Act(cut, () => Assert.Empty(cut.FindAll(".mud-dialog")));
         Click(cut, "button", "Add supplier");
@@ -61,7 +62,8 @@ public sealed class ProcurementTests(CloudFixture cloud)
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
         Act(cut, () => Assert.Contains("0215550100", cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Valley Farm Eggs")).TextContent));
         using var scope = app.Services.CreateScope();
-        Assert.Equal("0215550100", (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).Single(s => s.Name == "Valley Farm Eggs").Phone);
+        var edited = (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).Single(s => s.Name == "Valley Farm Eggs");
+        Assert.Equal(("0215550100", "Eggs on Tuesdays"), (edited.Phone, edited.Notes));
     }
 
     [Fact]

@@ -73,15 +73,19 @@ public sealed class LaundryTillTests(CloudFixture cloud)
     }
 
     [Fact]
-    public async Task Intake_keeps_the_ready_by_time_typed()
+    public async Task Intake_keeps_the_ready_by_time_typed_and_a_full_deposit_follows_a_line_taken_off()
     {
         var (app, ctx, cut, customer) = await IntakeAsync("Sizwe");
         await using var _ = ctx;
         Click(cut, "[aria-label^='Add Shirt']");
+        Click(cut, "[aria-label^='Add Wash']");
+        Click(cut, ".pos-chip", b => b.TextContent == "Full");
+        Click(cut, "[aria-label^='Remove Wash']");
         var ready = DateTime.Today.AddDays(3).AddHours(10);
         cut.WaitForAssertion(() => cut.Find("input[aria-label='Ready by']").Change(ready.ToString("yyyy-MM-ddTHH:mm:ss")), Wait);
         Click(cut, "button", b => b.TextContent.Contains("Create order"));
-        Assert.Equal(ready, (await OrderAsync(app, cut, customer)).DueAt.ToLocalTime());
+        var order = await OrderAsync(app, cut, customer);
+        Assert.Equal((ready, 0m), (order.DueAt.ToLocalTime(), order.Balance));
     }
 
     [Fact]

@@ -55,10 +55,14 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         await using var ctx = CloudFixture.Blazor(app);
         var cut = CloudFixture.Open<TillRoot>(ctx, $"/tabs/{tab.Id}/payment");
         Click(cut, "Split between guests");
+        Click(cut, Money.F0(50m));
         Click(cut, "Charge guest 1");
         cut.WaitForAssertion(() => Assert.Contains("Guest 1 paid", cut.Markup), Wait);
         Assert.Equal("Open", cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id).Status);
         Click(cut, "Next guest");
+        // The R17.50 change on guest 1's R50 note is no tip.
+        cut.WaitForAssertion(() => Assert.Contains("Charge guest 2", cut.Markup), Wait);
+        Assert.DoesNotContain(cut.FindAll(".c-success"), e => e.TextContent.StartsWith("tip"));
         Click(cut, "Charge guest 2");
         cut.WaitForAssertion(() => Assert.Contains("Tab closed", cut.Markup), Wait);
         var closed = cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id);
