@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using belvaTo.Admin.Shared.Features.Inventory.Components;
-using belvaTo.Admin.Shared.admin_blazor.shared.Admin.Features.Inventory.Components;
 using belvaTo.Admin.Shared.Shared.Components.Cards;
 using belvaTo.Admin.Shared.Shared.Components.Common;
 using belvaTo.Shared.Infrastructure.State;
