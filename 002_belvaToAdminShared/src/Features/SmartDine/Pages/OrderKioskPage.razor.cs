@@ -305,7 +305,7 @@ public partial class OrderKioskPage : ComponentBase, IAsyncDisposable
                 // Events are broadcast to every client in the shop group, so only a payload whose
                 // Id matches the tracked order replaces it; a mismatched or null Id leaves the
                 // tracker unchanged.
-                if (updated?.Id == _placedOrder?.Id || updated?.Id == _placedOrder?.Id)
+                if (updated?.Id == _placedOrder?.Id)
                 {
                     _placedOrder = updated;
                     await InvokeAsync(StateHasChanged);
