@@ -127,8 +127,8 @@ public class ImageUpload : ComponentBase
     private async Task OnFileSelected(IBrowserFile file)
     {
         // A file over 5,242,880 bytes makes the stream throw. That is caught and shown as a size
-        // error, so ImageUrl and the parent keep their old value. Base64 grows the size by 4/3, so a full 5 MB file
-        // becomes about 6,990,508 characters.
+        // error, so ImageUrl and the parent keep their old value. Base64 grows the size by 4/3, so
+        // a full 5 MB file becomes about 6,990,508 characters.
         _sizeError = null;
         using var ms = new MemoryStream();
         try
