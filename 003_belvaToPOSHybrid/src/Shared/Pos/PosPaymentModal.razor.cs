@@ -89,15 +89,22 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
     private string RemainingText =>
         (_split?.Remaining ?? Due).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
+    /// <summary>
+    /// True, with the reason shown, while the card machine has been paid for a sale not yet
+    /// completed: leaving the machine then would lose the approved charge.
+    /// </summary>
+    private bool RefusedWhileCardPaid()
+    {
+        if (_yoco is not { IsPaid: true } || _done) return false;
+        _error = "The customer has paid on the card machine. Complete the sale.";
+        return true;
+    }
+
     private async Task StartSplit()
     {
         // Once the machine reports paid, splitting is refused, because DropYoco below would
         // discard the approved charge.
-        if (_yoco is { IsPaid: true } && !_done)
-        {
-            _error = "The customer has paid on the card machine. Complete the sale.";
-            return;
-        }
+        if (RefusedWhileCardPaid()) return;
 
         // Any QR, mobile-money or card-machine request started for the whole Due is abandoned
         // before the bill is split.
@@ -684,11 +691,7 @@ public partial class PosPaymentModal : ComponentBase, IDisposable
     {
         // Once the machine reports paid, switching is refused, because DropYoco below would
         // discard the approved charge.
-        if (_yoco is { IsPaid: true } && !_done)
-        {
-            _error = "The customer has paid on the card machine. Complete the sale.";
-            return;
-        }
+        if (RefusedWhileCardPaid()) return;
 
         // Switching away from Yoco means leaving its machine: a waiting charge
         // must not then finish behind the sale the cashier has moved on to.
