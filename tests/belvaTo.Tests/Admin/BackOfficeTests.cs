@@ -75,6 +75,8 @@ public sealed class BackOfficeTests(CloudFixture cloud)
         await using var ctx = CloudFixture.Blazor(admin);
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/dashboard");
         cut.WaitForAssertion(() => Assert.Contains("Revenue today", cut.Markup), Wait);
+        // The page joins the live hub after its first load; a sale made before that has no one to reach.
+        cut.WaitForAssertion(() => Assert.True(admin.Services.GetRequiredService<belvaTo.Admin.Shared.Infrastructure.AdminHubService>().IsConnected), Wait);
 
         var till = await cloud.TillSignedInAsync();
         using var scope = till.Services.CreateScope();

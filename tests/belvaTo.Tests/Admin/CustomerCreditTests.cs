@@ -258,7 +258,8 @@ public sealed class CustomerCreditTests(CloudFixture cloud)
         Click(cut, "button", "Export CSV");
         string saved = null!;
         Act(cut, () => saved = Directory.GetFiles(downloads, "credit-outstanding-*.csv").Except(before).Single());
-        try { Assert.Contains("Refilwe Tester", File.ReadAllText(saved)); }
+        // The file shows as soon as it is made, before its rows are written.
+        try { Act(cut, () => Assert.Contains("Refilwe Tester", File.ReadAllText(saved))); }
         finally { File.Delete(saved); }
     }
 

@@ -173,9 +173,9 @@ public sealed class WorkforceTests(CloudFixture cloud)
         }
         AngleSharp.Dom.IElement Waiting(int i) => cut.FindAll("tr").Where(r => r.TextContent.Contains("Lerato Khumalo") && r.TextContent.Contains("Decline")).ElementAt(i);
         cut.WaitForAssertion(() => Waiting(1), Wait);
-        Waiting(0).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Approve").Click();
+        await cut.InvokeAsync(() => Waiting(0).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Approve").Click());
         cut.WaitForAssertion(() => Assert.Single(cut.FindAll("tr"), r => r.TextContent.Contains("Lerato Khumalo") && r.TextContent.Contains("Decline")), Wait);
-        Waiting(0).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Approve").Click();
+        await cut.InvokeAsync(() => Waiting(0).QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Approve").Click());
         cut.WaitForAssertion(() => Assert.Contains("day(s) of annual leave left, and this asks for 2.", cut.Markup), Wait);
         lock (cloud.Store.Gate)
             Assert.Equal([LeaveRequestStatus.Approved, LeaveRequestStatus.Pending], cloud.Store.Shops["shop-1"].Leave

@@ -30,7 +30,8 @@ public sealed class VendingTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Assert.Contains("12345 isn't a phone number", string.Concat(cut.FindAll(".pos-toast").Select(e => e.TextContent))), Wait);
         Assert.Equal(sales, cloud.Store.Shops["shop-1"].Transactions.Count);
 
-        cut.Find("#vend-phone").Input("82 123 4567");
+        // Found and typed into in one step, so a re-render between the two can't leave a stale handler.
+        await cut.InvokeAsync(() => cut.Find("#vend-phone").Input("82 123 4567"));
         Click(cut, "button", b => b.TextContent.Contains("Sell R10 MTN airtime"));
         cut.WaitForAssertion(() => Assert.Contains("Airtime sold", cut.Markup), Wait);
         var sale = cloud.Store.Shops["shop-1"].Transactions.Last();
