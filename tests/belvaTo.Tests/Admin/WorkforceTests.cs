@@ -69,9 +69,10 @@ public sealed class WorkforceTests(CloudFixture cloud)
         cut.WaitForAssertion(() => { lock (cloud.Store.Gate) entry = cloud.Store.Shops["shop-3"].TimeEntries.Single(e => e.EmployeeId == ayanda.Id); }, Wait);
         Assert.Equal((DateTime.Today.AddHours(8), DateTime.Today.AddHours(17)), (entry.ClockIn.ToLocalTime(), entry.ClockOut!.Value.ToLocalTime()));
 
-        // A second entry over the same hours is flagged for review, and listed first.
+        // A second entry over the same hours, with a paid break, is flagged for review, and listed first.
+        var paidBreak = new BreakPeriodDto { Start = entry.ClockIn.AddHours(2), End = entry.ClockIn.AddHours(2.25), Paid = true };
         var overlap = await Call(app, api => api.AddManualEntryAsync(new ManualEntryRequest("shop-3", ayanda.Id,
-            entry.ClockIn.AddHours(1), entry.ClockIn.AddHours(3), null, null, "Second shift", null)));
+            entry.ClockIn.AddHours(1), entry.ClockIn.AddHours(3), null, null, "Second shift", [paidBreak])));
         await cut.InvokeAsync(() => ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/"));
         Click(cut, "button.th-kpi", "Needs review");
         cut.WaitForAssertion(() => Assert.Contains("Duplicate", cut.Find("tbody tr").TextContent), Wait);
@@ -85,6 +86,7 @@ public sealed class WorkforceTests(CloudFixture cloud)
             var saved = cloud.Store.Shops["shop-3"].TimeEntries.Single(e => e.Id == overlap.Id);
             Assert.All(saved.Exceptions, x => Assert.NotNull(x.ResolvedAt));
             Assert.Contains(saved.Exceptions, x => x.Type == AttendanceExceptionType.EditedByManager);
+            Assert.Equal((paidBreak.Start, true), (Assert.Single(saved.Breaks).Start, saved.Breaks[0].Paid));
         }
     }
 

@@ -301,9 +301,11 @@ public class TimeEntryDialog : ComponentBase
         {
             // The unpaid break is centered on the shift — the only
             // reasonable default when the device doesn't know when lunch
-            // actually happened.
+            // actually happened. The entry's paid breaks and a break still open are kept as they
+            // are; with no clock-out yet, its breaks are all kept.
+            var kept = Entry?.Breaks.Where(b => b.Paid || b.End is null).ToList() ?? [];
             List<BreakPeriodDto>? breaks = _unpaidBreak > 0 && Out is not null
-                ? new List<BreakPeriodDto>(1)
+                ? new List<BreakPeriodDto>(kept)
                 {
                     new()
                     {
@@ -316,7 +318,7 @@ public class TimeEntryDialog : ComponentBase
                         Paid = false,
                     },
                 }
-                : Entry is null ? null : [];
+                : Entry is null ? null : Out is null ? Entry.Breaks : kept;
 
             // Adding sends the shop from the session (empty when none is set) and the chosen
             // employee. Editing sends only the entry id, and In may go through as nullable even
