@@ -87,10 +87,18 @@ public sealed class HireTests(CloudFixture cloud)
         var table = await AssetAsync(hire, "Red table", 250m);
         var sticker = Assert.Single((await hire.GetStickersAsync(Shop, [table.Id])).Data!);
         Assert.StartsWith("<svg", sticker.Svg.TrimStart().Replace("<?xml", "<svg"));
+        Assert.True((await hire.SetServicePlanAsync(Shop, table.Id, new HireServicePlanInput(90, 12))).Ok);
 
         await using var ctx = CloudFixture.Blazor(app);
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/hire/a/" + table.AssetNumber.Replace("A-", "").TrimStart('0'));
         cut.WaitForAssertion(() => Assert.Contains($"{table.AssetNumber} · Red table", cut.Markup), Wait);
+
+        // Its own service plan survives the plan dialog saved unchanged.
+        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Trim() == "Service plan").Click(), Wait);
+        cut.WaitForAssertion(() => cut.FindAll(".mud-dialog button").Last().Click(), Wait);
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".mud-dialog")), Wait);
+        var kept = (await hire.FindAssetAsync(Shop, table.AssetNumber)).Data!;
+        Assert.Equal((90, 12), (kept.ServiceEveryDays, kept.ServiceEveryHires));
     }
 
     [Fact]

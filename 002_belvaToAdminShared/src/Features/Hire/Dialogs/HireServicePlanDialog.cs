@@ -15,9 +15,8 @@ namespace belvaTo.Admin.Shared.Features.Hire.Dialogs;
 public class HireServicePlanDialog : ComponentBase
 {
     /// <summary>
-    /// The plan starts on the shop default with both intervals at zero; nothing here loads the
-    /// item's current plan, so opening the dialog and saving with the switch off sets it back to
-    /// the shop default.
+    /// The plan starts as the item's current one: its own when it has either interval, else the
+    /// shop default with both intervals at zero.
     /// </summary>
     private bool _own;
     private int _days;
@@ -29,6 +28,12 @@ public class HireServicePlanDialog : ComponentBase
     [Parameter] public HireAssetDto Asset { get; set; } = default!;
     [Inject] private UserSession Session { get; set; } = default!;
     [Inject] private IHireService Hire { get; set; } = default!;
+
+    protected override void OnInitialized()
+    {
+        _own = Asset.ServiceEveryDays is not null || Asset.ServiceEveryHires is not null;
+        (_days, _hires) = (Asset.ServiceEveryDays ?? 0, Asset.ServiceEveryHires ?? 0);
+    }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
