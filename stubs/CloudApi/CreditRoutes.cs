@@ -218,6 +218,7 @@ public static class CreditRoutes
             NextDueAmount = next is null ? 0 : invoices.Where(i => i.DueDate == next.DueDate).Sum(i => i.Outstanding), Ageing = Ageing(invoices, balance),
             RemindersEnabled = account?.RemindersEnabled ?? set.Reminders.Enabled,
             Channel = account?.PreferredChannel is { Length: > 0 } own ? own : set.Reminders.Channel,
+            UsesDefaultChannel = account?.PreferredChannel is not { Length: > 0 },
             WhatsAppOptIn = account?.WhatsAppOptIn ?? false, WhatsAppNumber = account?.WhatsAppNumber ?? customer.Phone,
             Email = account?.Email ?? customer.Email, Notes = account?.Notes,
         };

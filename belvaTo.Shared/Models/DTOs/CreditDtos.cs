@@ -44,6 +44,7 @@ public class CreditSummaryDto
     public bool RemindersEnabled { get; set; }
     /// <summary>The channel account messages go by: "Email", "WhatsApp" or "Both".</summary>
     public string Channel { get; set; } = "";
+    public bool UsesDefaultChannel { get; set; }
     public bool WhatsAppOptIn { get; set; }
     public string? WhatsAppNumber { get; set; }
     public string? Email { get; set; }

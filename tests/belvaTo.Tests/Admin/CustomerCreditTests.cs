@@ -208,14 +208,16 @@ public sealed class CustomerCreditTests(CloudFixture cloud)
         Act(cut, () => Field(cut, "Credit limit").Change("100"));
         Act(cut, () => cut.FindAll(".mud-dialog .mud-switch").First(s => s.TextContent.Contains("Own grace period")).QuerySelector("input")!.Change(true));
         Act(cut, () => Field(cut, "Grace days").Change("9"));
+        PayrollTests.Pick(cut, "Send account messages by", "WhatsApp");
         Click(cut, ".mud-dialog button", "Save");
         Act(cut, () => Assert.Contains("Own limit", cut.Markup));
-        // Saved again unchanged, the account keeps its own grace.
+        // Saved again unchanged, the account keeps its own grace and its own channel.
         Act(cut, () => cut.Find("button[aria-label='More credit actions']").Click());
         Click(cut, ".mud-menu-item", "Edit credit limit");
         Click(cut, ".mud-dialog button", "Save");
         Act(cut, () => Assert.Empty(cut.FindAll(".mud-dialog")));
-        Assert.Equal(9, (await SummaryAsync(admin, customer.Id)).GraceDays);
+        var saved = await SummaryAsync(admin, customer.Id);
+        Assert.Equal((9, "WhatsApp", false), (saved.GraceDays, saved.Channel, saved.UsesDefaultChannel));
 
         Assert.Equal("That takes Palesa over the credit limit.", await SellAsync(admin, customer, 130m, "On account"));
         Assert.Null(await SellAsync(admin, customer, 65m, "On account"));

@@ -88,6 +88,7 @@ public class CreditAccountDialog : ComponentBase
         _grace = s.GraceDays;
 
         _reminders = s.RemindersEnabled;
+        _channel = s.UsesDefaultChannel ? "" : s.Channel;
 
         _optIn = s.WhatsAppOptIn;
         _notes = s.Notes ?? "";
