@@ -32,7 +32,7 @@ public static class ProcurementRoutes
                 if (string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("Supplier name is required");
                 x.Name = req.Name.Trim(); x.TradingAs = req.TradingAs; x.Email = req.Email; x.Phone = req.Phone; x.WhatsApp = req.WhatsApp;
                 x.PaymentTermsDays = req.PaymentTermsDays; x.LeadTimeDays = req.LeadTimeDays; x.MinimumOrderAmount = req.MinimumOrderAmount;
-                x.Notes = req.Notes; x.Status = req.Status is "Inactive" ? "Inactive" : "Active";
+                x.Notes = req.Notes; x.Status = req.Status is "Inactive" ? "Inactive" : "Active"; x.ContactName = req.ContactName;
                 AuditRoutes.Log(s, ctx.User(), "SupplierUpdated", "Supplier", x.Id);
                 return Api.Ok(x);
             }));

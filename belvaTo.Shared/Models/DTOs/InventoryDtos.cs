@@ -58,7 +58,7 @@ public record CreateSupplierRequest(string ShopId, string Name, string? TradingA
     string? BankAccountNo, string? BankBranchCode, string? Notes);
 
 public record UpdateSupplierRequest(string Name, string? TradingAs, string? Email, string? Phone, string? WhatsApp, int PaymentTermsDays,
-    int LeadTimeDays, decimal MinimumOrderAmount, string? Notes, string Status);
+    int LeadTimeDays, decimal MinimumOrderAmount, string? Notes, string Status, string? ContactName);
 
 /// <summary>Stock sent back to a supplier, and what they owe back: "Sent" until their credit note comes, then "Credited".</summary>
 public class SupplierReturnDto

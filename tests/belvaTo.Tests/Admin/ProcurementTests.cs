@@ -50,6 +50,7 @@ public sealed class ProcurementTests(CloudFixture cloud)
         Act(cut, () => Assert.Contains("Supplier name is required", cut.Markup));
         Act(cut, () => Field("Supplier name").Change("Valley Farm Eggs"));
         Act(cut, () => Field("Notes").Change("Eggs on Tuesdays"));
+        Act(cut, () => Field("Contact person").Change("Jan Botha"));
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
         Act(cut, () => Assert.Empty(cut.FindAll(".mud-dialog")));
         Click(cut, "button", "Add supplier");
@@ -58,12 +59,14 @@ public sealed class ProcurementTests(CloudFixture cloud)
         Act(cut, () => Assert.Contains("Karoo Meat Co", cut.Find("tbody").TextContent));
 
         Act(cut, () => cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Valley Farm Eggs")).QuerySelector("button")!.Click());
+        Act(cut, () => Assert.Equal("Jan Botha", Field("Contact person").GetAttribute("value")));
+        Act(cut, () => Field("Contact person").Change("Anna Botha"));
         Act(cut, () => Field("Phone").Change("0215550100"));
         Act(cut, () => cut.FindAll(".mud-dialog button").Last().Click());
         Act(cut, () => Assert.Contains("0215550100", cut.FindAll("tbody tr").First(r => r.TextContent.Contains("Valley Farm Eggs")).TextContent));
         using var scope = app.Services.CreateScope();
         var edited = (await scope.ServiceProvider.GetRequiredService<ISupplierService>().GetByShopAsync("shop-1")).Single(s => s.Name == "Valley Farm Eggs");
-        Assert.Equal(("0215550100", "Eggs on Tuesdays"), (edited.Phone, edited.Notes));
+        Assert.Equal(("0215550100", "Eggs on Tuesdays", "Anna Botha"), (edited.Phone, edited.Notes, edited.ContactName));
     }
 
     [Fact]

@@ -385,6 +385,7 @@ public class SupplierFormDialog : ComponentBase
         _email = Supplier.Email ?? "";
         _phone = Supplier.Phone ?? "";
         _whatsapp = Supplier.WhatsApp ?? "";
+        _contactName = Supplier.ContactName ?? "";
         _notes = Supplier.Notes ?? "";
         _paymentTermsDays = Supplier.PaymentTermsDays;
         _leadTimeDays = Supplier.LeadTimeDays;
@@ -451,7 +452,8 @@ public class SupplierFormDialog : ComponentBase
                     _leadTimeDays,
                     _minimumOrderAmount,
                     NullIfEmpty(_notes),
-                    _status);
+                    _status,
+                    NullIfEmpty(_contactName));
                 // Supplier.Id picks which record to update. Supplier is known to be non-null in
                 // this branch.
                 var dto = await SupplierService.UpdateAsync(Supplier.Id, request);
