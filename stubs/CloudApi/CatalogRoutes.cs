@@ -88,7 +88,7 @@ public static class CatalogRoutes
             var category = new CategoryDto
             {
                 Id = Guid.NewGuid().ToString("N"), ShopId = s.Id, Name = req.Name.Trim(), ParentId = req.ParentId, SortOrder = req.SortOrder,
-                TargetMarginPercent = req.TargetMarginPercent, UpdatedAt = DateTime.UtcNow,
+                TargetMarginPercent = req.TargetMarginPercent, Description = req.Description, UpdatedAt = DateTime.UtcNow,
             };
             s.Categories.Add(category);
             AuditRoutes.Log(s, ctx.User(), "CategoryCreated", "Category", category.Id);
@@ -100,6 +100,7 @@ public static class CatalogRoutes
                 if (string.IsNullOrWhiteSpace(req.Name)) return Api.Fail("Name is required");
                 c.Name = req.Name.Trim(); c.SortOrder = req.SortOrder; c.IsActive = req.IsActive;
                 c.TargetMarginPercent = req.TargetMarginPercent > 0 ? req.TargetMarginPercent : null;
+                c.Description = req.Description;
                 c.UpdatedAt = DateTime.UtcNow;
                 return Api.Ok(c);
             }));

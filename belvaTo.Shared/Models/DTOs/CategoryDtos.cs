@@ -5,6 +5,7 @@ public class CategoryDto
     public string Id { get; set; } = "";
     public string ShopId { get; set; } = "";
     public string Name { get; set; } = "";
+    public string? Description { get; set; }
     public string? ParentId { get; set; }
     public int SortOrder { get; set; }
     public bool IsActive { get; set; } = true;
@@ -16,7 +17,7 @@ public class CategoryDto
     public DateTime UpdatedAt { get; set; }
 }
 
-public record CreateCategoryRequest(string ShopId, string Name, string? ParentId, int SortOrder, decimal? TargetMarginPercent);
+public record CreateCategoryRequest(string ShopId, string Name, string? ParentId, int SortOrder, decimal? TargetMarginPercent, string? Description = null);
 
 /// <summary>A category's edit; a target margin of 0 clears it.</summary>
-public record UpdateCategoryRequest(string Name, int SortOrder, bool IsActive, decimal TargetMarginPercent);
+public record UpdateCategoryRequest(string Name, int SortOrder, bool IsActive, decimal TargetMarginPercent, string? Description = null);

@@ -141,11 +141,13 @@ public sealed class ProductTests(CloudFixture cloud)
         cut.WaitForAssertion(() => Save().Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("Name is required", cut.Markup), Wait);
         cut.WaitForAssertion(() => Field(cut, "Category name").Change("Baking"), Wait);
+        Field(cut, "Description").Change("For home bakers");
         cut.WaitForAssertion(() => Save().Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".tree-children .tree-node-row p"), p => p.TextContent == "Baking"), Wait);
 
         Pick("Baking");
         Press("Edit Baking");
+        cut.WaitForAssertion(() => Assert.Equal("For home bakers", Field(cut, "Description").GetAttribute("value")), Wait);
         cut.WaitForAssertion(() => Field(cut, "Category name").Change("Baking goods"), Wait);
         cut.WaitForAssertion(() => Save().Click(), Wait);
         cut.WaitForAssertion(() => Assert.Contains("Category updated", cut.Markup), Wait);
@@ -154,6 +156,7 @@ public sealed class ProductTests(CloudFixture cloud)
         {
             var all = await scope.ServiceProvider.GetRequiredService<ICategoryService>().GetAllAsync("shop-1");
             Assert.Equal(all.Single(c => c.Name == "Groceries").Id, all.Single(c => c.Name == "Baking goods").ParentId);
+            Assert.Equal("For home bakers", all.Single(c => c.Name == "Baking goods").Description);
         }
 
         // A product is put in the sub-category from its row's Edit, and picking the sub-category lists only it.

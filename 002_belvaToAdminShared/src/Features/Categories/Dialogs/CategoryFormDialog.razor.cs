@@ -182,6 +182,7 @@ public class CategoryFormDialog : ComponentBase
         if (Category is not null)
         {
             _name = Category.Name;
+            _description = Category.Description ?? "";
             _sortOrder = Category.SortOrder;
             _isActive = Category.IsActive;
             _targetMargin = Category.TargetMarginPercent;
@@ -212,13 +213,11 @@ private async Task Submit()
         {
             if (Category is null)
             {
-                // Description is collected in the form but not sent in the create or update
-                // request.
                 var req = new CreateCategoryRequest(Session.ShopId ?? "", _name, ParentId, _sortOrder,
-                    _targetMargin is > 0 ? _targetMargin : null);
+                    _targetMargin is > 0 ? _targetMargin : null, _description);
                 var created = await CategoryService.CreateAsync(req);
                 if (created is not null && !_isActive)
-                    created = await CategoryService.UpdateAsync(created.Id, new UpdateCategoryRequest(_name, _sortOrder, false, _targetMargin ?? 0)) ?? created;
+                    created = await CategoryService.UpdateAsync(created.Id, new UpdateCategoryRequest(_name, _sortOrder, false, _targetMargin ?? 0, _description)) ?? created;
                 if (created is not null)
                 {
                     Snackbar.Add("Category created", Severity.Success);
@@ -233,7 +232,7 @@ private async Task Submit()
             {
                 // Update sends 0 when the margin is cleared, unlike create, which sends null. How
                 // the service reads 0 is not shown here.
-                var u = await CategoryService.UpdateAsync(Category.Id, new UpdateCategoryRequest(_name, _sortOrder, _isActive, _targetMargin ?? 0));
+                var u = await CategoryService.UpdateAsync(Category.Id, new UpdateCategoryRequest(_name, _sortOrder, _isActive, _targetMargin ?? 0, _description));
                 Snackbar.Add("Category updated", Severity.Success);
                 // If the update returns null, the dialog still closes with success and hands back
                 // the original, unedited Category.
