@@ -80,8 +80,10 @@ public sealed class SmartDineTests(CloudFixture cloud)
         Choose();
         Click(kiosk, "button", b => b.TextContent.Trim() == "Review my order");
         Click(kiosk, "button.btn-primary.btn-lg", b => b.TextContent.Contains("Place order"));
-
-        // Placing reloads the page on the order's tracker, which follows the order through its own hub.
+        // The guest is asked how to pay; paying at the counter reloads the page on the order's
+        // tracker, which follows the order through its own hub.
+        kiosk.WaitForAssertion(() => Assert.Contains("How would you like to pay?", kiosk.Markup), Wait);
+        Click(kiosk, "button", b => b.TextContent.Contains("Pay at the counter"));
         var nav = kioskCtx.Services.GetRequiredService<NavigationManager>();
         kiosk.WaitForAssertion(() => Assert.Contains("?track=", nav.Uri), Wait);
         var order = cloud.Store.Shops["shop-1"].DineOrders.Single(o => o.CustomerName == "Zanele SD1");

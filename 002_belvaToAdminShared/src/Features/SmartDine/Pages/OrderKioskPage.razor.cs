@@ -226,11 +226,9 @@ public partial class OrderKioskPage : ComponentBase, IAsyncDisposable
         if (err is not null) { _error = err; return; }
 
         _placedOrder = order!;
-        _step = Step.Tracker;
-        // forceLoad reloads the page with ?track=, so the tracker survives a refresh: on the next
-        // load OnInitializedAsync fetches the order by Id instead of showing the menu, and connects
-        // the hub; this page is being torn down, so it connects none.
-        Nav.NavigateTo($"/order/{ShopId}?track={order!.Id}", forceLoad: true);
+        // The guest chooses how to pay next; paying at the counter then reloads the page on the
+        // order's tracker.
+        _step = Step.Payment;
     }
 
     private async Task PayWith(string method)
