@@ -113,9 +113,15 @@ public sealed class SellTests(CloudFixture cloud)
     {
         var (app, ctx, cut, drawer) = await SellingAsync("REG-14");
         await using var _ = ctx;
-        Click(cut, "[aria-label^='Add Bread REG-14']");
-        Click(cut, "[aria-label^='Add Bread REG-14']");
         Click(cut, "[aria-label^='Add Milk REG-14']");
+        Click(cut, "[aria-label^='Add Bread REG-14']");
+        Click(cut, "[aria-label^='Add Bread REG-14']");
+        // 5% of 58.00 is 2.90, which the two breads can't share evenly: the milk takes the odd cent.
+        Click(cut, "button", Text("Discount"));
+        Click(cut, ".pos-modal button", e => e.TextContent.Trim() == "5%");
+        Click(cut, "button", e => e.TextContent.Contains("Authorise & apply"));
+        foreach (var digit in "4321") Click(cut, $".pos-key[aria-label=\"{digit}\"]");
+        cut.WaitForAssertion(() => Assert.Contains("Pay R55.10", cut.Markup), Wait);
         Click(cut, "button", Text("Discount"));
         Click(cut, ".pos-modal button", e => e.TextContent.Trim() == "10%");
         Click(cut, "button", e => e.TextContent.Contains("Authorise & apply"));

@@ -194,7 +194,8 @@ public class PosDiscountModal : ComponentBase
 
     /// <summary>
     /// Spread the total discount across the lines pro rata, then assign what is left to the last
-    /// line so rounding cannot drift the sum off the amount that was authorised.
+    /// line so rounding cannot drift the sum past the amount that was authorised, nor off it when
+    /// a line holds a single unit.
     /// </summary>
     private async System.Threading.Tasks.Task Apply()
     {
@@ -215,8 +216,9 @@ public class PosDiscountModal : ComponentBase
         var target = Amount;
         var applied = 0m;
         // The loop works on a snapshot of the lines, so ApplyDiscount changing the cart cannot
-        // disturb the enumeration.
-        var list = Cart.Items.ToList();
+        // disturb the enumeration. The lines of most units come first, so the last line, which
+        // takes what is left, is the one whose units split it most closely (a single unit exactly).
+        var list = Cart.Items.OrderByDescending(i => i.Quantity).ToList();
         for (var idx = 0; idx < list.Count; idx++)
         {
             var item = list[idx];
@@ -226,10 +228,11 @@ public class PosDiscountModal : ComponentBase
             var lineShare = idx == list.Count - 1
                 ? target - applied
                 : Math.Round(target * (item.UnitPrice * item.Quantity) / sub, 2);
-            // The discount is stored per unit, so the line share is split by quantity and rounded
-            // to cents. What gets added to applied is that rounded per-unit value times quantity,
-            // not the raw share, so the last line absorbs the difference.
-            var perUnit = Math.Round(lineShare / item.Quantity, 2);
+            // The discount is stored per unit, so the line share is split by quantity and cut to
+            // cents, never rounded up, so no line takes more than its share. What gets added to
+            // applied is that per-unit value times quantity, not the raw share, so the last line
+            // absorbs the difference and the total never passes what was authorised.
+            var perUnit = Math.Round(lineShare / item.Quantity, 2, MidpointRounding.ToZero);
             applied += perUnit * item.Quantity;
             Cart.ApplyDiscount(item.ProductId, perUnit);
         }
