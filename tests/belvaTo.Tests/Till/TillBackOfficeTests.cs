@@ -63,11 +63,14 @@ public sealed class TillBackOfficeTests(CloudFixture cloud)
         // The R17.50 change on guest 1's R50 note is no tip.
         cut.WaitForAssertion(() => Assert.Contains("Charge guest 2", cut.Markup), Wait);
         Assert.DoesNotContain(cut.FindAll(".c-success"), e => e.TextContent.StartsWith("tip"));
+        // Guest 2 pays with a R50 note too; the R17.50 change is on the sale.
+        Click(cut, Money.F0(50m));
         Click(cut, "Charge guest 2");
         cut.WaitForAssertion(() => Assert.Contains("Tab closed", cut.Markup), Wait);
         var closed = cloud.Store.Shops["shop-1"].Tabs.Single(t => t.Id == tab.Id);
         Assert.Equal("Paid", closed.Status);
-        Assert.Equal(65m, cloud.Store.Shops["shop-1"].Transactions.Single(t => t.Id == closed.TransactionId).TotalAmount);
+        var sale = cloud.Store.Shops["shop-1"].Transactions.Single(t => t.Id == closed.TransactionId);
+        Assert.Equal((65m, 17.50m), (sale.TotalAmount, sale.ChangeAmount));
     }
 
     [Fact]
