@@ -38,6 +38,11 @@ public sealed class LiveTillsTests(CloudFixture cloud)
             takings = cloud.Store.Shops["shop-1"].Transactions.Where(t => t.CashierId == session.UserId && t.TransactionDate >= ShopDay.StartUtc() && t.Status != "Voided")
                 .Sum(t => t.TotalAmount - t.RefundedAmount);
 
+        // A till that last showed a cart three hours ago is listed, but not counted as live now.
+        lock (cloud.Store.Gate)
+            cloud.Store.Shops["shop-1"].TillCarts["REG-QUIET"] = new TillCartSnapshotDto
+                { TillId = "till-quiet", ShopId = "shop-1", CashierName = "Quiet Till", RegisterName = "REG-QUIET", UpdatedAt = DateTime.UtcNow.AddHours(-3) };
+
         var admin = await cloud.AdminSignedInAsync();
         await using var ctx = CloudFixture.Blazor(admin);
         var cut = CloudFixture.Open<AdminRoot>(ctx, "/admin/live-tills");
@@ -47,5 +52,10 @@ public sealed class LiveTillsTests(CloudFixture cloud)
             var row = cut.FindAll(".till-row").Single(r => r.TextContent.Contains("Sipho Dlamini"));
             Assert.Contains(Wf.R(takings), row.TextContent);
         }, Wait);
+        // Every other till card here was pushed during this run; the cashiers selling without one count too.
+        var tills = cut.FindAll(".glass-card.is-clickable");
+        Assert.Contains(tills, c => c.TextContent.Contains("Quiet Till"));
+        var live = cut.FindAll(".stat-card-content").Single(c => c.TextContent.Contains("Tills live now")).QuerySelector(".stat-value")!.TextContent;
+        Assert.Equal(tills.Count - 1 + cut.FindAll(".ix-muted").Count(e => e.TextContent.StartsWith("Selling · last sale")), int.Parse(live));
     }
 }

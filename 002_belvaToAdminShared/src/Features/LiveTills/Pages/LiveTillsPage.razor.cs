@@ -41,10 +41,12 @@ public partial class LiveTillsPage : ComponentBase, IDisposable
 
     private List<StaffLeaderRowDto> Staff => _today?.Staff ?? new List<StaffLeaderRowDto>();
 
-    // A till that is selling right now = live over SignalR, OR the cashier that worked it is selling
-    // today (its screen dropped). Counting them from the sales side keeps the number honest when a
-    // till's socket is down.
-    private int LiveCount => _tills.Count(t => DateTime.UtcNow - t.Value.UpdatedAt < TimeSpan.FromHours(12))
+    // A till that is selling right now = live over SignalR in the last 45 minutes (0.75h), OR the
+    // cashier that worked it sold in that time (its screen dropped). Counting them from the sales
+    // side keeps the number honest when a till's socket is down.
+    private int LiveCount => _tills.Count(t => DateTime.UtcNow - t.Value.UpdatedAt < TimeSpan.FromHours(0.75)
+                                               || Staff.Any(s => s.StaffId == t.Key && s.LastSaleAt.HasValue
+                                                                 && DateTime.UtcNow - s.LastSaleAt.Value.ToUniversalTime() < TimeSpan.FromHours(0.75)))
                              + SellingNotLive.Count();
 
     /// <summary>
