@@ -45,17 +45,19 @@ public partial class LiveTillsPage : ComponentBase, IDisposable
     // cashier that worked it sold in that time (its screen dropped). Counting them from the sales
     // side keeps the number honest when a till's socket is down.
     private int LiveCount => _tills.Count(t => DateTime.UtcNow - t.Value.UpdatedAt < TimeSpan.FromHours(0.75)
-                                               || Staff.Any(s => s.StaffId == t.Key && s.LastSaleAt.HasValue
-                                                                 && DateTime.UtcNow - s.LastSaleAt.Value.ToUniversalTime() < TimeSpan.FromHours(0.75)))
+                                               || Staff.Any(s => s.StaffId == t.Key && SoldLately(s)))
                              + SellingNotLive.Count();
+
+    /// <summary>The cashier's last sale was in the last 45 minutes (0.75h).</summary>
+    private static bool SoldLately(StaffLeaderRowDto s) =>
+        s.LastSaleAt.HasValue && DateTime.UtcNow - s.LastSaleAt.Value.ToUniversalTime() < TimeSpan.FromHours(0.75);
 
     /// <summary>
     /// Cashiers whose StaffId has no live till entry but who sold in the last 45 minutes (0.75h).
     /// Staff ids are matched against till ids, so a till's key is its cashier's id.
     /// </summary>
     private IEnumerable<StaffLeaderRowDto> SellingNotLive =>
-        Staff.Where(s => !_tills.ContainsKey(s.StaffId) && s.LastSaleAt.HasValue
-                         && DateTime.UtcNow - s.LastSaleAt.Value.ToUniversalTime() < TimeSpan.FromHours(0.75));
+        Staff.Where(s => !_tills.ContainsKey(s.StaffId) && SoldLately(s));
 
     /// <summary>
     /// Zero transactions gives 0 rather than a division by zero; rounded to cents, e.g. 1234.50
