@@ -200,7 +200,7 @@ public partial class TabPaymentPage : ComponentBase
                 // The tab closes on what every guest paid, with this guest's cash tendered in place
                 // of their part, so the change given to them is on the sale.
                 var (closed, error) = await TabService.CloseAsync(TabId, _selectedMethod,
-                    _splitParts.Sum(p => p.Amount) + (_selectedMethod == "Cash" ? CashTendered - _splitParts[_activeSplit].Amount : 0m));
+                    _splitParts.Sum(p => p.Amount) + (_selectedMethod == "Cash" ? CashTendered - tendered : 0m));
                 if (closed is not null)
                     _complete = true;
                 else
