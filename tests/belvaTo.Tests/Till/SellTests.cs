@@ -116,16 +116,17 @@ public sealed class SellTests(CloudFixture cloud)
         Click(cut, "[aria-label^='Add Milk REG-14']");
         Click(cut, "[aria-label^='Add Bread REG-14']");
         Click(cut, "[aria-label^='Add Bread REG-14']");
+        void Discount(string pick)
+        {
+            Click(cut, "button", Text("Discount"));
+            Click(cut, ".pos-modal button", e => e.TextContent.Trim() == pick);
+            Click(cut, "button", e => e.TextContent.Contains("Authorise & apply"));
+            foreach (var digit in "4321") Click(cut, $".pos-key[aria-label=\"{digit}\"]");
+        }
         // 5% of 58.00 is 2.90, which the two breads can't share evenly: the milk takes the odd cent.
-        Click(cut, "button", Text("Discount"));
-        Click(cut, ".pos-modal button", e => e.TextContent.Trim() == "5%");
-        Click(cut, "button", e => e.TextContent.Contains("Authorise & apply"));
-        foreach (var digit in "4321") Click(cut, $".pos-key[aria-label=\"{digit}\"]");
+        Discount("5%");
         cut.WaitForAssertion(() => Assert.Contains("Pay R55.10", cut.Markup), Wait);
-        Click(cut, "button", Text("Discount"));
-        Click(cut, ".pos-modal button", e => e.TextContent.Trim() == "10%");
-        Click(cut, "button", e => e.TextContent.Contains("Authorise & apply"));
-        foreach (var digit in "4321") Click(cut, $".pos-key[aria-label=\"{digit}\"]");
+        Discount("10%");
         // 10% of 58.00 spread over the units: 1.85 off each bread, 2.10 off the milk.
         cut.WaitForAssertion(() => Assert.Contains("Pay R52.20", cut.Markup), Wait);
 
